@@ -1,0 +1,10 @@
+using System;
+
+namespace AICommunicationSystem
+{
+    [Serializable]
+    public class AirportInSightRequest : AtcRequestBase
+    {
+        public AirportInSightRequest(Aircraft aircraft) : base(aircraft) { }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace AICommunicationSystem
+{
+    [Serializable]
+    public class IcingPirepReportRequest : AtcRequestBase
+    {
+        public IcingPirepReportRequest(Aircraft aircraft) : base(aircraft) { }
+    }
+}

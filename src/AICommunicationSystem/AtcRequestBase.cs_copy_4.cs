@@ -1,0 +1,10 @@
+using System;
+
+namespace AICommunicationSystem
+{
+    [Serializable]
+    public class NotRecognizedRequest : AtcRequestBase
+    {
+        public NotRecognizedRequest(Aircraft aircraft) : base(aircraft) { }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace AICommunicationSystem
+{
+    [Serializable]
+    public class TurbulencePirepReportRequest : AtcRequestBase
+    {
+        public TurbulencePirepReportRequest(Aircraft aircraft) : base(aircraft) { }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace AICommunicationSystem
+{
+    [Serializable]
+    public class GenericWithYou : AtcRequestBase
+    {
+        public GenericWithYou(Aircraft aircraft) : base(aircraft) { }
+    }
+}

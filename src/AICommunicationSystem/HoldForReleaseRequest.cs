@@ -1,0 +1,10 @@
+using System;
+
+namespace AICommunicationSystem
+{
+    [Serializable]
+    public class HoldForReleaseRequest : AtcRequestBase
+    {
+        public HoldForReleaseRequest(Aircraft aircraft) : base(aircraft) { }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace AICommunicationSystem
+{
+    [Serializable]
+    public class PushbackRequest : AtcRequestBase
+    {
+        public PushbackRequest(Aircraft aircraft) : base(aircraft) { }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace AICommunicationSystem
+{
+    [Serializable]
+    public class ReportEstablishedRequest : AtcRequestBase
+    {
+        public ReportEstablishedRequest(Aircraft aircraft) : base(aircraft) { }
+    }
+}

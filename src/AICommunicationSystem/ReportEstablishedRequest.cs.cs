@@ -1,0 +1,10 @@
+using System;
+
+namespace AICommunicationSystem
+{
+    [Serializable]
+    public class IfrCleranceRequest : AtcRequestBase
+    {
+        public IfrCleranceRequest(Aircraft aircraft) : base(aircraft) { }
+    }
+}

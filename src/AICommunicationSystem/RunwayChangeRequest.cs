@@ -1,0 +1,10 @@
+using System;
+
+namespace AICommunicationSystem
+{
+    [Serializable]
+    public class RunwayChangeRequest : AtcRequestBase
+    {
+        public RunwayChangeRequest(Aircraft aircraft) : base(aircraft) { }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace AICommunicationSystem
+{
+    [Serializable]
+    public class TaxiToAssignedGateRequest : AtcRequestBase
+    {
+        public TaxiToAssignedGateRequest(Aircraft aircraft) : base(aircraft) { }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace AICommunicationSystem
+{
+    [Serializable]
+    public class TowerArrivalRequest : AtcRequestBase
+    {
+        public TowerArrivalRequest(Aircraft aircraft) : base(aircraft) { }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace AICommunicationSystem
+{
+    [Serializable]
+    public class TowerGoAroundRequest : AtcRequestBase
+    {
+        public TowerGoAroundRequest(Aircraft aircraft) : base(aircraft) { }
+    }
+}

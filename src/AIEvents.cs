@@ -1,0 +1,3 @@
+using AICommunicationSystem;
+using ControllerVoices;
+using TrafficAI;

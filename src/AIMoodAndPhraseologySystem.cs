@@ -1,0 +1,4 @@
+using AICommunicationSystem;
+using ControllerVoices;
+using TrafficAI;
+using UnityEngine;

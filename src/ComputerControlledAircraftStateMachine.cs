@@ -1,0 +1,5 @@
+using AICommunicationSystem;
+using ControllerVoices;
+using Pathing;
+using TrafficAI;
+using UI;

@@ -1,0 +1,46 @@
+using System.Collections.Generic;
+using System.Text;
+using TMPro;
+using UnityEngine;
+
+namespace SpeechEngine
+{
+    public class DebugSpeechOutputter : MonoBehaviour
+    {
+        [SerializeField] private SpeechTransmissionEvent onGenerateSpeechRequest;
+        [SerializeField] private TMP_Text textBox;
+        List<string> textEntries = new List<string>();
+
+        /// <summary>
+        /// Rebuilds the whole text from every entry on each request. Entries are never removed, so
+        /// the text keeps growing; &lt;br&gt; is TextMeshPro's line break tag.
+        /// </summary>
+        private void GenerateSpeech(SpeechTransmission request)
+        {
+            textEntries.Add(request.textSpeakPhrase.text);
+
+            StringBuilder su = new StringBuilder();
+            foreach(string word in textEntries)
+            {
+                su.Append(word + "<br>");
+            }
+
+            textBox.text = su.ToString();
+        }
+
+        private void Start()
+        {
+            textBox.text = string.Empty;
+        }
+
+        private void OnEnable()
+        {
+            onGenerateSpeechRequest.OnEvent += GenerateSpeech;
+        }
+
+        private void OnDisable()
+        {
+            onGenerateSpeechRequest.OnEvent -= GenerateSpeech;
+        }
+    }
+}

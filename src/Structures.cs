@@ -1,0 +1,5 @@
+using TMPro;
+using TrafficAI;
+using UI.TaxiMap;
+using UnityEngine;
+using UnityEngine.Splines;

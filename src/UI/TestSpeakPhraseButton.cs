@@ -1,0 +1,23 @@
+using UnityEngine;
+using TMPro;
+using ControllerVoices;
+using SpeechEngine;
+using TorriLio.SpeechTransmissionHelpers;
+
+namespace UI
+{
+    public class TestSpeakPhraseButton : MonoBehaviour
+    {
+        [SerializeField] private TMP_InputField inputField;
+        [SerializeField] private ControllerCharacter controllerCharacter;
+        [SerializeField] private SpeechTransmissionEvent onGenerateSpeechRequest;
+
+        public void SubmitPhrase()
+        {
+            SpeechTransmission transmission = new SpeechTransmission(new TextSpeakPhrase(inputField.text), SpeechTransmission.TransmissionType.Player, controllerCharacter, TransmissionLogType.Player);
+            transmission.useAudioTone = false;
+            onGenerateSpeechRequest.Invoke(transmission);
+        }
+    }
+
+}

@@ -1,0 +1,7 @@
+using AICommunicationSystem;
+using MalbersAnimations.Weapons;
+using OpenAI;
+using OpenAI.Chat;
+using Pathing;
+using UI;
+using UnityEngine;

@@ -1,8 +1,6 @@
 using System;
 using AICommunicationSystem;
 using ControllerVoices;
-using OpenAI;
-using OpenAI.Chat;
 using Pathing;
 using TrafficAI;
 using UnityEngine;

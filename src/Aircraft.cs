@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using AircraftPerformance;
+using static AircraftPerformance;
 using Pathing;
 using UnityEngine;
 using UnityEngine.Splines;

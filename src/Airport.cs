@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using WebSocketSharp;
-using static Pathing;
+using Pathing;
 using static Pathing.TaxiPathCalculator;
 using System.Data;
 using AsyncOperation = UnityEngine.AsyncOperation;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using JetBrains.Annotations;
-using OpenAI;
 
 /// <summary>
 /// Sorts by Score ascending; a null other throws.

@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using PimDeWitte.UnityMainThreadDispatcher;
 using UnityEngine;
 using UnityEngine.Networking;
 

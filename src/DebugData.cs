@@ -1,10 +1,6 @@
-using PathCreation;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-#if UNITY_EDITOR
-using UnityEditor;
-#endif
 using UnityEngine;
 
 [CreateAssetMenu(menuName = "TorriLio/Debugging/Debug Data Asset")]

@@ -1,4 +1,3 @@
-using Splines;
 using UnityEngine;
 
 public class DebugNumberConverter : MonoBehaviour

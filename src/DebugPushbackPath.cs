@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Pathing;
-using Splines;
 using UnityEngine;
 using UnityEngine.Splines;
 using Spline = UnityEngine.Splines.Spline;

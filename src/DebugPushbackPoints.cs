@@ -4,7 +4,6 @@ using System.Linq;
 using Pathing;
 using UnityEngine;
 using UnityEngine.Serialization;
-using WorldUtils;
 
 /// <summary>
 /// Debug harness that loads one airport and checks, gate by gate and runway by runway, whether a

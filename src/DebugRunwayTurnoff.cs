@@ -3,7 +3,6 @@ using System.Linq;
 using Pathing;
 using UnityEngine;
 using UnityEngine.Splines;
-using WorldUtils;
 
 public class DebugRunwayTurnoff : MonoBehaviour
 {

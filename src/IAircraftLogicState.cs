@@ -1,12 +1,9 @@
 using System;
 using AICommunicationSystem;
 using ControllerVoices;
-using OpenAI;
-using OpenAI.Chat;
 using Pathing;
 using TrafficAI;
 using UnityEngine;
-using static UnityEngine.GraphicsBuffer;
 using Random = UnityEngine.Random;
 
 /// <summary>

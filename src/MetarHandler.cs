@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using JetBrains.Annotations;
-using OpenAI;
 using UnityEngine;
 
 /// <summary>

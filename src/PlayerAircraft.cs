@@ -2,7 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using AICommunicationSystem;
-using AircraftTypes;
+using static AircraftTypes;
 using ControllerVoices;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-using AirportP2PSystem;
 using UnityEngine;
 
 [CreateAssetMenu(menuName = "TorriLio/Player Data Asset")]

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using Unity.Mathematics;
-using ScriptableObjectArchitecture;
 using NativeWebSocket;
 using System.Text;
 using Newtonsoft.Json.Linq;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using JetBrains.Annotations;
-using OpenAI;
 using UnityEngine;
 
 [CreateAssetMenu(menuName = "TorriLio/Speech Conversion Table Asset")]

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using AICommunicationSystem;
 using ControllerVoices;
-using OpenAI;
-using OpenAI.Chat;
 using Pathing;
 using TrafficAI;
 using UI;

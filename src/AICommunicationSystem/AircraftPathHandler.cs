@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Dreamteck.Splines;
 using UnityEngine;
 
 namespace AICommunicationSystem

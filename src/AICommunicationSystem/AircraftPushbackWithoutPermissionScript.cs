@@ -1,10 +1,7 @@
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using static AirportSimulation.zTutorialScript;
 using static AircraftStateFlags;
-using static ControllableAircraftProperties;
-using static UnityEngine.GraphicsBuffer;
 
 
 namespace AICommunicationSystem

@@ -1,9 +1,5 @@
-using AirportSimulation;
 using UnityEngine;
-using static AirportSimulation.zTutorialScript;
 using static AircraftStateFlags;
-using static ControllableAircraftProperties;
-using static UnityEngine.GraphicsBuffer;
 
 namespace AICommunicationSystem
 {

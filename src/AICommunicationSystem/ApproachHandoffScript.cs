@@ -1,7 +1,5 @@
-using AirportSimulation;
 using System;
 using UnityEngine;
-using static UnityEngine.GraphicsBuffer;
 
 namespace AICommunicationSystem
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
-using OpenAI.Threads;
 using SpeechEngine;
 using UI;
 using UnityEngine;

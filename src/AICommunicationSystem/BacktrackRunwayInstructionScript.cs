@@ -1,7 +1,5 @@
 using UnityEngine;
-using static AirportSimulation.zTutorialScript;
 using static AircraftStateFlags;
-using static UnityEngine.GraphicsBuffer;
 
 namespace AICommunicationSystem
 {

@@ -1,7 +1,5 @@
-using AICommunicationSystem.Speech;
-using AICommunicationSystem.Speech.Transcription;
-using AICommunicationSystem.Pathing;
-using AICommunicationSystem.FrequencyManagement;
+using Speech;
+using FrequencyManagement;
 using System;
 using System.Linq;
 using UnityEngine;

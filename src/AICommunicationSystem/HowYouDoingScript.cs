@@ -1,4 +1,3 @@
-using static MathExtensions;
 using static Phraseology;
 
 namespace AICommunicationSystem

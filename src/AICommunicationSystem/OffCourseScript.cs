@@ -1,10 +1,7 @@
-using AircraftEvent;
+using static AircraftEvent;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using static AirportSimulation.zTutorialScript;
 using static AircraftStateFlags;
-using static ControllableAircraftProperties;
-using static UnityEngine.GraphicsBuffer;
 
 namespace AICommunicationSystem
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Speech;
-using Speech.Utility;
 using UnityEngine;
 
 namespace AICommunicationSystem

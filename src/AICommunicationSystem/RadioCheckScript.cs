@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using static AirportSimulation.zTutorialScript;
 using static AircraftStateFlags;
-using static UnityEngine.GraphicsBuffer;
 
 namespace AICommunicationSystem
 {

@@ -3,9 +3,7 @@ using UnityEngine;
 using static Phraseology;
 using static AltitudeUtilities;
 using static TransformUtilities;
-using static AIControl;
-using static ScriptCommon;
-using static DifficultyManager;
+using static AICommunicationSystem.ScriptCommon;
 
 using System.Text;
 using System;

@@ -3,7 +3,6 @@ using UnityEngine;
 using System.Collections.Generic;
 using System.Text;
 using static Phraseology;
-using static DifficultyManager;
 
 namespace AICommunicationSystem
 {

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using static AircraftData;
-using static GameState;
 
 namespace AICommunicationSystem
 {

@@ -1,6 +1,5 @@
 using UnityEngine;
 using static AircraftData;
-using static GameState;
 using static GateDetails;
 
 namespace AICommunicationSystem

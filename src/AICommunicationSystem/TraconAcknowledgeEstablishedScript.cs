@@ -1,6 +1,5 @@
 using UnityEngine;
 using static AircraftData;
-using static GameState;
 
 namespace AICommunicationSystem
 {

@@ -1,9 +1,6 @@
 using System.Linq;
 using UnityEngine;
-using static AirportSimulation.zTutorialScript;
 using static AircraftStateFlags;
-using static ControllableAircraftProperties;
-using static UnityEngine.GraphicsBuffer;
 
 
 namespace AICommunicationSystem

@@ -2,10 +2,7 @@ using Newtonsoft.Json;
 using System;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using static AirportSimulation.zTutorialScript;
 using static AircraftStateFlags;
-using static ControllableAircraftProperties;
-using static UnityEngine.GraphicsBuffer;
 
 namespace AICommunicationSystem
 {

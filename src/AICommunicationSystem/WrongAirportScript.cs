@@ -1,9 +1,6 @@
 using UnityEngine;
 using UnityEngine.InputSystem;
-using static AirportSimulation.zTutorialScript;
 using static AircraftStateFlags;
-using static ControllableAircraftProperties;
-using static UnityEngine.GraphicsBuffer;
 
 namespace AICommunicationSystem
 {

@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using TMPro;
-using OpenAI;
-using OpenAI.Audio;
-using OpenAI.Chat;
-using OpenAI.Models;
 using AICommunicationSystem;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -8,7 +8,6 @@ using UnityEngine.Networking;
 using UnityEngine.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using OpenAI;
 using AICommunicationSystem;
 
 namespace SpeechEngine

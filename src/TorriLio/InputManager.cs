@@ -1,6 +1,5 @@
 #nullable enable
 using System;
-using TorriLio.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using TorriLio.Pathing;
+using Pathing;
 using UnityEngine;
 
 namespace TorriLio

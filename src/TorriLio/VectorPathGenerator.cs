@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TorriLio.Pathing;
 using UnityEngine;
 
 namespace TorriLio

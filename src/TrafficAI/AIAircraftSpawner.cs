@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using static Pathing;
+using Pathing;
 using static FlightController;
 using static TransformUtilities;
 using System;

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Pathing;
-using RaycastOrigins = TrafficAI.TrafficController.RaycastOrigins;
-using Settings = AISettings.ApplicationSettings;
-using AISettings;
 
 namespace TrafficAI
 {

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using TrafficAI.Pathing;
+using Pathing;
 using UnityEngine;
 using UnityEngine.Events;
 

@@ -1,7 +1,5 @@
 using System.Runtime.InteropServices.ComTypes;
 using UnityEngine;
-using AISettings;
-using Settings = AISettings.ApplicationSettings;
 using Unity.Mathematics;
 
 namespace TrafficAI

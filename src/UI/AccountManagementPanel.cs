@@ -5,7 +5,6 @@ using System.Text;
 using UnityEngine;
 using TMPro;
 using UnityEngine.InputSystem;
-using SimpleFileBrowser;
 using UnityEngine.UI;
 using Michsky.MUIP;
 using Newtonsoft.Json.Linq;

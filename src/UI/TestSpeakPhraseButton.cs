@@ -2,7 +2,6 @@ using UnityEngine;
 using TMPro;
 using ControllerVoices;
 using SpeechEngine;
-using TorriLio.SpeechTransmissionHelpers;
 
 namespace UI
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using static AICommunicationSystem;
+using AICommunicationSystem;
 
 namespace UI
 {

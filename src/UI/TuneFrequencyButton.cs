@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using UnityEngine;
 using TMPro;
-using static FrequencyManagement;
-using static CyleNoTools.StringUtilities;
-using static AICommunicationSystem;
+using FrequencyManagement;
+using static StringUtilities;
+using AICommunicationSystem;
 
 namespace UI
 {

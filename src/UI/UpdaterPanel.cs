@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using CyleNoTools;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
-using Pathing.AirportVisualizer;
+using static Pathing.AirportVisualizer;
 using TMPro;
 using UnityEngine;
 

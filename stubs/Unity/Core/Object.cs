@@ -161,7 +161,7 @@ namespace UnityEngine
             }
             Type type = v.GetType();
             if (type.IsValueType || depth > 10) return v;
-            if (engineField && !(v is IList))
+            if (engineField && !(v is IList) && !(v is UnityEngine.Events.UnityEventBase))
                 return type.Assembly == typeof(Object).Assembly && type.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(type) : v;
             if (v is Array arr)
             {
@@ -220,7 +220,7 @@ namespace UnityEngine
             lock (cache)
             {
                 if (cache.TryGetValue((type, name), out MethodInfo m)) return m;
-                for (Type t = type; t != null && m == null && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
+                for (Type t = type; t != null && m == null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(ScriptableObject); t = t.BaseType)
                     m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 return cache[(type, name)] = m;
             }

@@ -1,4 +1,5 @@
 // Stand-in for Unity.Mathematics (Unity's maths package): float3, float4 and quaternion.
+#pragma warning disable CS8981 // lower-case type names are the package's own
 using System;
 using UnityEngine;
 

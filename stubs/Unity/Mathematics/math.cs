@@ -1,4 +1,5 @@
 // Stand-in for Unity.Mathematics (Unity's maths package): the math functions used here.
+#pragma warning disable CS8981 // lower-case type names are the package's own
 using System;
 
 namespace Unity.Mathematics

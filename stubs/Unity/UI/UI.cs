@@ -63,32 +63,30 @@ namespace UnityEngine.UI
     public class Toggle : Selectable, IPointerClickHandler
     {
         private bool m_IsOn;
-        private ToggleGroup m_Group, m_Registered;
+        private ToggleGroup m_Group;
         public UnityEvent<bool> onValueChanged = new UnityEvent<bool>();
 
         public bool isOn { get => m_IsOn; set => Set(value, true); }
         public void SetIsOnWithoutNotify(bool value) => Set(value, false);
 
-        public ToggleGroup group { get => m_Group; set { m_Group = value; SetToggleGroup(value); } }
-
-        private void SetToggleGroup(ToggleGroup newGroup)
+        // Joining a group registers at once (also while inactive); a toggle that is on turns the others off.
+        public ToggleGroup group
         {
-            if (m_Registered != null) m_Registered.UnregisterToggle(this);
-            m_Registered = null;
-            if (newGroup != null && IsActive())
+            get => m_Group;
+            set
             {
-                newGroup.RegisterToggle(this);
-                m_Registered = newGroup;
-                if (isOn) newGroup.NotifyToggleOn(this);
+                if (m_Group != null) m_Group.UnregisterToggle(this);
+                m_Group = value;
+                if (value == null) return;
+                value.RegisterToggle(this);
+                if (m_IsOn && IsActive()) value.NotifyToggleOn(this);
             }
         }
-
-        private void OnEnable() => SetToggleGroup(m_Group);
-        private void OnDisable() => SetToggleGroup(null);
 
         private void Set(bool value, bool sendCallback)
         {
             if (m_IsOn == value) return;
+            if (m_Group != null) m_Group.RegisterToggle(this);
             m_IsOn = value;
             // Within an active group, turning on turns the others off; the last one on cannot be turned off unless allowed.
             if (m_Group != null && m_Group.isActiveAndEnabled && IsActive()
@@ -111,16 +109,6 @@ namespace UnityEngine.UI
         private readonly List<Toggle> m_Toggles = new List<Toggle>();
         public bool allowSwitchOff;
 
-        // At start a group that may not be all off turns its first toggle on.
-        private void Start()
-        {
-            if (!allowSwitchOff && !AnyTogglesOn() && m_Toggles.Count > 0)
-            {
-                m_Toggles[0].isOn = true;
-                NotifyToggleOn(m_Toggles[0]);
-            }
-        }
-
         public void RegisterToggle(Toggle toggle)
         {
             if (!m_Toggles.Contains(toggle)) m_Toggles.Add(toggle);
@@ -128,22 +116,29 @@ namespace UnityEngine.UI
 
         public void UnregisterToggle(Toggle toggle) => m_Toggles.Remove(toggle);
 
+        // As in Unity, only live toggles that are active and enabled take part.
+        private List<Toggle> Active()
+        {
+            m_Toggles.RemoveAll(t => t == null);
+            return m_Toggles.FindAll(t => t.IsActive());
+        }
+
         public void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
         {
-            foreach (var t in m_Toggles.ToArray())
+            foreach (var t in Active())
             {
                 if (t == toggle) continue;
                 if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false);
             }
         }
 
-        public bool AnyTogglesOn() => m_Toggles.Exists(t => t.isOn);
+        public bool AnyTogglesOn() => Active().Exists(t => t.isOn);
 
         public void SetAllTogglesOff(bool sendCallback = true)
         {
             bool old = allowSwitchOff;
             allowSwitchOff = true;
-            foreach (var t in m_Toggles.ToArray())
+            foreach (var t in Active())
                 if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false);
             allowSwitchOff = old;
         }

@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using UnityEngine;
+using Xunit;
+
+// J25: active runways by wind (Airport.DefineRunwaysFromMetar).
+public class ActiveRunwayTests
+{
+    private static CommonData NewCommonData()
+    {
+        var commonData = ScriptableObject.CreateInstance<CommonData>();
+        SceneBuilder.SetField(commonData, "AirportOps", ScriptableObject.CreateInstance<AirportOps>());
+        SceneBuilder.SetField(commonData, "DebugData", ScriptableObject.CreateInstance<DebugData>());
+        return commonData;
+    }
+
+    private static RunwayDetails Runway(string id, string reverse, double bearing) => new RunwayDetails
+    {
+        runwayIdentifier = id, reverseRunwayIdentifier = reverse, magneticBearingDegrees = bearing,
+        lengthFeet = 8000, isPaved = true, hasAnyProcedure = true,
+    };
+
+    private static Airport NewAirport(string metar) => new Airport
+    {
+        icaoId = "KTST", isPlayerAirport = true, metar = metar,
+        runways = new List<RunwayDetails> { Runway("09", "27", 90), Runway("27", "09", 270) },
+    };
+
+    [Theory]
+    [InlineData("KTST 141200Z 27015KT 10SM CLR 15/05 A2992", "27")]
+    [InlineData("KTST 141200Z 09012G20KT 10SM CLR 15/05 A2992", "09")]
+    [InlineData("KTST 141200Z 27008MPS 10SM CLR 15/05 A2992", "27")]
+    public void RunwayFacingTheWindBecomesActive(string metar, string expected)
+    {
+        Airport airport = NewAirport(metar);
+        airport.DefineRunwaysFromMetar(NewCommonData());
+        Assert.Equal(new[] { expected }, airport.runways.FindAll(r => r.isActiveDeparture).ConvertAll(r => r.runwayIdentifier));
+        Assert.Equal(new[] { expected }, airport.runways.FindAll(r => r.isActiveArrival).ConvertAll(r => r.runwayIdentifier));
+    }
+
+    [Fact]
+    public void ShortRunwayIsNeverActivatedByWind()
+    {
+        Airport airport = NewAirport("KTST 141200Z 27015KT 10SM CLR 15/05 A2992");
+        airport.runways.Add(Runway("26", "08", 260));
+        airport.runways[2].lengthFeet = 1200;
+        airport.DefineRunwaysFromMetar(NewCommonData());
+        Assert.False(airport.runways[2].isActiveDeparture);
+        Assert.True(airport.runways[1].isActiveDeparture);
+    }
+}

@@ -391,7 +391,7 @@ public class AIAircraftPushbackTugController : MonoBehaviour
                 var tugGeoCoords = TransformUtilities.InverseTransformCoord(tugInstance.transform.position, commonData.PlayerData);
                 float tugTrueHeading = PositionUtilities.ReturnHeadingFromVector(tugInstance.transform.forward);
 
-                TrafficInjector injector = aircraft.AircraftData.TrafficInjector;
+                SimInjector injector = aircraft.AircraftData.TrafficInjector;
                 injector.TryInjectTug(
                     aircraft.AircraftPerformanceData.tug,
                     "Tug_" + aircraft.AircraftData.AIExternalId,

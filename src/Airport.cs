@@ -4,6 +4,7 @@ using System.Linq;
 using UnityEngine;
 using WebSocketSharp;
 using Pathing;
+using TorriLio;
 using static Pathing.TaxiPathCalculator;
 using System.Data;
 using AsyncOperation = UnityEngine.AsyncOperation;
@@ -1508,7 +1509,7 @@ public class Airport
         areaCode = icaoId.Substring(0, 2).ToUpper();
         if (areaCode.StartsWith("K") || areaCode.StartsWith("PH") || areaCode.StartsWith("PA") || areaCode.StartsWith("PG") || areaCode.StartsWith("TJ") || areaCode.StartsWith("TI"))
         {
-            region = Phraseology.ATC;
+            region = Phraseology.FAA;
         }
         else
         {

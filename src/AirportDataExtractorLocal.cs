@@ -1,4 +1,5 @@
 using System.Data;
+using TorriLio;
 
 public class AirportDataExtractorLocal
 {

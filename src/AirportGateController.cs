@@ -28,12 +28,12 @@ public class AirportGateController : MonoBehaviour, IAirportController
     }
 
     /// <summary>
-    /// Invalid and Dock entries are left out, so callers never see them whether or not they are
+    /// None and Dock entries are left out, so callers never see them whether or not they are
     /// occupied.
     /// </summary>
     public List<GateDetails> ReturnAllGates()
     {
-        List<GateDetails> options = (from aGate in airport.gates where aGate.gateType != GateDetails.GateType.Invalid && aGate.gateType != GateDetails.GateType.Dock select aGate).ToList();
+        List<GateDetails> options = (from aGate in airport.gates where aGate.gateType != GateDetails.GateType.None && aGate.gateType != GateDetails.GateType.Dock select aGate).ToList();
         return options;
     }
 
@@ -45,7 +45,7 @@ public class AirportGateController : MonoBehaviour, IAirportController
     public List<GateDetails> ReturnAllGatesIncTrafficParked()
     {
         List<GateDetails> options = (from aGate in airport.gates where
-                                        aGate.gateType != GateDetails.GateType.Invalid && 
+                                        aGate.gateType != GateDetails.GateType.None && 
                                         aGate.gateType != GateDetails.GateType.Dock && 
                                         (aGate.ParkedAircraft == null || (aGate.ParkedAircraft.AILogicController != null && aGate.ParkedAircraft.AILogicController.CurrentFlightState == TrafficAI.FlightState.Parked)
                                         ) select aGate).ToList();
@@ -54,7 +54,7 @@ public class AirportGateController : MonoBehaviour, IAirportController
 
     public List<GateDetails> ReturnAllAvailableGates()
     {
-        List<GateDetails> options = (from aGate in airport.gates where aGate.gateType != GateDetails.GateType.Invalid && aGate.gateType != GateDetails.GateType.Dock && !aGate.IsOccupied select aGate).ToList();
+        List<GateDetails> options = (from aGate in airport.gates where aGate.gateType != GateDetails.GateType.None && aGate.gateType != GateDetails.GateType.Dock && !aGate.IsOccupied select aGate).ToList();
         return options;
     }
 
@@ -446,9 +446,9 @@ public class AirportGateController : MonoBehaviour, IAirportController
 
     /// <summary>
     /// Spots with a radius under 2 are ignored. If nothing qualifies, any gate is returned,
-    /// including occupied, Invalid or Dock ones. An empty gate list makes the index out of range.
+    /// including occupied, None or Dock ones. An empty gate list makes the index out of range.
     /// </summary>
-    public GateDetails ReturnRandomGate(HashSet<GateDetails.GateType> queryGateTypes, bool checkIfEmpty)
+    public GateDetails ReturnRandomGate(HashSet<GateDetails.GateType> queryGateTypes, bool checkIfEmpty = false)
     {
         List<GateDetails> possibleGates = new();
 

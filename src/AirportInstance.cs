@@ -60,7 +60,7 @@ public class AirportInstance : MonoBehaviour
                 // Built lazily on first access, so Airport must already be set by SyncAirport
                 // before anything reads this.
                 WorldCoordinate airportWorldCoordinate = new WorldCoordinate(Airport.latitude, Airport.longitude);
-                _atisCharacter = commonData.OnControllerVoiceRequest(Airport.areaCode, airportWorldCoordinate, Airport.icaoId);
+                _atisCharacter = commonData.OnControllerVoiceRequest.Invoke(Airport.areaCode, airportWorldCoordinate, Airport.icaoId);
             }
             return _atisCharacter;
         }
@@ -180,7 +180,7 @@ public class AirportInstance : MonoBehaviour
         if (PlayerAtAirport && PlayerAircraftRef.AircraftData.IsOnGround && Mathf.Ceil(commonData.PlayerData.groundAltitude) > 0 && Mathf.Ceil(commonData.PlayerData.groundAltitude) != Airport.elevationFeet)
         {
             Airport.elevationFeet = (int)Mathf.Ceil(commonData.PlayerData.groundAltitude);
-            commonData.OnAirportElevationUpdate(Airport.icaoId, (int)Mathf.Ceil(commonData.PlayerData.groundAltitude));
+            commonData.OnAirportElevationUpdate.Invoke(Airport.icaoId, (int)Mathf.Ceil(commonData.PlayerData.groundAltitude));
             ElevationUpdateComplete = true;
             return;
         }
@@ -205,7 +205,7 @@ public class AirportInstance : MonoBehaviour
         if (Mathf.Ceil((float)simObjData.groundAltitude) > 0 && Mathf.Ceil((float)simObjData.groundAltitude) != Airport.elevationFeet)
         {
             Airport.elevationFeet = (int)Mathf.Ceil((float)simObjData.groundAltitude);
-            commonData.OnAirportElevationUpdate(Airport.icaoId, (int)Mathf.Ceil((float)simObjData.groundAltitude));
+            commonData.OnAirportElevationUpdate.Invoke(Airport.icaoId, (int)Mathf.Ceil((float)simObjData.groundAltitude));
             ElevationUpdateComplete = true;
         }
     }

@@ -219,7 +219,7 @@ public class AirportLoader : MonoBehaviour
         // The instance is never created for a scenery the sim reported as fatally broken.
         if (Singleton<SimConnectServerCommunicator>.main.IsFacilityFatalErrorSeen())
         {
-            commonData.OnDisplayError($"Fatal error: Bad scenery file, cannot continue with this airport: " + airport.name, true);
+            commonData.OnDisplayError.Invoke($"Fatal error: Bad scenery file, cannot continue with this airport: " + airport.name, true);
             yield break;
         }
 
@@ -240,7 +240,7 @@ public class AirportLoader : MonoBehaviour
 
         if (airport.runways.GroupBy(x => x.runwayIdentifier).Any(g => g.Count() > 1))
         {
-            commonData.OnDisplayError($"{airport.icaoId} contains duplicate runways for the same identifier, this airport can not be used.\nFor addon sceneries, check for an update from the scenery author.\nFor default airports, a future Asobo release may fix the problem, or look for a suitable addon scenery.", true);
+            commonData.OnDisplayError.Invoke($"{airport.icaoId} contains duplicate runways for the same identifier, this airport can not be used.\nFor addon sceneries, check for an update from the scenery author.\nFor default airports, a future Asobo release may fix the problem, or look for a suitable addon scenery.", true);
             yield break;
         }
 
@@ -284,13 +284,13 @@ public class AirportLoader : MonoBehaviour
 
         if (airport.runways.Count == 0)
         {
-            commonData.OnDisplayError($"No runways found for airport {airport.icaoId}, this airport can not be used currently.", true);
+            commonData.OnDisplayError.Invoke($"No runways found for airport {airport.icaoId}, this airport can not be used currently.", true);
             yield break;
         }
 
         if (airport.gates.Count == 0)
         {
-            commonData.OnDisplayError($"No parking found for airport {airport.icaoId}, this airport can not be used currently.", true);
+            commonData.OnDisplayError.Invoke($"No parking found for airport {airport.icaoId}, this airport can not be used currently.", true);
             yield break;
         }
 

@@ -2,19 +2,18 @@ using System;
 using UnityEngine;
 
 /// <summary>
-/// Application log on standard output (Debug.Log). showBanner (the second positional flag, which
-/// callers set e.g. when the line concerns the player) marks a line to show; a line with
-/// showBanner false or debug true is detail, printed only when verboseEventLogging is on (the
-/// editor, or DebugData's setting). directPrintToConsole false hands the line to the main thread,
-/// for callers on socket threads.
+/// Application log on standard output (Debug.Log). showBanner and debugDisplay mark how a line is
+/// shown on screen; every line is printed, except that a debug line is printed only when
+/// verboseEventLogging is on (the editor, or DebugData's setting). directPrintToConsole false hands
+/// the line to the main thread, for callers on socket threads.
 /// </summary>
 public static class EventLogger
 {
     public static bool verboseEventLogging = Application.isEditor;
 
-    public static void Log(string message, bool showBanner = true, bool debug = false, bool directPrintToConsole = true)
+    public static void Log(string message, bool showBanner = true, bool debug = false, bool directPrintToConsole = true, bool debugDisplay = true)
     {
-        if ((!showBanner || debug) && !verboseEventLogging)
+        if (debug && !verboseEventLogging)
             return;
         if (directPrintToConsole)
             Debug.Log(message);

@@ -832,7 +832,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
 
             // endAlt holds a heading from ReturnHeadingFromVector, and it is passed to the vector
             // builder in that argument position.
-            endAlt = (int)PositionUtilities.ReturnHeadingFromVector(endDirection.normalized, 0.0f);
+            endAlt = (int)PositionUtilities.ReturnHeadingFromVector(endDirection.normalized, 0);
             minAlt = 0;
             milesForWaypointBBase = 6;
             goAroundAlt = lastRestriction.plannedAlt;
@@ -841,14 +841,14 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
         {
             string runwayHeadingName = plan.planDestRunway;
             startingDirection = arrivalAirport.runwaysById[runwayHeadingName].ReturnStartPos(commonData.PlayerData, extendedThreshold);
-            endAlt = (int)PositionUtilities.ReturnHeadingFromVector(-runwayStartToEndDir, 0.0f);
+            endAlt = (int)PositionUtilities.ReturnHeadingFromVector(-runwayStartToEndDir, 0);
 
             goAroundAlt = arrivalRunway.fafAltitude;
         }
 
         // Return vectors start from whatever waypoint currently ends the go-around path.
         Vector3 lastWaypointPos = plan.goAround.Waypoints[plan.goAround.Waypoints.Count - 1].worldPos.Position;
-        List<Waypoint> destPath = commonData.OnReturnVectorPath("GoAround", lastWaypointPos, startingDirection, endAlt, minAlt, milesForWaypointBBase, milesForWaypointCBase, false, false);
+        List<Waypoint> destPath = commonData.OnReturnVectorPath.Invoke("GoAround", lastWaypointPos, startingDirection, endAlt, minAlt, milesForWaypointBBase, milesForWaypointCBase, false, false);
         for(int i = 0; i < destPath.Count; i++)
         {
             Waypoint wpt = destPath[i];
@@ -1407,7 +1407,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
         float waypointCNauticalMiles = aircraft.AircraftPerformanceData.arrivalLegs.finalLegDistance;
         float waypointBNauticalMiles = aircraft.AircraftPerformanceData.arrivalLegs.baseLegDistance;
 
-        List<Waypoint> vectorsPathList = commonData.OnReturnVectorPath("ILS", startPos, endPos, bearing, waypointCNauticalMiles, 2.0f, waypointBNauticalMiles, false, true);
+        List<Waypoint> vectorsPathList = commonData.OnReturnVectorPath.Invoke("ILS", startPos, endPos, bearing, waypointCNauticalMiles, 2.0f, waypointBNauticalMiles, false, true);
         if (vectorsPathList.Count > 1)
         {
             WorldPosition customWPos = new WorldPosition(TransformUtilities.InverseTransformCoord(startPos, commonData.PlayerData), commonData.PlayerData);

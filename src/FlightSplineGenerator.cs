@@ -301,8 +301,8 @@ public static class FlightSplineGenerator
       if (points.Count > 0)
       {
          string runway = flightPlan.planDestRunway;
-         RunwayPathSequence seq = airport.airportInstance.Pathing.ReturnRunwayPathById(runway);
-         var startEndPoints = seq.ReturnStartEndPoints(runway);
+         Pathing.RunwayPath seq = airport.airportInstance.Pathing.ReturnRunwayPathById(runway);
+         var startEndPoints = seq.ReturnStartEndPoints(runway, true);
          
          // Unit vector pointing from the second runway end toward the first.
          Vector3 directionVector = (startEndPoints[0] - startEndPoints[1]).normalized;

@@ -124,7 +124,7 @@ public static class PositionUtilities {
         return PositionUtilities.AdjustHeadingWithDeclination(lookRotation.eulerAngles.y, magneticDeclination);
     }
 
-    public static Vector3 ReturnVectorFromHeading(float heading) {
+    public static Vector3 ReturnVectorFromHeading(this float heading) {
         return (Quaternion.Euler(0, heading, 0) * Vector3.forward).normalized;
     }
 

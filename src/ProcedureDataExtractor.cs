@@ -530,7 +530,7 @@ public static class ProcedureDataExtractor
                     }
                     // An altitude limit from the STAR is copied onto the join only when the
                     // approach leg has none of its own.
-                    if (plan.assignedStar.Path.Waypoints[^1].altitudeRestrictionType != Waypoint.AltitudeRestriction.Undefined && approachWaypoint.altitudeRestrictionType == Waypoint.AltitudeRestriction.Undefined)
+                    if (plan.assignedStar.Path.Waypoints[^1].altitudeRestrictionType != Waypoint.AltitudeRestriction.None && approachWaypoint.altitudeRestrictionType == Waypoint.AltitudeRestriction.None)
                     {
                         approachWaypoint.altitudeRestrictionType = plan.assignedStar.Path.Waypoints[^1].altitudeRestrictionType;
                         approachWaypoint.altRestrictionLower = plan.assignedStar.Path.Waypoints[^1].altRestrictionLower;

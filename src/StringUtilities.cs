@@ -58,7 +58,7 @@ public static partial class StringUtilities {
 
     #region General Parsing/Construction
 
-    public static string ParseSpeechTranscription(string rawTranscription, SpeechConversionTable transcriptionErrorConverter) {
+    public static string ParseSpeechTranscription(this string rawTranscription, SpeechConversionTable transcriptionErrorConverter) {
         string cleanTranscription = rawTranscription;
         // The order is significant. Punctuation goes first so that number words split cleanly.
         // Word numbers become digits before the custom conversion table runs. Digit joining runs
@@ -75,7 +75,7 @@ public static partial class StringUtilities {
         return cleanTranscription;
     }
     
-    public static string WordsToNumbers(string input) {
+    public static string WordsToNumbers(this string input) {
         List<string> inputWords = ReturnWordsInStringAsList(input);
         StringBuilder parsedString = new StringBuilder();
             
@@ -333,7 +333,7 @@ public static partial class StringUtilities {
         return input.Remove(0, 1);
     }
 
-    public static bool GetStringAllUpper(string input) {
+    public static bool GetStringAllUpper(this string input) {
         for (int i = 0; i < input.Length; i++)
         {
             // Check if the character is a letter
@@ -652,7 +652,7 @@ public static partial class StringUtilities {
         return new TextSpeakPhrase(commRawParsed, commPostProcessing);
     }
 
-    public static string ConvertRunwayShorthandToFull(string input) {
+    public static string ConvertRunwayShorthandToFull(this string input) {
         var regex = new Regex(@"Runway (\d{2})([LRC]?)", RegexOptions.IgnoreCase);
         return regex.IsMatch(input) ? regex.Replace(input, RunwayEvaluator) : input;
     }
@@ -668,6 +668,19 @@ public static partial class StringUtilities {
             _ => "" };
 
         return $"Runway {number} {fullLetter}".Trim();
+    }
+
+    /// <summary>
+    /// The taxiways of the route, in order. Each is spoken by its letters (phonetic) and digits,
+    /// except a name that is a whole word (INNER, OUTER, LINK), which is spoken as that word.
+    /// </summary>
+    public static TextSpeakPhrase ParseTaxiRoute(TaxiReadback taxiReadback, CommonData commonData) {
+        List<string> speak = new List<string>();
+        foreach (string taxiway in taxiReadback.taxiIcao) {
+            bool isWord = taxiway.Length > 2 && taxiway.All(char.IsLetter);
+            speak.Add(isWord ? CapitalizeFirstInString(taxiway) : ParsePhoneticAlphabet(taxiway, commonData.PhoneticAlphabet));
+        }
+        return new TextSpeakPhrase(string.Join(", ", taxiReadback.taxiIcao), string.Join(", ", speak));
     }
 
     public static TextSpeakPhrase ParseTaxiRouteFull(TaxiReadback taxiReadback, Phraseology region, CommonData commonData) {
@@ -1079,7 +1092,7 @@ public static partial class StringUtilities {
         return textSpeakPhraseFinal;
     }
 
-    public static TextSpeakPhrase ReturnAltitudeDynamic(int altitude, int transAlt, Phraseology region, out bool belowFl, bool parseAsSimpleNumbers) {
+    public static TextSpeakPhrase ReturnAltitudeDynamic(int altitude, int transAlt, Phraseology region, out bool belowFl, bool parseAsSimpleNumbers = false) {
         if(region == Phraseology.ICAO) {
             // ICAO always uses 18000. Other regions use the given value, or 6000 when it is zero.
             // ICAO switches to levels at the boundary value, while others switch only above it.
@@ -1747,7 +1760,7 @@ public static partial class StringUtilities {
     }
     
     
-    public static string CapitalizeFirstInSentence(string s) {
+    public static string CapitalizeFirstInSentence(this string s) {
         if (string.IsNullOrEmpty(s)) {
             return s;
         }
@@ -1781,7 +1794,7 @@ public static partial class StringUtilities {
         return result.ToString();
     }
     
-    public static string CapitalizeFirstLetterInAllWords(string s) {
+    public static string CapitalizeFirstLetterInAllWords(this string s) {
         return CultureInfo.CurrentCulture.TextInfo.ToTitleCase(s.ToLower());
     }
     

@@ -161,7 +161,7 @@ public class ToolbarServer : Singleton<ToolbarServer>
     {
         if(IsToolbarServerRunning)
         {
-            SendMessageToAllClients("HideActions: " + ((speechState == Speech.SpeechInputState.None) == false).ToString().ToLower());
+            SendMessageToAllClients("HideActions: " + ((speechState == Speech.SpeechInputState.MicReady) == false).ToString().ToLower());
         }
     }
 

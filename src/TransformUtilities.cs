@@ -41,7 +41,7 @@ public static class TransformUtilities
     /// Inverse of TransformSphericalToCart. The radius cancels out, so only the direction of p1
     /// matters; a zero vector gives NaN.
     /// </summary>
-    public static WorldCoordinate TransformCartToSpherical(Vector3 p1, float radius = 11132)
+    public static WorldCoordinate TransformCartToSpherical(this Vector3 p1, float radius = 11132)
     {
         var sp1 = p1.normalized * radius;
 
@@ -56,7 +56,7 @@ public static class TransformUtilities
     /// <summary>
     /// Uses y as the polar axis; longitude 0 lies along +x and longitude 90 along +z.
     /// </summary>
-    public static Vector3 TransformSphericalToCart(WorldCoordinate p1, float radius = 11132)
+    public static Vector3 TransformSphericalToCart(this WorldCoordinate p1, float radius = 11132)
     {
         var latitude = MathUtilities.ConvertDegToRad(p1.latitude);
         var longitude = MathUtilities.ConvertDegToRad(p1.longitude);

@@ -9,6 +9,7 @@ public struct Waypoint
     /// restriction types.
     /// </summary>
     public static Waypoint invalidWaypoint;
+    public const int noRestrictionFlag = -1;
     
     public enum SpeedRestriction
     {

@@ -94,13 +94,13 @@ public class WaypointPath
             for (int i = WaypointIndex; i < Waypoints.Count; i++)
             {
                 Waypoint tempWaypoint = ReturnWaypointAtIndex(i);
-                Waypoint tempNextWaypoint = ReturnNextWaypointFromIndex(i);
+                Waypoint segmentNextWaypoint = ReturnNextWaypointFromIndex(i);
                 if (tempWaypoint.Equals(Waypoint.invalidWaypoint))
                 {
                     continue;
                 }
 
-                if (tempNextWaypoint.Equals(Waypoint.invalidWaypoint))
+                if (segmentNextWaypoint.Equals(Waypoint.invalidWaypoint))
                 {
                     // A missing following waypoint means i is the last point, so no segment starts
                     // here.
@@ -111,7 +111,7 @@ public class WaypointPath
                 if(targetAircraft.IsPlayer && !targetAircraft.AircraftStateFlags.calledEstablished)
                 {
                     // if we have a waypoint that is beyond the following, don't attempt to WP increment
-                    if(tempNextWaypoint.isPastIfOrIaf || (!tempNextWaypoint.isInFlightPlan && !tempNextWaypoint.isDepartureVector))
+                    if(segmentNextWaypoint.isPastIfOrIaf || (!segmentNextWaypoint.isInFlightPlan && !segmentNextWaypoint.isDepartureVector))
                     {
                         // For a player who has not called established, the search stops before any
                         // segment that ends past the IF/IAF or at a waypoint that is neither in
@@ -120,7 +120,7 @@ public class WaypointPath
                     }
                 }
 
-                Vector3 nexTemp = tempNextWaypoint.worldPos.Position;
+                Vector3 nexTemp = segmentNextWaypoint.worldPos.Position;
                 Vector3 prevTemp = tempWaypoint.worldPos.Position;
                 Vector3 targetTemp = targetAircraft.WorldPosition.Position;
                 Vector3 anchorPoint = TransformUtilities.ReturnPositionAlongPath(nexTemp, prevTemp, targetTemp);

@@ -47,14 +47,14 @@ public static class SceneBuilder
     {
         typeof(UI.MainInterface), typeof(UI.MainInterfaceErrorHandler),
         typeof(SimConnectServerCommunicator), typeof(ServerUtilitiesCommunicator), typeof(ToolbarServer),
-        typeof(RemoteServerConnectionManager), typeof(TorriLio.InputManager), typeof(FlightPlanningUtilities),
-        typeof(FlightSplineDB), typeof(SpeechEngine.SpeechRecognitionEngine), typeof(SpeechGenerator),
-        typeof(SpeechStateHandler), typeof(AudioManager), typeof(AirportLoader), typeof(ObjectLoader),
+        typeof(UI.RemoteServerConnectionManager), typeof(TorriLio.InputManager), typeof(FlightPlanningUtilities),
+        typeof(FlightSplineDB), typeof(SpeechEngine.SpeechRecognitionEngine), typeof(SpeechEngine.SpeechGenerator),
+        typeof(Speech.SpeechStateHandler), typeof(AudioManager), typeof(AirportLoader), typeof(ObjectLoader),
         typeof(MetarDownloader), typeof(FrequencyManagement.FrequencyManager),
         typeof(ControllerVoices.ControllerCharacterManager), typeof(AccentLookup),
         typeof(TrafficAI.TrafficDataFeeder), typeof(TrafficAI.AIAircraftManager), typeof(TrafficAI.AIAircraftSpawner),
         typeof(TrafficAI.TrafficModelManager), typeof(TrafficAI.SimInjector), typeof(AIAircraftSequencer),
-        typeof(VectorPathGenerator), typeof(UI.TransmissionLogController), typeof(UI.OptionsWindowManager),
+        typeof(TorriLio.VectorPathGenerator), typeof(UI.TransmissionLogController), typeof(UI.OptionsWindowManager),
         typeof(UI.TaxiMap.TaxiMapPanel), typeof(TaxiMap.TaxiMapCameraController), typeof(PlayerActionController),
     };
 

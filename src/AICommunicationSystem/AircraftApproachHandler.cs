@@ -145,7 +145,7 @@ namespace AICommunicationSystem
                         atcAI.HandoffAircraft(aircraft);
                         
                         ApproachHandoffScript approachHandoffScript = 
-                            new ApproachHandoffScript(aircraft, atcAI, isProxy, atcAI.Airport);
+                            new ApproachHandoffScript(aircraft, atcAI, isProxy, atcAI.Airport, true);
 
                         return (true, approachHandoffScript, aircraft);
                     }
@@ -155,7 +155,7 @@ namespace AICommunicationSystem
                     // inside some center's area.
                     if (atcAI.Airport.hasApproachFrequency == false && 
                         atcAI.ReturnAircraftHandedOff(aircraft) == false &&
-                        atcAI.CommonData.OnReturnCenterByCoord(aircraft, aircraft.WorldPosition.worldCoord) != null)
+                        atcAI.CommonData.OnReturnCenterByCoord.Invoke(aircraft, aircraft.WorldPosition.worldCoord) != null)
                     {
                         stateFlags.handedOffCenter = true;
                         atcAI.HandoffAircraft(aircraft);
@@ -553,7 +553,7 @@ namespace AICommunicationSystem
 
                             stateFlags.assignedAltitude = alt;
 
-                            VectorInstructionScript vectorInstructionScript = new VectorInstructionScript(aircraft, atcAI, isProxy, false, true);
+                            VectorInstructionScript vectorInstructionScript = new VectorInstructionScript(aircraft, atcAI, isProxy, false, true, false);
 
                             return (true, vectorInstructionScript, aircraft);
                         }
@@ -740,7 +740,7 @@ namespace AICommunicationSystem
                 if (AltitudeUtilities.ReturnWithinAltitude(aircraftAlt, aircraftAssignment, 3000))
                 {
                     // Without a center covering the position the aircraft stays with approach.
-                    if (atcAI.CommonData.OnReturnCenterByCoord(aircraft, aircraft.WorldPosition.worldCoord) != null)
+                    if (atcAI.CommonData.OnReturnCenterByCoord.Invoke(aircraft, aircraft.WorldPosition.worldCoord) != null)
                     {
                         aircraft.AircraftStateFlags.handedOffCenter = true;
                         atcAI.HandoffAircraft(aircraft);

@@ -22,7 +22,7 @@ namespace AICommunicationSystem
                 if (request is ReadyDescentRequest readyRequest)
                 {
                     var stateFlags = readyRequest.Aircraft.AircraftStateFlags;
-                    DescentInstructionScript script = new DescentInstructionScript(readyRequest.Aircraft, atcAI, isProxy, useReady: true);
+                    DescentInstructionScript script = new DescentInstructionScript(readyRequest.Aircraft, atcAI, isProxy, verifyCallsign: true);
                     // The flag is set before the request is handled, so the general loop below
                     // treats this aircraft as already holding a descent instruction.
                     stateFlags.hasDescentInstruction = true;
@@ -132,7 +132,7 @@ namespace AICommunicationSystem
                             {
                                 // handoff to approach frequency if its the first waypoint in approach or 10,000 ft and star is over
                                 atcAI.HandoffAircraft(aircraft);
-                                var script = new ApproachHandoffScript(aircraft, atcAI, isProxy, destAirport, expectCallOn: true);
+                                var script = new ApproachHandoffScript(aircraft, atcAI, isProxy, destAirport, includeComm: true);
                                 stateFlags.isOnApproach = true;
                                 stateFlags.traconHandlesApproach = true;
                                 return (true, script, aircraft);   
@@ -159,7 +159,7 @@ namespace AICommunicationSystem
                             if (hasAptApproachFreq)
                             {
                                 atcAI.HandoffAircraft(aircraft);
-                                var script = new ApproachHandoffScript(aircraft, atcAI, isProxy, destAirport, expectCallOn: true);
+                                var script = new ApproachHandoffScript(aircraft, atcAI, isProxy, destAirport, includeComm: true);
                                 stateFlags.isOnApproach = true;
                                 stateFlags.traconHandlesApproach = true;
                                 return (true, script, aircraft);   
@@ -224,7 +224,7 @@ namespace AICommunicationSystem
                     }
                     // check if we are within altitude window before assigning a new one
                     if (AltitudeUtilities.ReturnWithinAltitude(Mathf.RoundToInt(aircraft.AircraftData.Altitude),
-                        stateFlags.assignedAltitude, maxAltLoss: 2000))
+                        stateFlags.assignedAltitude, threshold: 2000))
                     {
                         int maximumApproachAltitude = aircraft.FlightPlan.assignedApproach.ReturnHighestPlannedAltInPath();
                         // Halves the assigned altitude and rounds it to the nearest thousand, but
@@ -252,7 +252,7 @@ namespace AICommunicationSystem
                         var waypoints = aircraft.FlightPlan.ReturnCompletePath();
                         waypoints.SetIndexFromSampleId(currentWpId, false);
                         var restrictedWp = waypoints.ReturnNextWaypointWithRestriction(
-                            startIndex: -1, checkForward: true, aboveLowest: true);
+                            -1, true, true);
                         if (!restrictedWp.Equals(Waypoint.invalidWaypoint))
                         {
                             int assignedAlt = restrictedWp.plannedAlt;

@@ -33,7 +33,7 @@ namespace AICommunicationSystem
             // The pilot must first give the callsign before the hold instruction is issued.
             action = pilotComm.NewAction(TargetAircraft, commonData, "Say Callsign", true, $"{callsignText}.", callsignSpoken);
 
-            evaluator = action.parseEntry.NewEvaluator(rule: ElementAppendRule.Standalone);
+            evaluator = action.parseEntry.NewEvaluator(appendRule: ElementAppendRule.Standalone);
             evaluator.NewKeyword(callsignNumber ?? "", KeywordParseRule.CallsignExact);
             evaluator.atcResponse.NewPhrase($"Aircraft calling for departure, say callsign.");
 

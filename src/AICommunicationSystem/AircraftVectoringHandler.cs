@@ -71,7 +71,7 @@ namespace AICommunicationSystem
                         // Clears the aircraft direct only once its heading lies within bearing of
                         // the vector heading to the waypoint, and not when it is already cleared
                         // direct there.
-                        if (PositionUtilities.ValueWithinBearing(wpVectorHeading, currentHeading))
+                        if (PositionUtilities.ValueWithinBearing(wpVectorHeading, currentHeading, 5))
                         {
                             var directScript =
                                 new ClearedDirectScript(aircraft, atcAI, isProxy, phr, currentWaypoint.isTrafficTrackingWaypoint);

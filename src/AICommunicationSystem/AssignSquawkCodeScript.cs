@@ -16,22 +16,22 @@ namespace AICommunicationSystem
 
 		public override Script GenerateScript()
 		{
-			CommonData commonData = controllerAI.CommonData;
+			CommonData commonData = ControllerAI.CommonData;
 
 			Script script = new Script(OnScriptComplete);
 
-			string squawkCode = targetAircraft.FlightPlan.squawkCode;
+			string squawkCode = TargetAircraft.FlightPlan.squawkCode;
 
 			atcComm = script.NewAtcCommunication();
 			atcComm.transmission.NewPhrase(callsignText + ", reset transponder. Squawk " + squawkCode + ".", callsignSpoken + ", reset transponder. Squawk " + squawkCode + ".");
 			atcComm.infoBoxItemData.NewInfoBoxItem("Squawk", squawkCode);
 
 			pilotComm = script.NewPilotCommunication();
-			action = pilotComm.NewAction(targetAircraft, commonData, ScriptCommon.acknowledgeInstruction, true, "", "");
+			action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.acknowledgeInstruction, true, "", "");
 
 			// Aircraft in the American continent region get an extra readback phrase to choose
 			// from.
-			if (targetAircraft.AircraftData.Region == CurrentSituation.AmericanContinent)
+			if (TargetAircraft.AircraftData.Region == Phraseology.FAA)
 			{
 				action.transmission.NewPhrase(squawkCode + " in the box, " + callsignText + ".", squawkCode + " in the box, " + callsignSpoken + ".");
 			}

@@ -68,7 +68,7 @@ namespace AICommunicationSystem {
             var speechTransmission = new SpeechTransmission(phraseObject, SpeechTransmission.TransmissionType.ATC, atcAI.Character, TransmissionLogType.ATC, atcAI.RadioProperties.AudioSnapshotIndex, coord, radius, atcAI.SpeaksTree, aircraft, true, "", 0, false, atcAI.BackgroundChatterIndex);
             speechTransmission.staticIntensityIndex = atcAI.RadioProperties.StaticIntensity;
             speechTransmission.useAudioTone = false;
-            atcAI.CommonData.OnGenerateSpeechRequest(speechTransmission);
+            atcAI.CommonData.OnGenerateSpeechRequest.Invoke(speechTransmission);
         }
 
         public override void OnExit()
@@ -89,7 +89,7 @@ namespace AICommunicationSystem {
 
             var localComm = (AtcCommunication)thisCommunication;
             if (localComm.infoBoxItemData.infoBoxItems.Count > 0) {
-                atcAI.OnUpdateInfoBoxItems(localComm.infoBoxItemData);
+                atcAI.OnUpdateInfoBoxItems.Invoke(localComm.infoBoxItemData);
             }
         }
         

@@ -20,7 +20,7 @@ namespace AICommunicationSystem
                 return (false, null, null);
             // Waits for free speech without consuming the ATIS, so it is announced on a later
             // evaluation.
-            if (atcAI.CommonData.SpeechState.State != SpeechState.SpeechStateEnum.Free)
+            if (atcAI.CommonData.SpeechState.State != Speech.SpeechInputState.MicReady)
                 return (false, null, null);
             if (!atcAI.IsPlayerRegistered)
                 return (false, null, null);

@@ -30,7 +30,7 @@ namespace AICommunicationSystem
             action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.acknowledgeInstruction);
             action.transmission.NewPhrase($"Backtrack runway {runwayPh.text}, call when ready, {callsignText}.",
                 $"Backtrack runway {runwayPh.speak}, call when ready, {callsignSpoken}.");
-            evaluator = action.parseEntry.NewEvaluator(rule: ElementAppendRule.Standalone);
+            evaluator = action.parseEntry.NewEvaluator(appendRule: ElementAppendRule.Standalone);
             // A null runway becomes an empty keyword. A missing or wrong runway gets a "negative"
             // correction.
             evaluator.NewKeyword(runwayPh.text ?? "", KeywordParseRule.RunwayExact);

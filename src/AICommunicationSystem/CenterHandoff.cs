@@ -17,7 +17,7 @@ namespace AICommunicationSystem
 					return
 						!atcAI.ReturnAircraftCanBeHandled(sAircraft) ||
 						atcAI.PendingRequests.Count > 0 ||
-						!atcAI.CommonData.SpeechState.IsStopped();
+						atcAI.CommonData.SpeechState.State != Speech.SpeechInputState.MicReady;
 				}
 
 				Aircraft aircraft = atcAI.ControlledAircraft[i];
@@ -26,7 +26,7 @@ namespace AICommunicationSystem
 					continue;
 				}
 
-				Vector3 position = aircraft.WorldPosition.worldCoord;
+				WorldCoordinate position = aircraft.WorldPosition.worldCoord;
 				ControllerAI nextCenter = atcAI.CommonData.OnReturnCenterByCoord.Invoke(aircraft, position);
 				// Only hands off when the aircraft's position falls in a different center's area.
 				if (nextCenter == null || nextCenter == atcAI)

@@ -18,7 +18,7 @@ namespace AICommunicationSystem
         {
             CommonData commonData = ControllerAI.CommonData;
             // The centre is chosen by the aircraft's world coordinate, not by its flight plan.
-            ControllerAI newControllerAI = ControllerAI.CommonData.OnReturnCenterByCoord(TargetAircraft, TargetAircraft.WorldPosition.worldCoord);
+            ControllerAI newControllerAI = ControllerAI.CommonData.OnReturnCenterByCoord.Invoke(TargetAircraft, TargetAircraft.WorldPosition.worldCoord);
             string centerName = newControllerAI.CommDetails.commName ?? "";
             centerComm = StringUtilities.ReturnTextSpeakFrequencyByComm(newControllerAI.CommDetails.commValue, newControllerAI.Region);
             Script script = new(OnScriptComplete);

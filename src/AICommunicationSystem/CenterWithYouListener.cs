@@ -62,7 +62,7 @@ namespace AICommunicationSystem
 
 			return new List<PlayerAction>()
 			{
-				new GenericWithYouAction(aircraft, commonData, false)
+				new GenericWithYouAction(aircraft, commonData, false, string.Empty)
 			};
 		}
 	}

@@ -54,8 +54,8 @@ namespace AICommunicationSystem
                 TargetAircraft.FlightPlan.planHasStar && TargetAircraft.FlightPlan.assignedStar.HasAltitudeRestrictions &&
                 TargetAircraft.WaypointPath.CurrentWaypoint.isStar;
             ScriptCommon.TsVectorInstruction vectorAppend = ScriptCommon.ReturnVectorInstruction(TargetAircraft, ControllerAI,
-                stateFlags.currentVectorInstruction, true, showInfoBoxItems: true, clearToStar: false, 
-                preventAppend: false, isRemainingAtAlt: isRemainingAtAlt);
+                stateFlags.currentVectorInstruction, true, true, false, 
+                false, isRemainingAtAlt);
             TextSpeakPhrase finalInstruction = vectorAppend.instruction;
             if (!isDescendingUnderStar && vectorAppend.hasInstruction)
             {

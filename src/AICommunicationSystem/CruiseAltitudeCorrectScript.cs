@@ -33,7 +33,7 @@ namespace AICommunicationSystem
             {
                 // Without a flight plan a regional default transition altitude is used: 18000 for
                 // North American phraseology, 5000 otherwise.
-                speakTransition = phraseology == Phraseology.NorthAmerican ? 18000 : 5000;
+                speakTransition = phraseology == Phraseology.FAA ? 18000 : 5000;
             }
             
             //get the flight plan

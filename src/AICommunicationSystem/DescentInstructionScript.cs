@@ -150,7 +150,7 @@ namespace AICommunicationSystem
             // The complete path is positioned at the current waypoint so the search for the next
             // altitude restriction starts from there, not from the start of the plan.
             path.SetIndexFromSampleId(currentWaypoint.nameId);
-            Waypoint nextAltitudeRestriction = path.ReturnNextWaypointWithPlannedAlt(asf.assignedAltitude);
+            Waypoint nextAltitudeRestriction = path.ReturnNextWaypointWithPlannedAlt(asf.assignedAltitude, false);
 
             asf.customVectorInstruction.CalculateCustomVectorInstruction(currentWaypoint, Waypoint.invalidWaypoint);
 
@@ -188,7 +188,7 @@ namespace AICommunicationSystem
             // them, so the runway check must come last.
             action.parseEntry.parseEvaluators = instructions.evaluators.ToList();
 
-            evaluator = action.parseEntry.NewEvaluator(true, layer: 0, elementAppendRule: ElementAppendRule.Join);
+            evaluator = action.parseEntry.NewEvaluator(true, priority: 0, appendRule: ElementAppendRule.Join);
 
             evaluator.NewKeyword(tsRunway.speak, KeywordParseRule.RunwayExact);
             evaluator.atcResponse.NewPhrase(string.Format("runway {0}", tsRunway.text), string.Format("runway {0}", tsRunway.speak));
@@ -385,11 +385,11 @@ namespace AICommunicationSystem
                 $"{response.text.CapitalizeFirstInSentence()}, {destName} landing runway {tsRunway.text}, {tsAltimeter.text}, {callsignText}.",
                 $"{response.speak.CapitalizeFirstInSentence()}, {destName} landing runway {tsRunway.speak}, {tsAltimeter.speak}, {callsignSpoken}.");
 
-            evaluator = action.parseEntry.NewEvaluator(true, layer: 0, elementAppendRule: ElementAppendRule.Join);
+            evaluator = action.parseEntry.NewEvaluator(true, priority: 0, appendRule: ElementAppendRule.Join);
             evaluator.NewKeyword(altitude.text, KeywordParseRule.NumericExact);
             evaluator.atcResponse.NewPhrase(transmitText, transmitSpoken);
 
-            evaluator = action.parseEntry.NewEvaluator(true, layer: 0, elementAppendRule: ElementAppendRule.Join);
+            evaluator = action.parseEntry.NewEvaluator(true, priority: 0, appendRule: ElementAppendRule.Join);
             evaluator.NewKeyword(tsRunway.speak, KeywordParseRule.RunwayExact);
             evaluator.atcResponse.NewPhrase(string.Format("runway {0}", tsRunway.text), string.Format("runway {0}", tsRunway.speak));
         }
@@ -442,7 +442,7 @@ namespace AICommunicationSystem
                 string.Format("{0}, {1} landing runway {2}, {3}, {4}.", descendPhrase.text.CapitalizeFirstInSentence(), destName, tsRunway.text, tsAltimeter.text, callsignText),
                 string.Format("{0}, {1} landing runway {2}, {3}, {4}.", descendPhrase.speak, destName, tsRunway.speak, tsAltimeter.speak, callsignSpoken));
 
-            evaluator = action.parseEntry.NewEvaluator(true, layer: 0, elementAppendRule: ElementAppendRule.Join);
+            evaluator = action.parseEntry.NewEvaluator(true, priority: 0, appendRule: ElementAppendRule.Join);
             // Several descend forms are listed so that a readback using any of them satisfies this
             // evaluator.
             evaluator.NewKeyword("descend via");
@@ -452,7 +452,7 @@ namespace AICommunicationSystem
             evaluator.NewKeyword("via");
             evaluator.atcResponse.NewPhrase(descendPhrase.text, descendPhrase.speak);
 
-            evaluator = action.parseEntry.NewEvaluator(true, layer: 0, elementAppendRule: ElementAppendRule.Join);
+            evaluator = action.parseEntry.NewEvaluator(true, priority: 0, appendRule: ElementAppendRule.Join);
 
             evaluator.NewKeyword(tsRunway.speak, KeywordParseRule.RunwayExact);
             evaluator.atcResponse.NewPhrase(string.Format("runway {0}", tsRunway.text), string.Format("runway {0}", tsRunway.speak));

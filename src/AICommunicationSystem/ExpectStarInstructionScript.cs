@@ -105,7 +105,7 @@ namespace AICommunicationSystem
             evaluator.NewKeyword("can we get");
             // Success on this action pushes a runway-change evaluator, with no callsign check
             // because the callsign is already known.
-            action.pushScriptOnSuccess = new RequestRunwayChangeEvaluatorScript(TargetAircraft, ControllerAI, IsProxy, verifyCallsign: false);
+            action.pushScriptOnSuccess = new RequestRunwayChangeEvaluatorScript(TargetAircraft, ControllerAI, IsProxy, skipCallsign: true);
 
             return script;
         }

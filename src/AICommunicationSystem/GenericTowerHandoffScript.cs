@@ -36,7 +36,7 @@ namespace AICommunicationSystem
             //acquire relevant information
             CommDetails commDetails = airport.ReturnCommDetailsByFrequency(Frequency.Tower, TargetAircraft.AircraftStateFlags.assignedRunway);
             // A null converted name becomes empty, leaving only the frequency in the call.
-            string approachName = WordConverter.ConvertFrequencyName(commDetails.commName, airport, commDetails, airport.region) ?? "";
+            string approachName = WordConverter.ConvertFrequencyName(commDetails.commName, airport, commDetails, airport.region, false) ?? "";
 
             string signOff = ScriptCommon.Signoff(ControllerAI.Region, commonData, false);
             string ownSignOff = ScriptCommon.Signoff(TargetAircraft.AircraftData.Region, commonData, false);

@@ -65,7 +65,7 @@ namespace AICommunicationSystem
                 string icaoId = airport.icaoId;
                 tsComm = StringUtilities.ReturnTextSpeakFrequencyByAirport(icaoId, airport.GetApproachFrequencyType(), ControllerAI.Region, commonData, TargetAircraft.AircraftStateFlags.assignedRunway);
                 CommDetails commDetails = airport.ReturnCommDetailsByFrequency(airport.GetApproachFrequencyType(), TargetAircraft.AircraftStateFlags.assignedRunway);
-                frequencyName = WordConverter.ConvertFrequencyName(commDetails.commName, airport, commDetails, region) + " approach";
+                frequencyName = WordConverter.ConvertFrequencyName(commDetails.commName, airport, commDetails, region, false) + " approach";
                 frequencyLabel = "Approach Frequency";
             }
             else

@@ -165,7 +165,7 @@ namespace AICommunicationSystem
             Pathing.TaxiPathCalculator tPC = airportInstance.Pathing.PathCalculator;
             string departRunway = queryAircraft.FlightPlan.planDepartRunway;
             Vector3 startPos = queryAircraft.WorldPosition.Position;
-            Runway startRunway = atcAirport.airportInstance.Pathing.ReturnRunwayPathById(queryAircraft.FlightPlan.planDepartRunway);
+            Pathing.RunwayPath startRunway = atcAirport.airportInstance.Pathing.ReturnRunwayPathById(queryAircraft.FlightPlan.planDepartRunway);
             Vector3 endPos = startRunway.ReturnClosestTaxiPointWithinExtendedRunwayToOrigin(departRunway, startPos);
 
             // Calculate initial pushback path to see if anything is already here

@@ -48,7 +48,7 @@ namespace AICommunicationSystem
                         #endregion
 
                         // Script processing
-                        TaxiToGateInstructionFinal script = new TaxiToGateInstructionFinal(request.Aircraft, atcAI, isProxy, setHoldFlags: false);
+                        TaxiToGateInstructionFinal script = new TaxiToGateInstructionFinal(request.Aircraft, atcAI, isProxy, isFirst: false);
 
                         // Assign stages
                         flags.hasTaxiInstructions = true;

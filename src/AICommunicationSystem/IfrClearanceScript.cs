@@ -56,7 +56,7 @@ namespace AICommunicationSystem
         /// The ATIS letter and phonetic are only used when gaveAtisIndex is true; skipCallsignCheck
         /// drops the opening "say callsign" exchange.
         /// </summary>
-        public IfrClearanceScript(Aircraft targetAircraft, ControllerAI ControllerAI, bool isProxy, bool gaveAtisIndex, string atisPhonetic, string atisLetter, bool skipCallsignCheck) : base(targetAircraft, ControllerAI, isProxy)
+        public IfrClearanceScript(Aircraft targetAircraft, ControllerAI ControllerAI, bool isProxy, bool gaveAtisIndex = false, string atisPhonetic = "", string atisLetter = "", bool skipCallsignCheck = false) : base(targetAircraft, ControllerAI, isProxy)
         {
             this.gaveAtisIndex = gaveAtisIndex;
             this.atisPhonetic = atisPhonetic;

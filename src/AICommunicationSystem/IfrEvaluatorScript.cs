@@ -29,7 +29,7 @@ namespace AICommunicationSystem
 			// Test if no ATIS is active
 			if (string.IsNullOrEmpty(this.atisLetter))
 			{
-				evaluator.pushScriptOnSuccess = new IfrClearanceScript(TargetAircraft, ControllerAI, IsProxy, isAtisActive: false, string.Empty, string.Empty);
+				evaluator.pushScriptOnSuccess = new IfrClearanceScript(TargetAircraft, ControllerAI, IsProxy, gaveAtisIndex: false, string.Empty, string.Empty);
 				evaluator.passOnAnyResponse = true;
 				return curIfrScript;
 			}
@@ -44,7 +44,7 @@ namespace AICommunicationSystem
 			// A request without the information still gets a clearance, marked as if no
 			// information was active.
 			evaluator.pushScriptOnFailure = new IfrClearanceScript(TargetAircraft, ControllerAI, IsProxy, false, string.Empty, string.Empty);
-			evaluator.pushScriptOnSuccess = new IfrClearanceScript(TargetAircraft, ControllerAI, IsProxy, isAtisActive: true, atisPhonetic, this.atisLetter);
+			evaluator.pushScriptOnSuccess = new IfrClearanceScript(TargetAircraft, ControllerAI, IsProxy, gaveAtisIndex: true, atisPhonetic, this.atisLetter);
 
 			return curIfrScript;
 		}

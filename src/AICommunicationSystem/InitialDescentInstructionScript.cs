@@ -87,7 +87,7 @@ namespace AICommunicationSystem
 			evaluator.atcResponse.NewPhrase(string.Format("{0}, {1} Verify ready for descent.", this.callsignText, nameBuilder),
 				$"{this.callsignSpoken}, {nameBuilderSpoken} Verify ready for descent.");
 			// Only a successful ready call moves on to the actual descent clearance.
-			action.pushScriptOnSuccess = new DescentInstructionScript(TargetAircraft, ControllerAI, IsProxy);
+			action.pushScriptOnSuccess = new DescentInstructionScript(TargetAircraft, ControllerAI, IsProxy, false);
 
 			return curIfrScript;
 		}

@@ -21,7 +21,7 @@ namespace AICommunicationSystem
             Phraseology region = TargetAircraft.AircraftData.Region;
             // The callsign is checked first. If it fails, the reply switches to the "Aircraft
             // calling" form, because the controller did not address the aircraft correctly.
-            evaluator = result.NewEvaluatorCommunication().NewEvaluator(rule: ElementAppendRule.Join);
+            evaluator = result.NewEvaluatorCommunication().NewEvaluator(appendRule: ElementAppendRule.Join);
             // A null callsign number becomes an empty keyword, so the exact callsign match still
             // gets a string.
             evaluator.NewKeyword(callsignNumber ?? "", KeywordParseRule.CallsignExact);

@@ -21,7 +21,7 @@ namespace AICommunicationSystem
         public ScriptGenerator pushScriptOnFailure;
         public ScriptGenerator pushScriptOnSuccess;
 
-        public void NewKeyword(string keyword, KeywordParseRule rule, string excludeString = "")
+        public void NewKeyword(string keyword, KeywordParseRule rule = KeywordParseRule.Exact, string excludeString = "")
         {
             ParseKeyword newKeyword = new ParseKeyword(keyword, rule, excludeString);
             keywords.Add(newKeyword);

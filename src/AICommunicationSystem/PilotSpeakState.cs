@@ -451,7 +451,7 @@ namespace AICommunicationSystem
             }
             else if (atcAI.StateMachine.TransmissionRepeatCount == Constants.transmissionRepeatMax)
             {
-                var generic = new GenericFailRepeatScript(this.aircraft, this.atcAI);
+                var generic = new GenericFailRepeatScript(this.aircraft, this.atcAI, false);
                 var script = generic.GenerateScript();
 
                 nextCommunication = script.communications[0];

@@ -23,7 +23,7 @@ namespace AICommunicationSystem
 
             Phraseology aircraftRegion = TargetAircraft.AircraftData.Region;
 
-            evaluator = result.NewEvaluatorCommunication().NewEvaluator(rule: ElementAppendRule.Join);
+            evaluator = result.NewEvaluatorCommunication().NewEvaluator(appendRule: ElementAppendRule.Join);
             // A missing callsign number becomes an empty keyword for the exact callsign match.
             evaluator.NewKeyword(callsignNumber ?? "", KeywordParseRule.CallsignExact);
             // If the callsign does not match, the reply comes from the version without a callsign.

@@ -29,25 +29,25 @@ namespace AICommunicationSystem
 
 		public override Script GenerateScript()
 		{
-			CommonData commonData = controllerAI.CommonData;
+			CommonData commonData = ControllerAI.CommonData;
 
 			Script script = new Script(OnScriptComplete);
-			AircraftStateFlags asf = targetAircraft.AircraftStateFlags;
+			AircraftStateFlags asf = TargetAircraft.AircraftStateFlags;
 
-			List<string> words = controllerAI.CommonData.SpeechTranscription.Words;
+			List<string> words = ControllerAI.CommonData.SpeechTranscription.Words;
 
 			// A re-entry after a prompt may find the current words empty, so the previous
 			// utterance is used instead.
 			if (words.Count == 0)
 			{
-				words = controllerAI.CommonData.SpeechTranscription.LastWords;
+				words = ControllerAI.CommonData.SpeechTranscription.LastWords;
 			}
 
 			string transcription = string.Join(" ", words);
 
 			// An airborne aircraft that has not yet heard its expected arrival has no arrival
 			// runway to change, so the request ends here.
-			if (!asf.hasSpokenExpectStar && !targetAircraft.AircraftData.IsOnGround)
+			if (!asf.hasSpokenExpectStar && !TargetAircraft.AircraftData.IsOnGround)
 			{
 				atcComm = script.NewAtcCommunication();
 				atcComm.transmission.NewPhrase(callsignText + ", you've not yet been assigned an arrival runway. We'll come back with a descent clearance closer to your TOD.",
@@ -60,17 +60,17 @@ namespace AICommunicationSystem
 
 			// A departure change is only taken on the ground, at a tower controller on the
 			// clearance frequency, before pushback or taxi and with no arrival phase flags set.
-			if (targetAircraft.AircraftData.IsOnGround && !controllerAI.IsCenter && controllerAI.CommDetails.frequency == Frequency.Clearance && !asf.hasPushbackClearance && !asf.hasTaxiInstructions && !asf.isLandingPhase && !asf.hasDescentInstruction)
+			if (TargetAircraft.AircraftData.IsOnGround && !ControllerAI.IsCenter && ControllerAI.CommDetails.frequency == Frequency.Clearance && !asf.hasPushbackClearance && !asf.hasTaxiInstructions && !asf.isLandingPhase && !asf.hasDescentInstruction)
 			{
 				departureRunwayChange = true;
 			}
 
 			// Everything that reaches this branch is refused; only the reply wording differs.
-			if (departureRunwayChange == false && (asf.isLandingPhase || asf.hasDescentInstruction || targetAircraft.AircraftData.IsOnGround))
+			if (departureRunwayChange == false && (asf.isLandingPhase || asf.hasDescentInstruction || TargetAircraft.AircraftData.IsOnGround))
 			{
 				// True for an aircraft on the ground that is not departing from the clearance
 				// frequency, such as one on ground or tower.
-				bool noDepartureRunwayChange = !asf.isLandingPhase && !asf.hasDescentInstruction && targetAircraft.AircraftData.IsOnGround;
+				bool noDepartureRunwayChange = !asf.isLandingPhase && !asf.hasDescentInstruction && TargetAircraft.AircraftData.IsOnGround;
 
 				if (noDepartureRunwayChange)
 				{
@@ -94,7 +94,7 @@ namespace AICommunicationSystem
 
 				// Pilots are sent to clearance only when the airport has a clearance frequency;
 				// otherwise the generic refusal is used.
-				if (noDepartureRunwayChange && !controllerAI.IsCenter && controllerAI.CommDetails.frequency != Frequency.Clearance && controllerAI.Airport.hasClearanceFrequency)
+				if (noDepartureRunwayChange && !ControllerAI.IsCenter && ControllerAI.CommDetails.frequency != Frequency.Clearance && ControllerAI.Airport.hasClearanceFrequency)
 				{
 					atcComm = script.NewAtcCommunication();
 					atcComm.transmission.NewPhrase(callsignText + ", please contact clearance to request a runway change and receive a new clearance. Unable runway change.",
@@ -119,26 +119,26 @@ namespace AICommunicationSystem
 				EvaluatorCommunication evaluatorComm = script.NewEvaluatorCommunication();
 				evaluator = evaluatorComm.NewEvaluator(true, 0, "", ElementAppendRule.Join);
 				evaluator.NewKeyword(callsignNumber, KeywordParseRule.CallsignExact);
-				evaluator.pushScriptOnFailure = new RequestRunwayChangeSayCallsignScript(targetAircraft, controllerAI, isProxy);
+				evaluator.pushScriptOnFailure = new RequestRunwayChangeSayCallsignScript(TargetAircraft, ControllerAI, IsProxy);
 			}
 
-			string runwayIdentifier = MatchRunwayFromTranscription(targetAircraft, transcription, words, controllerAI.CommonData);
+			string runwayIdentifier = MatchRunwayFromTranscription(TargetAircraft, transcription, words, ControllerAI.CommonData);
 
 			EvaluatorCommunication evaluatorCommunication = script.NewEvaluatorCommunication();
 
 			// No runway from transcription
 			if (string.IsNullOrEmpty(runwayIdentifier))
 			{
-				evaluatorCommunication.pushScriptOnStart = new RequestRunwayChangeSayRunwayScript(targetAircraft, controllerAI, isProxy, isRepeat, departureRunwayChange);
+				evaluatorCommunication.pushScriptOnStart = new RequestRunwayChangeSayRunwayScript(TargetAircraft, ControllerAI, IsProxy, isRepeat, departureRunwayChange);
 			}
 			// Yes runway from transcription. Arrival or departure?
 			else if (!departureRunwayChange)
 			{
-				evaluatorCommunication.pushScriptOnStart = new RequestArrivalRunwayChangeHandlerScript(targetAircraft, controllerAI, isProxy, runwayIdentifier);
+				evaluatorCommunication.pushScriptOnStart = new RequestArrivalRunwayChangeHandlerScript(TargetAircraft, ControllerAI, IsProxy, runwayIdentifier);
 			}
 			else if (departureRunwayChange)
 			{
-				evaluatorCommunication.pushScriptOnStart = new RequestDepartureRunwayChangeHandlerScript(targetAircraft, controllerAI, isProxy, runwayIdentifier);
+				evaluatorCommunication.pushScriptOnStart = new RequestDepartureRunwayChangeHandlerScript(TargetAircraft, ControllerAI, IsProxy, runwayIdentifier);
 			}
 
 			return script;
@@ -196,7 +196,7 @@ namespace AICommunicationSystem
 
 			public override Script GenerateScript()
 			{
-				CommonData commonData = controllerAI.CommonData;
+				CommonData commonData = ControllerAI.CommonData;
 
 				Script script = new Script(OnScriptComplete);
 
@@ -217,7 +217,7 @@ namespace AICommunicationSystem
 
 				// isDeparture picks the departure or destination airport; AirportsByIcao is
 				// indexed directly, so the ICAO code has to be present.
-				string airport = isDeparture ? targetAircraft.FlightPlan.planDepartureIcao : targetAircraft.FlightPlan.planDestinationIcao;
+				string airport = isDeparture ? TargetAircraft.FlightPlan.planDepartureIcao : TargetAircraft.FlightPlan.planDestinationIcao;
 
 				var activeRunways = commonData.AirportData.AirportsByIcao[airport].runways.Where(r => isDeparture ? r.isActiveDeparture : r.isActiveArrival).Select(r => r.runwayIdentifier).ToList();
 
@@ -225,7 +225,7 @@ namespace AICommunicationSystem
 				{
 					var tempRunwayTs = new TextSpeakPhrase(tempRunway, StringUtilities.ParseSpokenRunway(tempRunway));
 
-					action = pilotComm.NewAction(targetAircraft, commonData, "Runway " + tempRunwayTs.text, true, "Request Runway " + tempRunwayTs.text + ", " + callsignText + ".", "Request Runway " + tempRunwayTs.speak + ", " + callsignSpoken + ".");
+					action = pilotComm.NewAction(TargetAircraft, commonData, "Runway " + tempRunwayTs.text, true, "Request Runway " + tempRunwayTs.text + ", " + callsignText + ".", "Request Runway " + tempRunwayTs.speak + ", " + callsignSpoken + ".");
 					// The pilot's reply is cached so the re-entered evaluator can read it through
 					// LastWords.
 					action.cacheTranscription = true;
@@ -235,7 +235,7 @@ namespace AICommunicationSystem
 				EvaluatorCommunication newEvaluatorCommunication = script.NewEvaluatorCommunication();
 				// Re-enters with skipCallsign and isRepeat both true, so a second miss gets the
 				// "say again runway" wording.
-				newEvaluatorCommunication.pushScriptOnStart = new RequestRunwayChangeEvaluatorScript(targetAircraft, controllerAI, isProxy, true, true);
+				newEvaluatorCommunication.pushScriptOnStart = new RequestRunwayChangeEvaluatorScript(TargetAircraft, ControllerAI, IsProxy, true, true);
 
 				return script;
 			}
@@ -254,7 +254,7 @@ namespace AICommunicationSystem
 
 			public override Script GenerateScript()
 			{
-				CommonData commonData = controllerAI.CommonData;
+				CommonData commonData = ControllerAI.CommonData;
 
 				Script script = new Script(OnScriptComplete);
 
@@ -262,13 +262,13 @@ namespace AICommunicationSystem
 				atcComm.transmission.NewPhrase("Aircraft calling for runway change, say callsign.", "Aircraft calling for runway change, say callsign.");
 
 				pilotComm = script.NewPilotCommunication();
-				action = pilotComm.NewAction(targetAircraft, commonData, "Say Callsign", true, callsignText + ".", callsignSpoken);
+				action = pilotComm.NewAction(TargetAircraft, commonData, "Say Callsign", true, callsignText + ".", callsignSpoken);
 				evaluator = action.parseEntry.NewEvaluator();
 				evaluator.NewKeyword(callsignNumber, KeywordParseRule.CallsignExact);
 				evaluator.atcResponse.NewPhrase("Aircraft, say again callsign.");
 
 				EvaluatorCommunication newEvaluatorCommunication = script.NewEvaluatorCommunication();
-				newEvaluatorCommunication.pushScriptOnStart = new RequestRunwayChangeEvaluatorScript(targetAircraft, controllerAI, isProxy, true, false);
+				newEvaluatorCommunication.pushScriptOnStart = new RequestRunwayChangeEvaluatorScript(TargetAircraft, ControllerAI, IsProxy, true, false);
 
 				return script;
 			}
@@ -292,12 +292,12 @@ namespace AICommunicationSystem
 
 			public override Script GenerateScript()
 			{
-				CommonData commonData = controllerAI.CommonData;
+				CommonData commonData = ControllerAI.CommonData;
 
 				Script script = new Script(OnScriptComplete);
-				AircraftStateFlags aircraftStateFlags = targetAircraft.AircraftStateFlags;
+				AircraftStateFlags aircraftStateFlags = TargetAircraft.AircraftStateFlags;
 
-				var arrivalIcao = targetAircraft.FlightPlan.planDestinationIcao;
+				var arrivalIcao = TargetAircraft.FlightPlan.planDestinationIcao;
 				var arrivalAirport = commonData.AirportData.AirportsByIcao[arrivalIcao];
 				var activeRunways = arrivalAirport.runways.FindAll(x => x.isActiveArrival);
 
@@ -333,7 +333,7 @@ namespace AICommunicationSystem
 				}
 
 				//Requested existing active runway but is already current assigned runway
-				if (requestRunway == targetAircraft.FlightPlan.planDestRunway)
+				if (requestRunway == TargetAircraft.FlightPlan.planDestRunway)
 				{
 					atcComm = script.NewAtcCommunication();
 					atcComm.transmission.NewPhrase(callsignText + ", " + tsRequestRunway.text + " is the runway you're already assigned. Unable runway change.",
@@ -348,7 +348,7 @@ namespace AICommunicationSystem
 				callsignSpoken + ", confirm arrival runway change " + tsRequestRunway.speak + "?");
 
 				pilotComm = script.NewPilotCommunication();
-				action = pilotComm.NewAction(targetAircraft, commonData, "Affirmative", true, "Affirmative, " + callsignText + ".", "Affirmative, " + callsignSpoken + ".");
+				action = pilotComm.NewAction(TargetAircraft, commonData, "Affirmative", true, "Affirmative, " + callsignText + ".", "Affirmative, " + callsignSpoken + ".");
 
 				evaluator = action.parseEntry.NewEvaluator();
 				// Several spellings are accepted because speech recognition may spell the word
@@ -362,9 +362,9 @@ namespace AICommunicationSystem
 
 				// Only the affirmative action applies the change; a negative answer ends the
 				// exchange with nothing changed.
-				action.pushScriptOnSuccess = new DoArrivalRunwayChangeScript(targetAircraft, controllerAI, false, requestRunway);
+				action.pushScriptOnSuccess = new DoArrivalRunwayChangeScript(TargetAircraft, ControllerAI, false, requestRunway);
 
-				action = pilotComm.NewAction(targetAircraft, commonData, "Negative", true, "Negative, " + callsignText + ".", "Negative, " + callsignSpoken + ".");
+				action = pilotComm.NewAction(TargetAircraft, commonData, "Negative", true, "Negative, " + callsignText + ".", "Negative, " + callsignSpoken + ".");
 				evaluator = action.parseEntry.NewEvaluator();
 				evaluator.NewKeyword("negative", KeywordParseRule.Exact, callsignNumber);
 				evaluator.NewKeyword("no", KeywordParseRule.Exact, callsignNumber);
@@ -391,12 +391,12 @@ namespace AICommunicationSystem
 
 			public override Script GenerateScript()
 			{
-				CommonData commonData = controllerAI.CommonData;
+				CommonData commonData = ControllerAI.CommonData;
 
 				Script script = new Script(OnScriptComplete);
-				AircraftStateFlags aircraftStateFlags = targetAircraft.AircraftStateFlags;
+				AircraftStateFlags aircraftStateFlags = TargetAircraft.AircraftStateFlags;
 
-				var departureIcao = targetAircraft.FlightPlan.planDepartureIcao;
+				var departureIcao = TargetAircraft.FlightPlan.planDepartureIcao;
 				var departureAirport = commonData.AirportData.AirportsByIcao[departureIcao];
 				var activeRunways = departureAirport.runways.FindAll(x => x.isActiveDeparture);
 
@@ -432,7 +432,7 @@ namespace AICommunicationSystem
 				}
 
 				//Requested existing active runway but is already current assigned runway
-				if (requestRunway == targetAircraft.FlightPlan.planDepartRunway)
+				if (requestRunway == TargetAircraft.FlightPlan.planDepartRunway)
 				{
 					atcComm = script.NewAtcCommunication();
 					atcComm.transmission.NewPhrase(callsignText + ", " + tsRequestRunway.text + " is the runway you're already assigned for departure. Unable runway change.",
@@ -447,7 +447,7 @@ namespace AICommunicationSystem
 				callsignSpoken + ", confirm departure runway change " + tsRequestRunway.speak + "?");
 
 				pilotComm = script.NewPilotCommunication();
-				action = pilotComm.NewAction(targetAircraft, commonData, "Affirmative", true, "Affirmative, " + callsignText + ".", "Affirmative, " + callsignSpoken + ".");
+				action = pilotComm.NewAction(TargetAircraft, commonData, "Affirmative", true, "Affirmative, " + callsignText + ".", "Affirmative, " + callsignSpoken + ".");
 
 				evaluator = action.parseEntry.NewEvaluator();
 				evaluator.NewKeyword("affirmative", KeywordParseRule.Exact, callsignNumber);
@@ -457,9 +457,9 @@ namespace AICommunicationSystem
 				evaluator.atcResponse.NewPhrase(callsignText + ", I didn't get that, say again confirmation runway change.",
 				callsignSpoken + ", I didn't get that, say again confirmation runway change.");
 
-				action.pushScriptOnSuccess = new DoDepartRunwayChangeScript(targetAircraft, controllerAI, false, requestRunway);
+				action.pushScriptOnSuccess = new DoDepartRunwayChangeScript(TargetAircraft, ControllerAI, false, requestRunway);
 
-				action = pilotComm.NewAction(targetAircraft, commonData, "Negative", true, "Negative, " + callsignText + ".", "Negative, " + callsignSpoken + ".");
+				action = pilotComm.NewAction(TargetAircraft, commonData, "Negative", true, "Negative, " + callsignText + ".", "Negative, " + callsignSpoken + ".");
 				evaluator = action.parseEntry.NewEvaluator();
 				evaluator.NewKeyword("negative", KeywordParseRule.Exact, callsignNumber);
 				evaluator.NewKeyword("no", KeywordParseRule.Exact, callsignNumber);
@@ -483,22 +483,22 @@ namespace AICommunicationSystem
 
 			public override Script GenerateScript()
 			{
-				CommonData commonData = controllerAI.CommonData;
+				CommonData commonData = ControllerAI.CommonData;
 
 				Script script = new Script(OnScriptComplete);
-				AircraftStateFlags aircraftStateFlags = targetAircraft.AircraftStateFlags;
+				AircraftStateFlags aircraftStateFlags = TargetAircraft.AircraftStateFlags;
 
 				atcComm = script.NewAtcCommunication();
 				atcComm.transmission.NewPhrase(callsignText + ", roger, change to " + tsRequestRunway.text + " approved. New instructions to follow.",
 				callsignSpoken + ", roger, change to " + tsRequestRunway.speak + " approved. New instructions to follow.");
 
-				targetAircraft.FlightPlan.planDestRunway = tsRequestRunway.text;
+				TargetAircraft.FlightPlan.planDestRunway = tsRequestRunway.text;
 				// Locks the assignment so the runway chosen here is kept.
-				targetAircraft.FlightPlan.lockRunwayAssignment = true;
+				TargetAircraft.FlightPlan.lockRunwayAssignment = true;
 
-				var airport = commonData.AirportData.AirportsByIcao[targetAircraft.FlightPlan.planDestinationIcao];
+				var airport = commonData.AirportData.AirportsByIcao[TargetAircraft.FlightPlan.planDestinationIcao];
 
-				FlightPlanningUtilities.main.RegenerateDestinationPlan(airport, targetAircraft, controllerAI.CommonData);
+				FlightPlanningUtilities.main.RegenerateDestinationPlan(airport, TargetAircraft, ControllerAI.CommonData);
 
 				// Resetting hasSpokenExpectStar and forcing it makes the controller issue a new
 				// expected arrival for the new runway.
@@ -508,7 +508,7 @@ namespace AICommunicationSystem
 				var gen = ScriptCommon.ReturnGenericAcknowledge();
 
 				pilotComm = script.NewPilotCommunication();
-				action = pilotComm.NewAction(targetAircraft, commonData, ScriptCommon.acknowledgeInstruction, true, "", "");
+				action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.acknowledgeInstruction, true, "", "");
 				action.transmission.NewPhrase("New landing runway " + tsRequestRunway.text + ", " + gen + ", " + callsignText + ".",
 				"New landing runway " + tsRequestRunway.speak + ", " + gen + ",  " + callsignSpoken + ".");
 
@@ -534,22 +534,22 @@ namespace AICommunicationSystem
 
 			public override Script GenerateScript()
 			{
-				CommonData commonData = controllerAI.CommonData;
+				CommonData commonData = ControllerAI.CommonData;
 
 				Script script = new Script(OnScriptComplete);
-				AircraftStateFlags aircraftStateFlags = targetAircraft.AircraftStateFlags;
+				AircraftStateFlags aircraftStateFlags = TargetAircraft.AircraftStateFlags;
 
 				atcComm = script.NewAtcCommunication();
 				atcComm.transmission.NewPhrase(callsignText + ", roger, change to " + tsRequestRunway.text + " approved. New instructions to follow.",
 				callsignSpoken + ", roger, change to " + tsRequestRunway.speak + " approved. New instructions to follow.");
 
-				targetAircraft.FlightPlan.planDepartRunway = tsRequestRunway.text;
+				TargetAircraft.FlightPlan.planDepartRunway = tsRequestRunway.text;
 				// The runway is written to both the flight plan and the state flags.
-				targetAircraft.AircraftStateFlags.assignedRunway = tsRequestRunway.text;
+				TargetAircraft.AircraftStateFlags.assignedRunway = tsRequestRunway.text;
 
-				var airport = commonData.AirportData.AirportsByIcao[targetAircraft.FlightPlan.planDepartureIcao];
+				var airport = commonData.AirportData.AirportsByIcao[TargetAircraft.FlightPlan.planDepartureIcao];
 
-				FlightPlanningUtilities.main.SetupDepartureRegeneration(airport, targetAircraft, controllerAI, true);
+				FlightPlanningUtilities.main.SetupDepartureRegeneration(airport, TargetAircraft, ControllerAI, true);
 
 				// Marking the clearance as issued and flagging the new runway lets the pushed
 				// clearance script state the changed runway.
@@ -557,7 +557,7 @@ namespace AICommunicationSystem
 				aircraftStateFlags.hasIfrClearance = true;
 
 				EvaluatorCommunication newIfrClearanceComm = script.NewEvaluatorCommunication();
-				newIfrClearanceComm.pushScriptOnStart = new IfrClearanceScript(targetAircraft, controllerAI, isProxy, false, string.Empty, string.Empty, true);
+				newIfrClearanceComm.pushScriptOnStart = new IfrClearanceScript(TargetAircraft, ControllerAI, IsProxy, false, string.Empty, string.Empty, true);
 
 				return script;
 			}

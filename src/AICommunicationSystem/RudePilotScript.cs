@@ -15,7 +15,7 @@ namespace AICommunicationSystem
 
 		public override Script GenerateScript()
 		{
-			CommonData commonData = controllerAI.CommonData;
+			CommonData commonData = ControllerAI.CommonData;
 
 			Script script = new Script(OnScriptComplete);
 

@@ -63,7 +63,7 @@ namespace AICommunicationSystem
             Pathing.TaxiDirection taxiDirection = doingDeparture ? Pathing.TaxiDirection.Outgoing : Pathing.TaxiDirection.Incoming;
 
             // ACTUALLY WE DO NEED THIS SHIT BECAUSE PATH MODIFICATIONS CAN CHANGE THE TAXI TIME, MUST BE DONE BEFORE SETTING TAXI READBACK OTHERWISE THE TAXI TIMER WILL CONTINUE THE FULL OLD PATH
-            TaxiReadback changedTaxiReadback = ControllerAI.Airport.airportInstance.Pathing.PathCalculator.ReturnTaxiReadback(aircraftPosition, taxiTarget, destinationRunway, TargetAircraft.RunwayIdCrossingsIssued.ToList(), taxiDirection, UnityEngine.Vector3.zero, true, allowModification: false, allowShortenedPath: false, usePathCache: true, Pathing.TaxiPathCalculator.PathingSearchType.DirectionAndAngle);
+            TaxiReadback changedTaxiReadback = ControllerAI.Airport.airportInstance.Pathing.PathCalculator.ReturnTaxiReadback(aircraftPosition, taxiTarget, destinationRunway, TargetAircraft.RunwayIdCrossingsIssued.ToList(), taxiDirection, UnityEngine.Vector3.zero, true, false, false, true, Pathing.TaxiPathCalculator.PathingSearchType.DirectionAndAngle);
 
             TextSpeakPhrase taxiRoute = StringUtilities.ParseTaxiRouteFull(changedTaxiReadback, phraseology, commonData);
             TextSpeakPhrase taxiRouteContinuation = StringUtilities.ParseTaxiRoute(changedTaxiReadback, commonData);

@@ -26,7 +26,7 @@ namespace AICommunicationSystem
         /// <summary>
         /// Adds a communication in which the player is evaluated without audible output
         /// </summary>
-        public EvaluatorCommunication NewEvaluatorCommunication(bool evaluateCachedTranscription)
+        public EvaluatorCommunication NewEvaluatorCommunication(bool evaluateCachedTranscription = false)
         {
             var communication = new EvaluatorCommunication();
             communication.evaluateCachedTranscription = evaluateCachedTranscription;

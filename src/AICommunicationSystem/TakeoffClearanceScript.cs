@@ -78,7 +78,7 @@ namespace AICommunicationSystem
             {
                 switch(type)
                 {
-                    case Phraseology.UsMilitary:
+                    case Phraseology.FAA:
                     RNavWithParallel(ref script);
                     break;
                     default:
@@ -131,7 +131,7 @@ namespace AICommunicationSystem
             Vector3 runwayDir = (runwayDetails.ReturnEndPos(ControllerAI.CommonData.PlayerData) - runwayStartPos).normalized;
             // If the heading points neither left nor right of the runway direction, "fly runway
             // heading" replaces the numeric heading.
-            string noSid = PositionUtilities.ReturnLeftRightFromBearing(degreeRoundToNearestTen, runwayDir, true) == PositionUtilities.LeftRight.None ? "fly runway heading" : "fly heading " + deg;
+            string noSid = PositionUtilities.ReturnLeftRightFromBearing(degreeRoundToNearestTen, runwayDir, true) == PositionUtilities.LeftRight.Front ? "fly runway heading" : "fly heading " + deg;
            
             //Build some phrases
 

@@ -195,10 +195,10 @@ namespace AICommunicationSystem
         {
             switch (gate.gateType)
             {
-                // Both cargo ramp and general aviation ramp types are spoken as "cargo ramp";
-                // unlisted types default to "ramp".
-                case GateDetails.GateType.CargoRamp:
-                case GateDetails.GateType.RampGA:
+                // Both cargo and military cargo ramp types are spoken as "cargo ramp"; unlisted
+                // types default to "ramp".
+                case GateDetails.GateType.Cargo:
+                case GateDetails.GateType.MilitaryCargo:
                     return "cargo ramp";
                 case GateDetails.GateType.Gate:
                     return "gate";

@@ -40,7 +40,7 @@ namespace AICommunicationSystem
                     activeAndCrossingRwys, Pathing.TaxiDirection.Incoming, 
                     Vector3.zero, true, 
                     false, false, true,
-                    pathingSearchType: Pathing.TaxiPathCalculator.PathingSearchType.DirectionAndAngle);
+                    searchType: Pathing.TaxiPathCalculator.PathingSearchType.DirectionAndAngle);
 
                 
 
@@ -63,8 +63,8 @@ namespace AICommunicationSystem
                 case GateDetails.GateType.Gate:
                     gateTypeOutputToSend = InfoBoxItemData.taxiGate;
                     break;
-                case GateDetails.GateType.CargoGate:
-                case GateDetails.GateType.CargoRamp:
+                case GateDetails.GateType.Cargo:
+                case GateDetails.GateType.MilitaryCargo:
                     gateTypeOutputToSend = InfoBoxItemData.taxiCargo;
                     break;
                 default:
@@ -96,7 +96,7 @@ namespace AICommunicationSystem
                 action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.taxiReadback);
                 action.transmission.NewPhrase(gateNumberText + " taxi at my discretion, " + callsignText + ".",
                     gateNumberSpeak + " taxi at my discretion, " + callsignSpoken + ".");
-                action.parseEntry.NewEvaluator(elementAppendRule: ElementAppendRule.Join).passOnAnyResponse = true;
+                action.parseEntry.NewEvaluator(appendRule: ElementAppendRule.Join).passOnAnyResponse = true;
 
                 return script;
             }
@@ -128,7 +128,7 @@ namespace AICommunicationSystem
             action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.taxiReadback);
             action.transmission.NewPhrase(gateNumberText + " taxi via " + taxiedViaFull.text + ", " + callsignText + ".",
                         gateNumberSpeak + " taxi via " + taxiedViaFull.speak + ", " + callsignSpoken + ".");
-            evaluator = action.parseEntry.NewEvaluator(elementAppendRule: ElementAppendRule.Join);
+            evaluator = action.parseEntry.NewEvaluator(appendRule: ElementAppendRule.Join);
             // The pilot's readback must contain the exact taxi route, and ATC corrects it with the
             // route if it does not.
             evaluator.NewKeyword(taxiedViaOnly.speak ?? string.Empty, KeywordParseRule.TaxiExact);
@@ -137,7 +137,7 @@ namespace AICommunicationSystem
             if (taxiReadback.runwayHoldShorts.Count > 0)
             {
                 //Hardcoded as we know they are answering a hold short prompt
-                evaluator = action.parseEntry.NewEvaluator(elementAppendRule: ElementAppendRule.Join);
+                evaluator = action.parseEntry.NewEvaluator(appendRule: ElementAppendRule.Join);
                 evaluator.NewKeyword(holdShortRunway.speak ?? string.Empty, KeywordParseRule.RunwayExact);
                 evaluator.atcResponse.NewPhrase(holdShortRunway.text ?? string.Empty, holdShortRunway.speak ?? string.Empty);
             }

@@ -48,7 +48,7 @@ namespace AICommunicationSystem
             action.transmission.NewPhrase(acknowledge + ", taxi at my discretion, " + callsignText + ".",
                         acknowledge + ", taxi at my discretion, " + callsignSpoken + ".");
             // Any response from the pilot is accepted as the readback.
-            action.parseEntry.NewEvaluator(elementAppendRule: ElementAppendRule.Join).passOnAnyResponse = true;
+            action.parseEntry.NewEvaluator(appendRule: ElementAppendRule.Join).passOnAnyResponse = true;
 
             return script;
         }

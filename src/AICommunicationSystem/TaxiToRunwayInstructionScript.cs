@@ -33,9 +33,8 @@ namespace AICommunicationSystem
             // The first path is a quick, non-precise one, used to work out backtracking and the
             // final hold-short point.
             TaxiReadback taxiReadback = ControllerAI.Airport.airportInstance.Pathing.PathCalculator
-                                        .ReturnTaxiReadback(originPoint, runwayPointClosest, runwayId, TargetAircraft.RunwayIdCrossingsIssued.ToList(), Pathing.TaxiDirection.Outgoing, Vector3.zero, usePrecise: false, 
-                                            returnOnFailedCrossingLimit: false, allowCrossingRunways: true,
-                                            pathingSearchType: Pathing.TaxiPathCalculator.PathingSearchType.DirectionAndAngle);
+                                        .ReturnTaxiReadback(originPoint, runwayPointClosest, runwayId, TargetAircraft.RunwayIdCrossingsIssued.ToList(), Pathing.TaxiDirection.Outgoing, Vector3.zero,
+                                            searchType: Pathing.TaxiPathCalculator.PathingSearchType.DirectionAndAngle);
 
             aircraftStateFlags.isBacktrackDeparture =
                 taxiReadback.ReturnRunwayBacktrack(ControllerAI.Airport.runwaysById[runwayId],
@@ -61,9 +60,8 @@ namespace AICommunicationSystem
                 // When no route is stored, a precise path is computed and then stored below.
                 taxiReadback = ControllerAI.Airport.airportInstance.Pathing.PathCalculator
                     .ReturnTaxiReadback(originPoint, runwayPointClosest, runwayId, TargetAircraft.RunwayIdCrossingsIssued.ToList(), 
-                        Pathing.TaxiDirection.Outgoing, Vector3.zero, usePrecise: true, returnOnFailedCrossingLimit: false, 
-                        allowCrossingRunways: true,
-                        pathingSearchType: Pathing.TaxiPathCalculator.PathingSearchType.DirectionAndAngle);
+                        Pathing.TaxiDirection.Outgoing, Vector3.zero,
+                        searchType: Pathing.TaxiPathCalculator.PathingSearchType.DirectionAndAngle);
             }
             
 
@@ -105,7 +103,7 @@ namespace AICommunicationSystem
                 action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.taxiReadback);
                 action.transmission.NewPhrase("Runway " + runwayTextSpeak.text + ", taxi my discretion, " + callsignText + ".",
                         "Runway " + runwayTextSpeak.speak + ", taxi my discretion, " + callsignSpoken);
-                action.parseEntry.NewEvaluator(elementAppendRule: ElementAppendRule.Join).passOnAnyResponse = true;
+                action.parseEntry.NewEvaluator(appendRule: ElementAppendRule.Join).passOnAnyResponse = true;
                 return script;
             }
             
@@ -133,20 +131,20 @@ namespace AICommunicationSystem
             action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.taxiReadback);
             action.transmission.NewPhrase("Runway " + runwayTextSpeak.text + " taxi via " + taxiedViaFull.text + ", " + callsignText + ".",
                         "Runway " + runwayTextSpeak.speak + " taxi via " + taxiedViaFull.speak + ", " + callsignSpoken);
-            evaluator = action.parseEntry.NewEvaluator(elementAppendRule: ElementAppendRule.Join);
+            evaluator = action.parseEntry.NewEvaluator(appendRule: ElementAppendRule.Join);
             // Each evaluator checks one part of the readback, runway, route and hold short, and
             // has its own correction.
             evaluator.NewKeyword(runwayTextSpeak.speak ?? string.Empty, KeywordParseRule.RunwayExact);
             evaluator.atcResponse.NewPhrase("clarify departure runway " + runwayTextSpeak.text, "clarify departure runway " + runwayTextSpeak.speak);
 
-            evaluator = action.parseEntry.NewEvaluator(elementAppendRule: ElementAppendRule.Join);
+            evaluator = action.parseEntry.NewEvaluator(appendRule: ElementAppendRule.Join);
             evaluator.NewKeyword(taxiedViaOnly.speak ?? string.Empty, KeywordParseRule.TaxiExact);
             evaluator.atcResponse.NewPhrase("taxi via " + taxiedViaOnly.text, "taxi via " + taxiedViaOnly.speak);
 
             if (taxiReadback.runwayHoldShorts.Count > 0)
             {
                 //Hardcoded as we know they are answering a hold short prompt
-                evaluator = action.parseEntry.NewEvaluator(elementAppendRule: ElementAppendRule.Join);
+                evaluator = action.parseEntry.NewEvaluator(appendRule: ElementAppendRule.Join);
                 evaluator.NewKeyword(holdShortRunway.speak ?? string.Empty, KeywordParseRule.RunwayExact);
                 evaluator.atcResponse.NewPhrase(holdShortRunway.text ?? string.Empty, holdShortRunway.speak ?? string.Empty);
             }           

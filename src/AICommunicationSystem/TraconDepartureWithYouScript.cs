@@ -77,13 +77,13 @@ namespace AICommunicationSystem
 				TargetAircraft.AircraftStateFlags.hasSpokenRadarContact = true;
 				// US phraseology says "radar contact", others "identified"; the trailing comma and
 				// space let the next phrase follow directly.
-				radarIdentified = usedRules == Phraseology.US ? "radar contact, " : "identified, ";
+				radarIdentified = usedRules == Phraseology.FAA ? "radar contact, " : "identified, ";
 			}
 			climbPhrase = ScriptCommon.ReturnClimbDescendFromAssignedAlt(TargetAircraft, usedRules, false);
 
 			greeting = ScriptCommon.Greeting(commonData);
 			FlightPlan plan = TargetAircraft.FlightPlan;
-			SidStarData.Sid sid = TargetAircraft.FlightPlan.assignedSid;
+			ProcedureRoute sid = TargetAircraft.FlightPlan.assignedSid;
 
 			// No SID at all is treated the same as a vectors SID, so the aircraft is flagged as
 			// being vectored.

@@ -88,8 +88,8 @@ namespace AICommunicationSystem
                     case PositionUtilities.LeftRight.Left:
                     useLeftRight = "exit left";
                     break;
-                    // None produces a bare "exit" with no side.
-                    case PositionUtilities.LeftRight.None:
+                    // Front produces a bare "exit" with no side.
+                    case PositionUtilities.LeftRight.Front:
                     useLeftRight = "exit";
                     break;
                     default:

@@ -68,7 +68,7 @@ namespace FrequencyManagement
             Frequency frequency = airport.ReturnFrequencyByComm(commValue);
             // A comm value the closest airport doesn't know, or one it lists as Center, is treated
             // as an en-route request.
-            if (frequency == Frequency.Invalid || frequency == Frequency.Center)
+            if (frequency == Frequency.None || frequency == Frequency.Center)
             {
                 // Parsed with InvariantCulture so "118.3" reads the same under any locale. A
                 // non-numeric commValue throws FormatException here.
@@ -110,7 +110,7 @@ namespace FrequencyManagement
             // airport's coordinates.
             worldPos = new WorldPosition(airport.WorldCoord, commonData.PlayerData);
             commDetails = airport.ReturnCommDetailsByComm(commValue);
-            if (commDetails != null && commDetails.frequency != Frequency.Invalid &&
+            if (commDetails != null && commDetails.frequency != Frequency.None &&
                 commDetails.frequency != Frequency.Center)
             {
                 return CreateAirportControllerAI(commDetails, airport, worldPos);
@@ -121,7 +121,7 @@ namespace FrequencyManagement
             airport = commonData.AirportData.ReturnAirportByIcao(aircraft.FlightPlan.planDestinationIcao);
             worldPos = new WorldPosition(airport.WorldCoord, commonData.PlayerData);
             commDetails = airport.ReturnCommDetailsByComm(commValue);
-            if (commDetails != null && commDetails.frequency != Frequency.Invalid &&
+            if (commDetails != null && commDetails.frequency != Frequency.None &&
                 commDetails.frequency != Frequency.Center)
             {
                 return CreateAirportControllerAI(commDetails, airport, worldPos);
@@ -206,9 +206,9 @@ namespace FrequencyManagement
             commDetails.frequency = Frequency.Center;
 
             WorldPosition worldPosition = new WorldPosition(center.Coords, commonData.PlayerData);
-            // A RemoteName starting with 'K' or 'P' selects Domestic phraseology; anything else
+            // A RemoteName starting with 'K' or 'P' selects FAA phraseology; anything else
             // gets ICAO.
-            Phraseology phraseology = center.RemoteName.StartsWith('K') || center.RemoteName.StartsWith('P') ? Phraseology.Domestic : Phraseology.ICAO;
+            Phraseology phraseology = center.RemoteName.StartsWith('K') || center.RemoteName.StartsWith('P') ? Phraseology.FAA : Phraseology.ICAO;
 
             ControllerAI centerControllerAI = Instantiate(foundControllerAI);
             centerControllerAI.gameObject.name = instanceName;
@@ -223,7 +223,7 @@ namespace FrequencyManagement
 
         private ControllerAI CreateAirportControllerAI(CommDetails commDetails, Airport airport, WorldPosition worldPos)
         {
-            if (commDetails.frequency == Frequency.Invalid) return null;
+            if (commDetails.frequency == Frequency.None) return null;
             ControllerAI foundControllerAI = ReturnControllerPrefabByFrequency(commDetails.frequency);
             if (foundControllerAI == null)
             {

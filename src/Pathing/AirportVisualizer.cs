@@ -163,8 +163,8 @@ namespace Pathing
             
             foreach (GateDetails gateDetail in airportInstance.Airport.gates)
             {
-                // Gates of Unspecified type are not drawn.
-                if (gateDetail.gateType == Gate.GateType.Unspecified)
+                // Gates of None type are not drawn.
+                if (gateDetail.gateType == GateDetails.GateType.None)
                 {
                     continue;
                 }

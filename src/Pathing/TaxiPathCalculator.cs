@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using UnityEngine;
+using TorriLio;
 using static PositionUtilities;
 using Color = UnityEngine.Color;
 using Object = System.Object;
@@ -515,8 +516,8 @@ namespace Pathing
             string targetRunwayId,
             List<string> ignoreCrossingIds,
             TaxiDirection taxiDirection,
-            Vector3 outgoingDir,
-            bool truncateToHoldShorts,
+            Vector3 outgoingDir = default,
+            bool truncateToHoldShorts = false,
             bool verbose = false,
             bool returnPathOnly = false,
             bool excludeIcaoPathFromRunways = true,

@@ -184,7 +184,7 @@ namespace TorriLio
 
             foreach (Vector3 position in positions)
             {
-                Vector3 relativeTargetPos = TransformUtilities.InverseTransformCoord(position, commonData.PlayerData);
+                WorldCoordinate relativeTargetPos = TransformUtilities.InverseTransformCoord(position, commonData.PlayerData);
 
                 WorldPosition vectorPosition = new(relativeTargetPos, commonData.PlayerData);
                 

@@ -722,7 +722,7 @@ namespace TrafficAI
             }
             else
             {
-                aircraft.FlightPlan.planDestinationTransitionAltitude = destinationAirport.region == Region.US ? "18000" : "10000"; // ICAO = QNE
+                aircraft.FlightPlan.planDestinationTransitionAltitude = destinationAirport.region == Phraseology.FAA ? "18000" : "10000"; // ICAO = QNE
             }
 
             if (originAirport.transitionLevel > 0)
@@ -731,7 +731,7 @@ namespace TrafficAI
             }
             else
             {
-                aircraft.FlightPlan.planOriginTransitionAltitude = originAirport.region == Region.US ? "18000" : "10000"; // ICAO = QNE
+                aircraft.FlightPlan.planOriginTransitionAltitude = originAirport.region == Phraseology.FAA ? "18000" : "10000"; // ICAO = QNE
             }
 
 
@@ -1190,12 +1190,12 @@ namespace TrafficAI
                     if (star.approachLegs.Count == 0) { continue; }
 
                     ApproachLeg anApproachLeg = star.approachLegs.First();
-                    WorldCoordinate trCoord = new WorldCoordinate(anApproachLeg.fixLatitude, anApproachLeg.fixLongitude);
-                    double trDist = TransformUtilities.WorldCoordDistanceMiles(arrCoord, trCoord);
+                    WorldCoordinate legCoord = new WorldCoordinate(anApproachLeg.fixLatitude, anApproachLeg.fixLongitude);
+                    double legDist = TransformUtilities.WorldCoordDistanceMiles(arrCoord, legCoord);
 
-                    if (trDist < closestDistance)
+                    if (legDist < closestDistance)
                     {
-                        closestDistance = trDist;
+                        closestDistance = legDist;
                         chosenSTAR = star;
                         targetTransitionName = anApproachLeg.fixICAO;
                     }

@@ -30,7 +30,7 @@ namespace TrafficAI
           }
           public override void OnTick()
           {
-               FlightController.Land(aircraft, aircraft.AILogicController.FlightSpline);
+               FlightController.Land(aircraft, aircraft.AILogicController.FlightSpline, false);
                if (aircraft.AircraftStateFlags.isLandingPhase) {
                     parent.PushSubstate<LandFlightState>();
                }

@@ -869,7 +869,7 @@ namespace TrafficAI
                                 !anAircraft.AircraftData.InSim && !anAircraft.AircraftData.InjectingSim && Singleton<SimConnectServerCommunicator>.exists && 
                                 Singleton<SimConnectServerCommunicator>.main.IsConnected && anAircraft.AILogicController != null && 
                                 anAircraft.AILogicController.CurrentLogicState is not TrafficWaitingForSpawnState) {
-                                anAircraft.AircraftData.TrafficInjector.TryInjectAircraftFromFeeder(anAircraft);
+                                anAircraft.AircraftData.TrafficInjector.TryInjectAircraftFromFeeder(anAircraft, null);
                             }
 
                             if (anAircraft.AILogicController.CurrentLogicState is not TrafficWaitingForSpawnState) {

@@ -284,7 +284,7 @@ namespace TrafficAI {
 
         public bool TryTuneGround() {
             bool hasGround = CurrentAirport.hasGroundFrequency;
-            return TryTuneController(hasGround ? Frequency.Ground : Frequency.Apron);
+            return TryTuneController(hasGround ? Frequency.Ground : Frequency.Tower);
         }
 
         public bool TryTuneTower() {

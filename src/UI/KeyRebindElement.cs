@@ -4,6 +4,7 @@ using UnityEngine.InputSystem;
 using TMPro;
 using Michsky.MUIP;
 using System.Collections.Generic;
+using TorriLio;
 
 namespace UI
 {

@@ -27,7 +27,7 @@ namespace UI
         /// menu. The quit choice is stored for OnErrorDialogClosed, so a later call overwrites an
         /// earlier one.
         /// </summary>
-        public void DisplayError(string error, bool kickToMainMenu, bool quitApplication)
+        public void DisplayError(string error, bool kickToMainMenu = false, bool quitApplication = false)
         {
             EventLogger.Log($"ERROR DIALOG: {error}");
             errorOccurredState.SetValue(true);

@@ -146,7 +146,7 @@ namespace UI
             // holds.
             var sessionResponse = JsonConvert.DeserializeObject<SessionResponse>(response);
             
-            sessionAsset.SetSessionId(sessionResponse.session);
+            sessionAsset.SetSessionId(sessionResponse.session, false);
             sessionAsset.SetUserName(registerNameInput.inputText.text);
             sessionAsset.SetUserEmail(sessionResponse.user_email);
             sessionAsset.SetMaxUnits(sessionResponse.max_units);
@@ -171,7 +171,7 @@ namespace UI
                 yield return null;
             
             ClearInputs();
-            mainInterface.OpenWindow(nameof(MainMenu));
+            mainInterface.OpenWindow(MainInterface.windowNameMainMenu);
         }
 
         public void OnModalClosed()

@@ -16,7 +16,7 @@ namespace UI
         public void SubmitPhrase()
         {
             var inputFieldWords = StringUtilities.ReturnWordsInStringAsList(inputField.text);
-            speechTranscription.PostTranscription(inputField.text, inputFieldWords);
+            speechTranscription.PostTranscription(inputField.text, inputFieldWords, false);
         }
     }
 }

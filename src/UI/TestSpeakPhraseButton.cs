@@ -13,7 +13,7 @@ namespace UI
 
         public void SubmitPhrase()
         {
-            SpeechTransmission transmission = new SpeechTransmission(new TextSpeakPhrase(inputField.text), SpeechTransmission.TransmissionType.Player, controllerCharacter, TransmissionLogType.Player);
+            SpeechTransmission transmission = new SpeechTransmission(new TextSpeakPhrase(inputField.text), SpeechTransmission.TransmissionType.Player, controllerCharacter, TransmissionLogType.Player, 0, new WorldCoordinate(), 0f, true);
             transmission.useAudioTone = false;
             onGenerateSpeechRequest.Invoke(transmission);
         }

@@ -277,7 +277,7 @@ namespace UI.TaxiMap
             foreach (var gate in airport.airportInstance.Airport.gates)
             {
                 // Unpopulated gates get no label.
-                if (gate.gateType == GateDetails.GateType.Unpopulated)
+                if (gate.gateType == GateDetails.GateType.None)
                     continue;
 
                 var instance = Instantiate

@@ -227,7 +227,7 @@ public class ToolbarServer : Singleton<ToolbarServer>
 
         if (serverThread != null)
         {
-            serverThread.Abort();
+            serverThread.Join();
             serverThread = null;
         }
 

@@ -86,6 +86,8 @@ public static class SceneBuilder
     };
 
     private static Scene scene;
+    private static readonly HashSet<Type> building = new HashSet<Type>();
+    private static UnityEngine.Audio.AudioMixer mixer;
     private static readonly BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
     /// <summary>Builds the scene and activates it (Awake and OnEnable run; Start runs on the first frame).</summary>
@@ -93,6 +95,7 @@ public static class SceneBuilder
     {
         PlayerLoop.Install();
         scene = new Scene { Root = new GameObject("Scene") };
+        mixer = new UnityEngine.Audio.AudioMixer { name = "MasterMixer" };
         scene.Root.SetActive(false);
         var prefabHolder = new GameObject("Prefabs");
         prefabHolder.SetActive(false);
@@ -154,18 +157,43 @@ public static class SceneBuilder
                     yield return f;
     }
 
+    private static bool IsSerializableClass(Type t) =>
+        t.IsClass && !typeof(Object).IsAssignableFrom(t) && t != typeof(string) && !typeof(Delegate).IsAssignableFrom(t)
+        && !typeof(System.Collections.IEnumerable).IsAssignableFrom(t) && t.IsDefined(typeof(SerializableAttribute), false)
+        && t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null;
+
     private static bool IsEngineType(Type t) => t.Assembly == typeof(Object).Assembly || t.Assembly == typeof(Michsky.MUIP.WindowManager).Assembly;
 
     /// <summary>Sets the serialized reference fields of a component or asset that are still empty.</summary>
-    private static void Wire(object target, GameObject owner, bool prefab)
+    private static void Wire(object target, GameObject owner, bool prefab, int depth = 0)
     {
         foreach (FieldInfo f in SerializedFields(target.GetType()))
         {
-            if (f.GetValue(target) is Object existing && existing != null) continue;
+            object current = f.GetValue(target);
+            if (current is Object existing && existing != null) continue;
             Type t = f.FieldType;
             object value = null;
             string name = KeyName(f.Name);
-            if (typeof(ScriptableObject).IsAssignableFrom(t) && !t.IsAbstract)
+            if (IsSerializableClass(t) && depth < 5)
+            {
+                // Unity's serializer creates every serializable class field and fills its own fields.
+                value = current ?? Activator.CreateInstance(t, true);
+                if (!IsEngineType(t) && owner != null) Wire(value, Child(owner, name).gameObject, prefab, depth + 1);
+                else if (!IsEngineType(t)) Wire(value, null, prefab, depth + 1);
+            }
+            else if (current == null && (t.IsArray || t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)))
+                value = t.IsArray ? Array.CreateInstance(t.GetElementType(), 0) : Activator.CreateInstance(t);
+            else if (t == typeof(Texture2D))
+                value = new Texture2D(360, 180);
+            else if (t == typeof(Sprite) || t == typeof(Material))
+                value = Activator.CreateInstance(t);
+            else if (t == typeof(UnityEngine.Audio.AudioMixer))
+                value = mixer;
+            else if (t == typeof(UnityEngine.Audio.AudioMixerSnapshot))
+                value = mixer.FindSnapshot(name);
+            else if (t == typeof(AudioClip))
+                value = AudioClip.Create(name, 4410, 1, 44100, false);
+            else if (typeof(ScriptableObject).IsAssignableFrom(t) && !t.IsAbstract)
                 value = Asset(t, f.Name);
             else if (owner == null)
                 continue;
@@ -180,11 +208,17 @@ public static class SceneBuilder
                 Component c = scene.Get(t);
                 if (c == null && IsEngineType(t))
                     c = Child(owner, name).gameObject.AddComponent(t);
-                else if (c == null)
+                else if (c == null && !building.Contains(t))
                 {
                     GameObject host = prefab ? owner : Child(owner, name).gameObject;
-                    c = host.GetComponent(t) ?? host.AddComponent(t);
-                    Wire(c, host, prefab);
+                    c = host.GetComponent(t);
+                    if (c == null)
+                    {
+                        building.Add(t);
+                        c = host.AddComponent(t);
+                        Wire(c, host, prefab);
+                        building.Remove(t);
+                    }
                 }
                 value = c;
             }
@@ -211,8 +245,10 @@ public static class SceneBuilder
             scene.prefabs[name] = go;
             if (type != typeof(GameObject))
             {
+                building.Add(type);
                 Component c = go.AddComponent(type);
                 Wire(c, go, true);
+                building.Remove(type);
             }
         }
         return type == typeof(GameObject) ? (object)go : go.GetComponent(type);

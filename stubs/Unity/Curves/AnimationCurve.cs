@@ -15,6 +15,7 @@ namespace UnityEngine
     }
 
     // Keys sorted by time; before the first and after the last key the end values hold.
+    [System.Serializable]
     public class AnimationCurve
     {
         readonly List<Keyframe> list = new List<Keyframe>();

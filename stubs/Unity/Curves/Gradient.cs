@@ -18,6 +18,7 @@ namespace UnityEngine
 
     // Keys are kept sorted by time. Blend interpolates linearly; Fixed holds each key's value from
     // the previous key's time up to its own.
+    [System.Serializable]
     public class Gradient
     {
         GradientColorKey[] colors = { new GradientColorKey(new Color(1, 1, 1, 1), 0), new GradientColorKey(new Color(1, 1, 1, 1), 1) };

@@ -116,8 +116,41 @@ public static class SceneBuilder
         foreach (Component c in scene.components.Values.ToList()) Wire(c, c.gameObject, false);
         windowManager.onWindowChange.AddListener(scene.Get<UI.MainInterface>().OnWindowOpenEvent);
 
+        Configure();
         scene.Root.SetActive(true);
         return scene;
+    }
+
+    /// <summary>The inspector values that the convention above can't know.</summary>
+    private static void Configure()
+    {
+        var version = scene.Asset<VersionMasterAsset>().BuildVersion;
+        version.Version = "1.0.0";
+        version.VersionClass = "release";
+        version.EnableTraffic = true;
+
+        var options = scene.Get<UI.OptionsWindowManager>();
+        foreach (string slider in new[] { "parkedDensitySlider", "departuresDensitySlider", "arrivalsDensitySlider", "enrouteDensitySlider" })
+            ((UnityEngine.UI.Slider)FieldValue(options, slider)).maxValue = 10f;
+        ((UnityEngine.UI.Slider)FieldValue(options, "voiceVolumeSlider")).maxValue = 100f;
+        var groups = (List<UI.ModelMatchingPriorityGroup>)FieldValue(options, "modelMatchingPriorityGroups");
+        for (int i = 0; i < 3; i++)
+        {
+            var group = Child(options.gameObject, "modelMatchingPriorityGroup" + i).gameObject.AddComponent<UI.ModelMatchingPriorityGroup>();
+            Wire(group, group.gameObject, false);
+            SetField(group, "priorityIndex", i);
+            groups.Add(group);
+        }
+    }
+
+    public static object FieldValue(object target, string field)
+    {
+        for (Type t = target.GetType(); t != null; t = t.BaseType)
+        {
+            FieldInfo f = t.GetField(field, Fields) ?? t.GetField($"<{field}>k__BackingField", Fields);
+            if (f != null) return f.GetValue(target);
+        }
+        throw new MissingFieldException(target.GetType().Name, field);
     }
 
     private static void AddSceneComponent(Type type, GameObject go)

@@ -43,6 +43,7 @@ namespace Michsky.MUIP
         {
             if (windowIndex < 0 || windowIndex >= windows.Count) return;
             currentWindowIndex = windowIndex;
+            Debug.Log($"Window: {windows[windowIndex].windowName}");
             ShowOnly(windowIndex);
             onWindowChange.Invoke(windowIndex);
         }

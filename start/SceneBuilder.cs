@@ -40,7 +40,7 @@ public sealed class Scene
     }
 }
 
-public static class SceneBuilder
+public static partial class SceneBuilder
 {
     /// <summary>MonoBehaviours the scene held, each on its own object (window panels on their window).</summary>
     public static readonly Type[] SceneTypes =
@@ -121,9 +121,28 @@ public static class SceneBuilder
         return scene;
     }
 
+    // Each area's inspector values live in a file of its own (SceneBuilder.<Area>.cs).
+    static partial void ConfigureSimulator(Scene scene);
+    static partial void ConfigureServices(Scene scene);
+    static partial void ConfigureSpeech(Scene scene);
+    static partial void ConfigureAirports(Scene scene);
+    static partial void ConfigureRadio(Scene scene);
+    static partial void ConfigureTraffic(Scene scene);
+    static partial void ConfigureInterface(Scene scene);
+    static partial void ConfigureDebug(Scene scene);
+
     /// <summary>The inspector values that the convention above can't know.</summary>
     private static void Configure()
     {
+        ConfigureSimulator(scene);
+        ConfigureServices(scene);
+        ConfigureSpeech(scene);
+        ConfigureAirports(scene);
+        ConfigureRadio(scene);
+        ConfigureTraffic(scene);
+        ConfigureInterface(scene);
+        ConfigureDebug(scene);
+
         var version = scene.Asset<VersionMasterAsset>().BuildVersion;
         version.Version = "1.0.0";
         version.VersionClass = "release";

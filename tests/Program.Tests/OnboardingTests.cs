@@ -1,0 +1,36 @@
+using UnityEngine;
+using Xunit;
+
+// J2: legal onboarding (disclaimer → terms → privacy → login; decline quits).
+public class OnboardingTests
+{
+    [Fact]
+    public void FirstRunGoesThroughEveryAgreementToLogin()
+    {
+        Scene scene = TestScene.Build();
+        PlayerLoop.RunSeconds(0.5f);
+        Assert.Equal("Updater", scene.Window());
+        scene.Ui("MainInterface TryContinueFromUpdaterPanel");
+        Assert.Equal("Disclaimer", scene.Window());
+        scene.Ui("DisclaimerPanel OnAcceptButton");
+        Assert.Equal("TermsOfUse", scene.Window());
+        scene.Ui("MainInterface ContinueFromTermsOfUse");
+        Assert.Equal("PrivacyPolicy", scene.Window());
+        scene.Ui("MainInterface ContinueFromPrivacyPolicy");
+        Assert.Equal("Login", scene.Window());
+        Assert.Equal(1, PlayerPrefs.GetInt("agreementsSeen"));
+
+        scene.Ui("MainInterface TryContinueFromUpdaterPanel");
+        Assert.Equal("Login", scene.Window());
+    }
+
+    [Fact]
+    public void DecliningTheDisclaimerQuitsAndForgetsTheAgreements()
+    {
+        Scene scene = TestScene.Build();
+        PlayerPrefs.SetInt("agreementsSeen", 1);
+        scene.Ui("DisclaimerPanel OnDeclineButton");
+        Assert.True(PlayerLoop.QuitRequested);
+        Assert.Equal(0, PlayerPrefs.GetInt("agreementsSeen"));
+    }
+}

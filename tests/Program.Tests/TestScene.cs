@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+using UnityEngine;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Builds the start's scene on a fresh data folder, as a new run of the program would.</summary>
+public static class TestScene
+{
+    public static Scene Build()
+    {
+        PlayerLoop.Reset();
+        string data = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(data);
+        Environment.SetEnvironmentVariable("UNITY_DATA", data);
+        PlayerPrefs.Reload();
+        return SceneBuilder.Build();
+    }
+
+    /// <summary>Types one UI event line, then runs a second of frames.</summary>
+    public static void Ui(this Scene scene, string line)
+    {
+        Xunit.Assert.True(StartProgram.UiEvent(scene, line), line);
+        PlayerLoop.RunSeconds(1f);
+    }
+
+    public static string Window(this Scene scene)
+    {
+        var windows = (Michsky.MUIP.WindowManager)SceneBuilder.FieldValue(scene.Get<UI.MainInterface>(), "windowManger");
+        return windows.windows[windows.currentWindowIndex].windowName;
+    }
+}

@@ -690,7 +690,7 @@ public static class FlightSplineGenerator
 
    private static List<FlightPoint> GenerateFromPath(FlightPlan flightPlan, AircraftPerformanceProcessor performance, CommonData commonData, bool extendedThreshold)
    {
-      var path = flightPlan.ReturnCompletePath();
+      var path = flightPlan.ReturnCompletePath(false);
       float cruiseAlt = (float)TransformUtilities.FeetToMeters(int.Parse(flightPlan.planCruiseLevelFeet));
       return ProcessWaypoints(path.Waypoints, cruiseAlt, performance, flightPlan, commonData, extendedThreshold);
    }

@@ -55,7 +55,8 @@ public static partial class SceneBuilder
         typeof(TrafficAI.TrafficDataFeeder), typeof(TrafficAI.AIAircraftManager), typeof(TrafficAI.AIAircraftSpawner),
         typeof(TrafficAI.TrafficModelManager), typeof(TrafficAI.SimInjector), typeof(AIAircraftSequencer),
         typeof(TorriLio.VectorPathGenerator), typeof(UI.TransmissionLogController), typeof(UI.OptionsWindowManager),
-        typeof(UI.TaxiMap.TaxiMapPanel), typeof(TaxiMap.TaxiMapCameraController), typeof(PlayerActionController),
+        typeof(UI.TaxiMap.TaxiMapPanel), typeof(TaxiMap.TaxiMapCameraController),
+        typeof(UI.StorePanel), // beside its window: its purchase runs while the waiting window shows
     };
 
     /// <summary>Window order of the main window manager (MainInterface.OnWindowOpenEvent) and the panel on each.</summary>
@@ -70,7 +71,7 @@ public static partial class SceneBuilder
         (UI.MainInterface.windowNameMainMenu, null),
         ("Options", null),
         (UI.MainInterface.windowAccount, typeof(UI.AccountManagementPanel)),
-        (UI.MainInterface.windowNameStore, typeof(UI.StorePanel)),
+        (UI.MainInterface.windowNameStore, null),
         ("Roadmap", typeof(UI.RoadmapPanel)),
         (UI.MainInterface.windowNameLoading, null),
         (UI.MainInterface.windowNameAtc, null),
@@ -83,6 +84,10 @@ public static partial class SceneBuilder
     private static readonly Dictionary<string, string> Aliases = new Dictionary<string, string>
     {
         ["onLoadDebugObjects"] = "onLoadObjects",
+        ["onRestoreAllDefaults"] = "restoreAllDefaults", ["onDisplayError"] = "onDisplayFatalError",
+        ["activeTrafficGroundDensitySetting"] = "trafficParkedDensitySetting", ["activeTrafficDepartureDensitySetting"] = "trafficDeparturesDensitySetting",
+        ["activeTrafficArrivalDensitySetting"] = "trafficArrivalsDensitySetting", ["activeTrafficEnrouteDensitySetting"] = "trafficEnrouteDensitySetting",
+        ["modelPriorityValue"] = "modelPrioritySetting", ["useComplexAccents"] = "useComplexBasicAccents", ["onPushToTalkButton"] = "onPushToTalk",
     };
 
     private static Scene scene;
@@ -260,6 +265,8 @@ public static partial class SceneBuilder
                 Component c = scene.Get(t);
                 if (c == null && IsEngineType(t))
                     c = Child(owner, name).gameObject.AddComponent(t);
+                else if (c == null && prefab && building.Contains(t))
+                    c = owner.GetComponent(t); // a prefab's part naming the prefab's own root component
                 else if (c == null && !building.Contains(t))
                 {
                     GameObject host = prefab ? owner : Child(owner, name).gameObject;

@@ -213,9 +213,10 @@ namespace Pathing
             // the airport.
             nodeHolder.position = airportInstance.WorldPos.Position;
         }
-        private void Start()
+        private void Awake()
         {
-            // Handlers are added in Start and removed in OnDestroy, so a destroyed visualizer
+            // Handlers are added in Awake (the loader builds the path tree in the frame it creates
+            // the instance, before Start) and removed in OnDestroy, so a destroyed visualizer
             // receives no events.
             taxiPathCalculator.OnPathTreeReady += BuildAirportVisualization;
             onNewPlayerTaxiReadback.OnEvent += TryBuildTaxiPath;

@@ -275,8 +275,8 @@ namespace TrafficAI
             WorldCoordinate newWorldCoord = TransformUtilities.InverseTransformCoord(injectPos, commonData.PlayerData);
             newAircraft.transform.position = newAircraft.WorldPosition.SetPositionToWorldCoord(newWorldCoord);
 
-            // Get closest Airport
-            Airport closestAirport = newAircraft.ReturnClosestAirport();
+            // Get closest Airport (to the inject position: the new aircraft has no plan yet)
+            Airport closestAirport = commonData.AirportData.Airports.OrderBy(a => TransformUtilities.WorldCoordDistanceMilesFloat(newWorldCoord, a.WorldCoord)).First();
 
             // Basic setup
             List<string> airlineCodes = new List<string> { "DAL", "EZY" };

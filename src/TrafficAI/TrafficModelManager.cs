@@ -403,9 +403,9 @@ namespace TrafficAI
             }
 
             // Path of MSFS 2020 user configuration file
-            string optionsFile2020 = isMSFS2024 ? Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Microsoft Flight Simulator 2024\\UserCfg.opt" : Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Microsoft Flight Simulator\\UserCfg.opt";
+            string optionsFile2020 = isMSFS2024 ? Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/Microsoft Flight Simulator 2024/UserCfg.opt" : Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/Microsoft Flight Simulator/UserCfg.opt";
             // Path of MSFS 2020 user configuration file as provided by MS Store version
-            string optionsFileStore =  isMSFS2024 ? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Packages\\Microsoft.Limitless_8wekyb3d8bbwe\\LocalCache\\UserCfg.opt" : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Packages\\Microsoft.FlightSimulator_8wekyb3d8bbwe\\LocalCache\\UserCfg.opt";
+            string optionsFileStore =  isMSFS2024 ? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "/Packages/Microsoft.Limitless_8wekyb3d8bbwe/LocalCache/UserCfg.opt" : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "/Packages/Microsoft.FlightSimulator_8wekyb3d8bbwe/LocalCache/UserCfg.opt";
             
             // Store user configuration path for later use
             string activeConfigFile;
@@ -432,13 +432,13 @@ namespace TrafficAI
             {
                 // Adding 22 skips the 21-character key plus one separator, landing on the opening
                 // quote. For the text InstalledPackagesPath "D:\MSFS", the substring starts at
-                // '"'. Substring(1, lastQuote - 1) then yields D:\MSFS, and "\community\" is
+                // '"'. Substring(1, lastQuote - 1) then yields D:\MSFS, and "/community/" is
                 // appended.
                 int pos = fileContents.IndexOf("InstalledPackagesPath") + 22;
                 string communityFolderString = fileContents.Substring(pos);
                 // The closing quote is found with LastIndexOf over the rest of the file, so this
                 // relies on no later quote appearing after the path.
-                string communityPath = communityFolderString.Substring(1, communityFolderString.LastIndexOf('"') - 1) + "\\community\\";
+                string communityPath = communityFolderString.Substring(1, communityFolderString.LastIndexOf('"') - 1) + "/community/";
 
                 return communityPath;
             }

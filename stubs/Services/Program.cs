@@ -1,6 +1,6 @@
 // Stand-in for every remote host the program calls: licence and account manager, store backend,
-// traffic schedule, parking, SimBrief, METAR (per airport and the bulk gzip XML) and the map viewer
-// on localhost:41717. One local program on 127.0.0.1. The UnityWebRequest stand-in sends
+// traffic schedule, parking, SimBrief, METAR (per airport and the bulk gzip XML), speech (Speech.cs) and
+// the map viewer on localhost:41717. One local program on 127.0.0.1. The UnityWebRequest stand-in sends
 // https://HOST[:PORT]/PATH?Q to $UNITY_WEB_REDIRECT/HOST/PATH?Q, so each route starts with the real
 // host name. Answers are computed from the request and the files in $SERVICES_DATA.
 using System;
@@ -195,6 +195,7 @@ static class Services
             return Results.Text($"removed {n}");
         });
 
+        Speech.Map(app);
         app.Run();
     }
 

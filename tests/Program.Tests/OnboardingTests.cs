@@ -2,8 +2,15 @@ using UnityEngine;
 using Xunit;
 
 // J2: legal onboarding (disclaimer → terms → privacy → login; decline quits).
-public class OnboardingTests
+public class OnboardingTests : System.IDisposable
 {
+    // The updater stays on its window when the store is out of reach, so the typed events alone move on.
+    private readonly string redirect = System.Environment.GetEnvironmentVariable("UNITY_WEB_REDIRECT");
+
+    public OnboardingTests() => System.Environment.SetEnvironmentVariable("UNITY_WEB_REDIRECT", "http://127.0.0.1:9");
+
+    public void Dispose() => System.Environment.SetEnvironmentVariable("UNITY_WEB_REDIRECT", redirect);
+
     [Fact]
     public void FirstRunGoesThroughEveryAgreementToLogin()
     {

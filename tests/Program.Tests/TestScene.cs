@@ -20,7 +20,13 @@ public static class TestScene
     /// <summary>Types one UI event line, then runs a second of frames.</summary>
     public static void Ui(this Scene scene, string line)
     {
-        Xunit.Assert.True(StartProgram.UiEvent(scene, line), line);
+        // `press PATH [VALUE]` / `release PATH`: a key or button of an input device (not a UI event).
+        string[] words = line.Split(' ');
+        if (words[0] is "press" or "release")
+            new UnityEngine.InputSystem.InputAction(binding: words[1]).Simulate(words[0] == "press",
+                words.Length > 2 ? (object)float.Parse(words[2], System.Globalization.CultureInfo.InvariantCulture) : null);
+        else
+            Xunit.Assert.True(StartProgram.UiEvent(scene, line), line);
         PlayerLoop.RunSeconds(1f);
     }
 

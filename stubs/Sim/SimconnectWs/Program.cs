@@ -42,6 +42,8 @@ public static class Program
     static Config config = new();
     static string token = "";
 
+    [System.Runtime.InteropServices.DllImport("libc")] static extern int prctl(int option, string name, long a3, long a4, long a5);
+
     static void Log(string text) => Console.Error.WriteLine("simconnect_ws: " + text);
 
     public static int Main(string[] args)
@@ -54,6 +56,10 @@ public static class Program
         try { listener.Start(); }
         catch (Exception e) { Log($"cannot listen on port {config.sim_port}: {e.Message}"); return 1; }
         Log($"listening on ws://127.0.0.1:{config.sim_port}/sim_data");
+        // The program takes a process named simconnect_ws for a serving helper and connects once, a
+        // second later (the real one serves at once): run.bat starts this one through the dotnet host,
+        // and it takes the name now that it listens.
+        prctl(15 /* PR_SET_NAME */, "simconnect_ws", 0, 0, 0);
         new Thread(ReadInput) { IsBackground = true }.Start();
         int parent = ParentId();
         new Timer(_ => { if (ParentId() != parent) { Log("parent gone, stopping"); Environment.Exit(0); } }, null, 1000, 1000);

@@ -15,7 +15,8 @@
  * absolute_time, zulu_time and day_of_week (0 = Sunday) come from the clock. groundaltitude is
  * the ground elevation everywhere (a flat world). Sample line:
  *   latitude=47.4502 longitude=-122.3088 altitude=433 heading=160 com1=119.900 xpndr=1200 on_ground=1 groundaltitude=433
- * Without SIM_STATE the state lives in memory. updateCom1Direct / updateCom2... rewrite the
+ * Without SIM_STATE the state lives in memory; openSimConnect fails (the simulator is not
+ * running) while SIM_STATE names a missing file. updateCom1Direct / updateCom2... rewrite the
  * com1= / com2= token in the file (appended when absent), so the next read sees it.
  *
  * Injected aircraft and objects get ids 1, 2, ... at once (getRegisteredObjectId(requestId)) and
@@ -30,6 +31,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <time.h>
+#include <unistd.h>
 
 typedef struct {
     double latitude, longitude, altitude, altitude_pressure, heading, heading_magnetic, com1, com2,
@@ -139,7 +141,13 @@ static Obj *add(int req, const char *type, const char *tail, int aircraft) {
 #define FLAG1(name, stmt) int name(int id) { OBJ(id) stmt; return 0; }
 #define FLAG2(name, stmt) int name(int id, int s) { OBJ(id) stmt; return 0; }
 
-int openSimConnect(void) { isOpen = 1; return 0; }
+/* The simulator is not running when SIM_STATE names a file that does not exist. */
+int openSimConnect(void) {
+    const char *p = getenv("SIM_STATE");
+    if (p && *p && access(p, F_OK)) return -1;
+    isOpen = 1;
+    return 0;
+}
 int closeSimConnect(void) { isOpen = 0; return 0; }
 int registerDataDefinition(void) { return isOpen ? 0 : -1; }
 int getNextDispatch(void) { return 0; }

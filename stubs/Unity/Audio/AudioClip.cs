@@ -60,7 +60,9 @@ namespace UnityEngine
     {
         internal static (float[] samples, int channels, int frequency) Decode(byte[] bytes, AudioType type)
         {
-            if (type == AudioType.UNKNOWN) type = bytes.Length > 12 && bytes[0] == 'R' && bytes[1] == 'I' && bytes[2] == 'F' && bytes[3] == 'F' ? AudioType.WAV : AudioType.MPEG;
+            // The data decides, the type being a hint (as the player's decoders probe the data): a RIFF header is WAV.
+            if (type == AudioType.UNKNOWN || type == AudioType.WAV || type == AudioType.MPEG)
+                type = bytes.Length > 12 && bytes[0] == 'R' && bytes[1] == 'I' && bytes[2] == 'F' && bytes[3] == 'F' ? AudioType.WAV : AudioType.MPEG;
             if (type == AudioType.WAV) return DecodeWav(bytes);
             if (type == AudioType.MPEG) return DecodeMpeg(bytes);
             throw new NotSupportedException("Unsupported audio type " + type);

@@ -1,6 +1,7 @@
 // Stand-in for Unity's Microphone: one device while UNITY_MICROPHONE_WAV names a WAV file (none when unset or empty).
 // Recording "hears" that file from its start (mono, resampled to the asked frequency, silence after its end); the
-// device hands over its first 10 ms block at once and then advances with the core's unscaled clock as frames pass.
+// device hands over its first 10 ms block once its position has been read (the first read gives 0, as a device
+// just started does) or a frame has passed, then advances with the core's unscaled clock as frames pass.
 using System;
 using System.IO;
 
@@ -10,7 +11,7 @@ namespace UnityEngine
     {
         const string DeviceName = "WAV Microphone";
 
-        sealed class Recording { public AudioClip clip; public float[] input; public bool loop; public float start; public long written; }
+        sealed class Recording { public AudioClip clip; public float[] input; public bool loop, delivered; public float start; public long written; }
         static Recording rec;
 
         static string Wav => Environment.GetEnvironmentVariable("UNITY_MICROPHONE_WAV");
@@ -51,11 +52,14 @@ namespace UnityEngine
         {
             if (!IsRecording(deviceName)) return 0;
             Sync(rec);
-            return (int)(Captured(rec) % rec.clip.samples);
+            int position = (int)(Captured(rec) % rec.clip.samples);
+            rec.delivered = true;
+            return position;
         }
 
         static long Captured(Recording r)
         {
+            if (!r.delivered && Time.unscaledTime <= r.start) return 0;
             long n = r.clip.frequency / 100 + (long)(Math.Max(0f, Time.unscaledTime - r.start) * r.clip.frequency);
             return r.loop ? n : Math.Min(n, r.clip.samples);
         }

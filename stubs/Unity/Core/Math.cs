@@ -92,7 +92,7 @@ namespace UnityEngine
         public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis)
         {
             float angle = Angle(from, to);
-            float s = Math.Sign(Dot(axis, Cross(from, to)));
+            float s = Mathf.Sign(Dot(axis, Cross(from, to)));
             return angle * (s == 0 ? 1 : s);
         }
         public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDelta)

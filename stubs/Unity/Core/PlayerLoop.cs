@@ -188,6 +188,9 @@ namespace UnityEngine
         internal static int MainThreadId { get; private set; } = Thread.CurrentThread.ManagedThreadId;
         public static bool QuitRequested { get; internal set; }
 
+        // As Unity's player does, an exception that escapes a thread of the program's own is logged and the program runs on.
+        static PlayerLoop() => System.Runtime.ExceptionServices.ExceptionHandling.SetUnhandledExceptionHandler(e => { Debug.LogException(e); return true; });
+
         internal static void Register(Behaviour b) { lock (behaviours) behaviours.Add(b); }
         internal static void Unregister(Behaviour b) { lock (behaviours) behaviours.Remove(b); }
         internal static void QueueDestroy(Object o, float delay) => pendingDestroy.Add((o, Time.time + delay));

@@ -50,7 +50,9 @@ public static partial class SceneBuilder
             Object.DestroyImmediate(controller.GetComponent<Aircraft>()); // set at run time, not in the prefab
             SetField(controller.StateMachine, "CommunicatingAircraft", null);
             if (frequency != Frequency.ATIS) SetField(controller, "AtisSpeechEngine", null);
-            if (frequency != Frequency.ATIS && frequency != Frequency.UNICOM) SetField(controller, "aiTasks", Tasks(tasks.Concat(GeneralTasks)));
+            // A centre has no airport to give the wind of.
+            if (frequency != Frequency.ATIS && frequency != Frequency.UNICOM)
+                SetField(controller, "aiTasks", Tasks(tasks.Concat(GeneralTasks.Where(t => frequency != Frequency.Center || t != typeof(WindCheckRequestListener)))));
             SetField(controller, "proxyTaskGroups", proxies.Select(p => new ProxyGroup { frequency = p.Item1, proxyTasks = Tasks(p.Item2) }).ToList());
             list.Add(new FrequencyManagement.FrequencyManager.ControllerFrequency(frequency, controller));
         }

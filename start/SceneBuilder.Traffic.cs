@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 
 public static partial class SceneBuilder
@@ -25,5 +26,12 @@ public static partial class SceneBuilder
         foreach (string linear in new[] { "SpeedCurve", "TogaPowerUpCurve", "TakeoffPitchCurve", "LandingFlareCurve", "TugMoveToSpeedCurve", "TugMoveFromSpeedCurve" })
             SetField(profile, linear, Curve(0f, 0f, 1f, 1f));
         SetField(scene.Asset<TrafficLandingProfile>(), "pitchCurve", Curve(-200f, -2f, 0f, -3f, 30f, 0f));
+
+        // A prefab without an aircraft (a controller's) has no traffic logic or tug of its own.
+        foreach (GameObject prefab in scene.prefabs.Values.Where(p => p.GetComponent<TrafficAI.TrafficLogicController>() && !p.GetComponent<Aircraft>()))
+        {
+            Object.DestroyImmediate(prefab.GetComponent<AIAircraftPushbackTugController>());
+            Object.DestroyImmediate(prefab.GetComponent<TrafficAI.TrafficLogicController>());
+        }
     }
 }

@@ -78,7 +78,6 @@ namespace AICommunicationSystem
                 }
                 if (!WithinFeetOfRunway(atcAI, aircraft, atcAI.Airport.runwaysById[flags.assignedRunway].widthFeet))
                 {
-                    flags.clearOfRunwayLanding = true;
                     atcAI.HandoffAircraft(aircraft);
                     return (true, new TowerGroundHandoffScript(aircraft, atcAI, isProxy), aircraft);
                 }

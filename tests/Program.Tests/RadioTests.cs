@@ -22,6 +22,8 @@ public sealed class RadioSession
         _ = ServicesFixture.Url;
         state = FlyTests.SimState(simState);
         Scene = AirportTests.Load("KPAO");
+        // Voices off (options window): the lines are logged and held a second each instead of being spoken.
+        Scene.Get<UI.OptionsWindowManager>().OnControllerQualityChanged(0);
         Scene.Asset<LoadAirportEvent>("onLoadAirport").Invoke("KWVI", true, "", false);
         Scene.Asset<LogEvent>("onLogCommunication").OnEvent += (text, type, _) => Log.Add(type + ": " + text);
         Scene.Get<SimConnectServerCommunicator>().ConnectToSimconnectDLL();
@@ -29,8 +31,19 @@ public sealed class RadioSession
         Scene.Asset<BoolValue>("applicationReady").SetValue(true);
         Common.TrafficLoadingComplete.SetValue(true);
         Scene.Asset<VoidEvent>("onLoadObjects").Invoke();
-        Assert.True(ServicesFixture.RunUntil(() => Scene.Asset<BoolValue>("isFlightplanDownloaded").Value, 30f));
+        Assert.True(Run(() => Scene.Asset<BoolValue>("isFlightplanDownloaded").Value, 30f));
         Idle();
+    }
+
+    /// <summary>Frames of a tenth of a second (1 ms real each, for the services' answers) until done.</summary>
+    public static bool Run(Func<bool> done, float seconds)
+    {
+        for (float t = 0; t < seconds && !done(); t += 0.1f)
+        {
+            UnityEngine.PlayerLoop.RunFrame(0.1f);
+            System.Threading.Thread.Sleep(1);
+        }
+        return done();
     }
 
     public CommonData Common => Scene.Asset<CommonData>();
@@ -39,10 +52,10 @@ public sealed class RadioSession
     public Airport Airport(string icao) => Common.AirportData.ReturnAirportByIcao(icao);
 
     /// <summary>Moves the player as the simulator reports it.</summary>
-    public void Sim(string simState)
+    public void Sim(string simState, float seconds = 1f)
     {
         File.WriteAllText(state, simState);
-        ServicesFixture.RunUntil(() => false, 1f);
+        Run(() => false, seconds);
         Idle();
     }
 
@@ -51,7 +64,7 @@ public sealed class RadioSession
     {
         int n = Log.Count;
         File.WriteAllText(state, simState);
-        ServicesFixture.RunUntil(() => Log.Skip(n).Any(l => l.StartsWith("ATC")), 15f);
+        Run(() => Log.Skip(n).Any(l => l.StartsWith("ATC")), 15f);
         Idle();
         return Log.Skip(n).FirstOrDefault(l => l.StartsWith("ATC")) ?? "";
     }
@@ -69,7 +82,7 @@ public sealed class RadioSession
     private void Idle()
     {
         var speech = Scene.Get<SpeechEngine.SpeechGenerator>();
-        ServicesFixture.RunUntil(() => Common.SpeechState.State == Speech.SpeechInputState.MicReady && speech.IsReadyAndNotPlaying
+        Run(() => Common.SpeechState.State == Speech.SpeechInputState.MicReady && speech.IsReadyAndNotPlaying
             && (Player.TunedControllerAI?.State != ControllerAI.AIState.Communicating || Common.ActionStack.HasResponses), 60f);
     }
 
@@ -79,7 +92,7 @@ public sealed class RadioSession
         int n = Log.Count;
         Assert.True(StartProgram.UiEvent(Scene, "SayItButton.inputField = " + text));
         Assert.True(StartProgram.UiEvent(Scene, "SayItButton SubmitPhrase"));
-        ServicesFixture.RunUntil(() => Log.Skip(n).Any(l => l.StartsWith("ATC")), 20f);
+        Run(() => Log.Skip(n).Any(l => l.StartsWith("ATC")), 20f);
         Idle();
         return string.Join("\n", Log.Skip(n).Where(l => l.StartsWith("ATC")));
     }
@@ -111,7 +124,7 @@ public sealed class RadioSession
         for (int i = 1; i <= steps; i++)
         {
             double f = (double)i / steps;
-            Sim(FormattableString.Invariant($"latitude={from.lat + (to.lat - from.lat) * f} longitude={from.lon + (to.lon - from.lon) * f} altitude={from.alt + (to.alt - from.alt) * f} heading=160 heading_magnetic=160 airspeed=110 com1={com1} xpndr={Flags.assignedSquawk} on_ground=0 groundaltitude=100"));
+            Sim(FormattableString.Invariant($"latitude={from.lat + (to.lat - from.lat) * f} longitude={from.lon + (to.lon - from.lon) * f} altitude={from.alt + (to.alt - from.alt) * f} heading=160 heading_magnetic=160 airspeed=110 com1={com1} xpndr={Flags.assignedSquawk} on_ground=0 groundaltitude=100"), 4f);
             Reply();
         }
         return string.Join("\n", Log.Skip(n).Where(l => l.StartsWith("ATC")));
@@ -200,8 +213,8 @@ public class RadioTests
         Assert.Contains("radar contact, climb to 5,500", r.Call("Announce On Frequency"));
     }
 
-    [Fact]
-    public void J37_J35_J34_ArrivalIsClearedForTheIlsLandedAndTaxiedIn()
+    /// <summary>The flight from cruise over San Jose down the MOSSY1 arrival and the ILS 20 to Watsonville tower.</summary>
+    static RadioSession Arrival()
     {
         var r = new RadioSession(Sjc);
         r.Call("Announce On Frequency");
@@ -215,10 +228,16 @@ public class RadioTests
         Assert.Contains("N172SP, cleared direct WENDL, cross WENDL at or above 4,000, cleared ILS 20.", r.Fly(Tod, Mossy, "127.950", 3) + r.Fly(Mossy, Wendl, "127.950", 3));
         r.Call("Report Established");
         Assert.Contains("N172SP, contact Watsonville Tower 118.575", r.Fly(Wendl, Final, "127.950", 4));
+        r.Sim(RadioSession.At(r.Airport("KWVI"), "20", 12000, 1200, "118.575") + " xpndr=" + r.Flags.assignedSquawk);
+        return r;
+    }
 
+    [Fact]
+    public void J37_J35_J34_ArrivalIsClearedForTheIlsLandedAndTaxiedIn()
+    {
+        var r = Arrival();
         Airport kwvi = r.Airport("KWVI");
         string squawk = " xpndr=" + r.Flags.assignedSquawk;
-        r.Sim(RadioSession.At(kwvi, "20", 12000, 1200, "118.575") + squawk);
         Assert.Matches("^ATC: N172SP, Watsonville Tower, wind .*, runway 20 cleared to land.$", r.Call("Announce on Frequency"));
         r.Reply();
         Assert.Contains("Declare Go Around", r.Requests);
@@ -242,6 +261,25 @@ public class RadioTests
         r.Call("Announce On Frequency");
         r.Reply();
         return r;
+    }
+
+    [Fact]
+    public void J35_TowerAnswersAGoAroundAfterTheLandingClearance()
+    {
+        var r = Arrival();
+        r.Call("Announce on Frequency");
+        r.Reply();
+        Assert.Matches("^ATC: N172SP, roger. (Fly runway centerline, maintain .*|Fly the published missed approach procedure.)$", r.Say("N172SP going around"));
+        Assert.True(r.Flags.isGoingAround);
+        Assert.False(r.Flags.hasLandingClearance);
+    }
+
+    [Fact]
+    public void J36_CentreAnswersACheckInEnRoute()
+    {
+        var r = new RadioSession(Sjc.Replace("120.100", "133.500"));
+        Assert.Equal("ControllerAI_Center_OAKLAND CENTER_133.5", r.Player.TunedControllerAI.name);
+        Assert.Contains("N172SP, Oakland Center", r.Call("Announce On Frequency") + r.Reply());
     }
 
     [Fact]
@@ -277,7 +315,7 @@ public class RadioTests
     {
         var r = new RadioSession();
         r.Player.SubmitPlayerActionString("Radio Check");
-        ServicesFixture.RunUntil(() => r.Log.Count >= 2, 20f);
+        RadioSession.Run(() => r.Log.Count >= 2, 20f);
         Assert.Equal("Player: N172SP, radio check.", r.Log[0]);
         Assert.StartsWith("ATC: N172SP, ", r.Log[1]);
     }
@@ -311,12 +349,12 @@ public class RadioTests
         r.Sim(RadioSession.At(r.Airport("KPAO"), "31", 0, 0, "118.600"));
         AirportRunwayController runways = r.Airport("KPAO").airportInstance.RunwayController;
         Aircraft traffic = UnityEngine.Object.Instantiate((Aircraft)SceneBuilder.FieldValue(r.Scene.Get<TrafficAI.AIAircraftManager>(), "aiAircraftPrefab"));
-        runways.AddAircraftToTakeoffLandings("31", traffic);
-        Assert.StartsWith("ATC: N172SP, hold short of 31", r.Say("N172SP ready for departure"));
+        runways.AddAircraftOnRunwayById("31", traffic);
+        Assert.Matches("^ATC: N172SP, .*[Hh]old short of 31.$", r.Say("N172SP ready for departure"));
         r.Reply();
         Assert.True(r.Flags.isToldToHoldTaxiPosition);
         runways.CleanupOnAircraftRemoval(traffic);
-        ServicesFixture.RunUntil(() => r.Log.Last().Contains("cleared for takeoff"), 10f);
+        RadioSession.Run(() => r.Log.Last().Contains("cleared for takeoff"), 10f);
         Assert.Matches("^ATC: N172SP, Palo Alto Tower, wind .*runway 31, cleared for takeoff.$", r.Log.Last());
     }
 }

@@ -53,6 +53,7 @@ public class ToolbarTests
     public void ToolbarTunesTheRadioAnswersFrequenciesAsJsonAndFollowsTheToggles()
     {
         _ = ServicesFixture.Url;
+        ToolbarServer.messages.Clear(); // the log of earlier tests' sessions in this process
         Environment.SetEnvironmentVariable("SIM_SCENERY", System.IO.Path.Combine(AppContext.BaseDirectory, "Editor/StreamingAirports/GeneratedAirports"));
         Scene scene = FlyTests.Fly("latitude=37.458384 longitude=-122.108459 altitude=7 heading=233 com1=125.000 on_ground=1 groundaltitude=7");
         Assert.True(FlyTests.RunUntil(() => scene.Asset<AirportData>().ReturnHasAirportLoaded("KPAO"), 60f));

@@ -362,11 +362,11 @@ namespace TrafficAI
 
                 if (isCargo)
                 {
-                    foundValue = liveryByIcaoTypeWithBlanksForCargo.TryGetValue(thisIcaoType, out matchingRegistrations);
+                    foundValue = (matchingRegistrations = liveryByIcaoTypeWithBlanksForCargo.Values.SelectMany(l => l).ToList()).Count > 0;
                 }
                 else
                 {
-                    foundValue = liveryByIcaoTypeWithBlanks.TryGetValue(thisIcaoType, out matchingRegistrations);
+                    foundValue = (matchingRegistrations = liveryByIcaoTypeWithBlanks.Values.SelectMany(l => l).ToList()).Count > 0;
                 }
 
                 if (foundValue)

@@ -238,6 +238,7 @@ public class TrafficTests
         Assert.Equal("FSLTL B738 Southwest", Match("SWA", "B738", "N8700A"));
         Assert.StartsWith("FSLTL B738 Southwest", Match("SWA", "A320", "N1"));
         Assert.Equal("FSLTL B738 White", Match("UAL", "B738", "N1"));
+        Assert.Equal("FSLTL B738 White", Match("UAL", "A320", "N1"));
         Assert.Null(Match("UAL", "B77W", "N2"));
         var livery = models.MatchLiveries("SWA", "B738", "N8642E", "", false, commonData);
         Assert.Equal((19.5f, 6.2f, -0.5f), (livery.parkingX, livery.staticCG, livery.staticPitch));

@@ -37,14 +37,22 @@ namespace UI
         private Coroutine monitoring;
 
         /// <summary>
+        /// A POST of the payload as JSON, with the 30 s timeout every request here uses.
+        /// </summary>
+        private static UnityWebRequest PostJson(string url, object payload)
+        {
+            var www = UnityWebRequest.Post(url, JsonConvert.SerializeObject(payload), "application/json");
+            www.timeout = 30;
+            return www;
+        }
+
+        /// <summary>
         /// Replaces the owned products and pending confirmations with the server's lists. A failed
         /// request leaves no product owned.
         /// </summary>
         public IEnumerator GetProductsAsync()
         {
-            var body = JsonConvert.SerializeObject(new { session_id = sessionAsset.SessionId });
-            var www = UnityWebRequest.Post(productsOwnedUrl, body, "application/json");
-            www.timeout = 30;
+            var www = PostJson(productsOwnedUrl, new { session_id = sessionAsset.SessionId });
             yield return www.SendWebRequest();
 
             if (www.result != UnityWebRequest.Result.Success)
@@ -66,9 +74,7 @@ namespace UI
         /// </summary>
         public IEnumerator SetProductViewed(string productId)
         {
-            var body = JsonConvert.SerializeObject(new { session_id = sessionAsset.SessionId, product_id = productId });
-            var www = UnityWebRequest.Post(productViewedUrl, body, "application/json");
-            www.timeout = 30;
+            var www = PostJson(productViewedUrl, new { session_id = sessionAsset.SessionId, product_id = productId });
             yield return www.SendWebRequest();
 
             if (www.result != UnityWebRequest.Result.Success)
@@ -139,9 +145,7 @@ namespace UI
             {
                 yield return new WaitForSeconds(monitorInterval);
 
-                var body = JsonConvert.SerializeObject(new { session_id = sessionAsset.SessionId });
-                var www = UnityWebRequest.Post(sessionUnitsUrl, body, "application/json");
-                www.timeout = 30;
+                var www = PostJson(sessionUnitsUrl, new { session_id = sessionAsset.SessionId });
                 yield return www.SendWebRequest();
 
                 if (www.result != UnityWebRequest.Result.Success)

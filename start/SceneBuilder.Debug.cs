@@ -34,7 +34,7 @@ public static partial class SceneBuilder
         donutButton.transform.SetParent(windows.windows.Find(w => w.windowName == UI.MainInterface.windowNameMainMenu).windowObject.transform, false);
         var spawner = donutButton.AddComponent<UI.DonutSpawner>();
         Wire(spawner, donutButton, false);
-        donutButton.AddComponent<Michsky.MUIP.ButtonManager>().onClick.AddListener(spawner.OnSpawnDonut);
+        UnityEditor.Events.UnityEventTools.AddPersistentListener(donutButton.AddComponent<Michsky.MUIP.ButtonManager>().onClick, spawner.OnSpawnDonut);
         ((AudioSource)FieldValue(spawner, "chompSfx")).clip = AudioClip.Create("chomp", 4410, 1, 44100, false);
         ((List<GameObject>)FieldValue(scene.Get<UI.MainInterface>(), "donutButtons")).Add(donutButton);
         List<Sprite> Sprites(string name) => new List<Sprite> { new Sprite { name = name + 0 }, new Sprite { name = name + 1 }, new Sprite { name = name + 2 } };

@@ -20,6 +20,11 @@ public static partial class SceneBuilder
         var windows = (WindowManager)FieldValue(main, "windowManger");
         GameObject Window(string name) => windows.windows.Find(w => w.windowName == name).windowObject;
 
+        // The fly button sits on the main menu and calls OnStartProgramButton.
+        var fly = (ButtonManager)FieldValue(main, "flyButton");
+        fly.transform.SetParent(Window(MainInterface.windowNameMainMenu).transform, false);
+        UnityEventTools.AddPersistentListener(fly.onClick, main.OnStartProgramButton);
+
         var options = scene.Get<OptionsWindowManager>();
         SetField(options, "optionsPanel", Window("Options"));
         foreach (var (slider, changed) in new (string, UnityAction<float>)[] { ("voiceVolumeSlider", options.OnSetMasterVolume),

@@ -98,9 +98,23 @@ public class FlyTests
     }
 
     [Fact]
-    public void EmptySimbriefIdIsRefused()
+    public void WithoutTheBaseProductFlyIsRefusedAndWithItAnEmptySimbriefIdIs()
     {
         Scene scene = TestScene.Build();
+        string window = scene.Window();
+        scene.Ui("MainInterface.idInput = 123456");
+        foreach (string fly in new[] { "MainInterface OnStartProgramButton", "MainInterface StartProgram" })
+            Assert.False(StartProgram.UiEvent(scene, fly));
+        PlayerLoop.RunSeconds(1f);
+        Assert.Equal(window, scene.Window());
+        Assert.False(scene.Get<SimConnectServerCommunicator>().IsConnected);
+
+        var session = scene.Asset<SessionInformationAsset>();
+        session.SetSessionId("session", false);
+        session.SetProductOwnedIds(new List<string> { "batc_base" });
+        session.SetUnitsRemaining(50000);
+        scene.Ui("MainInterface OpenWindow MainMenu");
+        scene.Ui("MainInterface.idInput = ");
         scene.Ui("MainInterface OnStartProgramButton");
         Assert.Equal("Must input a valid Simbrief ID!", Error(scene));
         Assert.False(scene.Get<SimConnectServerCommunicator>().IsConnected);

@@ -3,9 +3,6 @@ using UnityEngine;
 public static class AirspaceData
 {
     private static ConcreteAirspaceData airspaceData;
-    /// <summary>
-    /// Nothing shown assigns this, so the fallback lookups below receive null.
-    /// </summary>
     private static ConcreteAirspaceData firData;
     private static InformationRegion.RegionType[] regionTypes = { InformationRegion.RegionType.FIR, InformationRegion.RegionType.Both };
 
@@ -13,6 +10,7 @@ public static class AirspaceData
     {
         // Runs the database query the first time any member is touched.
         airspaceData = new ConcreteAirspaceData(AirspaceRegionExtractor.GetAllRegions());
+        firData = new ConcreteAirspaceData(InformationRegionExtractor.GetAllRegions(regionTypes, FrequencyCenterExtractor.GetFrequencyCenters()));
     }
 
     /// <summary>

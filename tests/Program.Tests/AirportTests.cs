@@ -104,6 +104,7 @@ public class AirportTests
         Scene scene = Load();
         Assert.Equal("OAKLAND CENTER", AirspaceData.GetFrequencyCenter(new WorldCoordinate(36.587, -121.843)).CallSign);
         Assert.Equal(135.5f, AirspaceData.GetFrequencyCenter(new WorldCoordinate(35.0, -119.0)).Frequency);
+        Assert.Equal("MINNEAPOLIS CENTER", AirspaceData.GetFrequencyCenter(new WorldCoordinate(45.5, -98)).CallSign); // its FIR, beyond every centre outline
         PlayerAircraft player = Player(scene);
         player.FlightPlan.planDepartureIcao = player.FlightPlan.planDestinationIcao = "KMRY";
         var controller = scene.Asset<FrequencyManagement.ReturnControllerByCommEvent>("onFrequencyRequestByComm").Invoke(player, "118.4");

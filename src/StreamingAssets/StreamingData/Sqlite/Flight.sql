@@ -40,11 +40,17 @@ INSERT INTO tbl_center_boundaries VALUES
 CREATE TABLE tbl_enroute_communication (fir_rdo_ident TEXT, callsign TEXT, remote_name TEXT, communication_frequency REAL, area_code TEXT, latitude REAL, longitude REAL, frequency_units TEXT, communication_type TEXT);
 INSERT INTO tbl_enroute_communication VALUES
  ('KZOA', 'OAKLAND CENTER', 'SAN JOSE', 133.5, 'USA', 37.3747, -121.9447, 'V', 'ACC'),
- ('KZLA', 'LOS ANGELES CENTER', 'PASO ROBLES', 135.5, 'USA', 35.6725, -120.6271, 'V', 'ACC');
+ ('KZLA', 'LOS ANGELES CENTER', 'PASO ROBLES', 135.5, 'USA', 35.6725, -120.6271, 'V', 'ACC'),
+ ('KZMP', 'MINNEAPOLIS CENTER', 'ABERDEEN', 125.25, 'USA', 45.4491, -98.4218, 'V', 'ACC');
 
+-- Flight information regions, one row a corner in order; KZMP lies beyond every centre outline above.
 CREATE TABLE tbl_fir_uir (fir_uir_identifier TEXT, fir_uir_address TEXT, fir_uir_indicator TEXT, fir_uir_latitude REAL, fir_uir_longitude REAL, seqno INTEGER);
 INSERT INTO tbl_fir_uir VALUES
  ('KZOA', 'KZOA', 'F', 38.5, -123.5, 10),
  ('KZOA', 'KZOA', 'F', 38.5, -120.5, 20),
  ('KZOA', 'KZOA', 'F', 36.0, -120.5, 30),
- ('KZOA', 'KZOA', 'F', 36.0, -123.5, 40);
+ ('KZOA', 'KZOA', 'F', 36.0, -123.5, 40),
+ ('KZMP', 'KZMP', 'F', 49.0, -104.0, 10),
+ ('KZMP', 'KZMP', 'F', 49.0, -89.0, 20),
+ ('KZMP', 'KZMP', 'F', 43.0, -89.0, 30),
+ ('KZMP', 'KZMP', 'F', 43.0, -104.0, 40);

@@ -20,6 +20,7 @@ namespace UnityEngine
     {
         readonly List<Keyframe> list = new List<Keyframe>();
 
+        public AnimationCurve() { }
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)

@@ -53,6 +53,12 @@ public class ObjectLoader : MonoBehaviour
             }
         }
 
+        // One player aircraft per flight: the last flight's is replaced.
+        if (playerAircraft)
+        {
+            Destroy(playerAircraft.gameObject);
+        }
+
         playerAircraft = Instantiate(playerAircraftPrefab);
 
         if (loadDebugAirports)

@@ -85,6 +85,7 @@ public class FlyTests
         Assert.True(StartProgram.UiEvent(scene, "MainInterface OnStartProgramButton"));
         Assert.True(RunUntil(() => scene.Window() == "ATCInterface"));
         Assert.True(scene.Get<ToolbarServer>().IsToolbarServerRunning);
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<PlayerAircraft>()); // one player aircraft per flight
     }
 
     [Fact]

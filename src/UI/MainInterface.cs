@@ -154,6 +154,7 @@ namespace UI {
     /// </summary>
     public void OnErrorOccurredKickToMain() {
       programStarted = false;
+      applicationReady.SetValue(false);
       serverRunning = false;
       onResetTraffic.Invoke();
       if (Singleton<ToolbarServer>.main.IsToolbarServerRunning) {
@@ -167,6 +168,7 @@ namespace UI {
     public void OnErrorOccurredKickLogin() {
       // Clears remember-me so the login panel does not sign the user straight back in.
       PlayerPrefs.SetInt("rememberMe", 0);
+      applicationReady.SetValue(false);
       onResetTraffic.Invoke();
       if (Singleton<ToolbarServer>.main.IsToolbarServerRunning) {
         Singleton<ToolbarServer>.main.StopServer();
@@ -182,6 +184,7 @@ namespace UI {
     /// </summary>
     public void OnQuitToMainMenu() {
       programStarted = false;
+      applicationReady.SetValue(false);
       onResetTraffic.Invoke();
       if (Singleton<ToolbarServer>.main.IsToolbarServerRunning) {
         Singleton<ToolbarServer>.main.StopServer();

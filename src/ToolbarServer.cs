@@ -111,6 +111,11 @@ public class ToolbarServer : Singleton<ToolbarServer>
         }
     }
 
+    private void UpdatePlayerActions()
+    {
+        UpdateActions(commonData.PlayerData.playerAircraft.ReturnActionsToolbar());
+    }
+
     public Aircraft GetPlayerAircraft()
     {
         return commonData.PlayerData.playerAircraft;
@@ -238,12 +243,14 @@ public class ToolbarServer : Singleton<ToolbarServer>
     {
         base.OnEnable();
         commonData.SpeechState.OnSpeechStateChange += SetActionDisableState;
+        commonData.ActionStack.OnActionsUpdated += UpdatePlayerActions;
     }
 
     protected override void OnDisable()
     {
         base.OnDisable();
         commonData.SpeechState.OnSpeechStateChange -= SetActionDisableState;
+        commonData.ActionStack.OnActionsUpdated -= UpdatePlayerActions;
     }
 
     public class Echo : WebSocketBehavior

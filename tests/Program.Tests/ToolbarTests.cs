@@ -63,6 +63,7 @@ public class ToolbarTests
 
         client.Send("set_frequency: 118.600");
         Assert.True(FlyTests.RunUntil(() => scene.Asset<PlayerData>().comm1Value == "118.600", 10f), scene.Asset<PlayerData>().comm1Value);
+        client.Next("Actions: [Request IFR Clearance,Request Departure"); // the tower's requests, pushed as the player's actions change
 
         client.Send("frequencies");
         var comms = JArray.Parse(client.Next("Frequencies: ").Substring("Frequencies: ".Length));

@@ -27,11 +27,15 @@ public static partial class SceneBuilder
             SetField(profile, linear, Curve(0f, 0f, 1f, 1f));
         SetField(scene.Asset<TrafficLandingProfile>(), "pitchCurve", Curve(-200f, -2f, 0f, -3f, 30f, 0f));
 
-        // A prefab without an aircraft (a controller's) has no traffic logic or tug of its own.
-        foreach (GameObject prefab in scene.prefabs.Values.Where(p => p.GetComponent<TrafficAI.TrafficLogicController>() && !p.GetComponent<Aircraft>()))
+        // A prefab without an aircraft (a controller's) or the player's has no traffic logic or tug of its own.
+        foreach (GameObject prefab in scene.prefabs.Values.Where(p => p.GetComponent<TrafficAI.TrafficLogicController>() && (!p.GetComponent<Aircraft>() || p.GetComponent<PlayerAircraft>())))
         {
             Object.DestroyImmediate(prefab.GetComponent<AIAircraftPushbackTugController>());
             Object.DestroyImmediate(prefab.GetComponent<TrafficAI.TrafficLogicController>());
         }
+        // The player's flight spline instead, rebuilt at most once a second while cleared for take-off.
+        GameObject player = ((PlayerAircraft)FieldValue(scene.Get<ObjectLoader>(), "playerAircraftPrefab")).gameObject;
+        Wire(player.AddComponent<PlayerAircraftFlightSpline>(), player, true);
+        SetField(player.GetComponent<PlayerAircraftFlightSpline>(), "updateInterval", 1f);
     }
 }

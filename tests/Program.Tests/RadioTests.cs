@@ -205,6 +205,8 @@ public class RadioTests
         Assert.Equal("ATC: NO! N172SP cleared for takeoff runway 31!", r.Say("cleared for takeoff N172SP"));
         r.Say("runway 31 cleared for takeoff N172SP");
         Assert.True(r.Flags.hasTakeoffClearance);
+        var splines = (List<FlightSpline>)SceneBuilder.FieldValue(r.Scene.Get<FlightSplineDB>(), "splines");
+        Assert.True(RadioSession.Run(() => splines.Contains(r.Player.FlightSplineLink), 2f), "the player's take-off spline");
 
         Airport kpao = r.Airport("KPAO");
         string handoff = r.Fly((kpao.runwaysById["13"].latitudeStart, kpao.runwaysById["13"].longitudeStart, 200), (37.48, -122.13, 1700), "118.600", 3);

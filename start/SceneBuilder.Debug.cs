@@ -15,7 +15,8 @@ public static partial class SceneBuilder
             tools.AddRange(new[] { typeof(DebugNumberConverter), typeof(DebugAirportGenerator), typeof(DebugRunwayTurnoff),
                 typeof(DebugRunwayIntersection), typeof(DebugTaxiPathIndexTester), typeof(DebugPushbackPoints), typeof(DebugPushbackPath),
                 typeof(DebugPlaneSpawner), typeof(DebugTaxiSpawner), typeof(DebugVectorPathVisualizer),
-                typeof(Debugging.DebugTextMicrohphoneTester), typeof(Debugging.DebugActionStackUI), typeof(SpeechEngine.DebugSpeechOutputter) });
+                typeof(Debugging.DebugTextMicrohphoneTester), typeof(Debugging.DebugActionStackUI), typeof(SpeechEngine.DebugSpeechOutputter),
+                typeof(InformationRegionExperiment) });
         Aircraft aircraft = null;
         foreach (Type type in tools)
         {
@@ -55,5 +56,9 @@ public static partial class SceneBuilder
         SetField(scene.Get<DebugPushbackPoints>(), "gateTypes", new List<GateDetails.GateType> { GateDetails.GateType.Gate, GateDetails.GateType.Ramp });
         var points = (Transform[])FieldValue(scene.Get<DebugRunwayIntersection>(), "startEndPoints");
         for (int i = 0; i < points.Length; i++) points[i] = Child(scene.Get<DebugRunwayIntersection>().gameObject, "startEndPoints" + i);
+        // The information regions drawn (FIRs) on the lookups' sphere, and the point CheckPoint selects: KPAO.
+        SetField(scene.Get<InformationRegionExperiment>(), "types", new[] { InformationRegion.RegionType.FIR, InformationRegion.RegionType.Both });
+        SetField(scene.Get<InformationRegionExperiment>(), "radius", 11132f);
+        SetField(scene.Get<InformationRegionExperiment>(), "testPoint", new WorldCoordinate(37.461111, -122.115));
     }
 }

@@ -264,7 +264,7 @@ namespace AICommunicationSystem
       bool isFlightLevel = resultAltitude.Contains("flight level", StringComparison.OrdinalIgnoreCase);
       // If the speech says "flight level", the number is in hundreds of feet. For example, 350
       // becomes 35000.
-      int parsedAltitude = int.Parse(operativeAltitude);
+      int parsedAltitude = int.Parse(StringUtilities.RemoveSpacesBeforeNumbers(operativeAltitude.WordsToNumbers()));
       int newAltitudeFeet = parsedAltitude;
       if (isFlightLevel)
       {

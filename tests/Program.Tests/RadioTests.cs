@@ -295,6 +295,14 @@ public class RadioTests
     }
 
     [Fact]
+    public void J38_AltitudeRequestedInWordsIsAnsweredAndSoIsTheNextCall()
+    {
+        var r = Enroute();
+        Assert.Matches("N172SP.*7,000", r.Say("Norcal, N172SP, request climb to seven thousand"));
+        Assert.StartsWith("ATC: N172SP, ", r.Say("N172SP radio check"));
+    }
+
+    [Fact]
     public void J39_ExtrasPirepsRadioAndWindCheckSayAgainAndNotUnderstood()
     {
         var r = Enroute();

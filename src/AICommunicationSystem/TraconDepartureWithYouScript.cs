@@ -193,7 +193,7 @@ namespace AICommunicationSystem
 				// Either the full "climb <altitude>" phrase or the altitude number alone satisfies
 				// this part of the readback.
 				evaluator.NewKeyword("climb " + tsDepartureAlt.speak, KeywordParseRule.Exact, "");
-				evaluator.NewKeyword(tsDepartureAlt.speak ?? "", KeywordParseRule.NumericExact, "");
+				evaluator.NewKeyword(tsDepartureAlt.text ?? "", KeywordParseRule.NumericExact, "");
 				evaluator.atcResponse.NewPhrase(
 					climbPhrase + " " + tsDepartureAlt.text,
 					climbPhrase + " " + tsDepartureAlt.speak
@@ -246,7 +246,7 @@ namespace AICommunicationSystem
 
 				evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Join);
 				evaluator.NewKeyword("climb " + tsDepartureAlt.speak, KeywordParseRule.Exact, "");
-				evaluator.NewKeyword(tsDepartureAlt.speak ?? "", KeywordParseRule.NumericExact, "");
+				evaluator.NewKeyword(tsDepartureAlt.text ?? "", KeywordParseRule.NumericExact, "");
 				evaluator.atcResponse.NewPhrase(
 					climbPhrase + " " + tsDepartureAlt.text,
 					climbPhrase + " " + tsDepartureAlt.speak

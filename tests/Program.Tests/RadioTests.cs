@@ -211,6 +211,8 @@ public class RadioTests
         Assert.Contains("N172SP, contact Norcal Departure departure 120.1", handoff);
         r.Sim("latitude=37.48 longitude=-122.13 altitude=1700 heading=310 airspeed=100 com1=120.100 on_ground=0 groundaltitude=7 xpndr=" + r.Flags.assignedSquawk);
         Assert.Contains("radar contact, climb to 5,500", r.Call("Announce On Frequency"));
+        Assert.Equal("ATC: Negative, climb to 5,500.", r.Say("climb and maintain 6,500 N172SP"));
+        Assert.Equal("ATC: Negative, climb to 5,500.", r.Say("4500"));
     }
 
     /// <summary>The flight from cruise over San Jose down the MOSSY1 arrival and the ILS 20 to Watsonville tower.</summary>

@@ -869,11 +869,12 @@ namespace TrafficAI
                 }
             }
 
-            // The aircraft starts at its origin unless its destination is the player's airport, in
-            // which case it is placed at the destination and flagged as already there.
+            // The aircraft starts at its origin unless it is at its destination or its destination
+            // is the player's airport, in which case it is placed at the destination and flagged as
+            // already there.
             string nearestAirport = newAircraft.FlightPlan.planDepartureIcao;
 
-            if (commonData.PlayerData.IsAirportSameAsPlayer(newAircraft.FlightPlan.planDestinationIcao))
+            if (atDestination || commonData.PlayerData.IsAirportSameAsPlayer(newAircraft.FlightPlan.planDestinationIcao))
             {
                 nearestAirport = newAircraft.FlightPlan.planDestinationIcao;
                 newAircraft.AircraftData.SetTrafficAtDestination(true);

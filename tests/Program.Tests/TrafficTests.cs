@@ -81,6 +81,15 @@ public class TrafficTests
     }
 
     [Fact]
+    public void AFlightThatHasLandedAtTheOtherAirportOfThePlanIsParkedThere()
+    {
+        // 18:30Z: N5123K landed at KWVI at 18:15; the player stands at KPAO.
+        Scene scene = Fly(153000);
+        Assert.True(Run(60, () => Find(scene, "N5123K")?.AILogicController.CurrentFlightState == FlightState.Parked));
+        Assert.InRange(Find(scene, "N5123K").WorldPosition.worldCoord.latitude, 36.92, 36.95);
+    }
+
+    [Fact]
     public void ParkedTrafficIsInjectedNearThePlayerAndLeavesTheSimulatorWhenThePlayerIsFarAway()
     {
         Scene scene = Fly(149500);
@@ -220,7 +229,7 @@ public class TrafficTests
         var arrivalQueue = SceneBuilder.FieldValue(scene.Get<TrafficDataFeeder>(), "queuedTrafficFlightsArrivals");
         Assert.True(Run(120, () => Find(scene, "N734RS") != null || Find(scene, "SWA2201") != null));
         Run(60, () => false);
-        Assert.Single(Traffic(scene), a => a.FlightPlan.planDestinationIcao == "KPAO");
+        Assert.Single(Traffic(scene), a => !a.AircraftData.IsOnGround && a.FlightPlan.planDestinationIcao == "KPAO");
         Assert.Equal(1, (int)arrivalQueue.GetType().GetProperty("Count").GetValue(arrivalQueue));
     }
 

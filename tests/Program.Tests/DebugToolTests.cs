@@ -62,11 +62,11 @@ public class DebugToolTests : IDisposable
             "DebugRunwayIntersection.airportIcao = KPAO", "DebugRunwayIntersection.targetRunwayId = 31",
             "DebugRunwayIntersection.startEndPoints = 40,0,0;-40,0,0", "DebugRunwayIntersection PrintIntersectionTest",
             "DebugRunwayIntersection.startEndPoints = 40,0,40;10,0,40", "DebugRunwayIntersection PrintIntersectionTest");
-        Assert.Contains("ICAO: A2, LeftRight: Right", log);
-        // The spline starts on the runway and ends at A2's hold-short line.
+        Assert.Contains("ICAO: A1, LeftRight: Right", log);
+        // The spline starts on the runway and ends at A1's hold-short line, past the exit near the end.
         var spline = scene.Get<DebugRunwayTurnoff>().GetComponentInChildren<UnityEngine.Splines.SplineContainer>().Spline;
         Assert.Equal(3, spline.Count);
-        Assert.Equal(new Vector3(4.79f, 0, 3.62f), (Vector3)spline[2].Position + new Vector3(30, 0, -40), new Vec3(0.05f));
+        Assert.Equal(new Vector3(-43.3f, 0, 67.7f), (Vector3)spline[2].Position + new Vector3(30, 0, -40), new Vec3(0.05f));
         Assert.Equal(new[] { "RUNWAY INTERSECTION: True", "RUNWAY INTERSECTION: False" }, log.Split('\n').Where(l => l.StartsWith("RUNWAY")));
     }
 

@@ -177,7 +177,7 @@ public class InterfaceAirportTests
         scene.Ui("TaxiMapPanel TogglePanelState");
         var panel = scene.Get<UI.TaxiMap.TaxiMapPanel>();
         string Labels(string holder) => string.Join(" ", Field<Transform>(panel, holder).GetComponentsInChildren<UI.TaxiMap.TaxiMapIcao>().Select(l => l.TextValue).Distinct().OrderBy(t => t));
-        Assert.Equal(" A A1 A2 A3 B", Labels("taxiMapIcaoHolder")); // runway links have no name
+        Assert.Equal(" A A1 A2 A3 B C", Labels("taxiMapIcaoHolder")); // runway links have no name
         Assert.Equal("GATE<br>A1 RAMP<br>1 RAMP<br>2", Labels("taxiMapGateNumberHolder"));
         Assert.Equal("KPAO", Labels("taxiMapAirportIcaoHolder"));
         Assert.True(scene.Asset<BoolValue>("isTaxiMapActive").Value);

@@ -111,8 +111,8 @@ public class SpeechTests : IDisposable
         Assert.True(FlyTests.RunUntil(() => atis.IsPlayingAtis, 20f));
         Assert.StartsWith("Palo Alto Airport information", scene.Asset<AirportData>().ReturnAirportByIcao("KPAO").atis);
         Assert.True(((AudioSource)SceneBuilder.FieldValue(atis, "staticSource")).isPlaying);
-        PlayerLoop.RunSeconds(25f); // to the end of the broadcast, 3 s of static, and again
-        Assert.Equal(2, Played("atisSource").Length);
+        PlayerLoop.RunSeconds(25f); // to the end of the broadcast (tuned in at a random point), 3 s of static, and again
+        Assert.True(Played("atisSource").Length >= 2);
     }
 
     [Fact]

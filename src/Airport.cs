@@ -1462,13 +1462,13 @@ public class Airport
         // is 0.
         int headWind = Convert.ToInt32(windSpeed * Math.Cos(MathUtilities.ConvertDegToRad(windDirection - aRunwayHdg)));
         int crossWind = Convert.ToInt32(windSpeed * Math.Sin(MathUtilities.ConvertDegToRad(windDirection - aRunwayHdg)));
-        // A positive headWind means Tailwind. If the crossWind is larger than the headWind, the
+        // A positive headWind means Tailwind. If the headWind is at least the crossWind, the
         // result is Headwind. Otherwise a crossWind of 17 or more, or a headWind of zero, gives
         // Crosswind, and everything else gives LowCrosswind. Calm wind therefore makes every
-        // runway Crosswind.
+        // runway Headwind.
         if (headWind <= 0)
         {
-            if (headWind > 0 || Math.Abs(headWind) >= Math.Abs(crossWind))
+            if (headWind > 0 || Math.Abs(headWind) < Math.Abs(crossWind))
             {
                 if (headWind >= 0 || Math.Abs(crossWind) >= 17) return RunwayWindStatus.Crosswind;
                 return RunwayWindStatus.LowCrosswind;

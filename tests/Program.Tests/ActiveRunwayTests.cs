@@ -38,6 +38,15 @@ public class ActiveRunwayTests
     }
 
     [Fact]
+    public void CrossingRunwayAcrossTheWindStaysInactive()
+    {
+        Airport airport = NewAirport("KTST 141200Z 27015KT 10SM CLR 15/05 A2992");
+        airport.runways.InsertRange(0, new[] { Runway("18", "36", 180), Runway("36", "18", 360) });
+        airport.DefineRunwaysFromMetar(NewCommonData());
+        Assert.Equal(new[] { "27" }, airport.runways.FindAll(r => r.isActiveDeparture).ConvertAll(r => r.runwayIdentifier));
+    }
+
+    [Fact]
     public void ShortRunwayIsNeverActivatedByWind()
     {
         Airport airport = NewAirport("KTST 141200Z 27015KT 10SM CLR 15/05 A2992");

@@ -152,9 +152,9 @@ public class DebugToolTests : IDisposable
         Airport kpao = AirportTests.Airport(scene, "KPAO");
         Assert.Equal("KPAO 121853Z 13012KT 10SM FEW015 18/12 A3002", kpao.metar);
         // 13 has the wind but no procedure, so the IFR field keeps 31: the plan's runway stays and is not regenerated.
-        Assert.Contains("KPAO runway status: 31 Tailwind, 13 LowCrosswind, 22 Tailwind, 04 Headwind", log);
+        Assert.Contains("KPAO runway status: 31 Tailwind, 13 Headwind, 22 Tailwind, 04 LowCrosswind", log);
         Assert.Contains("Departure Regeneration result: False", log);
-        Assert.Contains("KPAO runway status: 31 LowCrosswind, 13 Tailwind, 22 Headwind, 04 Tailwind", log);
+        Assert.Contains("KPAO runway status: 31 Headwind, 13 Tailwind, 22 LowCrosswind, 04 Tailwind", log);
         Assert.Contains("Arrival Regeneration result: True", log);
         Assert.Equal(new[] { "31" }, kpao.runways.Where(r => r.isActiveArrival).Select(r => r.runwayIdentifier));
         Assert.Equal("PARKING_2_", Field<GateDetails>(scene.Asset<DebugData>(), "destinationGate").GateNameNumberInternal);

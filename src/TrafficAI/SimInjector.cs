@@ -607,7 +607,7 @@ namespace TrafficAI
                 }
                 
                 
-                SimConnectServerCommunicator.main.simConnectBindingWrapper.UpdateFlightControls(simId, rudder, aileron, elevator);
+                SimConnectServerCommunicator.main.simConnectBindingWrapper.UpdateFlightControls(simId, rudder, elevator, aileron);
             }
             
             return 1;

@@ -45,16 +45,23 @@ public class AccountTests
         Assert.False(PlayerPrefs.HasKey("sessionId"));
     }
 
-    [Fact]
-    public void RegistrationIsRefusedWithTheServersAnswer()
+    /// <summary>Fills the registration form (password secret123, confirmed as given) and submits it.</summary>
+    static Scene Register(string name, string email, string confirm)
     {
         Scene scene = Build();
         scene.Ui("MainInterface OpenWindow Register");
-        scene.Ui("RegisterPanel.registerNameInput = newpilot1");
-        scene.Ui("RegisterPanel.emailInput = Pilot@Example.com");
+        scene.Ui("RegisterPanel.registerNameInput = " + name);
+        scene.Ui("RegisterPanel.emailInput = " + email);
         scene.Ui("passwordValidator.passwordBase = secret123");
-        scene.Ui("passwordValidator.passwordConfirm = secret123");
+        scene.Ui("passwordValidator.passwordConfirm = " + confirm);
         scene.Ui("passwordValidator OnEnterButton");
+        return scene;
+    }
+
+    [Fact]
+    public void RegistrationIsRefusedWithTheServersAnswer()
+    {
+        Scene scene = Register("newpilot1", "Pilot@Example.com", "secret123");
         Assert.True(Refused(scene, "register_user"));
         Assert.StartsWith("Refused: register_user for 'newpilot1'.", Error(scene));
     }
@@ -65,13 +72,7 @@ public class AccountTests
     [InlineData("newpilot1", "pilot@example.com", "secret12", "Passwords do not match!")]
     public void RegistrationFormRulesStopBeforeTheServer(string name, string email, string confirm, string error)
     {
-        Scene scene = Build();
-        scene.Ui("MainInterface OpenWindow Register");
-        scene.Ui("RegisterPanel.registerNameInput = " + name);
-        scene.Ui("RegisterPanel.emailInput = " + email);
-        scene.Ui("passwordValidator.passwordBase = secret123");
-        scene.Ui("passwordValidator.passwordConfirm = " + confirm);
-        scene.Ui("passwordValidator OnEnterButton");
+        Scene scene = Register(name, email, confirm);
         Assert.Equal(error, Error(scene));
         Assert.Equal("Register", scene.Window());
     }

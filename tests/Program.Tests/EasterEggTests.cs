@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
@@ -10,10 +9,7 @@ public class EasterEggTests
     static Scene MainMenu(params string[] products)
     {
         Scene scene = TestScene.Build();
-        var session = scene.Asset<SessionInformationAsset>();
-        session.SetSessionId("session", false);
-        session.SetProductOwnedIds(new List<string>(products));
-        scene.Ui("MainInterface OpenWindow MainMenu");
+        scene.SignIn(products);
         return scene;
     }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -47,11 +46,8 @@ public class FlyTests
         Environment.SetEnvironmentVariable("SIM_SCENERY", Path.Combine(AppContext.BaseDirectory, "Editor/StreamingAirports/GeneratedAirports"));
         SimState(state);
         Scene scene = TestScene.Build();
-        var session = scene.Asset<SessionInformationAsset>();
-        session.SetSessionId("session", false);
-        session.SetProductOwnedIds(new List<string> { "batc_base" });
-        session.SetUnitsRemaining(50000);
-        scene.Ui("MainInterface OpenWindow MainMenu");
+        scene.Asset<SessionInformationAsset>().SetUnitsRemaining(50000);
+        scene.SignIn("batc_base");
         scene.Ui("MainInterface.idInput = 123456");
         scene.Ui("runTrafficInjection SetOff");
         Assert.True(StartProgram.UiEvent(scene, "MainInterface OnStartProgramButton"));
@@ -110,11 +106,8 @@ public class FlyTests
         Assert.Equal(window, scene.Window());
         Assert.False(scene.Get<SimConnectServerCommunicator>().IsConnected);
 
-        var session = scene.Asset<SessionInformationAsset>();
-        session.SetSessionId("session", false);
-        session.SetProductOwnedIds(new List<string> { "batc_base" });
-        session.SetUnitsRemaining(50000);
-        scene.Ui("MainInterface OpenWindow MainMenu");
+        scene.Asset<SessionInformationAsset>().SetUnitsRemaining(50000);
+        scene.SignIn("batc_base");
         scene.Ui("MainInterface.idInput = ");
         scene.Ui("MainInterface OnStartProgramButton");
         Assert.Equal("Must input a valid Simbrief ID!", Error(scene));

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 
@@ -28,6 +29,15 @@ public static class TestScene
         else
             Xunit.Assert.True(StartProgram.UiEvent(scene, line), line);
         PlayerLoop.RunSeconds(1f);
+    }
+
+    /// <summary>Signs in owning these products (set here as a successful login would) and opens the main menu.</summary>
+    public static void SignIn(this Scene scene, params string[] products)
+    {
+        var session = scene.Asset<SessionInformationAsset>();
+        session.SetSessionId("session", false);
+        session.SetProductOwnedIds(new List<string>(products));
+        scene.Ui("MainInterface OpenWindow MainMenu");
     }
 
     public static string Window(this Scene scene)

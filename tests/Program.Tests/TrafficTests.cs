@@ -37,10 +37,7 @@ public class TrafficTests
         clock0 = 63763200000d + weekSeconds - 86400;
         statePath = FlyTests.SimState(state + clock0);
         Scene scene = TestScene.Build();
-        var session = scene.Asset<SessionInformationAsset>();
-        session.SetSessionId("session", false);
-        session.SetProductOwnedIds(new List<string> { "batc_base" });
-        scene.Ui("MainInterface OpenWindow MainMenu");
+        scene.SignIn("batc_base");
         scene.Ui("MainInterface.idInput = 123456");
         scene.Ui("OptionsWindowManager OnControllerQualityChanged 1"); // Basic voices: no premium time is bought
         foreach (string line in uiEvents) scene.Ui(line);

@@ -100,6 +100,11 @@ public static partial class SceneBuilder
 
         // The taxi map camera looks straight down, north up.
         scene.Get<TaxiMap.TaxiMapCameraController>().transform.rotation = Quaternion.Euler(90f, 0f, 0f);
+        // Its labels by normalized zoom (0 closest in): taxiway labels and gate numbers shown zoomed in, the airport's ICAO zoomed out.
+        var taxiMap = scene.Get<UI.TaxiMap.TaxiMapPanel>();
+        SetField(taxiMap, "icaoFadeCurve", AnimationCurve.EaseInOut(0f, 1f, 0.5f, 0f));
+        SetField(taxiMap, "gateFadeCurve", AnimationCurve.EaseInOut(0f, 1f, 0.5f, 0f));
+        SetField(taxiMap, "airportIcaoFadeCurve", AnimationCurve.EaseInOut(0.5f, 0f, 1f, 1f));
 
         // The ATC window's overlays and buttons, the log's scrollbar, the editor's phrase tester, the
         // options window stopping its voice samples when it closes, and the window title.

@@ -97,11 +97,13 @@ public class FlyTests
     [Fact]
     public void WithoutTheBaseProductFlyIsRefusedAndWithItAnEmptySimbriefIdIs()
     {
+        Environment.SetEnvironmentVariable("UNITY_EDITOR", "1"); // nor does the editor's inspector pass the gate
         Scene scene = TestScene.Build();
         string window = scene.Window();
         scene.Ui("MainInterface.idInput = 123456");
-        foreach (string fly in new[] { "MainInterface OnStartProgramButton", "MainInterface StartProgram" })
+        foreach (string fly in new[] { "flyButton.isInteractable = True", "MainInterface OnStartProgramButton", "MainInterface StartProgram" })
             Assert.False(StartProgram.UiEvent(scene, fly));
+        Environment.SetEnvironmentVariable("UNITY_EDITOR", null);
         PlayerLoop.RunSeconds(1f);
         Assert.Equal(window, scene.Window());
         Assert.False(scene.Get<SimConnectServerCommunicator>().IsConnected);

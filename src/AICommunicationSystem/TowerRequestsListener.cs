@@ -102,7 +102,7 @@ namespace AICommunicationSystem
             flags.hasLandingClearance = true;
             atcAI.Airport.airportInstance.RunwayController.AddAircraftToTakeoffLandings(flags.assignedRunway, aircraft);
             // Traffic has its parking before it calls; the player is given it with the landing clearance.
-            if (!flags.gateAssignmentComplete)
+            if (aircraft.IsPlayer && !flags.gateAssignmentComplete)
             {
                 flags.assignedGate = atcAI.Airport.airportInstance.GateController.AssignGateByPosition(aircraft, atcAI.CommonData, false, false);
                 flags.gateAssignmentComplete = true;
@@ -138,7 +138,7 @@ namespace AICommunicationSystem
     }
 
     /// <summary>
-    /// Ground hands a departure taxiing to its runway over to tower once it nears the runway.
+    /// Ground hands a departure taxiing to its runway over to tower once it nears the runway with no crossing left.
     /// </summary>
     [CreateAssetMenu(menuName = "TorriLio/AITasks/Ground/Tower Handoff")]
     public class GroundTowerHandoff : AITaskBase
@@ -152,6 +152,7 @@ namespace AICommunicationSystem
                 AircraftStateFlags flags = aircraft.AircraftStateFlags;
                 if (!atcAI.ReturnAircraftCanBeHandled(aircraft) || !aircraft.AircraftData.IsOnGround || flags.hasDescentInstruction) continue;
                 if (!flags.hasTaxiInstructions || flags.handedOffTower || !atcAI.Airport.runwaysById.ContainsKey(flags.assignedRunway)) continue;
+                if (aircraft.TaxiReadback?.runwayHoldShorts.Count > 0) continue;
                 if (!TowerRequestsListener.WithinFeetOfRunway(atcAI, aircraft, 600f)) continue;
                 flags.handedOffTower = true;
                 atcAI.HandoffAircraft(aircraft);

@@ -87,6 +87,15 @@ public class TrafficTests
     }
 
     [Fact]
+    public void AnArrivalThatParksAtTheOtherAirportOfThePlanTurnsAroundThere()
+    {
+        // 18:08Z: N5123K is on its way to KWVI, from where it flies back to KPAO at 19:30.
+        Scene scene = Fly(151300);
+        Assert.True(Run(2400, () => Find(scene, "N5123K")?.FlightPlan.planDepartureIcao == "KWVI"));
+        Assert.Equal(156600, Find(scene, "N5123K").AircraftData.zuluDepartTimeSeconds);
+    }
+
+    [Fact]
     public void ParkedTrafficIsInjectedNearThePlayerAndLeavesTheSimulatorWhenThePlayerIsFarAway()
     {
         Scene scene = Fly(149500);
@@ -155,6 +164,35 @@ public class TrafficTests
         Assert.Equal(GateDetails.GateType.Ramp, gate.gateType);
         Assert.InRange(Vector3.Distance(aircraft.transform.position, gate.Position), 0f, 2f);
         Assert.Contains("on_ground=1", Sim(aircraft.AircraftData.SimObjectId));
+    }
+
+    [Fact]
+    public void ALandingClearanceAtAFullAirportLeavesThePlayersAircraftAlone()
+    {
+        // 18:30Z: N734RS lands at KPAO, whose every spot the player's aircraft holds.
+        Scene scene = Fly(153000);
+        var common = scene.Asset<CommonData>();
+        Assert.True(Run(60, () => common.IsFlightplanDownloaded.Value));
+        PlayerAircraft player = common.PlayerData.playerAircraft;
+        common.AirportData.ReturnAirportByIcao("KPAO").airportInstance.GateController.ReturnAllAvailableGates().ForEach(g => g.SetParkedAircaft(player));
+        Assert.True(Run(1800, () => Find(scene, "N734RS")?.AircraftStateFlags.hasLanded == true));
+        Assert.True(player);
+    }
+
+    [Fact]
+    public void ADepartureCrossesARunwayBeforeGroundHandsItToTower()
+    {
+        // 17:30Z at KWVI, wind 020: N734RS taxis from its ramp to runway 02 across runway 11.
+        Scene scene = Fly(151000, "latitude=36.935667 longitude=-121.793611");
+        var common = scene.Asset<CommonData>();
+        Assert.True(Run(60, () => common.AirportData.ReturnHasAirportLoaded("KWVI")));
+        Airport kwvi = common.AirportData.ReturnAirportByIcao("KWVI");
+        kwvi.metar = "KWVI 121753Z 02018KT 10SM CLR 17/08 A3001";
+        kwvi.DefineRunwaysFromMetar(common);
+        common.LockRunwayRegeneration.SetValue(true);
+        Assert.True(Run(1500, () => Find(scene, "N734RS")?.AircraftStateFlags.handedOffTower == true));
+        Assert.Equal("02", Find(scene, "N734RS").AircraftStateFlags.assignedRunway);
+        Assert.Equal(new[] { "11" }, Find(scene, "N734RS").RunwayIdCrossingsIssued);
     }
 
     [Fact]

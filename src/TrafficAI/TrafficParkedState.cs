@@ -20,6 +20,8 @@ namespace TrafficAI
             if (aircraft.AircraftStateFlags.hasLanded)
             {
                 aircraft.AircraftData.TrafficInjector.AircraftToLandedParkState(aircraft);
+                // A landed aircraft is parked at its destination, where it turns around.
+                aircraft.AircraftData.SetTrafficAtDestination(true);
 
                 // Unregister from tuned controllers
                 if (aircraft.TunedControllerAI)

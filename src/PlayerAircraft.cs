@@ -176,6 +176,7 @@ public class PlayerAircraft: Aircraft
             if (TunedControllerAI)
             {
                 TunedControllerAI.UnregisterAircraft(this);
+                TunedControllerAI = null;
             }
             return;
         }

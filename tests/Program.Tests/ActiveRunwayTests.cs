@@ -47,6 +47,16 @@ public class ActiveRunwayTests
     }
 
     [Fact]
+    public void SampleAirportTurnsItsMainRunwayIntoTheWind()
+    {
+        Scene scene = AirportTests.Load("KWVI");
+        Airport airport = AirportTests.Airport(scene, "KWVI");
+        airport.metar = "KWVI 121753Z 02018KT 10SM CLR 17/08 A3001";
+        airport.DefineRunwaysFromMetar(scene.Asset<CommonData>());
+        Assert.Equal(new[] { "02" }, airport.runways.FindAll(r => r.isActiveArrival).ConvertAll(r => r.runwayIdentifier));
+    }
+
+    [Fact]
     public void ShortRunwayIsNeverActivatedByWind()
     {
         Airport airport = NewAirport("KTST 141200Z 27015KT 10SM CLR 15/05 A2992");

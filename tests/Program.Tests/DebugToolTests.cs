@@ -151,9 +151,9 @@ public class DebugToolTests : IDisposable
             "DebugData.windDirection = 310", "DebugData UpdateDestinationRunway", "DebugData RegenArrivalPlan", "DebugData GetPlayerDestinationGate");
         Airport kpao = AirportTests.Airport(scene, "KPAO");
         Assert.Equal("KPAO 121853Z 13012KT 10SM FEW015 18/12 A3002", kpao.metar);
-        // 13 has the wind but no procedure, so the IFR field keeps 31: the plan's runway stays and is not regenerated.
+        // 13 has the wind and its ILS: the plan's runway 31 turns to 13 and the departure is regenerated.
         Assert.Contains("KPAO runway status: 31 Tailwind, 13 Headwind, 22 Tailwind, 04 LowCrosswind", log);
-        Assert.Contains("Departure Regeneration result: False", log);
+        Assert.Contains("Departure Regeneration result: True", log);
         Assert.Contains("KPAO runway status: 31 Headwind, 13 Tailwind, 22 LowCrosswind, 04 Tailwind", log);
         Assert.Contains("Arrival Regeneration result: True", log);
         Assert.Equal(new[] { "31" }, kpao.runways.Where(r => r.isActiveArrival).Select(r => r.runwayIdentifier));

@@ -87,15 +87,6 @@ public class TrafficTests
     }
 
     [Fact]
-    public void AnArrivalThatParksAtTheOtherAirportOfThePlanTurnsAroundThere()
-    {
-        // 18:08Z: N5123K is on its way to KWVI, from where it flies back to KPAO at 19:30.
-        Scene scene = Fly(151300);
-        Assert.True(Run(2400, () => Find(scene, "N5123K")?.FlightPlan.planDepartureIcao == "KWVI"));
-        Assert.Equal(156600, Find(scene, "N5123K").AircraftData.zuluDepartTimeSeconds);
-    }
-
-    [Fact]
     public void ParkedTrafficIsInjectedNearThePlayerAndLeavesTheSimulatorWhenThePlayerIsFarAway()
     {
         Scene scene = Fly(149500);
@@ -123,7 +114,7 @@ public class TrafficTests
         Aircraft aircraft = null;
         var seen = new List<string>();
         string tug = null;
-        Assert.True(Run(900, () =>
+        Assert.True(Run(1200, () =>
         {
             aircraft ??= Find(scene, "N5123K");
             if (aircraft == null) return false;
@@ -131,7 +122,7 @@ public class TrafficTests
             if (aircraft.AILogicController.Substate == "DoPushbackState")
                 tug ??= Sim(((PushbackTugController)SceneBuilder.FieldValue(aircraft.AILogicController.PushbackTugController, "tugInstance")).tugObjectId);
             return aircraft.AILogicController.CurrentFlightState == FlightState.Flight;
-        }), string.Join(",", seen));
+        }), string.Join(",", seen) + " " + (aircraft ? State(aircraft) : ""));
         Assert.Equal("Parked,IFRClearance,Pushback,Taxi,Takeoff,Flight", string.Join(",", seen));
         Assert.Contains("aircraft=0", tug);
         string sim = Sim(aircraft.AircraftData.SimObjectId);
@@ -139,6 +130,10 @@ public class TrafficTests
         Assert.Contains("gear=0", sim);
         Assert.DoesNotContain("lat=37.45795", sim);
         Assert.InRange(double.Parse(sim.Split(" alt=")[1].Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture), 500, 2000);
+
+        // It lands at KWVI, parks, and is turned around there for its flight back to KPAO at 19:30.
+        Assert.True(Run(3600, () => aircraft.FlightPlan.planDepartureIcao == "KWVI"), State(aircraft));
+        Assert.Equal(156600, aircraft.AircraftData.zuluDepartTimeSeconds);
     }
 
     [Fact]

@@ -5,7 +5,8 @@ public static partial class SceneBuilder
 {
     // The airport data assets as the editor filled them: each table loaded by the asset's own loader
     // (its inspector context menu) from StreamingAssets/StreamingData/Raw, then woken as the player
-    // wakes a saved asset, which builds its lookups. The phonetic alphabet the inspector holds.
+    // wakes a saved asset, which builds its lookups. The phonetic alphabet and the transcription
+    // error converter's entries the inspector holds.
     static partial void ConfigureAirports(Scene scene)
     {
         var alphabet = scene.Asset<PhoneticAlphabet>();
@@ -13,6 +14,13 @@ public static partial class SceneBuilder
             foreach (string code in "Alpha Bravo Charlie Delta Echo Foxtrot Golf Hotel India Juliett Kilo Lima Mike November Oscar Papa Quebec Romeo Sierra Tango Uniform Victor Whiskey X-ray Yankee Zulu".Split(' '))
                 alphabet.AlphabetData.Add(new PhoneticAlphabet.AlphabetPairs { letter = code.Substring(0, 1), code = code });
         Lifecycle.Call(alphabet, "Awake");
+
+        // The spoken decimal point of a frequency: "point", and ICAO's "decimal".
+        var converter = scene.Asset<SpeechConversionTable>();
+        if (converter.ConversionData.Count == 0)
+            foreach (string word in new[] { "point", "decimal" })
+                converter.ConversionData.Add(new SpeechConversionTable.ConversionEntry { parseAsWholeWord = true, rawSpeech = word, conversionOutput = "." });
+        Lifecycle.Call(converter, "Awake");
 
         foreach (var (asset, loader) in new List<(ScriptableObject, string)>
         {

@@ -7,7 +7,8 @@ using UnityEngine;
 using Xunit;
 
 // J11 microphone test, J31 voice call, J33 controller speech, J26 ATIS broadcast (speech part).
-// The microphone hears a WAV spoken by espeak-ng; played clips are written to a fresh UNITY_AUDIO_OUT.
+// The microphone hears a WAV spoken by espeak-ng (or flite, which pocketsphinx hears word for word);
+// played clips are written to a fresh UNITY_AUDIO_OUT.
 public class SpeechTests : IDisposable
 {
     private readonly string audioOut = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));
@@ -20,12 +21,13 @@ public class SpeechTests : IDisposable
         Environment.SetEnvironmentVariable("UNITY_MICROPHONE_WAV", null);
     }
 
-    /// <summary>Makes the microphone hear text spoken by espeak-ng.</summary>
-    private static void Microphone(string text, string voice = "en-us+klatt3")
+    /// <summary>Makes the microphone hear text spoken by espeak-ng, or by flite's voice rms.</summary>
+    private static void Microphone(string text, string voice = "en-us+klatt3", bool flite = false)
     {
         string wav = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N") + ".wav");
         Directory.CreateDirectory(Path.GetDirectoryName(wav));
-        using (var p = Process.Start("espeak-ng", new[] { "-v", voice, "-s", "140", "-w", wav, text })) p.WaitForExit();
+        using (var p = flite ? Process.Start("flite", new[] { "-voice", "rms", "-t", text, "-o", wav })
+            : Process.Start("espeak-ng", new[] { "-v", voice, "-s", "140", "-w", wav, text })) p.WaitForExit();
         Environment.SetEnvironmentVariable("UNITY_MICROPHONE_WAV", wav);
     }
 
@@ -130,12 +132,12 @@ public class SpeechTests : IDisposable
     [Fact]
     public void MicrophoneTestTranscribesTheReadingAndGradesIt()
     {
-        Microphone("united two fifty three. turn left heading zero six zero. contact departure one twenty five point two");
+        Microphone("united two five three, turn left heading zero six zero. contact departure one two five point two", flite: true);
         _ = ServicesFixture.Url;
         Scene scene = TestScene.Build();
         string result = MicTestResult(scene);
-        Assert.Matches(@"^united .*\b060\b.* departure\b", scene.Asset<SpeechTranscription>().Transcription);
-        Assert.DoesNotContain("No audio", result);
+        Assert.Equal("united 253 turn left heading 060 contact departure 125.2 ", scene.Asset<SpeechTranscription>().Transcription);
+        Assert.StartsWith("Perfect accuracy!", result);
         Assert.Single(Played("micOnSfx"));
     }
 

@@ -180,7 +180,8 @@ public class TrafficTests
         // 17:30Z at KWVI, wind 020: N734RS taxis from its ramp to runway 02 across runway 11.
         Scene scene = Fly(151000, "latitude=36.935667 longitude=-121.793611");
         var common = scene.Asset<CommonData>();
-        Assert.True(Run(60, () => common.AirportData.ReturnHasAirportLoaded("KWVI")));
+        // After the flight plan's download, whose METAR for the player's destination would replace this one.
+        Assert.True(Run(60, () => common.AirportData.ReturnHasAirportLoaded("KWVI") && scene.Asset<BoolValue>("isFlightplanDownloaded").Value));
         Airport kwvi = common.AirportData.ReturnAirportByIcao("KWVI");
         kwvi.metar = "KWVI 121753Z 02018KT 10SM CLR 17/08 A3001";
         kwvi.DefineRunwaysFromMetar(common);

@@ -107,7 +107,7 @@ public class AIAircraftSequencer : MonoBehaviour
                     Vector3 toCandidate = (posB - posA).normalized;
                     float forwardProjection = Vector3.Dot(splineTangent, toCandidate);
 
-                    float relativeSpeed = Vector3.Dot(candidate.ReturnSpeedMetersPerSecond() * otherDirection - aircraft.ReturnSpeedMetersPerSecond() * splineTangent, toCandidate);
+                    float relativeSpeed = Vector3.Dot(aircraft.ReturnSpeedMetersPerSecond() * splineTangent - candidate.ReturnSpeedMetersPerSecond() * otherDirection, toCandidate);
 
                     float aheadThreshold = 0.5f;
 
@@ -223,10 +223,12 @@ public class AIAircraftSequencer : MonoBehaviour
         float closingSpeed = Mathf.Max(speedA, 0.1f);
         float timeToClose = Mathf.Clamp(direct / closingSpeed, 2f, 20f);
 
-        // SplineT is moved by distance units and wrapped to 0..1 with Repeat, so this is a rough
-        // future spot.
-        float futureTA = aircraftToAdjustSpline.SplineT + speedA * timeToClose;
-        float futureTB = otherAircraftSpline.SplineT + speedB * timeToClose;
+        // SplineT is moved by the distance flown as a fraction of the path length and wrapped to
+        // 0..1 with Repeat, so this is a rough future spot.
+        float lengthA = Mathf.Max(aircraftToAdjustSpline.ReturnRemainingDistanceAtT(0f), 0.1f);
+        float lengthB = Mathf.Max(otherAircraftSpline.ReturnRemainingDistanceAtT(0f), 0.1f);
+        float futureTA = aircraftToAdjustSpline.SplineT + speedA * timeToClose / lengthA;
+        float futureTB = otherAircraftSpline.SplineT + speedB * timeToClose / lengthB;
         futureTA = Mathf.Repeat(futureTA, 1f);
         futureTB = Mathf.Repeat(futureTB, 1f);
 

@@ -68,8 +68,16 @@ namespace AICommunicationSystem
             evaluator.NewKeyword("cleared");
             evaluator.NewKeyword("direct");
             evaluator.NewKeyword("resume");
-            evaluator.atcResponse.NewPhrase($"Negative, cleared direct {tsFix.text}.",
-                                            $"Negative, cleared direct {tsFix.speak}.");
+            if (excludeSayingFix)
+            {
+                evaluator.atcResponse.NewPhrase("Negative, resume own navigation.",
+                                                "Negative, resume own navigation.");
+            }
+            else
+            {
+                evaluator.atcResponse.NewPhrase($"Negative, cleared direct {tsFix.text}.",
+                                                $"Negative, cleared direct {tsFix.speak}.");
+            }
             
             //return
             return script;

@@ -440,9 +440,9 @@ namespace AICommunicationSystem
                     }
                 }
 
-                // With no any-of candidates this stays true, so an evaluator holding only format
-                // or taxi keywords never fails.
-                var anyOfsResult = true;
+                // With no any-of candidates this is true only when there are no format or taxi
+                // checks either, so an evaluator with no keywords never fails.
+                var anyOfsResult = formatParses.Count == 0 && taxiComparer.neededTaxiWords.Count == 0;
 
                 if (anyOfs.Count > 0)
                 {

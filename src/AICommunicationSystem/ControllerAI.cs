@@ -283,7 +283,7 @@ namespace AICommunicationSystem
             // added is not the player.
             if (IsPlayerRegistered)
             {
-                if (!AtisSpeechEngine) return;
+                if (!AtisSpeechEngine || Airport == null) return;
                 var loc = Airport.WorldCoord;
                 AtisSpeechEngine.GenerateAtis(Airport.icaoId, loc, CommonData, true);
             }
@@ -437,11 +437,11 @@ namespace AICommunicationSystem
 
             if (CurrentRequest == null)
             {
-                // ResetActions is set only by player aircraft, so playerAircraft is expected to be
-                // non-null here.
+                // ResetActions is set only by player aircraft, but the player may have unregistered
+                // since then.
                 if (ResetActions)
                 {
-                    playerAircraft.RefreshRequestActions(this);
+                    if (playerAircraft != null) playerAircraft.RefreshRequestActions(this);
                     ResetActions = false;
                 }
 

@@ -58,7 +58,6 @@ namespace AICommunicationSystem
             }
 
             scriptIndex = 0;
-            baseCommunications.Clear();
             baseCommunications = script.communications;
 
             // In traffic scripts a leading pilot line is dropped.
@@ -122,7 +121,7 @@ namespace AICommunicationSystem
         {
             if (isInitialized) stateMachine.OnExit();
             // Say-again replays the last ATC line rather than the current communication.
-            Communication comm = playerAction.sayAgainAction ? lastAtcComm : thisComm;
+            Communication comm = playerAction.sayAgainAction ? (lastAtcComm ?? thisComm) : thisComm;
             comm.isRepeat = playerAction.sayAgainAction;
             stateMachine = new PlayerAutoRespondSpeakState(Script, nextComm, comm, atcAI, aircraft, new List<ParseEvaluator>());
             stateMachine.OnStart();
@@ -216,6 +215,10 @@ namespace AICommunicationSystem
             if (nextComm is EvaluatorCommunication)
             {
                 stateMachine = new EvaluatorState(Script, nextComm, thisComm, atcAI, CommunicatingAircraft, newEvaluators);
+            }
+            else if (nextComm is PlayerAutoCommunication)
+            {
+                stateMachine = new PlayerAutoRespondSpeakState(Script, nextComm, null, atcAI, CommunicatingAircraft, newEvaluators);
             }
             else if (nextComm is AtcCommunication)
             {

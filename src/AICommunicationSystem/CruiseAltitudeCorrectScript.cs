@@ -59,9 +59,8 @@ namespace AICommunicationSystem
 
             //action evaluator
             evaluator = action.parseEntry.NewEvaluator();
-            // This check uses the spoken form of the altitude, unlike the other scripts, which use
-            // the text form.
-            evaluator.NewKeyword(tsAlt.speak ?? "", KeywordParseRule.NumericExact);
+            // This check uses the text form of the altitude, like the other scripts.
+            evaluator.NewKeyword(tsAlt.text ?? "", KeywordParseRule.NumericExact);
             evaluator.atcResponse.NewPhrase($"Negative, {dir} {tsAlt.text}.",
                                             $"Negative, {dir} {tsAlt.speak}.");
             

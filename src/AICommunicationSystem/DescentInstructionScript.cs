@@ -154,10 +154,10 @@ namespace AICommunicationSystem
 
             asf.customVectorInstruction.CalculateCustomVectorInstruction(currentWaypoint, Waypoint.invalidWaypoint);
 
-            // The next restriction's altitude is used only when the current waypoint has a planned
-            // altitude; otherwise the earlier assignment stays. For example, 7,400 rounds to
+            // The next restriction's altitude is used only when a next restriction with a planned
+            // altitude was found; otherwise the earlier assignment stays. For example, 7,400 rounds to
             // 7,000.
-            asf.assignedAltitude = currentWaypoint.plannedAlt > 0 ? nextAltitudeRestriction.plannedAlt.RoundToNearestThousand() : asf.assignedAltitude;
+            asf.assignedAltitude = !nextAltitudeRestriction.Equals(Waypoint.invalidWaypoint) && nextAltitudeRestriction.plannedAlt > 0 ? nextAltitudeRestriction.plannedAlt.RoundToNearestThousand() : asf.assignedAltitude;
 
             var instructions = ScriptCommon.ReturnVectorInstruction(TargetAircraft, ControllerAI, asf.customVectorInstruction, true, true, false, true, false);
 

@@ -402,9 +402,9 @@ namespace AICommunicationSystem
                     }
                     else
                     {
-                        // This reuses the evaluator field as it was left by the earlier steps,
-                        // since no new one is created on this path.
-                        evaluator.passOnAnyResponse = true;
+                        // With no frequency to check, any pilot reply is accepted for this
+                        // acknowledgement.
+                        action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Join).passOnAnyResponse = true;
                     }
                 }
             }

@@ -29,6 +29,7 @@ namespace AICommunicationSystem
 			// Test if no ATIS is active
 			if (string.IsNullOrEmpty(this.atisLetter))
 			{
+				evaluator = evaluatorComm.NewEvaluator(true, 0, string.Empty, ElementAppendRule.Join);
 				evaluator.pushScriptOnSuccess = new IfrClearanceScript(TargetAircraft, ControllerAI, IsProxy, gaveAtisIndex: false, string.Empty, string.Empty);
 				evaluator.passOnAnyResponse = true;
 				return curIfrScript;

@@ -174,6 +174,14 @@ public class RadioTests
     }
 
     [Fact]
+    public void J32_WithNoAtisLetterTheClearanceFollowsTheRequest()
+    {
+        var r = new RadioSession();
+        r.Airport("KPAO").atisInformationLetter = "";
+        Assert.Contains("cleared to Watsonville Muni", r.Say("N172SP request IFR clearance to Watsonville"));
+    }
+
+    [Fact]
     public void J40_ReadbackMissingTheSquawkIsCorrectedThenAccepted()
     {
         var r = Cleared();

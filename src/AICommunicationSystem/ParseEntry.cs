@@ -52,9 +52,9 @@ namespace AICommunicationSystem
         public TextSpeakPhrase ReturnResponsePhrase(List<ParseEvaluator> useEvaluators)
         {
             // Get the highest priority out of the evaluators
-            int highestPriority = 0;
-            // Starts at 0 and only moves down, so the result is the lowest priority value, capped
-            // at 0. With priorities 2 and 3 it stays 0, and nothing below qualifies.
+            int highestPriority = int.MaxValue;
+            // Starts above any priority and only moves down, so the result is the lowest priority
+            // value among the evaluators.
             foreach (ParseEvaluator evaluator in useEvaluators)
             {
                 if (highestPriority >= evaluator.priority)

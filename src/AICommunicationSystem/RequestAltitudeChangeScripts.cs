@@ -406,9 +406,9 @@ namespace AICommunicationSystem
         result = result.Replace(",", string.Empty, StringComparison.OrdinalIgnoreCase);
 
         //Correct grouping of these characters
-        result = result.Replace("climb 2 ", "climb to", StringComparison.OrdinalIgnoreCase);
-        result = result.Replace("descend 2 ", "descend to", StringComparison.OrdinalIgnoreCase);
-        result = result.Replace("descent 2 ", "descent to", StringComparison.OrdinalIgnoreCase);
+        result = result.Replace("climb 2 ", "climb to ", StringComparison.OrdinalIgnoreCase);
+        result = result.Replace("descend 2 ", "descend to ", StringComparison.OrdinalIgnoreCase);
+        result = result.Replace("descent 2 ", "descent to ", StringComparison.OrdinalIgnoreCase);
 
         //This should strip out a callsign if the transcription came in dirty (likely use case, as the command is prefixed by the callsign)
         //Only if it is surrounded by whitespace - likely from the evaluator stage.
@@ -462,9 +462,9 @@ namespace AICommunicationSystem
         action = pilotComm.NewAction(TargetAircraft, data, acknowledgeInstruction, true, "", "");
         action.transmission.NewPhrase(StringUtilities.CapitalizeFirstInSentence(greaterLess) + " " + tsNewAlt.text + ", " + callsignText + ".", StringUtilities.CapitalizeFirstInSentence(greaterLess) + " " + tsNewAlt.speak + ", " + callsignSpoken + ".");
         evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
-        // The pilot readback must contain the spoken altitude numbers. If it does not, the
+        // The pilot readback must contain the altitude numbers. If it does not, the
         // controller repeats the instruction.
-        evaluator.NewKeyword(tsNewAlt.speak ?? "", KeywordParseRule.NumericExact, "");
+        evaluator.NewKeyword(tsNewAlt.text ?? "", KeywordParseRule.NumericExact, "");
         evaluator.atcResponse.NewPhrase("Negative, " + greaterLess + " " + tsNewAlt.text + ".", "Negative, " + greaterLess + " " + tsNewAlt.speak + ".");
 
         return script;

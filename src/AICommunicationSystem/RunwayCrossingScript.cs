@@ -80,7 +80,7 @@ namespace AICommunicationSystem
             atcComm = script.NewAtcCommunication();
             atcComm.transmission.NewPhrase(callsignText + ", " + "cross runway " + crossingRunway.text + nextCrossing + ". Continue taxi via " + taxiRoute.text + ".", callsignSpoken + ", " + "cross runway " + crossingRunway.speak + nextCrossingPhonetic + ". Continue taxi via " + taxiRoute.speak + ".");
 
-            if (doingDeparture)
+            if (doingDeparture || stateFlags.assignedGate == null)
             {
                 TextSpeakPhrase destinationRunwaySpoken = ScriptCommon.ReturnTextSpeakRunway(destinationRunway, phraseology);
 

@@ -151,6 +151,7 @@ namespace AICommunicationSystem
         {
             evaluator.NewKeyword("roger", KeywordParseRule.Exact);
             evaluator.NewKeyword("wilco", KeywordParseRule.Exact);
+            evaluator.NewKeyword("affirm", KeywordParseRule.Exact);
             evaluator.NewKeyword("afirm", KeywordParseRule.Exact);
         }
 

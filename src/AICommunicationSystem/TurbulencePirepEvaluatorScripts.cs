@@ -189,6 +189,7 @@ namespace AICommunicationSystem
 			action = pilotComm.NewAction(this.TargetAircraft, commonData, "Affirmative", true, $"Affirmative, {this.callsignText}.", $"Affirmative, {this.callsignSpoken}.");
 			evaluator = action.parseEntry.NewEvaluator(true, 0, string.Empty, ElementAppendRule.Standalone);
 			evaluator.NewKeyword("affirmative", KeywordParseRule.Exact, this.callsignNumber);
+			evaluator.NewKeyword("affirm", KeywordParseRule.Exact, this.callsignNumber);
 			// "afirm" matches the clipped way "affirm" is often spoken or recognised.
 			evaluator.NewKeyword("afirm", KeywordParseRule.Exact, this.callsignNumber);
 			evaluator.NewKeyword("yes", KeywordParseRule.Exact, this.callsignNumber);

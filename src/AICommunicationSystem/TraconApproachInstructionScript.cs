@@ -138,7 +138,7 @@ namespace AICommunicationSystem
             if (region == Phraseology.ICAO)
             {
                 evaluator = action.parseEntry.NewEvaluator(true, 0, string.Empty, ElementAppendRule.Join);
-                evaluator.NewKeyword(tsAltimeter.text, KeywordParseRule.CallsignExact);
+                evaluator.NewKeyword(tsAltimeter.text, KeywordParseRule.NumericExact);
                 evaluator.atcResponse.NewPhrase(tsAltimeter.text, tsAltimeter.speak);
             }
         }

@@ -242,8 +242,8 @@ public class AircraftTypes : ScriptableObject
                 fallbackTypes = typeJson.fallbackType
             };
 
-            existingIds.Add(typeJson.icaotype);
-            AircraftTypesList.Add(typeData);
+            if (existingIds.Add(typeJson.icaotype))
+                AircraftTypesList.Add(typeData);
         }
     }
     

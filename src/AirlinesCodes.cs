@@ -165,7 +165,8 @@ public class AirlineCodes : ScriptableObject
             newItem.trafficCallsign = string.IsNullOrEmpty(item.callsign) ? item.vacallsign : item.callsign;
             // Only type "C" counts as cargo; any other value, or null, is passing.
             newItem.isCargo = item.type == "C";
-            IcaoHashSet.Add(item.icao);
+            if (!IcaoHashSet.Add(item.icao))
+                continue;
             CallsignData.Add(newItem);
         }
     }

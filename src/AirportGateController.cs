@@ -313,12 +313,12 @@ public class AirportGateController : MonoBehaviour, IAirportController
             float useParkingLenienece = parkingLenienceOptions[i];
 
             List<GateDetails> parkingOptions = possibleGates
-                .Where(aGate => requiredDistanceRadius < aGate.radius - (aGate.radius * useParkingLenienece) &&
-                                requiredDistanceRadius > aGate.radius + (aGate.radius * maxParkingLeniency))
+                .Where(aGate => requiredDistanceRadius >= aGate.radius - (aGate.radius * useParkingLenienece) &&
+                                requiredDistanceRadius <= aGate.radius + (aGate.radius * maxParkingLeniency))
                 .ToList();
 
-            if (parkingOptions.Count > 0) break;
             selectedParkingLeniency = useParkingLenienece;
+            if (parkingOptions.Count > 0) break;
         }
 
         

@@ -193,13 +193,14 @@ public class AirportInstance : MonoBehaviour
             }
         }
 
-        if (AirportDataObjectID < 0)
+        int sampleObjectId = AirportDataObjectID;
+        if (sampleObjectId < 0)
         {
-            // The first grounded in-sim aircraft's object id is cached and reused on later cycles,
-            // even if that aircraft leaves.
-            AirportDataObjectID = aircraftAtAirport.Find(x => x.AircraftData.InSim && x.AircraftData.IsOnGround).AircraftData.SimObjectId;
+            // The first grounded in-sim aircraft's object id is sampled this cycle only, and is
+            // chosen again on later cycles.
+            sampleObjectId = aircraftAtAirport.Find(x => x.AircraftData.InSim && x.AircraftData.IsOnGround).AircraftData.SimObjectId;
         }
-        var simObjData = Singleton<SimConnectServerCommunicator>.main.simConnectBindingWrapper.SimObjectData(AirportDataObjectID);
+        var simObjData = Singleton<SimConnectServerCommunicator>.main.simConnectBindingWrapper.SimObjectData(sampleObjectId);
         // Values that round up to zero or below, or that already match the stored elevation, leave
         // the flag unset, so the check repeats next cycle.
         if (Mathf.Ceil((float)simObjData.groundAltitude) > 0 && Mathf.Ceil((float)simObjData.groundAltitude) != Airport.elevationFeet)

@@ -348,9 +348,9 @@ public class AirportRunwayController : MonoBehaviour, IAirportController
                 float distStart = TransformUtilities.WorldCoordDistanceMilesFloat(aircraft.WorldPosition.worldCoord, path.StartCoord);
                 float distEnd   = TransformUtilities.WorldCoordDistanceMilesFloat(aircraft.WorldPosition.worldCoord, path.EndCoord);
 
-                // Removed once the aircraft is 2 miles or more from either end, so any point that
-                // far from one threshold drops it.
-                if (distStart >= 2f || distEnd >= 2f)
+                // Removed once the aircraft is 2 miles or more from both ends, so an aircraft
+                // near either threshold or on the runway is kept.
+                if (distStart >= 2f && distEnd >= 2f)
                 {
                     aircraftTakeoffLandingRunways[path].RemoveAt(i);
                     i--;

@@ -33,7 +33,7 @@ public static class AirspaceData
             region = firData.GetRegion(coordinate);
 
         }
-        // Throws if no region is found in either set.
-        return region.FindClosestCenter(coordinate, frequency);
+        // An empty center if no region is found in either set.
+        return region?.FindClosestCenter(coordinate, frequency) ?? default;
     }
 }

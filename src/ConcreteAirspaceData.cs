@@ -40,8 +40,8 @@ public class ConcreteAirspaceData
     public FrequencyCenter GetFrequencyCenter(WorldCoordinate coordinate, double frequency=0d)
     {
         IRegion region = GetRegion(coordinate);
-        // Throws when GetRegion returns null.
-        return region.FindClosestCenter(coordinate, frequency);
+        // An empty center when GetRegion returns null.
+        return region?.FindClosestCenter(coordinate, frequency) ?? default;
     }
     
 }

@@ -243,8 +243,9 @@ public class ConditionBuilder
                 }
             }
 
-            // The OR loops below only break early; their outcome never changes the result, so any
-            // transcription that passes the AND clauses matches.
+            // The OR clauses pass when any one OR list matches; with no OR lists, a transcription
+            // that passes the AND clauses matches.
+            bool orMatched = allMatchesOr.Count == 0 && anyMatchesOr.Count == 0;
             foreach(List<string> allMatches in allMatchesOr)
             {
                 bool isMatch = false;
@@ -253,6 +254,7 @@ public class ConditionBuilder
                 if (SpeechParser.ComparisonParse(transcription) == 0)
                 {
                     isMatch = true;
+                    orMatched = true;
                 }
                 
                 if (isMatch)
@@ -270,6 +272,7 @@ public class ConditionBuilder
                 if (SpeechParser.MatchedStrings.Count > 0)
                 {
                     isMatch = true;
+                    orMatched = true;
                 }
                 
                 if (isMatch)
@@ -278,7 +281,7 @@ public class ConditionBuilder
                 }
             }
 
-            match = true;
+            match = orMatched;
         }
         
         return match;

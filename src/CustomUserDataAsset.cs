@@ -249,8 +249,9 @@ public class CustomUserDataAsset : ScriptableObject
             var airportIcao = fields[0];
             if (topAltitudeTable.ContainsKey(airportIcao))
             {
-                // A repeated airport and procedure pair throws here, unlike the other tables.
-                topAltitudeTable[airportIcao].procedureAltitude.Add(fields[1], int.Parse(fields[2]));
+                // A repeated airport and procedure pair keeps the first entry, like the other tables.
+                if (!topAltitudeTable[airportIcao].procedureAltitude.ContainsKey(fields[1]))
+                    topAltitudeTable[airportIcao].procedureAltitude.Add(fields[1], int.Parse(fields[2]));
             }
             else
             {

@@ -34,6 +34,12 @@ public class DebugPushbackPath : MonoBehaviour
             true, true, TaxiPathCalculator.PathingSearchType.DirectionAndAngle);
 
         pushbackPath = pathing.CalculatePushbackPath(readback.taxiPointPath, aircraft);
+        if (pushbackPath == null)
+        {
+            pushbackPath = new List<WorldPosition>();
+            Debug.LogWarning("No pushback path could be calculated from the current position.");
+            return;
+        }
         
         DrawSpline(pushbackPath);
     }

@@ -18,9 +18,9 @@ public static class FlightPlanParser
         JToken jtokenAircraft = jObject["aircraft"];
         JToken jtokenAtc = jObject["atc"];
 
-        // Only general, origin and destination are required here; returning false at this point
+        // Only general, origin, destination and atc are required here; returning false at this point
         // leaves the flight plan untouched.
-        if (jtokenGeneral == null || jtokenDestination == null || jtokenOrigin == null)
+        if (jtokenGeneral == null || jtokenDestination == null || jtokenOrigin == null || jtokenAtc == null)
         {
             return false;
         }
@@ -43,14 +43,14 @@ public static class FlightPlanParser
         flightPlan.planDestinationIcao = jtokenDestination["icao_code"].ToObject<string>();
         // The alternate may be exported as a single object or as an array; for an array only the
         // first entry is used. With no content the alternate is left empty.
-        flightPlan.planAlternateIcao = jtokenAlternate.HasValues
+        flightPlan.planAlternateIcao = jtokenAlternate != null && jtokenAlternate.HasValues
             ? jtokenAlternate.Type == JTokenType.Array
                 ? jtokenAlternate.First["icao_code"].ToObject<string>()
                 : jtokenAlternate["icao_code"].ToObject<string>()
             : "";
         flightPlan.planDepartureSceneryCode = jtokenOrigin["faa_code"].ToString() == "{}" ? "" : jtokenOrigin["faa_code"].ToObject<string>();
         flightPlan.planDestinationSceneryCode = jtokenDestination["faa_code"].ToString() == "{}" ? "" : jtokenDestination["faa_code"].ToObject<string>();
-        flightPlan.planAlternateSceneryCode = jtokenAlternate.HasValues
+        flightPlan.planAlternateSceneryCode = jtokenAlternate != null && jtokenAlternate.HasValues
             ? jtokenAlternate.Type == JTokenType.Array
                 ? jtokenAlternate.First["faa_code"].ToString() == "{}" ? "" : jtokenAlternate.First["faa_code"].ToObject<string>()
                 : jtokenAlternate["faa_code"].ToString() == "{}" ? "" : jtokenAlternate["faa_code"].ToObject<string>()
@@ -105,7 +105,7 @@ public static class FlightPlanParser
             : commonData.AirlineCodes.ReturnCallsignByIcao(flightPlan.planAirlineIcao, commonData),
             commonData.CustomUserDataAsset);
         aircraft.AircraftData.SetIsCargo(commonData.AirlineCodes.ReturnIsCargoByIcao(flightPlan.planAirlineIcao, ""));
-        aircraft.AircraftData.SetIcaoType(jtokenAircraft["icaocode"].ToObject<string>() ?? "");
+        aircraft.AircraftData.SetIcaoType(jtokenAircraft?["icaocode"]?.ToObject<string>() ?? "");
         aircraft.AircraftData.SetWakeTurbulenceDesignation(commonData.AircraftTypes.ReturnWakebyIcao(aircraft.AircraftData.IcaoType ?? ""));
         aircraft.AircraftData.SetMaxFlightLevel(commonData.AircraftTypes.ReturnMaxAltbyIcao(aircraft.AircraftData.IcaoType ?? "", 41000));
         aircraft.AircraftData.SetMinRunwayLengthTakeoff(commonData.AircraftTypes.ReturnMinRunwayLengthTakeoff(aircraft.AircraftData.IcaoType ?? ""));

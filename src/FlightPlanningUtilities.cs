@@ -34,6 +34,12 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
         }
 
         string squawkCode = "0000";
+        // Once all 2743 drawable codes other than 1234 have been handed out, the pool is reset so
+        // the loop below can finish.
+        if (usedSquawkCodes.Count >= 2743)
+        {
+            usedSquawkCodes.Clear();
+        }
         // Loop until the code is neither 0000 nor 1234 and not yet handed out. The first digit is
         // 1-7, so 0000 can never be drawn; the check only makes the first pass run.
         while (squawkCode == "0000" || squawkCode == "1234" || usedSquawkCodes.Contains(squawkCode))
@@ -176,11 +182,11 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
 
             if (sidEnd.nameId == routeStart.nameId)
             {
-                routeStart.altitudeRestrictionType = routeStart.altitudeRestrictionType;
-                routeStart.altRestrictionUpper = routeStart.altRestrictionUpper;
-                routeStart.altRestrictionLower = routeStart.altRestrictionLower;
+                routeStart.altitudeRestrictionType = sidEnd.altitudeRestrictionType;
+                routeStart.altRestrictionUpper = sidEnd.altRestrictionUpper;
+                routeStart.altRestrictionLower = sidEnd.altRestrictionLower;
 
-                flightPlan.assignedSid.Path.Waypoints[flightPlan.assignedSid.Path.Waypoints.Count - 1] = routeStart;
+                flightPlan.route.Waypoints[0] = routeStart;
             }
         }
     }
@@ -1699,9 +1705,9 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
 
                 if (starFirst.nameId == appFirst.nameId)
                 {
-                    // Before regenerating, the shared STAR/approach fix is set to the player
+                    // Before regenerating, the shared STAR/approach fix is set to the
                     // aircraft's current altitude.
-                    scratchPad.assignedStar.UpdatePlannedAltWaypoint(starFirst.nameId, (int)commonData.PlayerData.playerAircraft.AircraftData.Altitude);
+                    scratchPad.assignedStar.UpdatePlannedAltWaypoint(starFirst.nameId, (int)aircraft.AircraftData.Altitude);
                 }
             }
         }

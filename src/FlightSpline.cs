@@ -161,8 +161,9 @@ public class FlightSpline {
         var convertPosition = containerTransform.InverseTransformPoint(samplePos);
         var spline = container.Spline;
         // Works in the container's local space, so the sample point is converted in and the
-        // nearest point back out; SplineT itself is not changed.
+        // nearest point back out; SplineT is set to the nearest point's parameter.
         distanceToPoint = SplineUtility.GetNearestPoint(spline, (float3)convertPosition, out float3 nearest, out var calculatedT, 4, 2);
+        SplineT = calculatedT;
         return containerTransform.TransformPoint(nearest);
     }
 }

@@ -670,6 +670,7 @@ public static class FlightSplineGenerator
       };
       
       start.Performance.maxBank = 0;
+      start.IsTouchdownPoint = true;
       // The rollout ends at whichever is closer: 90% of the runway length or the aircraft's
       // landing distance.
       Vector3 end = distance1 < distance2 ? actualLandPos : extendedLandPos;
@@ -713,9 +714,9 @@ public static class FlightSplineGenerator
       // Get landing distance target
       AircraftPerformanceProcessor.State state = AircraftPerformanceProcessor.State.Climb;
       float tangentAltConstraint = 0;
-      RunwayDetails runwayDetails = commonData.AirportData.AirportsByIcao[flightPlan.planDestinationIcao].runwaysById[flightPlan.planDestRunway];
-      WorldCoordinate runwayDestination = runwayDetails.ReturnStartCoord(extendedThreshold);
-      Vector3 runwayDirection = runwayDetails.ReturnRunwayDir(commonData.PlayerData).normalized;
+      RunwayDetails runwayDetails = string.IsNullOrEmpty(flightPlan.planDestRunway) ? null : commonData.AirportData.AirportsByIcao[flightPlan.planDestinationIcao].runwaysById[flightPlan.planDestRunway];
+      WorldCoordinate runwayDestination = runwayDetails != null ? runwayDetails.ReturnStartCoord(extendedThreshold) : default;
+      Vector3 runwayDirection = runwayDetails != null ? runwayDetails.ReturnRunwayDir(commonData.PlayerData).normalized : Vector3.zero;
 
       // Generate flight path
       for (int i = 0; i < waypoints.Count - 1; i++)
@@ -747,6 +748,7 @@ public static class FlightSplineGenerator
                state = AircraftPerformanceProcessor.State.Descend;
             }
             else if (state == AircraftPerformanceProcessor.State.Descend 
+                     && runwayDetails != null
                      && TransformUtilities.WorldCoordDistanceMilesFloat(wp.worldPos.worldCoord, runwayDestination) 
                      < tangentDefaultLength) // 10 miles
             {

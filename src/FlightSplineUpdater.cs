@@ -81,6 +81,8 @@ public class FlightSplineUpdater : MonoBehaviour
 
         if (spline.Count == 0)
         {
+            commonData.PlayerData.playerLatitude = holder.latitude;
+            commonData.PlayerData.playerLongitude = holder.longitude;
             return;
         }
 

@@ -119,6 +119,7 @@ namespace FrequencyManagement
             // fall back to destination airport if contact isn't made by now
 
             airport = commonData.AirportData.ReturnAirportByIcao(aircraft.FlightPlan.planDestinationIcao);
+            if (airport == null) return null;
             worldPos = new WorldPosition(airport.WorldCoord, commonData.PlayerData);
             commDetails = airport.ReturnCommDetailsByComm(commValue);
             if (commDetails != null && commDetails.frequency != Frequency.None &&

@@ -74,6 +74,10 @@ public class InformationRegionExperiment : MonoBehaviour
 
     private void CheckPoint(ConcreteAirspaceData data, List<InformationRegionVisualizer> list, ref InformationRegionVisualizer selected)
     {
+        if (data == null)
+        {
+            return;
+        }
         // Treats 0,0 as unset, so that exact position can't be tested.
         if (testPoint.latitude == 0d && testPoint.longitude == 0d)
         {
@@ -103,13 +107,17 @@ public class InformationRegionExperiment : MonoBehaviour
 
     private void Clear()
     {
-        // Only information-region visualizers are destroyed; control-centre visualizers persist
-        // across redraws.
+        // Both information-region and control-centre visualizers are destroyed before a redraw.
         foreach (InformationRegionVisualizer viz in infoViz)
         {
             Destroy(viz.gameObject);
         }
         infoViz.Clear();
+        foreach (InformationRegionVisualizer viz in airViz)
+        {
+            Destroy(viz.gameObject);
+        }
+        airViz.Clear();
     }
 
     private void OnDrawGizmos()

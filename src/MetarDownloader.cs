@@ -51,9 +51,8 @@ public class MetarDownloader : MonoBehaviour
                 return;
             }
         }
-        // Only one per-airport download runs at a time: a new request cancels any pending one, and
-        // that airport keeps metarUpdating set. This also stops a bulk download still in flight.
-        StopAllCoroutines();
+        // Each per-airport download runs on its own, so no pending request or bulk download is
+        // cancelled.
         StartCoroutine(GetMetarDataAsync(airport));
     }
 

@@ -59,6 +59,18 @@ public class ServicesTests
     }
 
     [Fact]
+    public void AirportsAskedOneAfterTheOtherEachGetTheirAnswer()
+    {
+        Scene scene = AccountTests.Build();
+        var first = new Airport { icaoId = "KYYY", metarUpdating = true };
+        Assert.True(ServicesFixture.RunUntil(() => SceneBuilder.FieldValue(scene.Get<MetarDownloader>(), "MetarsList") != null));
+        scene.Asset<AirportEvent>("onDownloadMetarForAirport").Invoke(first);
+        Assert.Equal("FAILED", Metar(scene, "KZZZ").metar);
+        Assert.True(ServicesFixture.RunUntil(() => !first.metarUpdating));
+        Assert.Equal("FAILED", first.metar);
+    }
+
+    [Fact]
     public void MapViewerGetsThePlayerAndIsClearedWithTheTraffic()
     {
         Scene scene = AccountTests.Build();

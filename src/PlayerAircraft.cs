@@ -137,10 +137,11 @@ public class PlayerAircraft: Aircraft
             return;
         }
 
-        // If the new list matches the last one shown, ignoring order, the stack is left empty
-        // rather than refilled.
+        // If the new list matches the last one shown, ignoring order, the stack is refilled
+        // without replacing the cached copy.
         if (ObjectUtilities.ListsAreEqualIgnoreOrder(cachedActions, playerActions))
         {
+            actionStack.AddRequestActions(playerActions, false);
             return;
         }
 

@@ -23,6 +23,8 @@ public class PlayerAircraftFlightSpline : MonoBehaviour, IAircraftFlightSpline
 
     private float distToSplinePoint;
 
+    private bool splineRegistered;
+
     public FlightSpline FlightSpline
     {
         get
@@ -53,6 +55,7 @@ public class PlayerAircraftFlightSpline : MonoBehaviour, IAircraftFlightSpline
                 if (!flightSpline.IsEmpty)
                 {
                     FlightSplineDB.main.RemoveSpline(flightSpline);
+                    splineRegistered = false;
                 }
             }
             else
@@ -71,6 +74,12 @@ public class PlayerAircraftFlightSpline : MonoBehaviour, IAircraftFlightSpline
                         playerAircraft, 
                         Pathing.TaxiDirection.Outgoing));
                     FlightSplineDB.main.AddSpline(flightSpline);
+                    splineRegistered = true;
+                }
+                else if (!flightSpline.IsEmpty && !splineRegistered)
+                {
+                    FlightSplineDB.main.AddSpline(flightSpline);
+                    splineRegistered = true;
                 }
             }
         }

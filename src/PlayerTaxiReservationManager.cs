@@ -57,6 +57,7 @@ public class PlayerTaxiReservationManager : MonoBehaviour
 		if (!isOnGround)
 		{
 			currentAirport = null;
+			hasReservation = false;
 			if ((bool)reservationSystem)
 			{
 				reservationSystem.ReleaseReservation(aircraft);
@@ -90,6 +91,7 @@ public class PlayerTaxiReservationManager : MonoBehaviour
 			{
 				EventLogger.Log("Release Player Taxi Reservation - no readback");
 				reservationSystem.ReleaseReservation(aircraft);
+				hasReservation = false;
 				return;
 			}
 			List<TaxiPoint> taxiPointPath = taxiReadback.taxiPointPath;
@@ -97,6 +99,7 @@ public class PlayerTaxiReservationManager : MonoBehaviour
 			{
 				EventLogger.Log("Release Player Taxi Reservation - no path");
 				reservationSystem.ReleaseReservation(aircraft);
+				hasReservation = false;
 				return;
 			}
 			// The first tick with a path only registers the reservation; tracking starts on the

@@ -79,7 +79,7 @@ public static class ProcedureDataExtractor
                     foreach (ApproachLeg approachLeg in foundTrans.legs)
                     {
                         Waypoint waypoint = ReturnWaypoint(approachLeg, commonData, true, false, previousAlt);
-                        transWaypoints.Add(ReturnWaypoint(approachLeg, commonData, true, false, 0));
+                        transWaypoints.Add(waypoint);
                         if (waypoint.plannedAlt > 0)
                         {
                             previousAlt = waypoint.plannedAlt;

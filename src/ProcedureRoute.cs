@@ -71,6 +71,7 @@ public class ProcedureRoute
             }
         }
         int speedRestrictionIndex = waypoints.FindIndex(x => x.HasSpeedRestriction);
+        HasSpeedRestrictions = speedRestrictionIndex != -1;
 
         // Set lowest restriction where one was found
         if (lowestRestriction != LOWER_ALT_THRESHOLD)

@@ -228,9 +228,10 @@ public class SpeechTranscription : ScriptableObject
     public void PostTranscription(string transcription, List<string> words, bool postAsAutoResponse)
     {
         // An empty result still ends the wait and notifies listeners with an empty string, but
-        // keeps the previous Transcription and Words.
+        // keeps the previous Transcription and Words unless they were consumed.
         if (string.IsNullOrEmpty(transcription))
         {
+            if (Consumed) ClearTranscription();
             TranscriptionReady = true;
             Consumed = false;
             LastPostIsAutoResponse = false;

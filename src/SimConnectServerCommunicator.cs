@@ -171,7 +171,7 @@ public class SimConnectServerCommunicator : Singleton<SimConnectServerCommunicat
                             // Radius is half the wingspan: 35.8 gives 17.9.
                             aircraft.AircraftPerformanceData.simRadius = (float)dataDefinition.Wingspan / 2;
 
-                            if (aircraft.AircraftData.IsOnGround)
+                            if (aircraft.AircraftData.IsOnGround && isInitializedDirectSimmconnect)
                             {
                                 // The pitch comes from the aircraft's own StaticPitchDegrees, not
                                 // from the payload's static_pitch.
@@ -214,7 +214,7 @@ public class SimConnectServerCommunicator : Singleton<SimConnectServerCommunicat
 
     public void SetCommFrequency(string frequency)
     {
-        if(!IsConnected)
+        if(!isInitializedDirectSimmconnect)
         {
             EventLogger.LogError("SimConnect is not running - cannot set frequency");
             return;
@@ -342,6 +342,10 @@ public class SimConnectServerCommunicator : Singleton<SimConnectServerCommunicat
         // Only one request per object is outstanding. The entry is cleared when its AiCraftData
         // reply arrives, and until then repeat requests are ignored.
         if (AIAircraftDataRequests.ContainsKey(aircraft.AircraftData.SimObjectId)) 
+        {
+            return;
+        }
+        if (!IsConnected)
         {
             return;
         }

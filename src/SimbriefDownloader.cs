@@ -56,15 +56,24 @@ public class SimbriefDownloader : MonoBehaviour
 
         SetUIValue(0, "Downloading Flightplan...");
 
-        if (string.IsNullOrEmpty(simbriefId)) { yield break; }
+        if (string.IsNullOrEmpty(simbriefId))
+        {
+            onDisplayError.Invoke("Your SimBrief pilot id is not valid. Please check it and try again.", false, false);
+            ResetOnError(aircraft.FlightPlan, aircraft);
+            yield break;
+        }
 
         errorOccurredState.SetValue(false);
 
         FlightPlan flightPlan = aircraft.FlightPlan;
 
-        // The id must be all digits. Any other text makes int.Parse throw, which ends the
-        // coroutine with no error message shown.
-        int userId = int.Parse(simbriefId);
+        // The id must be all digits. Any other text shows an error and ends the download.
+        if (!int.TryParse(simbriefId, out int userId))
+        {
+            onDisplayError.Invoke("Your SimBrief pilot id is not valid. Please check it and try again.", false, false);
+            ResetOnError(flightPlan, aircraft);
+            yield break;
+        }
 
         string Url = $"https://www.simbrief.com/api/xml.fetcher.php?json=1&userid={userId}";
 
@@ -82,6 +91,7 @@ public class SimbriefDownloader : MonoBehaviour
             flightPlan.ResetFlightPlan();
             aircraft.AircraftStateFlags.hasFlightPlan = false;
             errorOccurredState.SetValue(false);
+            micDisabledState.SetValue(false);
             isFlightplanDownloading.SetValue(false);
             isFlightplanDownloaded.SetValue(false);
             Destroy(gameObject);
@@ -110,7 +120,7 @@ public class SimbriefDownloader : MonoBehaviour
             ResetOnError(flightPlan, aircraft);
             yield break;
         }
-        if (originJson is null)
+        if (originJson is null || atcJson is null)
         {
             OnBadDataError();
             ResetOnError(flightPlan, aircraft);
@@ -132,17 +142,17 @@ public class SimbriefDownloader : MonoBehaviour
             // For example, callsign "ABC123" with flight number "123" gives "ABC".
             flightPlan.planAirlineIcao = flightPlan.planCallsign.Replace(flightPlan.planFlightNumber, "");
         }
-        flightPlan.planAircraftType = acfJson["icaocode"].ToObject<string>() ?? "";
+        flightPlan.planAircraftType = acfJson?["icaocode"]?.ToObject<string>() ?? "";
         flightPlan.planDepartureIcao = originJson["icao_code"].ToObject<string>();
         flightPlan.planDestinationIcao = destinationJson["icao_code"].ToObject<string>();
         // The alternate may be a single object or an array of objects. When it is an array, only
         // the first entry is used. When it has no values, the code is empty.
-        flightPlan.planAlternateIcao = alternateJson.HasValues ? alternateJson.Type == JTokenType.Array ? alternateJson.First["icao_code"].ToObject<string>() : alternateJson["icao_code"].ToObject<string>() : "";
+        flightPlan.planAlternateIcao = alternateJson != null && alternateJson.HasValues ? alternateJson.Type == JTokenType.Array ? alternateJson.First["icao_code"].ToObject<string>() : alternateJson["icao_code"].ToObject<string>() : "";
         flightPlan.planDepartureSceneryCode = originJson["faa_code"].ToString() == "{}" ? "" : originJson["faa_code"].ToObject<string>();
         flightPlan.planDestinationSceneryCode = destinationJson["faa_code"].ToString() == "{}" ? "" : destinationJson["faa_code"].ToObject<string>();
         // Same object-or-array handling as the alternate ICAO above, plus the "{}" empty-value
         // check.
-        flightPlan.planAlternateSceneryCode = alternateJson.HasValues ? alternateJson.Type == JTokenType.Array ? alternateJson.First["faa_code"].ToString() == "{}" ? "" : alternateJson.First["faa_code"].ToObject<string>() : alternateJson["faa_code"].ToString() == "{}" ? "" : alternateJson["faa_code"].ToObject<string>() : "";
+        flightPlan.planAlternateSceneryCode = alternateJson != null && alternateJson.HasValues ? alternateJson.Type == JTokenType.Array ? alternateJson.First["faa_code"].ToString() == "{}" ? "" : alternateJson.First["faa_code"].ToObject<string>() : alternateJson["faa_code"].ToString() == "{}" ? "" : alternateJson["faa_code"].ToObject<string>() : "";
         flightPlan.planCruiseLevelFeet = generalJson["initial_altitude"].ToObject<string>();
 
         var navlogJson = json["navlog"];
@@ -178,8 +188,8 @@ public class SimbriefDownloader : MonoBehaviour
         flightPlan.planDepartRunway = originJson["plan_rwy"].ToObject<string>();
         flightPlan.planDestRunway = destinationJson["plan_rwy"].ToObject<string>();
 
-        aircraft.AircraftData.SetIcaoType(acfJson["icaocode"].ToObject<string>() ?? "");
-        string reg = acfJson["reg"].ToObject<string>() ?? "";
+        aircraft.AircraftData.SetIcaoType(acfJson?["icaocode"]?.ToObject<string>() ?? "");
+        string reg = acfJson?["reg"]?.ToObject<string>() ?? "";
         aircraft.AircraftData.SetTailNumber(new string(reg.Where(char.IsLetterOrDigit).ToArray()));
         // When the airline code does not match the first three callsign characters, the callsign
         // prefix wins. If the callsign is just the tail number, there is no airline at all.
@@ -610,6 +620,7 @@ public class SimbriefDownloader : MonoBehaviour
         flightPlan.ResetFlightPlan();
         aircraft.AircraftStateFlags.hasFlightPlan = false;
         errorOccurredState.SetValue(false);
+        micDisabledState.SetValue(false);
         isFlightplanDownloading.SetValue(false);
         isFlightplanDownloaded.SetValue(false);
         Destroy(gameObject);
@@ -677,12 +688,12 @@ public class SimbriefDownloader : MonoBehaviour
         string number = StringUtilities.ConcatenateNumbers(flightPlanRunway);
         var numberInt = int.Parse(number);
         // Contains matches any runway holding the number, so "27" matches "27R". In that case the
-        // bare number is returned, not the full identifier.
+        // full identifier of the first match is returned.
         var runwayExists = airport.runways.Count(runway => runway.runwayIdentifier.Contains(number)) > 0;
 
         if (runwayExists) 
         {
-            return number;
+            return airport.runways.First(runway => runway.runwayIdentifier.Contains(number)).runwayIdentifier;
         }
 
         // Numbers wrap around the compass, so 36 goes up to 01 and 01 goes down to 36.

@@ -260,7 +260,7 @@ namespace UI {
     }
 
     public void StartProgram() {
-      if (string.IsNullOrEmpty(idInput.inputText.text)) {
+      if (string.IsNullOrEmpty(idInput.inputText.text) || !int.TryParse(idInput.inputText.text, out _)) {
         interfaceErrorHandler.DisplayError("Must input a valid Simbrief ID!", false, false);
         return;
       }

@@ -93,6 +93,11 @@ public class ServicesTests
         Assert.True(ServicesFixture.RunUntil(() => AccountTests.Error(scene) != ""));
         Assert.Equal("Simbrief cannot be reached. Please try again.", AccountTests.Error(scene));
 
+        commonData.SimbriefId.SetValue("12345a");
+        scene.Ui("simbriefDownloadPanel OnDownloadSimbriefButton");
+        Assert.True(ServicesFixture.RunUntil(() => AccountTests.Error(scene).Contains("not valid")));
+        Assert.False(scene.Asset<BoolValue>("isFlightplanDownloading").Value);
+
         commonData.SimbriefId.SetValue("123456");
         scene.Ui("simbriefDownloadPanel OnDownloadSimbriefButton");
         var title = scene.Asset<StringValue>("simbriefDownloadTaskTitle");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using JetBrains.Annotations;
 using UnityEngine;
 
@@ -40,11 +41,11 @@ public class SpeechConversionTable : ScriptableObject
         
         foreach (string s in input.Split(' '))
         {
-            // The dictionary lookup is case-sensitive, but the replacement is not, and it also
-            // replaces the word inside longer words.
+            // The dictionary lookup is case-sensitive, but the replacement is not; it only
+            // replaces space-delimited occurrences of the word.
             if (ConversionTable.ContainsKey(s) && (!ParseAsWholeWordTable.ContainsKey(s) || ParseAsWholeWordTable[s]))
             {
-                retVal = retVal.Replace(s, ConversionTable[s], StringComparison.OrdinalIgnoreCase);
+                retVal = Regex.Replace(retVal, @"(?<!\S)" + Regex.Escape(s) + @"(?!\S)", _ => ConversionTable[s], RegexOptions.IgnoreCase);
             }
         }
 

@@ -88,14 +88,19 @@ namespace SpeechEngine
 
             // File.Create overwrites any existing file at filePath, and the lock is still held
             // while it writes.
-            using (var outputStream = File.Create(filePath))
+            try
             {
-                CopyTo(msMpeg, outputStream);
-                outputStream.Flush();
+                using (var outputStream = File.Create(filePath))
+                {
+                    CopyTo(msMpeg, outputStream);
+                    outputStream.Flush();
+                }
             }
-
-            // Released only after the using block has closed the file.
-            lockSpeechFile.SetValue(false);
+            finally
+            {
+                // Released only after the using block has closed the file.
+                lockSpeechFile.SetValue(false);
+            }
             yield break;
         }
     }

@@ -200,6 +200,7 @@ namespace SpeechEngine
         private bool myFileLocked;
         private SpeechTransmission currentTransmission;
         private bool isPlaying;
+        private Coroutine speechRoutine;
 
         private void OnEnable()
         {
@@ -316,13 +317,15 @@ namespace SpeechEngine
             
             // A request with an output path only writes the file and is not played.
             bool playSpeech = string.IsNullOrEmpty(speechRequest.outputFileToPath);
-            if (IsRunningSpeechRoutine)
+            if (IsRunningSpeechRoutine && speechRoutine != null)
             {
-                // This builds a new enumerator instead of stopping the running one, so the earlier
-                // coroutine keeps going.
-                StopCoroutine(InvokeSpeechAudioAsync(speechRequest));
+                // Stops the earlier request's coroutine before the new one starts, and frees the
+                // file lock and playback it may hold.
+                StopCoroutine(speechRoutine);
+                playbackSource.Stop();
+                if (myFileLocked) lockSpeechFile.SetValue(false);
             }
-            StartCoroutine(InvokeSpeechAudioAsync(speechRequest, playSpeech, speechRequest.outputFileToPath));
+            speechRoutine = StartCoroutine(InvokeSpeechAudioAsync(speechRequest, playSpeech, speechRequest.outputFileToPath));
         }
 
         /// <summary>
@@ -539,6 +542,10 @@ namespace SpeechEngine
             {
                 yield return PlayAudioClip();
             }
+            else
+            {
+                IsReady = true;
+            }
 
             // Basic ends here without charging, and currentTransmission is not cleared on this
             // path.
@@ -601,10 +608,16 @@ namespace SpeechEngine
             while (isLoading)
                 yield return null;
 
+            if (speechError.Value || playbackSource.clip == null)
+            {
+                IsReady = true;
+                yield break;
+            }
+
             IsPlaying = true;
             sfx_clickStart.Play();
             playbackSource.Play();
-            // Waits the clip length; if loading failed, clip may be null or the previous clip.
+            // Waits the clip length.
             yield return new WaitForSeconds(playbackSource.clip.length);
             sfx_clickEnd.Play();
             IsPlaying = false;

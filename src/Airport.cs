@@ -550,7 +550,7 @@ public class Airport
         string centerFrequency = "0.000";
         if (!freqCenter.IsEmpty)
         {
-            centerFrequency = StringUtilities.TrimFrequency(freqCenter.Frequency.ToString());
+            centerFrequency = StringUtilities.TrimFrequency(freqCenter.Frequency.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
         
         // Now, convert tower -> unicom and center -> tower if there's not a tower frequency, and remove any leftover duplicates
@@ -587,7 +587,7 @@ public class Airport
         {
             // Only values from 118 up to but not including 137 are kept. For example, 121.5 stays
             // and 137.0 goes. A value that is not numeric throws.
-            if (float.Parse(comms[i].commValue) < 137 && float.Parse(comms[i].commValue) >= 118) continue;
+            if (float.Parse(comms[i].commValue, System.Globalization.CultureInfo.InvariantCulture) < 137 && float.Parse(comms[i].commValue, System.Globalization.CultureInfo.InvariantCulture) >= 118) continue;
             comms.RemoveAt(i);
         }
     }

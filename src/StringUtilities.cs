@@ -244,9 +244,9 @@ public static partial class StringUtilities {
         string letterSpoken = commonData.PhoneticAlphabet.Alphabet.ContainsKey(letterChar.ToString()) ? commonData.PhoneticAlphabet.Alphabet[letterChar.ToString()] : chars[index].ToString();
         
         string name = RemoveSpaces(nameRaw);
-        // The length comes from nameRaw, not from the space-free name, so names that contain
-        // spaces lose extra characters or can throw.
-        name = name.Substring(0, nameRaw.Length - 2);
+        // The length comes from the space-free name, so only the final digit and letter are
+        // dropped.
+        name = name.Substring(0, name.Length - 2);
 
         phraseRaw = name + " " + numberChar + letterChar;
         phraseSpoken = name + " " + numberChar + letterSpoken;
@@ -564,10 +564,10 @@ public static partial class StringUtilities {
                 if (numbers.Length == 3) {
                     char c = numbers[0];
                     int rawNumber = int.Parse(numbers.Substring(1, 2));
-                    // For three digits, a second pair below 10 is spoken as separate digits. In
-                    // that case the suffix is omitted, although it was already appended to input.
+                    // For three digits, a second pair below 10 is spoken as separate digits,
+                    // followed by any suffix.
                     if (rawNumber < 10) {
-                        return $"{numbers[0]} {numbers[1]} {numbers[2]}";
+                        return $"{numbers[0]} {numbers[1]} {numbers[2]}{suffixString}";
                     }
                     string numberWords = NumberToWords(rawNumber);
                     return $"{c} {numberWords}{suffixString}";
@@ -1061,12 +1061,11 @@ public static partial class StringUtilities {
         bool speakCanDoFull = region == Phraseology.ICAO && randomOption == 0;
         if ( speakCanDoFull ) {
             string readback = NumberToWords(altitude);
-            // Example: 12500 gives "1 2 twelve thousand five hundred", with the digit prefix and
-            // the full words both kept.
+            // Example: 12500 gives "twelve thousand five hundred".
             if (altitude >= 10000 && altitude < 100000) {
                 string thousand = altitudeCleanString.Substring(0, 1);
                 string hundred = altitudeCleanString.Substring(1, 1);
-                textSpeakPhraseFinal.speak = thousand + " " + hundred + " " + readback;
+                textSpeakPhraseFinal.speak = readback;
             }
             else {
                 textSpeakPhraseFinal.speak = readback;
@@ -1163,8 +1162,9 @@ public static partial class StringUtilities {
     
     public static string RemoveWordNumbersNextToActualNumber(string input) {
         // The alternative \d+\.\d+ matches decimals first so that they pass through unchanged.
-        // Word digits touching a number or space become digits. Example: "1two3" gives "123".
-        string pattern = @"(\d+| )?(zero|one|two|three|four|five|six|seven|eight|nine)(\d+| )?|\d+\.\d+";
+        // Word digits touching a number or standing as whole words become digits. Example:
+        // "1two3" gives "123".
+        string pattern = @"(\d+|\b)(zero|one|two|three|four|five|six|seven|eight|nine)(\d+|\b)|\d+\.\d+";
         return Regex.Replace(input, pattern, ReplaceWordWithNumber);
     }
     
@@ -1854,9 +1854,9 @@ public static partial class StringUtilities {
     }
 
     public static string TrimFrequency(string frequencyIn) {
-        // The parse uses the current culture, so a comma decimal culture reads "121.5"
-        // differently.
-        return float.Parse(frequencyIn).ToString("0.000");
+        // The parse and format use the invariant culture, so "121.5" reads the same on every
+        // system.
+        return float.Parse(frequencyIn, CultureInfo.InvariantCulture).ToString("0.000", CultureInfo.InvariantCulture);
     }
 
     public static string ParseMetarToAtis(string metar, int cycle, string atisTime, List<int> notices, Airport airport, PhoneticAlphabet alphabet, CommonData commonData) {
@@ -1944,7 +1944,7 @@ public static partial class StringUtilities {
                 atisStringBuilder.Append(" ");
             }
 
-            else if (metarWord.Contains("TS") || metarWord.Contains("BR") || metarWord.Contains("RA") || metarWord.Contains("SN") || metarWord.Contains("HZ")) {
+            else if (metarWord != airport.icaoId && (metarWord.Contains("TS") || metarWord.Contains("BR") || metarWord.Contains("RA") || metarWord.Contains("SN") || metarWord.Contains("HZ"))) {
                 string s = string.Empty;
                 string modifierText = string.Empty;
                 if (metarWord.Contains("-")) {

@@ -126,8 +126,8 @@ namespace TrafficAI
             playerData.pressureAltitude = (float)playerAircraftData.altitude_pressure;
             playerData.trueHeading = (float)playerAircraftData.heading;
             playerData.magneticHeading = (float)playerAircraftData.heading_magnetic;
-            playerData.SetComm1(playerAircraftData.com1.ToString(), false);
-            playerData.SetComm2(playerAircraftData.com2.ToString(), false);
+            playerData.SetComm1(playerAircraftData.com1.ToString(System.Globalization.CultureInfo.InvariantCulture), false);
+            playerData.SetComm2(playerAircraftData.com2.ToString(System.Globalization.CultureInfo.InvariantCulture), false);
             playerData.airspeedKnots = (int)playerAircraftData.airspeed;
             playerData.groundVelocity = (int)playerAircraftData.groundspeed;
             playerData.groundAltitude = (int)playerAircraftData.groundaltitude;

@@ -259,8 +259,8 @@ public class TaxiReservationSystem : MonoBehaviour
         
         int targetIndex = orderedReservations.IndexOf(targetAircraft);
 
-        // Our aircraft is behind the target aircraft...
-        if (targetIndex > myIndex) {
+        // Target has no reservation, or our aircraft is behind the target aircraft...
+        if (targetIndex < 0 || targetIndex > myIndex) {
             return false;
         }
 

@@ -76,7 +76,7 @@ public class ToolbarServer : Singleton<ToolbarServer>
         // Update facility name
         if (IsToolbarServerRunning)
         {
-            SendMessageToAllClients("Facility: " + controller.CommDetails.commName);
+            SendMessageToAllClients("Facility: " + (controller ? controller.CommDetails.commName : "Nothing Tuned"));
         }
     }
 
@@ -200,7 +200,12 @@ public class ToolbarServer : Singleton<ToolbarServer>
     // Broadcast a message to all connected clients' WebSocket contexts   
     private static void SendMessageToAllClients(string message)
     {
-        foreach (Echo behavior in clients)
+        Echo[] snapshot;
+        lock (clients)
+        {
+            snapshot = clients.ToArray();
+        }
+        foreach (Echo behavior in snapshot)
         {
             if (behavior != null && behavior.Context.WebSocket != null && behavior.Context.WebSocket.IsAlive)
             {
@@ -212,7 +217,7 @@ public class ToolbarServer : Singleton<ToolbarServer>
     private void StartWebSocketServer()
     {
         // Start the WebSocket server on port 41716
-        wss = new WebSocketServer(41716);
+        wss = new WebSocketServer(System.Net.IPAddress.Loopback, 41716);
         wss.AddWebSocketService<Echo>("/");  // Register WebSocket behavior
 
         // Start the server (non-blocking)
@@ -257,7 +262,7 @@ public class ToolbarServer : Singleton<ToolbarServer>
     {
         protected override void OnOpen()
         {
-            clients.Add(this);
+            lock (clients) { clients.Add(this); }
             Debug.Log("Toolbar client connected");
 
             // Send all the relevant data we can to the Toolbar
@@ -267,7 +272,7 @@ public class ToolbarServer : Singleton<ToolbarServer>
         protected override void OnClose(CloseEventArgs e)
         {
             // Remove the client from the list when it closes
-            clients.Remove(this);
+            lock (clients) { clients.Remove(this); }
             Debug.Log("Client disconnected");
         }
 

@@ -300,7 +300,7 @@ namespace TrafficAI
                 {
                     newAircraft.CopyFlightPlan(playerAircraft.FlightPlan);
                     newAircraft.FlightPlan.planDepartureIcao = commonData.AirportData.Airports[0].icaoId;
-                    newAircraft.FlightPlan.planDestinationIcao = commonData.AirportData.Airports[1].icaoId;
+                    newAircraft.FlightPlan.planDestinationIcao = commonData.AirportData.Airports.Count > 1 ? commonData.AirportData.Airports[1].icaoId : commonData.AirportData.Airports[0].icaoId;
                 }
                 // Lastly fall back to default
                 string debugDepart = closestAirport.GetDepartureRunwayForAircraft(newAircraft, commonData.PlayerData);

@@ -114,8 +114,7 @@ namespace TrafficAI
             float maxTime = TaxiProfile.PushbackStartupTimeMax;
             // Goes from 0 to 1 over PushbackStartupTimeMax seconds after startTime.
             float t = Mathf.Clamp01((Time.time - startTime) / maxTime);
-            engine1.CalculateNodalSpeedsFromT(Aircraft, engineIndex, t, TaxiProfile.PushbackNodalSpeed1, TaxiProfile.PushbackNodalSpeed2);
-            engine2.CalculateNodalSpeedsFromT(Aircraft, engineIndex, t, TaxiProfile.PushbackNodalSpeed1, TaxiProfile.PushbackNodalSpeed2);
+            (engineIndex == 0 ? engine1 : engine2).CalculateNodalSpeedsFromT(Aircraft, engineIndex, t, TaxiProfile.PushbackNodalSpeed1, TaxiProfile.PushbackNodalSpeed2);
             // Exact equality works here because Clamp01 returns exactly 1 once the time is up.
             return t == 1f;
         }

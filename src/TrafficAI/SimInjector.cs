@@ -212,6 +212,12 @@ namespace TrafficAI
                 .WithBank(aircraftData.Roll)
                 .WithPitch(aircraftData.Pitch);
 
+            if (!SimConnectServerCommunicator.main.isInitializedDirectSimmconnect)
+            {
+                OnFailureToInjectAircraft(simAircraftDefinition);
+                return false;
+            }
+
             // The pool is checked only after the definition is built, so a full pool still costs
             // the builder calls but claims nothing.
             int requestId = GetAvailableRequestIdFromPool();
@@ -269,6 +275,12 @@ namespace TrafficAI
                 .WithHeading(heading)
                 .WithObjectftType(objectName);
 
+            if (!SimConnectServerCommunicator.main.isInitializedDirectSimmconnect)
+            {
+                OnFailureToInjectObject(simObjectDefinition);
+                return false;
+            }
+
             int requestId = GetAvailableRequestIdFromPool();
 
             if (requestId < 0)
@@ -299,6 +311,12 @@ namespace TrafficAI
                 .WithLongitude(longitude)
                 .WithHeading(heading)
                 .WithObjectftType(tugModel);
+
+            if (!SimConnectServerCommunicator.main.isInitializedDirectSimmconnect)
+            {
+                OnFailureToInjectObject(simObjectDefinition);
+                return false;
+            }
 
             int requestId = GetAvailableRequestIdFromPool();
 

@@ -312,7 +312,7 @@ namespace TrafficAI
                 // On the last leg into a gate, speed scales with the distance left in metres,
                 // clamped between the profile's minimum and 1. For example, 0.4 m left slows to at
                 // least 0.4.
-                multiplier = Mathf.Clamp(Vector3.Distance(aircraft.transform.position, currentPoint.Position),
+                multiplier = Mathf.Clamp(Vector3.Distance(aircraft.transform.position, TaxiPath[0].Position),
                     logicController.TaxiProfile.MinSpeedModifierIntoGateByDistance, 1f);
             }
 
@@ -330,6 +330,11 @@ namespace TrafficAI
 
             SplineController.OnTickTaxi(
                 shouldApplyBrakes, multiplier);
+
+            if (TaxiPath.Count == 0)
+            {
+                return;
+            }
 
             // Here currentPoint is the point being driven toward and lastPoint the one just
             // passed; with one point left both are the same.

@@ -108,9 +108,9 @@ namespace TrafficAI
                     (trafficFlight.DestIcao == anAirport.icaoId && trafficFlight.DestZuluSecs <= simZuluSeconds))
                 {
                     // Only the first flight seen for each registration is kept, so one airframe is
-                    // never parked twice at the same airport. Flights with IgnoreFlight set do not
-                    // claim their registration.
-                    if (!trafficFlight.IgnoreFlight && uniqueRegistrations.Add(trafficFlight.Registration))
+                    // never parked twice at the same airport. Flights with IgnoreFlight set still
+                    // claim their registration but are not kept.
+                    if (uniqueRegistrations.Add(trafficFlight.Registration) && !trafficFlight.IgnoreFlight)
                     {
                         filteredFlights.Add(trafficFlight);
                     }
@@ -443,9 +443,9 @@ namespace TrafficAI
 
             // On the first load the window runs from one hour before sim time to three hours
             // after. At sim second 36000 that is 32400..46800, and 46800 becomes
-            // secondsOfLoadedData. An append asks for 3600 seconds starting 3600 after the stored
-            // end, so with that stored end it asks for 50400..54000.
-            int timeTargetLowerBounds = secondsOfLoadedData+3600;
+            // secondsOfLoadedData. An append asks for 3600 seconds starting at the stored end, so
+            // with that stored end it asks for 46800..50400.
+            int timeTargetLowerBounds = secondsOfLoadedData;
             if (!append) timeTargetLowerBounds = secondsOfLoadedData-3600;
             int timeTargetUpperBounds = timeTargetLowerBounds+3600;
             if (!append) timeTargetUpperBounds = secondsOfLoadedData+10800;
@@ -1010,6 +1010,9 @@ namespace TrafficAI
                     // Once sim time comes within one hour of the end of the loaded data, the next
                     // window is fetched. The flag makes the next cycle run the route filter again
                     // on the grown list.
+                    // After sim time wraps to the start of the week, the loaded end is moved onto
+                    // the same timeline.
+                    if (secondsOfLoadedData > 604800 && secondsOfLoadedData - 86400 > zuluSimSecond) secondsOfLoadedData -= 604800;
                     if (secondsOfLoadedData-3600<zuluSimSecond) {
                         LoadTrafficData();
                         dataUpdateHasHappened = true;

@@ -139,8 +139,8 @@ namespace TrafficAI
             float multi = gate.radius - aircraft.AircraftData.ParkingOffsetX * 0.3048f;
             Vector3 offset = gateVector * multi;
             List<TaxiPoint> taxiPoints = taxiReadback.taxiPointPath;
-            // Assumes the readback path is not empty, since the last element is indexed directly.
-            taxiPoints[^1].AddBiasOffset(offset.x, offset.z);
+            // An empty readback path gets no offset, since there is no last point to shift.
+            if (taxiPoints.Count > 0) taxiPoints[^1].AddBiasOffset(offset.x, offset.z);
             aircraft.SetTaxiReadback(taxiReadback);
             TaxiPath = taxiReadback.taxiPointPath.ToList();
             RunwayHoldShorts = taxiReadback.runwayHoldShorts.ToList();

@@ -523,7 +523,7 @@ public static class TransformUtilities
     }
 
     /// <summary>
-    /// The tuple names do not match the order of the returned values. Each point is offset
+    /// The tuple names match the order of the returned values. Each point is offset
     /// diagonally by radiusMiles in both latitude and longitude, so the points are corners rather
     /// than the centres of the sides.
     /// </summary>
@@ -549,6 +549,6 @@ public static class TransformUtilities
         var westLat = center.LatitudeFloat + TransformUtilities.MilesToDegreesLatitude(radiusMiles);
         var westCenter = new WorldCoordinate(westLat, westLong);
 
-        return (southCenter, eastCenter, westCenter, northCenter);
+        return (westCenter, eastCenter, northCenter, southCenter);
     }
 }

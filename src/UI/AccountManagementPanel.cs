@@ -194,6 +194,8 @@ namespace UI
         public void OnSelectNewVersion()
         {
             int versionIndex = versionDropdown.selectedItemIndex;
+            if (versionIndex < 0 || versionIndex >= availableVersions.Count)
+                return;
             // Index comes from the dropdown; it matches availableVersions only while both were
             // filled by the same GetVersionsAsync call.
             var versionClass = availableVersions[versionIndex];

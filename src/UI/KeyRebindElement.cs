@@ -165,6 +165,7 @@ namespace UI
 
 		private void RebindCanceled()
 		{
+			Singleton<InputManager>.main.PlayerInput.SwitchCurrentActionMap(defaultMappingsKey);
 			this.keyRebindModal.Close();
 		}
 

@@ -90,6 +90,7 @@ namespace UI
         /// </summary>
         public void ConcludeTest()
         {
+            if (isRunningMicTest.Value) onPushToTalk.Invoke(false);
             isRunningMicTest.SetValue(false);
             StopAllCoroutines();
             

@@ -28,9 +28,10 @@ namespace UI
             // that method expects.
             int dialogResult = flightPhase.selectedItemIndex;
             
-            // If our player aircraft hasn't been spawned, we can just do nothing as the aircraft generation script will have already just looked at the flight phase value and acted accordingly
+            // If our player aircraft hasn't been spawned, we only need to fade out as the aircraft generation script will have already just looked at the flight phase value and acted accordingly
             if (commonData.PlayerData.playerAircraft == null)
             {
+                animator.Play("Fade-out");
                 return;
             }
             

@@ -50,15 +50,14 @@ namespace UI
         public void OnPasswordValueChanged()
         {
             var notEmpty = !string.IsNullOrEmpty(passwordBase.inputText.text);
-            // True only when the base field holds at least 8 characters and equals the
-            // confirmation; two empty fields therefore count as not matching.
-            PasswordsMatch = passwordBase.inputText.text.Length >= 8 && notEmpty && passwordBase.inputText.text == passwordConfirm.inputText.text;
+            // True only when the base field is non-empty and equals the confirmation;
+            // two empty fields therefore count as not matching.
+            PasswordsMatch = notEmpty && passwordBase.inputText.text == passwordConfirm.inputText.text;
         }
 
         public void OnEnterButton()
         {
-            // PasswordsMatch already includes the length rule, so a short but matching password
-            // stops here with the mismatch message and the length check below never fires for it.
+            // PasswordsMatch covers equality only; the length rule is checked separately below.
             if (!PasswordsMatch)
             {
                 errorHandler.DisplayError("Passwords do not match!");

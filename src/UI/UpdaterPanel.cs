@@ -160,6 +160,12 @@ namespace UI
 
             List<SignatureResult> results = new List<SignatureResult>();
             var deserialisedJson = JsonConvert.DeserializeObject<SignatureArrayResponse>(jsonString);
+            if (deserialisedJson?.versions == null || deserialisedJson.versions.Length == 0)
+            {
+                OpenSubpanel(UpdaterPanelTypes.UpdateError);
+                StopUpdaterSequence();
+                yield break;
+            }
             foreach (var obj in deserialisedJson.versions)
             {
                 results.Add(obj);

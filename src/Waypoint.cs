@@ -137,8 +137,10 @@ public struct Waypoint
             nameSpoken = nameId;
         }
         // nameId must be set before this call, because the converter receives this waypoint and
-        // reads its fields as they are now.
-        _nameSpoken = WordConverter.ConvertWaypoint(this, commonData);
+        // reads its fields as they are now. A table pronunciation wins; otherwise the caller's
+        // spoken name is kept.
+        string converted = WordConverter.ConvertWaypoint(this, commonData);
+        _nameSpoken = converted != nameId ? converted : nameSpoken;
     }
 
     public void SetVectorName(string vectorName, int index)

@@ -233,7 +233,7 @@ public class WaypointPath
 
         // The turn begins when the projected point lies within 2000 m of the following leg, or
         // 1500 m when that leg ends at a final waypoint.
-        bool temporaryCondition = PositionUtilities.DistanceWithinMeters(tempNextWaypoint.isFinal ? 2000 : 1500, bearingIntersection, intersectionAlongPath);
+        bool temporaryCondition = PositionUtilities.DistanceWithinMeters(tempNextWaypoint.isFinal ? 1500 : 2000, bearingIntersection, intersectionAlongPath);
         bool temporaryCondition2 = doubleCheckTimerLessPercentAlong > 0 && doubleCheckTimerLessPercentAlong < 1 || tempNextWaypoint.isIF;
         if (PathStarted && temporaryCondition2 && temporaryCondition)
         {
@@ -1091,7 +1091,10 @@ public class WaypointPath
                 if(a.isInFlightPlan && b.isInFlightPlan)
                 {
                     // we'll remove a if they're the same (which would lead to our DOUBLEBACK situation)
-                    duplicates.Add(a);
+                    if (!duplicates.Contains(b))
+                    {
+                        duplicates.Add(a);
+                    }
                 }
                 else if(a.isInFlightPlan && !b.isInFlightPlan)
                 {

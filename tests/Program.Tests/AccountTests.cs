@@ -2,7 +2,7 @@ using Michsky.MUIP;
 using UnityEngine;
 using Xunit;
 
-// J3 login, J4 register, J5 forgot password, J6 account: the licence server stand-in refuses every call.
+// Login, register, forgot password, account: the licence server stand-in refuses every call.
 public class AccountTests
 {
     public static Scene Build()

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
-// J25: active runways by wind (Airport.DefineRunwaysFromMetar).
+// Active runways by wind (Airport.DefineRunwaysFromMetar).
 public class ActiveRunwayTests
 {
     private static CommonData NewCommonData()

@@ -3,7 +3,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// J25 METAR and active runways, J26 ATIS cycle, J27 flight plan, J28 vectors.
+// METAR and active runways, ATIS cycle, flight plan, vectors.
 public class AirportPlanTests
 {
     // The session start as PanelSequence ends it (traffic off), with the SimBrief sample plan of the

@@ -4,7 +4,7 @@ using Pathing;
 using UnityEngine;
 using Xunit;
 
-// J23 taxi route and readback, J30 taxi reservation and separation, on the test airport KMRY:
+// Taxi route and readback, taxi reservation and separation, on the test airport KMRY:
 // taxiway A crosses runway 19/01 to reach A1 at the runway 10 end; A3 leads to runway 28.
 public class AirportTaxiTests
 {

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using Xunit;
 
-// J22 load an airport, J24 gate assignment, J29 frequency and controller lookup; the test airport
+// Load an airport, gate assignment, frequency and controller lookup; the test airport
 // is tests/Program.Tests/data/airport/KMRY.json (Flight.db holds its comms).
 public class AirportTests
 {

@@ -5,7 +5,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// J50 debug tools as the editor runs them (UNITY_EDITOR=1): each tool's inspector fields and buttons typed as UI events.
+// Debug tools as the editor runs them (UNITY_EDITOR=1): each tool's inspector fields and buttons typed as UI events.
 public class DebugToolTests : IDisposable
 {
     public DebugToolTests() => Environment.SetEnvironmentVariable("UNITY_EDITOR", "1");

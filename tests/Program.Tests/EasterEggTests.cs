@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
-// J51 easter eggs: the main menu's donut button, its snow and ornament show with the support pack, which only a login
+// Easter eggs: the main menu's donut button, its snow and ornament show with the support pack, which only a login
 // (here the test, as a successful login would) can grant.
 public class EasterEggTests
 {

@@ -6,7 +6,7 @@ using System.Threading;
 using UnityEngine;
 using Xunit;
 
-// J12: Fly and leave, behind the base-product gate (set here as a successful login would).
+// Fly and leave, behind the base-product gate (set here as a successful login would).
 public class FlyTests
 {
     [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);

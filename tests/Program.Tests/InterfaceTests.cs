@@ -5,7 +5,7 @@ using UI;
 using UnityEngine;
 using Xunit;
 
-// J8 roadmap, J15 input actions, J16 transmission log, info boxes and overlays.
+// Roadmap, input actions, transmission log, info boxes and overlays.
 public class InterfaceTests
 {
     static T Field<T>(object owner, string field) => (T)SceneBuilder.FieldValue(owner, field);
@@ -111,7 +111,7 @@ public class InterfaceTests
     }
 }
 
-// J17 taxi map and J18 radio comms panel, at the session start of the SimBrief sample plan (KPAO 31 → KWVI 20).
+// Taxi map and radio comms panel, at the session start of the SimBrief sample plan (KPAO 31 → KWVI 20).
 public class InterfaceAirportTests
 {
     static T Field<T>(object owner, string field) => (T)SceneBuilder.FieldValue(owner, field);

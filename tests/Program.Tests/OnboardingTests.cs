@@ -1,7 +1,7 @@
 using UnityEngine;
 using Xunit;
 
-// J2: legal onboarding (disclaimer → terms → privacy → login; decline quits).
+// Legal onboarding (disclaimer → terms → privacy → login; decline quits).
 public class OnboardingTests : System.IDisposable
 {
     // The updater stays on its window when the store is out of reach, so the typed events alone move on.

@@ -7,7 +7,7 @@ using UI;
 using UnityEngine;
 using Xunit;
 
-// J9 options and J10 key rebinding (the rows of the options window).
+// Options and key rebinding (the rows of the options window).
 public class OptionsTests
 {
     static T Widget<T>(Scene scene, string field) => (T)SceneBuilder.FieldValue(scene.Get<OptionsWindowManager>(), field);

@@ -134,8 +134,8 @@ public sealed class RadioSession
     public IEnumerable<string> Requests => Common.ActionStack.RequestActions.Select(a => a.actionName);
 }
 
-// Radio communication (issue 8): J32 typed call, J34 ground, J35 tower, J36 departure and en route, J37 descent and
-// approach, J38 pilot requests, J39 extras, J40 readback checking, J41 player action buttons.
+// Radio communication: typed call, ground, tower, departure and en route, descent and
+// approach, pilot requests, extras, readback checking, player action buttons.
 public class RadioTests
 {
     const string Sjc = "latitude=37.3747 longitude=-121.9447 altitude=5500 heading=150 heading_magnetic=150 airspeed=110 com1=120.100 xpndr=4521 on_ground=0 groundaltitude=50";
@@ -149,7 +149,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void J32_TypedCallFromTheStartGetsTheIfrClearanceSpoken()
+    public void TypedCallFromTheStartGetsTheIfrClearanceSpoken()
     {
         _ = ServicesFixture.Url;
         Environment.SetEnvironmentVariable("SIM_SCENERY", Path.Combine(AppContext.BaseDirectory, "Editor/StreamingAirports/GeneratedAirports"));
@@ -174,7 +174,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void J32_WithNoAtisLetterTheClearanceFollowsTheRequest()
+    public void WithNoAtisLetterTheClearanceFollowsTheRequest()
     {
         var r = new RadioSession();
         r.Airport("KPAO").atisInformationLetter = "";
@@ -182,7 +182,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void J40_ReadbackMissingTheSquawkIsCorrectedThenAccepted()
+    public void ReadbackMissingTheSquawkIsCorrectedThenAccepted()
     {
         var r = Cleared();
         string squawk = r.Flags.assignedSquawk;
@@ -192,7 +192,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void J34_J35_J36_GroundTaxisTowerClearsTakeoffAndDepartureTakesOver()
+    public void GroundTaxisTowerClearsTakeoffAndDepartureTakesOver()
     {
         var r = Cleared();
         r.Reply();
@@ -245,7 +245,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void J37_J35_J34_ArrivalIsClearedForTheIlsLandedAndTaxiedIn()
+    public void ArrivalIsClearedForTheIlsLandedAndTaxiedIn()
     {
         var r = Arrival();
         Airport kwvi = r.Airport("KWVI");
@@ -276,7 +276,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void J35_TowerAnswersAGoAroundAfterTheLandingClearance()
+    public void TowerAnswersAGoAroundAfterTheLandingClearance()
     {
         var r = Arrival();
         r.Call("Announce on Frequency");
@@ -287,7 +287,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void J36_CentreAnswersACheckInEnRoute()
+    public void CentreAnswersACheckInEnRoute()
     {
         var r = new RadioSession(Sjc.Replace("120.100", "133.500"));
         Assert.Equal("ControllerAI_Center_OAKLAND CENTER_133.5", r.Player.TunedControllerAI.name);
@@ -295,7 +295,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void J38_PilotRequestsAltitudeDirectAndRunwayChange()
+    public void PilotRequestsAltitudeDirectAndRunwayChange()
     {
         var r = Enroute();
         Assert.Contains("Request Altitude Change", r.Requests);
@@ -307,7 +307,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void J38_AltitudeRequestedInWordsIsAnsweredAndSoIsTheNextCall()
+    public void AltitudeRequestedInWordsIsAnsweredAndSoIsTheNextCall()
     {
         var r = Enroute();
         Assert.Matches("N172SP.*7,000", r.Say("Norcal, N172SP, request climb to seven thousand"));
@@ -315,7 +315,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void J39_ExtrasPirepsRadioAndWindCheckSayAgainAndNotUnderstood()
+    public void ExtrasPirepsRadioAndWindCheckSayAgainAndNotUnderstood()
     {
         var r = Enroute();
         Assert.StartsWith("ATC: N172SP, ", r.Say("N172SP radio check"));
@@ -331,7 +331,7 @@ public class RadioTests
     }
 
     [Fact]
-    public void J41_ActionButtonSpeaksTheCallForThePilotAndTheControllerAnswers()
+    public void ActionButtonSpeaksTheCallForThePilotAndTheControllerAnswers()
     {
         var r = new RadioSession();
         r.Player.SubmitPlayerActionString("Radio Check");

@@ -2,7 +2,7 @@ using System.IO;
 using UnityEngine;
 using Xunit;
 
-// J1 update check, J19 SimBrief download, J25 METAR download, J42 traffic schedule, J49 map viewer feed, against the services stand-in.
+// Update check, SimBrief download, METAR download, traffic schedule, map viewer feed, against the services stand-in.
 public class ServicesTests
 {
     private static bool Shown(Scene scene, string step) => scene.Find(step).activeSelf;

@@ -5,7 +5,7 @@ using System.Threading;
 using UnityEngine;
 using Xunit;
 
-// J14 sim bridge messages, J20 track the player aircraft, J21 tune the radio.
+// Sim bridge messages, track the player aircraft, tune the radio.
 public class SimulatorTests
 {
     [DllImport("libc")] static extern int mkfifo(string path, uint mode);

@@ -6,7 +6,7 @@ using SpeechEngine;
 using UnityEngine;
 using Xunit;
 
-// J11 microphone test, J31 voice call, J33 controller speech, J26 ATIS broadcast (speech part).
+// Microphone test, voice call, controller speech, ATIS broadcast (speech part).
 // The microphone hears a WAV spoken by espeak-ng (or flite, which pocketsphinx hears word for word);
 // played clips are written to a fresh UNITY_AUDIO_OUT.
 public class SpeechTests : IDisposable

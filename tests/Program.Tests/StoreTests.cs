@@ -3,7 +3,7 @@ using Michsky.MUIP;
 using UnityEngine;
 using Xunit;
 
-// J7 store: the store stand-in keeps every order unpaid; only the test's own call sets a product owned.
+// Store: the store stand-in keeps every order unpaid; only the test's own call sets a product owned.
 public class StoreTests
 {
     [Fact]

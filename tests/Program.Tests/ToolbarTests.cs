@@ -9,7 +9,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 
-// J13: the toolbar server on port 41716, as a toolbar client sees it during a flight.
+// The toolbar server on port 41716, as a toolbar client sees it during a flight.
 public class ToolbarTests
 {
     sealed class Client : IDisposable

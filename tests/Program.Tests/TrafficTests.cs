@@ -8,7 +8,7 @@ using TrafficAI;
 using UnityEngine;
 using Xunit;
 
-// J42-J49: AI traffic from the schedule stand-in (stubs/Services/data/schedule.csv) at the sample airports,
+// AI traffic from the schedule stand-in (stubs/Services/data/schedule.csv) at the sample airports,
 // injected into the simulator stand-in; the sim clock (SIM_STATE absolute_time) runs with simulated time.
 public class TrafficTests
 {

@@ -222,15 +222,13 @@ namespace AICommunicationSystem
                 {
                     AircraftStateFlags stateFlags = request.Aircraft.AircraftStateFlags;
                     
-                    // The variable is named like a visual clearance but holds the established
-                    // acknowledgement.
-                    TraconAcknowledgeEstablishedScript clearedVisualScript = 
+                    TraconAcknowledgeEstablishedScript acknowledgeEstablishedScript = 
                         new TraconAcknowledgeEstablishedScript(request.Aircraft, atcAI, isProxy);
 
                     stateFlags.calledEstablished = true;
                     atcAI.HandleRequest(request);
 
-                    return (true, clearedVisualScript, request.Aircraft);
+                    return (true, acknowledgeEstablishedScript, request.Aircraft);
                 }
             }
 

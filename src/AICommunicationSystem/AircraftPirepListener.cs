@@ -49,9 +49,7 @@ namespace AICommunicationSystem
 				return null;
 			}
 
-			var actions = new List<PlayerAction> { new TurbulencePirepAction(aircraft, commonData), new IcingPirepAction(aircraft, commonData) };
-
-			return actions;
+			return new List<PlayerAction> { new TurbulencePirepAction(aircraft, commonData), new IcingPirepAction(aircraft, commonData) };
 		}
 	}
 }

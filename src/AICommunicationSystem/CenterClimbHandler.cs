@@ -56,12 +56,12 @@ namespace AICommunicationSystem
 				if (tod != null && !stateFlags.waitingCallReadyDescent)
 				{
 					bool tracon = atcAI.Region == Phraseology.ICAO;
-					float tocd = aircraft.ReturnTodDistance(atcAI.Region);
-					float traconDistance = TransformUtilities.WorldCoordDistanceMilesFloat(tod.worldCoord, aircraft.ReturnAircraftPointAlongPath());
+					float todDistance = aircraft.ReturnTodDistance(atcAI.Region);
+					float distanceToTod = TransformUtilities.WorldCoordDistanceMilesFloat(tod.worldCoord, aircraft.ReturnAircraftPointAlongPath());
 					// Before cruise is reached the trigger distance is fixed at 5 miles; after,
 					// the region's top-of-descent distance is used.
-					float distanceReached = stateFlags.hasReachedCruise ? tocd : 05;
-					if (traconDistance < distanceReached)
+					float distanceReached = stateFlags.hasReachedCruise ? todDistance : 5;
+					if (distanceToTod < distanceReached)
 					{
 						// ICAO regions get an initial descent script and still await a
 						// ready-for-descent call; others get the descent instruction directly.
@@ -109,12 +109,11 @@ namespace AICommunicationSystem
 							return (true, cruiseAltitudeCorrect, aircraft);
 						}
 					}
-					else if (AltitudeUtilities.ReturnAboveAltitude(aircaftAlt, assignedAlt, 03000))
+					else if (AltitudeUtilities.ReturnAboveAltitude(aircaftAlt, assignedAlt, 3000))
 					{
 						stateFlags.assignedAltitude = cruiseAlt;
 						VectorInstructionScript vectorInstruction = new VectorInstructionScript(aircraft, atcAI, isProxy, false, true, true);
-						VectorInstructions.VectorInstruction lastInstruction = stateFlags.currentVectorInstruction;
-						stateFlags.lastVectorInstruction.CopyInstruction(lastInstruction);
+						stateFlags.lastVectorInstruction.CopyInstruction(stateFlags.currentVectorInstruction);
 						return (true, vectorInstruction, aircraft);
 					}
 				}

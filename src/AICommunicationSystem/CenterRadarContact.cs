@@ -39,17 +39,17 @@ namespace AICommunicationSystem
 					continue;
 				}
 
-				string aircraftSquawk = aircraft.AircraftStateFlags.assignedSquawk;
-				string assignedSquawk = aircraft.FlightPlan.squawkCode;
+				string assignedSquawk = aircraft.AircraftStateFlags.assignedSquawk;
+				string flightPlanSquawk = aircraft.FlightPlan.squawkCode;
 
 				// A missing or mismatched squawk is reminded once; after that the aircraft is
 				// skipped until the transponder matches.
 				if (!aircraft.AircraftStateFlags.HasAssignedSquawk ||
-					aircraft.AircraftData.TransponderValue != aircraftSquawk)
+					aircraft.AircraftData.TransponderValue != assignedSquawk)
 				{
 					if (!aircraft.AircraftStateFlags.squawkReminder)
 					{
-						aircraft.AircraftStateFlags.assignedSquawk = assignedSquawk;
+						aircraft.AircraftStateFlags.assignedSquawk = flightPlanSquawk;
 						aircraft.AircraftStateFlags.squawkReminder = true;
 						AssignSquawkCodeScript assignSquawkCodeScript = new AssignSquawkCodeScript(aircraft, atcAI, isProxy);
 						return (true, assignSquawkCodeScript, aircraft);

@@ -156,7 +156,7 @@ namespace AICommunicationSystem
                 {
                     // The keyword with punctuation and spaces removed, so a reply transcribed
                     // without separators still matches.
-                    string unc = StringUtilities.RemovePunctuationAndSpaces(p.keyword);
+                    string compactKeyword = StringUtilities.RemovePunctuationAndSpaces(p.keyword);
 
                     if (p.rule == KeywordParseRule.Exact)
                     {
@@ -164,7 +164,7 @@ namespace AICommunicationSystem
                         #region REGULAR_EXACT
 
                         anyOfs.Add(p.keyword);
-                        anyOfs.Add(unc);
+                        anyOfs.Add(compactKeyword);
 
 
 
@@ -179,7 +179,7 @@ namespace AICommunicationSystem
                         #region NUMERICEXACT
 
                         anyOfs.Add(p.keyword);
-                        anyOfs.Add(unc);
+                        anyOfs.Add(compactKeyword);
                         // Also accepts the bare digits and the spoken-word form converted to
                         // numbers.
                         anyOfs.Add(StringUtilities.ReturnNumbersInString(p.keyword, false));
@@ -205,7 +205,7 @@ namespace AICommunicationSystem
                         #region RADIOTYPE
 
                         anyOfs.Add(p.keyword);
-                        anyOfs.Add(unc);
+                        anyOfs.Add(compactKeyword);
 
                         // Frequency variants. "121.9" gives "1219"; a leading 1 is then dropped
                         // ("219"); then "21 9", "2190" and "2199" are added for common
@@ -221,15 +221,10 @@ namespace AICommunicationSystem
 
                         anyOfs.Add(nums);
 
-                        string use = nums;
                         anyOfs.Add(nums.Insert(2, " "));
 
-                        // use holds the trimmed digits, so each Replace starts from the same base
-                        // string.
-                        nums = use;
                         anyOfs.Add(nums.Replace("9", "90"));
 
-                        nums = use;
                         anyOfs.Add(nums.Replace("9", "99"));
 
 
@@ -392,7 +387,7 @@ namespace AICommunicationSystem
                         // be spoken, with "in" and "inn" normalized to "inner" and "out" to
                         // "outer".
                         anyOfs.Add(p.keyword);
-                        anyOfs.Add(unc);
+                        anyOfs.Add(compactKeyword);
 
                         var wds = StringUtilities.ReturnWordsInStringAsList(p.keyword);
 
@@ -428,7 +423,7 @@ namespace AICommunicationSystem
                         #region CALLSIGN
 
                         anyOfs.Add(p.keyword);
-                        anyOfs.Add(unc);
+                        anyOfs.Add(compactKeyword);
 
                         anyOfs.Add(StringUtilities.ReturnNumbersInString(p.keyword, false));
                         // Callsign digits are also tried with 4 spelled "for", a common

@@ -101,7 +101,7 @@ namespace AICommunicationSystem
                 {
                     // Only the script's first pilot state gets the two true flags; later pilot
                     // states get false.
-                    stateMachine = stateMachine = new PilotSpeakState(Script, thisComm, null, atcAI, aircraft, new List<ParseEvaluator>(), true, true);
+                    stateMachine = new PilotSpeakState(Script, thisComm, null, atcAI, aircraft, new List<ParseEvaluator>(), true, true);
                 }
             }
             else if (thisComm is TrafficCommunication)

@@ -411,7 +411,7 @@ namespace AICommunicationSystem
             int starMinimumAltitude = TargetAircraft.FlightPlan.assignedStar.ReturnLowestAltRestriction();
             // A result of -1 means the STAR has no restriction, and the assigned altitude is left
             // unchanged.
-            if (starMinimumAltitude != -1)
+            if (starMinimumAltitude != Waypoint.noRestrictionFlag)
             {
                 TargetAircraft.AircraftStateFlags.assignedAltitude = starMinimumAltitude;
             }

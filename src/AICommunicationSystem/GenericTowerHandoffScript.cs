@@ -36,15 +36,15 @@ namespace AICommunicationSystem
             //acquire relevant information
             CommDetails commDetails = airport.ReturnCommDetailsByFrequency(Frequency.Tower, TargetAircraft.AircraftStateFlags.assignedRunway);
             // A null converted name becomes empty, leaving only the frequency in the call.
-            string approachName = WordConverter.ConvertFrequencyName(commDetails.commName, airport, commDetails, airport.region, false) ?? "";
+            string towerName = WordConverter.ConvertFrequencyName(commDetails.commName, airport, commDetails, airport.region, false) ?? "";
 
             string signOff = ScriptCommon.Signoff(ControllerAI.Region, commonData, false);
             string ownSignOff = ScriptCommon.Signoff(TargetAircraft.AircraftData.Region, commonData, false);
             
             //transmission
             atcComm = script.NewAtcCommunication();
-            atcComm.transmission.NewPhrase($"{callsignText}, contact {approachName} {towerComm.text}{signOff}.", 
-                                           $"{callsignSpoken}, contact {approachName} {towerComm.speak}{signOff}.");
+            atcComm.transmission.NewPhrase($"{callsignText}, contact {towerName} {towerComm.text}{signOff}.", 
+                                           $"{callsignSpoken}, contact {towerName} {towerComm.speak}{signOff}.");
             atcComm.infoBoxItemData.NewInfoBoxItem($"Tower Frequency", towerComm.text);
 
             pilotComm = script.NewPilotCommunication();

@@ -33,7 +33,7 @@ namespace AICommunicationSystem
             Phraseology region = aircraft.AircraftData.Region;
             // The current altitude is rounded to the nearest hundred before being worded, e.g. 12
             // 449 becomes 12 400.
-            var textSpeakPhrase = StringUtilities.ReturnAltitudeDynamic((int)flightLevel, transitionLevel, region, out var beingPlural);
+            var textSpeakPhrase = StringUtilities.ReturnAltitudeDynamic(flightLevel, transitionLevel, region, out _);
             
             // helpers
             var greeting = ScriptCommon.Greeting(commonData);
@@ -96,7 +96,7 @@ namespace AICommunicationSystem
             else
             {
                 int assignedAlt = aircraft.AircraftStateFlags.assignedAltitude;
-                TextSpeakPhrase assignedAltSpeak = StringUtilities.ReturnAltitudeDynamic(assignedAlt, transitionLevel, region, out var assignedBeingPlural);
+                TextSpeakPhrase assignedAltSpeak = StringUtilities.ReturnAltitudeDynamic(assignedAlt, transitionLevel, region, out _);
                 // Counts as level when within 500 of the assigned altitude, e.g. 9 600 against 10
                 // 000.
                 bool atAssignedAltitude = AltitudeUtilities.ReturnWithinAltitude((int)aircraft.AircraftData.Altitude, assignedAlt, 500);

@@ -70,9 +70,9 @@ namespace AICommunicationSystem
             }
             else
             {
-                ControllerAI casMain = ControllerAI.CommonData.OnReturnCenterByCoord.Invoke(TargetAircraft, TargetAircraft.WorldPosition.worldCoord);
-                frequencyName = casMain.CommDetails.commName;
-                tsComm = StringUtilities.ReturnTextSpeakFrequencyByComm(casMain.CommDetails.commValue, casMain.Region);
+                ControllerAI centerController = ControllerAI.CommonData.OnReturnCenterByCoord.Invoke(TargetAircraft, TargetAircraft.WorldPosition.worldCoord);
+                frequencyName = centerController.CommDetails.commName;
+                tsComm = StringUtilities.ReturnTextSpeakFrequencyByComm(centerController.CommDetails.commValue, centerController.Region);
                 frequencyLabel = "Center Frequency";
             }
 
@@ -109,7 +109,7 @@ namespace AICommunicationSystem
 
             // int.Parse throws when the plan's transition altitude is empty or not numeric.
             int transitionAlt = int.Parse(TargetAircraft.FlightPlan.planDestinationTransitionAltitude);
-            TextSpeakPhrase altPhrase = StringUtilities.ReturnAltitudeDynamic(localAlt, transitionAlt, region, out bool useMetersNotFeet);
+            TextSpeakPhrase altPhrase = StringUtilities.ReturnAltitudeDynamic(localAlt, transitionAlt, region, out _);
             flags.lastSpokenAltitude = flags.assignedAltitude;
 
             string climbOrDescend = ScriptCommon.ReturnClimbDescendFromAssignedAlt(TargetAircraft, region);

@@ -16,14 +16,14 @@ namespace AICommunicationSystem
 		public override Script GenerateScript()
 		{
 			CommonData commonData = this.ControllerAI.CommonData;
-			Script curIfrScript = new Script(OnScriptComplete);
+			Script script = new Script(OnScriptComplete);
 
 			// ATC communication
-			atcComm = curIfrScript.NewAtcCommunication();
+			atcComm = script.NewAtcCommunication();
 			atcComm.transmission.NewPhrase($"{this.callsignText}, say type.", $"{this.callsignSpoken}, say type.");
 
 			// Pilot communication
-			pilotComm = curIfrScript.NewPilotCommunication();
+			pilotComm = script.NewPilotCommunication();
 
 			action = pilotComm.NewAction(this.TargetAircraft, commonData, "Rime", true, $"Rime icing, {this.callsignText}.", $"Rime icing, {this.callsignSpoken}.");
 			evaluator = action.parseEntry.NewEvaluator(true, 0, string.Empty, ElementAppendRule.Standalone);
@@ -41,7 +41,7 @@ namespace AICommunicationSystem
 			evaluator.NewKeyword("mixed", KeywordParseRule.Exact, this.callsignNumber);
 
 			// ATC communication
-			EvaluatorCommunication evaluatorComm = curIfrScript.NewEvaluatorCommunication(true);
+			EvaluatorCommunication evaluatorComm = script.NewEvaluatorCommunication(true);
 			// Checks the pilot's words for an intensity; if none of these is heard, the intensity
 			// question script is pushed instead of moving straight on.
 			evaluator = evaluatorComm.NewEvaluator(true, 0, string.Empty, ElementAppendRule.Join);
@@ -54,10 +54,10 @@ namespace AICommunicationSystem
 			evaluator.pushScriptOnFailure = new IcingPirepSayIntensityScript(this.TargetAircraft, this.ControllerAI, false);
 
 			// ATC communication
-			atcComm = curIfrScript.NewAtcCommunication();
+			atcComm = script.NewAtcCommunication();
 			atcComm.transmission.NewPhrase($"{this.callsignText}, roger, thanks for the PIREP.",$"{this.callsignSpoken}, roger, thanks for the pirep.");
 
-			return curIfrScript;
+			return script;
 		}
 	}
 }

@@ -503,10 +503,9 @@ namespace AICommunicationSystem
             }
             else if (ControllerAI.Region == Phraseology.ICAO)
             {
-                // Despite the name, this holds the runway phrase, not a transition level.
-                var tafl2 = ReturnTsRunway();
+                var runway = ReturnTsRunway();
                 atcComm = script.NewAtcCommunication(false);
-                atcComm.transmission.NewPhrase(callsignText + ", " + commName + "," + thanksForAtis.text + " expect runway " + tafl2.text + ". Climb " + initialLvl.text + " on runway centerline, then expect radar vectors " + initialFixSpoken + ". Squawk " + squawk + ".", callsignSpoken + ", " + commName + "," + thanksForAtis.speak + "  expect runway " + tafl2.speak + ". Climb " + initialLvl.speak + " on runway centerline, then expect radar vectors " + initialFixSpoken + ". Squawk " + squawk + ".");
+                atcComm.transmission.NewPhrase(callsignText + ", " + commName + "," + thanksForAtis.text + " expect runway " + runway.text + ". Climb " + initialLvl.text + " on runway centerline, then expect radar vectors " + initialFixSpoken + ". Squawk " + squawk + ".", callsignSpoken + ", " + commName + "," + thanksForAtis.speak + "  expect runway " + runway.speak + ". Climb " + initialLvl.speak + " on runway centerline, then expect radar vectors " + initialFixSpoken + ". Squawk " + squawk + ".");
 
                 atcComm.infoBoxItemData.NewInfoBoxItem("Taxi to Runway", ReturnTsRunway().text);
                 atcComm.infoBoxItemData.NewInfoBoxItem("Altitude Clearance", initialLvl.text);
@@ -518,7 +517,7 @@ namespace AICommunicationSystem
                 pilotComm = script.NewPilotCommunication(false);
                 pilotComm.maxFailureCountOverride = 4;
                 action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.readbackIfr);
-                action.transmission.NewPhrase("Expect runway " + tafl2.text + ". Climb " + initialLvl.text + " on runway centerline, then expect radar vectors " + initialFixSpoken + ". Squawk " + squawk + ". " + callsignText, "Expect runway " + tafl2.speak + ". Climb " + initialLvl.speak + " on runway centerline, then expect radar vectors " + initialFixSpoken + ". Squawk " + squawk + ". " + callsignSpoken);
+                action.transmission.NewPhrase("Expect runway " + runway.text + ". Climb " + initialLvl.text + " on runway centerline, then expect radar vectors " + initialFixSpoken + ". Squawk " + squawk + ". " + callsignText, "Expect runway " + runway.speak + ". Climb " + initialLvl.speak + " on runway centerline, then expect radar vectors " + initialFixSpoken + ". Squawk " + squawk + ". " + callsignSpoken);
 
                 evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Join);
                 evaluator.NewKeyword("expect", KeywordParseRule.Exact);

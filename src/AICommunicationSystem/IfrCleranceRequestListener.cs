@@ -32,9 +32,9 @@ namespace AICommunicationSystem
 				bool wrongAirport = false;
 				if (!atcAI.IsCenter)
 				{
-					string atcAiAirportIcao = aircraft.FlightPlan.planDepartureIcao;
-					string atcAiAirport = atcAI.Airport.icaoId;
-					wrongAirport = atcAiAirportIcao != atcAiAirport;
+					string departureIcao = aircraft.FlightPlan.planDepartureIcao;
+					string atcAirportIcao = atcAI.Airport.icaoId;
+					wrongAirport = departureIcao != atcAirportIcao;
 				}
 
 				if (stateFlags.hasFlightPlan && !atcAI.IsCenter && wrongAirport)

@@ -17,7 +17,7 @@ namespace AICommunicationSystem
 		public override Script GenerateScript()
 		{
 			CommonData commonData = this.ControllerAI.CommonData;
-			Script curIfrScript = new Script(OnScriptComplete);
+			Script script = new Script(OnScriptComplete);
 
 			string planDest = this.TargetAircraft.FlightPlan.planDestinationIcao;
 			// Indexes the airport table directly, so a destination code missing from it throws
@@ -36,7 +36,7 @@ namespace AICommunicationSystem
 			string readReadyPhrase = region is Phraseology.FAA ? "Call when ready for descent." : "Report ready for descent.";
 
 			// ATC communication
-			atcComm = curIfrScript.NewAtcCommunication();
+			atcComm = script.NewAtcCommunication();
 			atcComm.transmission.NewPhrase($"{this.callsignText}, {nameBuilder} {readReadyPhrase}", $"{this.callsignSpoken}, {nameBuilderSpoken} {readReadyPhrase}");
 
 			// Populate the flight strip with necessary information
@@ -46,7 +46,7 @@ namespace AICommunicationSystem
 			}
 
 			// Pilot communication
-			pilotComm = curIfrScript.NewPilotCommunication();
+			pilotComm = script.NewPilotCommunication();
 
 			// Only the player gets the "call when ready" reply, because an AI aircraft always
 			// answers with the ready call below.
@@ -89,7 +89,7 @@ namespace AICommunicationSystem
 			// Only a successful ready call moves on to the actual descent clearance.
 			action.pushScriptOnSuccess = new DescentInstructionScript(TargetAircraft, ControllerAI, IsProxy, false);
 
-			return curIfrScript;
+			return script;
 		}
 
 		/// <summary>

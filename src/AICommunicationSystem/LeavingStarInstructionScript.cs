@@ -15,7 +15,7 @@ namespace AICommunicationSystem
 
 		public override Script GenerateScript()
 		{
-			Script curIfrScript = new Script(OnScriptComplete);
+			Script script = new Script(OnScriptComplete);
 			CommonData commonData = this.ControllerAI.CommonData;
 
 			string leavingStarHeading = this.TargetAircraft.AircraftStateFlags.customVectorInstruction.VectorHeadingFormatted;
@@ -41,13 +41,13 @@ namespace AICommunicationSystem
 			}
 
 			// ATC Instruction
-			atcComm = curIfrScript.NewAtcCommunication();
+			atcComm = script.NewAtcCommunication();
 			atcComm.transmission.NewPhrase($"{this.callsignText}, leave {waypointNameData.text} heading {leavingStarHeading}, expect radar vectors for {expectApproach.text}.",
 				$"{this.callsignSpoken}, leave {waypointNameData.speak} heading {leavingStarHeading}, expect radar vectors for {expectApproach.speak}.");
 			atcComm.infoBoxItemData.NewInfoBoxItem("Leave STAR Heading", leavingStarHeading);
 
 			// Acknowledgement
-			pilotComm = curIfrScript.NewPilotCommunication();
+			pilotComm = script.NewPilotCommunication();
 			action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.handoff, true, string.Empty, string.Empty);
 			action.transmission.NewPhrase($"Leave {waypointNameData.text} heading {leavingStarHeading}, expect radar vectors for {expectApproach.text}, {callsignText}.",
 				$"Leave {waypointNameData.speak} heading {leavingStarHeading}, expect radar vectors for {expectApproach.speak}, {callsignSpoken}.");
@@ -59,7 +59,7 @@ namespace AICommunicationSystem
 			evaluator.NewKeyword(leavingStarHeading.TrimStart('0'), KeywordParseRule.NumericExact);
 			evaluator.atcResponse.NewPhrase(leavingStarHeading, leavingStarHeading);
 
-			return curIfrScript;
+			return script;
 		}
 
 		public override void OnScriptComplete()

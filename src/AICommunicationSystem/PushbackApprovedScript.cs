@@ -27,8 +27,7 @@ namespace AICommunicationSystem
 
             // Outgoing direction with path modification and shortening disabled, so the readback
             // reflects the full planned route to the departure runway.
-            var readback = ControllerAI.Airport.airportInstance.Pathing.PathCalculator.ReturnTaxiReadback(aircraftPosition, taxiPointTarget, runwayId, TargetAircraft.RunwayIdCrossingsIssued.ToList(), Pathing.TaxiDirection.Outgoing, UnityEngine.Vector3.zero, true, false, false, true, Pathing.TaxiPathCalculator.PathingSearchType.DirectionAndAngle);
-            cacheReadback = readback;
+            cacheReadback = ControllerAI.Airport.airportInstance.Pathing.PathCalculator.ReturnTaxiReadback(aircraftPosition, taxiPointTarget, runwayId, TargetAircraft.RunwayIdCrossingsIssued.ToList(), Pathing.TaxiDirection.Outgoing, UnityEngine.Vector3.zero, true, false, false, true, Pathing.TaxiPathCalculator.PathingSearchType.DirectionAndAngle);
         }
 
         /// <summary>

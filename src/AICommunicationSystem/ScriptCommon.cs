@@ -77,9 +77,7 @@ namespace AICommunicationSystem
             }
 
             choice = Random.Range(0, choices.Count);
-            string phrase = choices[choice];
-
-            return phrase;
+            return choices[choice];
         }
 
         public static string SignoffSoon()
@@ -97,9 +95,7 @@ namespace AICommunicationSystem
             choices.Add(", speak soon");
 
             choice = Random.Range(0, choices.Count);
-            string phrase = choices[choice];
-
-            return phrase;
+            return choices[choice];
         }
 
         public static string ReturnClimbWithYou()
@@ -359,8 +355,8 @@ namespace AICommunicationSystem
                     out bool isUnderBelowFl,
                     false);
 
-                string phraseology = aircraft.ReturnClosestAirport().metar;
-                (string tsQNH, Phraseology pQNH) = StringUtilities.GetQNHOrAltimeterFromMetar(region, phraseology, false);
+                string metar = aircraft.ReturnClosestAirport().metar;
+                (string tsQNH, Phraseology pQNH) = StringUtilities.GetQNHOrAltimeterFromMetar(region, metar, false);
                 // The altimeter is included below the flight level only when it differs from the
                 // last one spoken, unless the force flag asks for it every time below the flight
                 // level.
@@ -375,7 +371,7 @@ namespace AICommunicationSystem
                 TextSpeakPhrase tsParsedAltimeter = new TextSpeakPhrase();
                 if (useQNHThisInstruction)
                 {
-                    (string key, TextSpeakPhrase altimeter) = StringUtilities.ReturnAltimeterParsed(phraseology, region);
+                    (string key, TextSpeakPhrase altimeter) = StringUtilities.ReturnAltimeterParsed(metar, region);
                     qnhKey = key;
                     tsParsedAltimeter = altimeter;
                     tsAltimeter = new TextSpeakPhrase(", " + tsParsedAltimeter.text, ", " + tsParsedAltimeter.speak);
@@ -477,8 +473,8 @@ namespace AICommunicationSystem
             {
                 // The distance is added only after a vector when the instruction asks for it, and
                 // never when a localizer intercept was given.
-                int severity = instruction.DistToNextVectorMiles; 
-                toReturn.nextInstructionAddition = new TextSpeakPhrase($". Expect further clearance in about {severity} miles");
+                int distanceToNextVectorMiles = instruction.DistToNextVectorMiles; 
+                toReturn.nextInstructionAddition = new TextSpeakPhrase($". Expect further clearance in about {distanceToNextVectorMiles} miles");
             }
 
             toReturn.instruction = new TextSpeakPhrase(sbText.ToString(), sbSpeak.ToString());

@@ -36,12 +36,12 @@ namespace AICommunicationSystem
 
             string runway = TargetAircraft.AircraftStateFlags.assignedRunway;
             // Throws if the assigned runway is missing from runwaysById.
-            bool enginePresetsExist = ControllerAI.Airport.runwaysById[runway].hasParallel;
+            bool runwayHasParallel = ControllerAI.Airport.runwaysById[runway].hasParallel;
             bool hasSid = TargetAircraft.FlightPlan.planHasSid;
             // Only US military phraseology uses "RNAV to" on a runway with parallels; other
             // regions fall back to the plain runway clearance.
-            bool useRNavWithParallels = hasSid && sid.Type == ProcedureRoute.ProcedureType.RNav && enginePresetsExist;
-            bool useRNav = hasSid && sid.Type == ProcedureRoute.ProcedureType.RNav && !enginePresetsExist;
+            bool useRNavWithParallels = hasSid && sid.Type == ProcedureRoute.ProcedureType.RNav && runwayHasParallel;
+            bool useRNav = hasSid && sid.Type == ProcedureRoute.ProcedureType.RNav && !runwayHasParallel;
 
             commName = ControllerAI.CommDetails.commName;
             wind = ScriptCommon.ReturnWindAtAirport(ControllerAI.Airport, commonData);

@@ -25,8 +25,8 @@ namespace AICommunicationSystem
             tsGroundComm = StringUtilities.ReturnTextSpeakFrequencyByAirport(icaoId, Frequency.Ground, ControllerAI.Region, commonData, TargetAircraft.AircraftStateFlags.assignedRunway);
 
              Phraseology type = ControllerAI.Region;
-            string sendStation = ScriptCommon.Signoff(type, ControllerAI.CommonData, false);
-            string handoff = ScriptCommon.Signoff(type, ControllerAI.CommonData, false);
+            string atcSignoff = ScriptCommon.Signoff(type, ControllerAI.CommonData, false);
+            string pilotSignoff = ScriptCommon.Signoff(type, ControllerAI.CommonData, false);
             string monitorOrContact = TargetAircraft.IsPlayer ? "contact" : "monitor";
             //--------
 
@@ -35,7 +35,7 @@ namespace AICommunicationSystem
 
             //tower -> pilot: handoff to ground, contact at
             atcComm = script.NewAtcCommunication();
-            atcComm.transmission.NewPhrase(callsignText + ", " + monitorOrContact + " ground " + tsGroundComm.text + sendStation + ".", callsignSpoken + ", " + monitorOrContact + " ground " + tsGroundComm.speak + sendStation + ".");
+            atcComm.transmission.NewPhrase(callsignText + ", " + monitorOrContact + " ground " + tsGroundComm.text + atcSignoff + ".", callsignSpoken + ", " + monitorOrContact + " ground " + tsGroundComm.speak + atcSignoff + ".");
             atcComm.infoBoxItemData.NewInfoBoxItem("Ground Frequency", tsGroundComm.text);
             // Additive, so the ground frequency is shown alongside existing info box items instead
             // of replacing them.
@@ -44,7 +44,7 @@ namespace AICommunicationSystem
             //pilot -> tower: ground, roger
             pilotComm = script.NewPilotCommunication();
             action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.handoff, true, "", "");
-            action.transmission.NewPhrase("Ground " + tsGroundComm.text + ", " + callsignText + handoff + ".", "Ground " + tsGroundComm.speak + ", " + callsignSpoken + handoff + ".");
+            action.transmission.NewPhrase("Ground " + tsGroundComm.text + ", " + callsignText + pilotSignoff + ".", "Ground " + tsGroundComm.speak + ", " + callsignSpoken + pilotSignoff + ".");
             evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
             // The pilot readback must contain the ground frequency text exactly.
             evaluator.NewKeyword(tsGroundComm.text ?? "", KeywordParseRule.RadioExact, "");

@@ -154,10 +154,9 @@ namespace AICommunicationSystem
 			{
 				nextWaypoint = TargetAircraft.FlightPlan.assignedSid.ReturnFirstWaypointInProcedure();
 			}
-			// The spoken text uses nameSpoken (waypointIcao) and the displayed text nameId
-			// (waypointSpoken); the variable names are the other way round.
-			string waypointSpoken = nextWaypoint.nameId;
-			string waypointIcao = nextWaypoint.nameSpoken;
+			// The displayed text uses nameId and the spoken text uses nameSpoken.
+			string waypointText = nextWaypoint.nameId;
+			string waypointSpokenName = nextWaypoint.nameSpoken;
 
 			TextSpeakPhrase tsSid = TargetAircraft.FlightPlan.assignedSid.ProcedureName;
 
@@ -167,26 +166,26 @@ namespace AICommunicationSystem
 			{
 				atcComm = script.NewAtcCommunication(false);
 				atcComm.transmission.NewPhrase(
-					callsignText + ", " + commName + "," + greeting + " " + radarIdentified + "cleared direct " + waypointSpoken + ", resume the " + tsSid.text + ". " + climbPhrase + " " + tsDepartureAlt.text + ".",
-					callsignSpoken + ", " + commName + "," + greeting + " " + radarIdentified + "cleared direct " + waypointIcao + ", resume the " + tsSid.speak + ". " + climbPhrase + " " + tsDepartureAlt.speak + "."
+					callsignText + ", " + commName + "," + greeting + " " + radarIdentified + "cleared direct " + waypointText + ", resume the " + tsSid.text + ". " + climbPhrase + " " + tsDepartureAlt.text + ".",
+					callsignSpoken + ", " + commName + "," + greeting + " " + radarIdentified + "cleared direct " + waypointSpokenName + ", resume the " + tsSid.speak + ". " + climbPhrase + " " + tsDepartureAlt.speak + "."
 				);
-				atcComm.infoBoxItemData.NewInfoBoxItem("Cleared Direct", waypointSpoken);
+				atcComm.infoBoxItemData.NewInfoBoxItem("Cleared Direct", waypointText);
 				atcComm.infoBoxItemData.NewInfoBoxItem("Resume SID", tsSid.text);
 				atcComm.infoBoxItemData.NewInfoBoxItem(StringUtilities.CapitalizeFirstLetterInAllWords(climbPhrase), tsDepartureAlt.text);
 
 				pilotComm = script.NewPilotCommunication(false);
 				action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.acknowledgeInstruction, true, "", "");
 				action.transmission.NewPhrase(
-					"Cleared direct " + waypointSpoken + ", resume the " + tsSid.text + ". " + climbPhrase + " " + tsDepartureAlt.text + ", " + callsignText + ".",
-					"Cleared direct " + waypointIcao + ", resume the " + tsSid.speak + ". " + climbPhrase + " " + tsDepartureAlt.speak + ", " + callsignSpoken + "."
+					"Cleared direct " + waypointText + ", resume the " + tsSid.text + ". " + climbPhrase + " " + tsDepartureAlt.text + ", " + callsignText + ".",
+					"Cleared direct " + waypointSpokenName + ", resume the " + tsSid.speak + ". " + climbPhrase + " " + tsDepartureAlt.speak + ", " + callsignSpoken + "."
 				);
 
 				evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Join);
 				evaluator.NewKeyword("cleared", KeywordParseRule.Exact, "");
 				evaluator.NewKeyword("direct", KeywordParseRule.Exact, "");
 				evaluator.atcResponse.NewPhrase(
-					"cleared direct " + waypointSpoken,
-					"cleared direct " + waypointIcao
+					"cleared direct " + waypointText,
+					"cleared direct " + waypointSpokenName
 				);
 
 				evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Join);
@@ -203,25 +202,25 @@ namespace AICommunicationSystem
 			{
 				atcComm = script.NewAtcCommunication(false);
 				atcComm.transmission.NewPhrase(
-					callsignText + ", " + commName + "," + greeting + " " + radarIdentified + "cleared direct " + waypointSpoken + ", resume the " + tsSid.text + ".",
-					callsignSpoken + ", " + commName + "," + greeting + " " + radarIdentified + "cleared direct " + waypointIcao + ", resume the " + tsSid.speak + "."
+					callsignText + ", " + commName + "," + greeting + " " + radarIdentified + "cleared direct " + waypointText + ", resume the " + tsSid.text + ".",
+					callsignSpoken + ", " + commName + "," + greeting + " " + radarIdentified + "cleared direct " + waypointSpokenName + ", resume the " + tsSid.speak + "."
 				);
-				atcComm.infoBoxItemData.NewInfoBoxItem("Cleared Direct", waypointSpoken);
+				atcComm.infoBoxItemData.NewInfoBoxItem("Cleared Direct", waypointText);
 				atcComm.infoBoxItemData.NewInfoBoxItem("Resume SID", tsSid.text);
 
 				pilotComm = script.NewPilotCommunication(false);
 				action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.acknowledgeInstruction, true, "", "");
 				action.transmission.NewPhrase(
-					"Cleared direct " + waypointSpoken + ", resume the " + tsSid.text + ". " + callsignText + ".",
-					"Cleared direct " + waypointIcao + ", resume the " + tsSid.speak + ". " + callsignSpoken + "."
+					"Cleared direct " + waypointText + ", resume the " + tsSid.text + ". " + callsignText + ".",
+					"Cleared direct " + waypointSpokenName + ", resume the " + tsSid.speak + ". " + callsignSpoken + "."
 				);
 
 				evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Join);
 				evaluator.NewKeyword("cleared", KeywordParseRule.Exact, "");
 				evaluator.NewKeyword("direct", KeywordParseRule.Exact, "");
 				evaluator.atcResponse.NewPhrase(
-					"cleared direct " + waypointSpoken,
-					"cleared direct " + waypointIcao
+					"cleared direct " + waypointText,
+					"cleared direct " + waypointSpokenName
 				);
 			}
 		}

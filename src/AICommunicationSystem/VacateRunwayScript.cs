@@ -77,13 +77,12 @@ namespace AICommunicationSystem
                 // chosen exit lies ahead of it, not behind.
                 Vector3 projectedAircraftPosition = PositionUtilities.ProjectAircraftPositionBySpeed(TargetAircraft, 5f);
                 var(exitTaxiway, leftRight) = airportToUse.airportInstance.Pathing.PathCalculator.ReturnExitOffRunway(airportToUse.icaoId, assignedRunway, projectedAircraftPosition, gatePos);
-                PositionUtilities.LeftRight dirSide = leftRight;
                 string exitTaxiwayText = exitTaxiway;
 
                 string exitTaxiwaySpoken = StringUtilities.ParsePhoneticAlphabet(exitTaxiway, ControllerAI.CommonData.PhoneticAlphabet);
 
                 string useLeftRight = null;
-                switch(dirSide)
+                switch(leftRight)
                 {
                     case PositionUtilities.LeftRight.Left:
                     useLeftRight = "exit left";

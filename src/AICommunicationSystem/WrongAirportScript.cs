@@ -26,13 +26,13 @@ namespace AICommunicationSystem
             // Both airport names are looked up by ICAO: the flight plan's departure airport and
             // the controller's own airport.
             string departureAirport = WordConverter.ParseAirportName(AirportDataExtractorLocal.ReturnAirportNameFromDb(departIcao));
-            string arrivalAirport = WordConverter.ParseAirportName(AirportDataExtractorLocal.ReturnAirportNameFromDb(airportIcao));
+            string currentAirport = WordConverter.ParseAirportName(AirportDataExtractorLocal.ReturnAirportNameFromDb(airportIcao));
 
             atcComm = result.NewAtcCommunication(false);
             // The first name is the filed departure airport and the second is where the aircraft
             // actually is.
-            atcComm.transmission.NewPhrase($"{callsignText}, {commName}, your flight plan is filed for {departureAirport}, you're at {arrivalAirport}. Try filing your flight plan again and call me back.",
-                $"{callsignSpoken}, {commName}, your flight plan is filed for {departureAirport}, you're at {arrivalAirport}. Try filing your flight plan again and call me back.");
+            atcComm.transmission.NewPhrase($"{callsignText}, {commName}, your flight plan is filed for {departureAirport}, you're at {currentAirport}. Try filing your flight plan again and call me back.",
+                $"{callsignSpoken}, {commName}, your flight plan is filed for {departureAirport}, you're at {currentAirport}. Try filing your flight plan again and call me back.");
 
             pilotComm = result.NewPilotCommunication();
             action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.acknowledgeInstruction);

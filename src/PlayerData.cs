@@ -219,15 +219,15 @@ public class PlayerData : ScriptableObject
 	{
 		// Start from 9999 miles so any player airport closer than that is picked; ties go to the
 		// later airport.
-		float num = 9999f;
+		float closestDistance = 9999f;
 		Airport airport = null;
-		foreach (Airport item in commonData.AirportData.Airports.FindAll((Airport anAirport) => anAirport.isPlayerAirport))
+		foreach (Airport candidate in commonData.AirportData.Airports.FindAll((Airport anAirport) => anAirport.isPlayerAirport))
 		{
-			float num2 = TransformUtilities.WorldCoordDistanceMilesFloat(PlayerWorldCoord, item.WorldCoord);
-			if (!(num2 > num))
+			float distance = TransformUtilities.WorldCoordDistanceMilesFloat(PlayerWorldCoord, candidate.WorldCoord);
+			if (!(distance > closestDistance))
 			{
-				num = num2;
-				airport = item;
+				closestDistance = distance;
+				airport = candidate;
 			}
 		}
 		// False when no player airport lies within the starting distance.
@@ -258,11 +258,11 @@ public class PlayerData : ScriptableObject
 
 	public void SetComm1(string newValue, bool forceTune = false)
 	{
-		string text = StringUtilities.TrimFrequency(newValue);
+		string trimmedFrequency = StringUtilities.TrimFrequency(newValue);
 		// Only retunes when the trimmed frequency changes, unless forceTune is set.
-		if (forceTune || text != comm1Value)
+		if (forceTune || trimmedFrequency != comm1Value)
 		{
-			comm1Value = text;
+			comm1Value = trimmedFrequency;
 			if ((bool)playerAircraft)
 			{
 				playerAircraft.TryTuneFrequency(comm1Value);
@@ -272,10 +272,10 @@ public class PlayerData : ScriptableObject
 
 	public void SetComm2(string newValue, bool forceTune = false)
 	{
-		string text = StringUtilities.TrimFrequency(newValue);
-		if (forceTune || text != comm2Value)
+		string trimmedFrequency = StringUtilities.TrimFrequency(newValue);
+		if (forceTune || trimmedFrequency != comm2Value)
 		{
-			comm2Value = text;
+			comm2Value = trimmedFrequency;
 			if ((bool)playerAircraft)
 			{
 				playerAircraft.TryTuneSecondaryAtis(comm2Value);
@@ -436,36 +436,36 @@ public class PlayerData : ScriptableObject
 	private void MoveAlongLivePath(float amount)
 	{
 		WaypointPath waypointPath = playerAircraft.WaypointPath;
-		float num = waypointPath.CurrentSegmentProgress;
-		num = Mathf.Clamp01(num + amount);
+		float progress = waypointPath.CurrentSegmentProgress;
+		progress = Mathf.Clamp01(progress + amount);
 		Waypoint lastWaypoint = waypointPath.LastWaypoint;
 		Waypoint currentWaypoint = waypointPath.CurrentWaypoint;
 		if (currentWaypoint.Equals(Waypoint.invalidWaypoint))
 		{
 			return;
 		}
-		WorldCoordinate worldCoordinate;
-		Vector3 vector;
+		WorldCoordinate segmentStartCoord;
+		Vector3 segmentStartPosition;
 		// With no previous waypoint the segment starts at the aircraft and aims at the next
 		// waypoint.
 		if (lastWaypoint.Equals(Waypoint.invalidWaypoint))
 		{
-			worldCoordinate = playerAircraft.WorldPosition.worldCoord;
-			vector = playerAircraft.WorldPosition.Position;
+			segmentStartCoord = playerAircraft.WorldPosition.worldCoord;
+			segmentStartPosition = playerAircraft.WorldPosition.Position;
 			currentWaypoint = waypointPath.NextWaypoint;
 		}
 		else
 		{
-			worldCoordinate = lastWaypoint.worldPos.worldCoord;
-			vector = lastWaypoint.worldPos.Position;
+			segmentStartCoord = lastWaypoint.worldPos.worldCoord;
+			segmentStartPosition = lastWaypoint.worldPos.Position;
 		}
-		WorldCoordinate worldCoordinate2 = currentWaypoint.worldPos.worldCoord;
-		Vector3 position = currentWaypoint.worldPos.Position;
-		WorldCoordinate worldCoordinate3 = TransformUtilities.LerpWorldCoords(worldCoordinate, worldCoordinate2, num);
-		playerLatitude = worldCoordinate3.latitude;
-		playerLongitude = worldCoordinate3.longitude;
-		float num2 = (trueHeading = PositionUtilities.ReturnHeadingFromVector((position - vector).normalized));
-		magneticHeading = num2;
+		WorldCoordinate segmentEndCoord = currentWaypoint.worldPos.worldCoord;
+		Vector3 segmentEndPosition = currentWaypoint.worldPos.Position;
+		WorldCoordinate newCoord = TransformUtilities.LerpWorldCoords(segmentStartCoord, segmentEndCoord, progress);
+		playerLatitude = newCoord.latitude;
+		playerLongitude = newCoord.longitude;
+		trueHeading = PositionUtilities.ReturnHeadingFromVector((segmentEndPosition - segmentStartPosition).normalized);
+		magneticHeading = trueHeading;
 	}
 
 	private void PrintMagneticDeclination()

@@ -114,34 +114,34 @@ public class PlayerTaxiReservationManager : MonoBehaviour
 				hasReservation = true;
 				return;
 			}
-			bool flag = true;
-			Vector3 vector = Vector3.zero;
-			Vector3 vector2 = Vector3.zero;
+			bool hasPathPoint = true;
+			Vector3 nextPointPosition = Vector3.zero;
+			Vector3 closestPathPosition = Vector3.zero;
 			if (taxiPointPath.Count > 1)
 			{
-				Vector3 position = taxiPointPath[0].Position;
-				vector = taxiPointPath[1].Position;
+				Vector3 segmentStart = taxiPointPath[0].Position;
+				nextPointPosition = taxiPointPath[1].Position;
 				// Projects the aircraft onto the first path segment to measure how far off route
 				// it is.
-				vector2 = TransformUtilities.PointAlongPath(position, vector, aircraft.WorldPosition.Position);
+				closestPathPosition = TransformUtilities.PointAlongPath(segmentStart, nextPointPosition, aircraft.WorldPosition.Position);
 			}
 			else if (taxiPointPath.Count == 1)
 			{
-				vector = taxiPointPath[0].Position;
-				vector2 = vector;
+				nextPointPosition = taxiPointPath[0].Position;
+				closestPathPosition = nextPointPosition;
 			}
 			else
 			{
-				flag = false;
+				hasPathPoint = false;
 			}
 			// More than 10 units off path triggers release and a fresh taxi readback to the gate
 			// or departure runway.
-			if (!flag || Vector3.Distance(vector2, aircraft.WorldPosition.Position) > 10f)
+			if (!hasPathPoint || Vector3.Distance(closestPathPosition, aircraft.WorldPosition.Position) > 10f)
 			{
 				reservationSystem.ReleaseReservation(aircraft);
 				AirportPathing pathing = CurrentAirport.airportInstance.Pathing;
-				string text = string.Empty;
-				Vector3 position2 = aircraft.transform.position;
+				string runwayId = string.Empty;
+				Vector3 aircraftPosition = aircraft.transform.position;
 				Vector3 targeTaxiPointPosition;
 				TaxiDirection direction;
 				if (aircraftStateFlags.hasDescentInstruction)
@@ -156,56 +156,56 @@ public class PlayerTaxiReservationManager : MonoBehaviour
 				}
 				else
 				{
-					text = aircraft.FlightPlan.planDepartRunway;
-					if (!CurrentAirport.runwaysById.ContainsKey(text))
+					runwayId = aircraft.FlightPlan.planDepartRunway;
+					if (!CurrentAirport.runwaysById.ContainsKey(runwayId))
 					{
 						currentAirport = null;
 					}
-					targeTaxiPointPosition = CurrentAirport.airportInstance.Pathing.ReturnRunwayPathById(text).ReturnClosestTaxiPointWithinExtendedRunwayToOrigin(text, position2);
+					targeTaxiPointPosition = CurrentAirport.airportInstance.Pathing.ReturnRunwayPathById(runwayId).ReturnClosestTaxiPointWithinExtendedRunwayToOrigin(runwayId, aircraftPosition);
 					direction = TaxiDirection.Outgoing;
 				}
-				TaxiReadback taxiReadback2 = pathing.PathCalculator.ReturnTaxiReadback(position2, targeTaxiPointPosition, text, aircraft.RunwayIdCrossingsIssued.ToList(), direction, aircraft.transform.forward, true, false, false, true, TaxiPathCalculator.PathingSearchType.DirectionAndAngle);
+				TaxiReadback newTaxiReadback = pathing.PathCalculator.ReturnTaxiReadback(aircraftPosition, targeTaxiPointPosition, runwayId, aircraft.RunwayIdCrossingsIssued.ToList(), direction, aircraft.transform.forward, true, false, false, true, TaxiPathCalculator.PathingSearchType.DirectionAndAngle);
 				hasReservation = false;
-				aircraft.SetTaxiReadback(taxiReadback2, true);
+				aircraft.SetTaxiReadback(newTaxiReadback, true);
 				return;
 			}
-			float num = Vector3.Distance(aircraft.WorldPosition.Position, vector);
+			float distanceToNextPoint = Vector3.Distance(aircraft.WorldPosition.Position, nextPointPosition);
 			// Within 5 units of the next point, that point is consumed and the reservation
 			// shortened.
-			if (flag && num < 5f)
+			if (hasPathPoint && distanceToNextPoint < 5f)
 			{
 				ClearSwapValues();
 				taxiPointPath.RemoveAt(0);
 				reservationSystem.UpdateReservationPath(aircraft, taxiPointPath.ToList());
 				aircraft.SetTaxiReadback(taxiReadback, true);
 			}
-			var (aircraft2, vector3, taxiPoint) = reservationSystem.ReturnNextHoldPoint(aircraft);
-			if (taxiPoint != null && aircraft2 != null)
+			var (holdAircraft, holdPosition, taxiPoint) = reservationSystem.ReturnNextHoldPoint(aircraft);
+			if (taxiPoint != null && holdAircraft != null)
 			{
-				if (lastReservationSwapAircraftTarget != aircraft2)
+				if (lastReservationSwapAircraftTarget != holdAircraft)
 				{
 					ClearSwapValues();
 				}
 				// Within 5 units of a hold point, one swap is tried per target aircraft; a
 				// different target resets the attempt.
-				if (Vector3.Distance(aircraft.transform.position, vector3) < 5f)
+				if (Vector3.Distance(aircraft.transform.position, holdPosition) < 5f)
 				{
-					bool flag2 = false;
+					bool swapSucceeded = false;
 					if (!triedSwapReservations)
 					{
-						flag2 = reservationSystem.TrySwapReservationWithTargetAircraft(aircraft, aircraft2);
+						swapSucceeded = reservationSystem.TrySwapReservationWithTargetAircraft(aircraft, holdAircraft);
 						triedSwapReservations = true;
-						lastReservationSwapAircraftTarget = aircraft2;
+						lastReservationSwapAircraftTarget = holdAircraft;
 					}
-					if (!flag2)
+					if (!swapSucceeded)
 					{
-						Vector3 lhs = PositionUtilities.ReturnVectorFromHeading(aircraft.AircraftData.HeadingTrue);
-						Vector3 vector4 = PositionUtilities.ReturnVectorFromHeading(aircraft2.AircraftData.HeadingTrue);
+						Vector3 ownHeadingDir = PositionUtilities.ReturnVectorFromHeading(aircraft.AircraftData.HeadingTrue);
+						Vector3 holdAircraftHeadingDir = PositionUtilities.ReturnVectorFromHeading(holdAircraft.AircraftData.HeadingTrue);
 						// Holds only when headings differ by more than 60 degrees (dot below 0.5).
-						if (Vector3.Dot(lhs, vector4) < 0.5f)
+						if (Vector3.Dot(ownHeadingDir, holdAircraftHeadingDir) < 0.5f)
 						{
 							aircraftStateFlags.isWaitingForTaxiAircraft = true;
-							aircraftStateFlags.holdingForTaxiAircraft = aircraft2;
+							aircraftStateFlags.holdingForTaxiAircraft = holdAircraft;
 						}
 					}
 				}
@@ -232,7 +232,7 @@ public class PlayerTaxiReservationManager : MonoBehaviour
 	private void Update()
 	{
 		// OnTick runs at most every 0.5 seconds.
-		if (!(Time.time - updateTimeStart < 0.5f))
+		if (!(Time.time - updateTimeStart < dutyCycle))
 		{
 			updateTimeStart = Time.time;
 			OnTick();

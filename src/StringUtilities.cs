@@ -256,8 +256,8 @@ public static partial class StringUtilities {
     
     public static TextSpeakPhrase ParseApproachProcedureNameFacilities(string procedureType, string procedureSuffix, string procedureRunway, PhoneticAlphabet phoneticAlphabet) {
         string procedureRaw;
-        string runwayAirportValueDetails = string.Empty;
-        string procedureSuffixAirportValueDetails = string.Empty;
+        string runwayNumber = string.Empty;
+        string procedureSuffixSpoken = string.Empty;
         string procedureSuffixRaw = string.Empty;
         string runwaySuffix = string.Empty;
         string runwaySpoken = string.Empty;
@@ -286,18 +286,18 @@ public static partial class StringUtilities {
                     break;
                 }
             }
-            runwayAirportValueDetails = ReturnNumbersInString(procedureRunway, false);
+            runwayNumber = ReturnNumbersInString(procedureRunway, false);
         }
 
         if(procedureSuffix != "") {
             // A suffix with digits also becomes the runway number. A letter suffix must exist in
             // the alphabet or the indexer throws.
             if (ReturnHasNumbersInString(procedureSuffix)) {
-                runwayAirportValueDetails = ReturnNumbersInString(procedureSuffix, false);
-                procedureSuffixAirportValueDetails = runwayAirportValueDetails;
+                runwayNumber = ReturnNumbersInString(procedureSuffix, false);
+                procedureSuffixSpoken = runwayNumber;
             }
             else {
-                procedureSuffixAirportValueDetails = phoneticAlphabet.Alphabet[procedureSuffix];
+                procedureSuffixSpoken = phoneticAlphabet.Alphabet[procedureSuffix];
             }
 
             procedureSuffixRaw = procedureSuffix;
@@ -319,9 +319,9 @@ public static partial class StringUtilities {
                 break;
         }
 
-        procedureRaw = string.IsNullOrEmpty(procedureSuffixRaw) ? readbackTypeRaw + " " + runwayAirportValueDetails + runwaySuffix : readbackTypeRaw + "-" + procedureSuffixRaw + " " + runwayAirportValueDetails + runwaySuffix;
+        procedureRaw = string.IsNullOrEmpty(procedureSuffixRaw) ? readbackTypeRaw + " " + runwayNumber + runwaySuffix : readbackTypeRaw + "-" + procedureSuffixRaw + " " + runwayNumber + runwaySuffix;
         runwaySpokenPrior = procedureRunway != "" ? " runway " : string.Empty;
-        string procedureSpoken = readbackTypeRaw + " " + procedureSuffixAirportValueDetails + runwaySpokenPrior + runwayAirportValueDetails + runwaySpoken;
+        string procedureSpoken = readbackTypeRaw + " " + procedureSuffixSpoken + runwaySpokenPrior + runwayNumber + runwaySpoken;
         return new TextSpeakPhrase(procedureRaw, procedureSpoken);
     }
 
@@ -646,8 +646,7 @@ public static partial class StringUtilities {
     
     public static TextSpeakPhrase ReturnTextSpeakFrequencyByComm(string commValue, Phraseology region)
     {
-        string commRaw = commValue;
-        string commRawParsed = RemoveAllButOneTrailingZero(commRaw);
+        string commRawParsed = RemoveAllButOneTrailingZero(commValue);
         string commPostProcessing = ParseRadioShorthandToWords(commRawParsed, region).Replace(".", WordConverter.PointDecimal(region)); 
         return new TextSpeakPhrase(commRawParsed, commPostProcessing);
     }
@@ -1063,8 +1062,6 @@ public static partial class StringUtilities {
             string readback = NumberToWords(altitude);
             // Example: 12500 gives "twelve thousand five hundred".
             if (altitude >= 10000 && altitude < 100000) {
-                string thousand = altitudeCleanString.Substring(0, 1);
-                string hundred = altitudeCleanString.Substring(1, 1);
                 textSpeakPhraseFinal.speak = readback;
             }
             else {
@@ -1101,10 +1098,10 @@ public static partial class StringUtilities {
             transAlt = 6000;
         }
         
-        bool belowFLBool = region == Phraseology.ICAO ? altitude >= transAlt : altitude > transAlt;
-        belowFl = !belowFLBool;
+        bool useFlightLevel = region == Phraseology.ICAO ? altitude >= transAlt : altitude > transAlt;
+        belowFl = !useFlightLevel;
         
-        if (!belowFLBool) {
+        if (!useFlightLevel) {
             return parseAsSimpleNumbers ? new TextSpeakPhrase(altitude.ToString("N0"), altitude.ToString()) : ReturnAltitudeBelowFlightLevel(altitude, region);
         }
         return ReturnAltitudeAsFlightLevel(altitude, region);
@@ -1112,8 +1109,7 @@ public static partial class StringUtilities {
 
     public static string AddSpacesBetweenCharacters(string input) {
         // Every character is followed by a space, including the last. Example: "27" gives "2 7 ".
-        string value = input.Aggregate(string.Empty, (c, i) => c + i + ' ');
-        return value;
+        return input.Aggregate(string.Empty, (c, i) => c + i + ' ');
     }
     
     public static string GetStringBetweenTags(this string value, string startTag, string endTag) {
@@ -1589,8 +1585,7 @@ public static partial class StringUtilities {
                 code = element;
             }
 
-            int value = 0;
-            bool parseSuccess = int.TryParse(new string(element.SkipWhile(c => char.IsLetter(c)).ToArray()), out value);
+            bool parseSuccess = int.TryParse(new string(element.SkipWhile(c => char.IsLetter(c)).ToArray()), out int value);
 
             // A new code, or a non-numeric element, ends any run in progress. The run is collapsed
             // to just its code, replacing the entry that started it.
@@ -1849,8 +1844,7 @@ public static partial class StringUtilities {
     
     public static string RemoveSpacesBeforeNumbers(string input) {
         string pattern = @" \d";
-        string result = Regex.Replace(input, pattern, match => match.Value.TrimStart());
-        return result;
+        return Regex.Replace(input, pattern, match => match.Value.TrimStart());
     }
 
     public static string TrimFrequency(string frequencyIn) {
@@ -1882,17 +1876,15 @@ public static partial class StringUtilities {
                 if ( ReturnHasNumbersInString(metarWord) ) {
                     // Cloud height in the report is in hundreds of feet. Example: OVC015 gives 15
                     // * 100 = 1500.
-                    int thousandFeetCeiling = int.Parse(ReturnNumbersInString(metarWord, false)) * 100;
-                    string cloudCeilingWords = NumberToWords ( thousandFeetCeiling );
-                    cloudCeilings.Add(new CeilingByAlt { chunkKey = metarWord, altitude = thousandFeetCeiling });
+                    int ceilingFeet = int.Parse(ReturnNumbersInString(metarWord, false)) * 100;
+                    cloudCeilings.Add(new CeilingByAlt { chunkKey = metarWord, altitude = ceilingFeet });
                 }
             }
 
             else if ( metarWord.Contains ( "BKN" ) ) {
                 if ( ReturnHasNumbersInString(metarWord) ) {
-                    int thousandFeetCeiling = int.Parse(ReturnNumbersInString(metarWord, false) ) * 100;
-                    string cloudCeilingWords = NumberToWords ( thousandFeetCeiling );
-                    cloudCeilings.Add ( new CeilingByAlt { chunkKey = metarWord, altitude = thousandFeetCeiling } );
+                    int ceilingFeet = int.Parse(ReturnNumbersInString(metarWord, false) ) * 100;
+                    cloudCeilings.Add ( new CeilingByAlt { chunkKey = metarWord, altitude = ceilingFeet } );
                 }
             }
         }
@@ -1927,20 +1919,20 @@ public static partial class StringUtilities {
             }
 
             if (metarWord.EndsWith("SM")) {
-                string m;
+                string visibility;
                 if (metarWord.Contains("1/4")) {
-                    m = "one quarter";
+                    visibility = "one quarter";
                 }
                 else if (metarWord.Contains("1/2")) {
-                    m = "half";
+                    visibility = "half";
                 }
                 else if (metarWord.Contains("3/4")) {
-                    m = "three quarter";
+                    visibility = "three quarter";
                 }
                 else {
-                    m = ReturnNumbersInString(metarWord);
+                    visibility = ReturnNumbersInString(metarWord);
                 }
-                atisStringBuilder.Append($"Visibility {m}.");
+                atisStringBuilder.Append($"Visibility {visibility}.");
                 atisStringBuilder.Append(" ");
             }
 
@@ -1994,13 +1986,13 @@ public static partial class StringUtilities {
             else if (metarWord.Contains("OVC")) {
                 if ( ReturnHasNumbersInString(metarWord) ) {
                     bool sayCeiling = !string.IsNullOrEmpty(chunkKey) && chunkKey == metarWord;
-                    int thousandFeetCeiling = int.Parse(ReturnNumbersInString(metarWord, false)) * 100;
-                    string cloudCeilingWords = NumberToWords ( thousandFeetCeiling );
+                    int ceilingFeet = int.Parse(ReturnNumbersInString(metarWord, false)) * 100;
+                    string cloudCeilingWords = NumberToWords ( ceilingFeet );
                     if(sayCeiling) {
                         atisStringBuilder.Append($"Ceiling {cloudCeilingWords} overcast.");
                     }
                     else {
-                        atisStringBuilder.Append($"{thousandFeetCeiling} overcast.");
+                        atisStringBuilder.Append($"{ceilingFeet} overcast.");
                     }
                     atisStringBuilder.Append(" ");
                 }
@@ -2009,13 +2001,13 @@ public static partial class StringUtilities {
             else if (metarWord.Contains("BKN")) {
                 if ( ReturnHasNumbersInString(metarWord) ) {
                     bool sayCeiling = !string.IsNullOrEmpty(chunkKey) && chunkKey == metarWord;
-                    int thousandFeetCeiling = int.Parse(ReturnNumbersInString(metarWord, false)) * 100;
-                    string cloudCeilingWords = NumberToWords ( thousandFeetCeiling );
+                    int ceilingFeet = int.Parse(ReturnNumbersInString(metarWord, false)) * 100;
+                    string cloudCeilingWords = NumberToWords ( ceilingFeet );
                     if ( sayCeiling ) {
                         atisStringBuilder.Append($"Ceiling {cloudCeilingWords} broken.");
                     }
                     else {
-                        atisStringBuilder.Append($"{thousandFeetCeiling} broken.");
+                        atisStringBuilder.Append($"{ceilingFeet} broken.");
                     }         
                     atisStringBuilder.Append(" ");
                 }
@@ -2026,12 +2018,12 @@ public static partial class StringUtilities {
                 // visibility or runway groups out of the temperature branch. "M" marks a negative
                 // value.
                 if (metarWord.Contains("/") && !metarWord.Contains("//") && !metarWord.Contains("///") && metarWord.Length < 7) {
-                    string[] tempArr = metarWord.Split('/');
-                    string tempNum1 = "0";
-                    string tempNum2 = "0";
-                    if(tempArr.Length == 2) {
-                        tempNum1 = ReturnNumbersInString(tempArr[0], false);
-                        tempNum2 = ReturnNumbersInString(tempArr[1], false);
+                    string[] temperatureParts = metarWord.Split('/');
+                    string temperature = "0";
+                    string dewpoint = "0";
+                    if(temperatureParts.Length == 2) {
+                        temperature = ReturnNumbersInString(temperatureParts[0], false);
+                        dewpoint = ReturnNumbersInString(temperatureParts[1], false);
                     }
 
                     // With a single M, its position decides which value is negative: leading M
@@ -2039,22 +2031,22 @@ public static partial class StringUtilities {
                     if (metarWord.Contains("M")) {
                         if (metarWord.Count(t => t == 'M') == 1) {
                             if (metarWord.IndexOf("M") == 0) {
-                                tempNum1 = "minus " + tempNum1;
+                                temperature = "minus " + temperature;
                             }
                             else {
-                                tempNum2 = "minus " + tempNum2;
+                                dewpoint = "minus " + dewpoint;
                             }
                         }
                         else {
-                            tempNum1 = "minus " + tempNum1;
-                            tempNum2 = "minus " + tempNum2;
+                            temperature = "minus " + temperature;
+                            dewpoint = "minus " + dewpoint;
                         }
                     }
                     else {
-                        tempNum1 = tempNum1 ?? "";
-                        tempNum2 = tempNum2 ?? "";
+                        temperature = temperature ?? "";
+                        dewpoint = dewpoint ?? "";
                     }
-                    atisStringBuilder.Append("Temperature " + tempNum1 + ". Dewpoint " + tempNum2 + ".");
+                    atisStringBuilder.Append("Temperature " + temperature + ". Dewpoint " + dewpoint + ".");
                     atisStringBuilder.Append(" ");
                 }
 

@@ -120,11 +120,11 @@ public class WaypointPath
                     }
                 }
 
-                Vector3 nexTemp = segmentNextWaypoint.worldPos.Position;
-                Vector3 prevTemp = tempWaypoint.worldPos.Position;
-                Vector3 targetTemp = targetAircraft.WorldPosition.Position;
-                Vector3 anchorPoint = TransformUtilities.ReturnPositionAlongPath(nexTemp, prevTemp, targetTemp);
-                float anchorPointDist = Vector3.Distance(targetTemp, anchorPoint);
+                Vector3 candidateEndPos = segmentNextWaypoint.worldPos.Position;
+                Vector3 candidateStartPos = tempWaypoint.worldPos.Position;
+                Vector3 aircraftPos = targetAircraft.WorldPosition.Position;
+                Vector3 anchorPoint = TransformUtilities.ReturnPositionAlongPath(candidateEndPos, candidateStartPos, aircraftPos);
+                float anchorPointDist = Vector3.Distance(aircraftPos, anchorPoint);
 
                 // A strict greater-than lets ties go to the later segment, so when distances are
                 // equal the index moves further along.
@@ -161,24 +161,24 @@ public class WaypointPath
             return;
         }
 
-        Vector3 timerLessPrevWaypointPos = lastWaypoint.worldPos.Position;
-        Vector3 timerLessNextWaypointPos = nextWaypoint.worldPos.Position;
-        float doubleCheckTimerLessPercentAlong = TransformUtilities.ReturnPercentAlongPath(timerLessPrevWaypointPos, timerLessNextWaypointPos, samplePos);
+        Vector3 segmentStartPos = lastWaypoint.worldPos.Position;
+        Vector3 segmentEndPos = nextWaypoint.worldPos.Position;
+        float percentAlong = TransformUtilities.ReturnPercentAlongPath(segmentStartPos, segmentEndPos, samplePos);
         // Progress is stored before the early returns below, so CurrentSegmentProgress always
         // shows the latest sample, even when it is zero or negative.
-        CurrentSegmentProgress = doubleCheckTimerLessPercentAlong;
+        CurrentSegmentProgress = percentAlong;
 
         // Handles an edge case where we are at the beginning of the first segment
-        if (doubleCheckTimerLessPercentAlong <= 0.0f)
+        if (percentAlong <= 0.0f)
         {
             return;
         }
 
-        WorldCoordinate pathPercentAlongPath = TransformUtilities.InverseTransformCoord(TransformUtilities.ReturnPositionAlongPath(timerLessPrevWaypointPos, timerLessNextWaypointPos, targetAircraft.WorldPosition.Position), playerData);
+        WorldCoordinate projectedCoord = TransformUtilities.InverseTransformCoord(TransformUtilities.ReturnPositionAlongPath(segmentStartPos, segmentEndPos, targetAircraft.WorldPosition.Position), playerData);
 
         // The leg counts as done once the aircraft's projection is within a mile of the next
         // waypoint or is more than 98% of the way along.
-        if (TransformUtilities.WorldCoordDistanceMilesFloat(nextWaypoint.worldPos.worldCoord, pathPercentAlongPath) <= 1f || doubleCheckTimerLessPercentAlong > 0.98f)
+        if (TransformUtilities.WorldCoordDistanceMilesFloat(nextWaypoint.worldPos.worldCoord, projectedCoord) <= 1f || percentAlong > 0.98f)
         {
             WaypointIndex = Mathf.Min(WaypointIndex + 1, Waypoints.Count - 2);
             return;
@@ -213,8 +213,8 @@ public class WaypointPath
         // Find the intersection to next waypoint projected off of current fms heading
         // Accomplish this by projecting 2 miles along current heading, then intersecting a path
         // from the last waypoint to the next through that projected point
-        Vector3 prevWaypointPos = nextWaypoint.worldPos.Position;
-        Vector3 nextWaypointPos = tempNextWaypoint.worldPos.Position;
+        Vector3 followingLegStart = nextWaypoint.worldPos.Position;
+        Vector3 followingLegEnd = tempNextWaypoint.worldPos.Position;
 
         // Only check if the nxt waypoint is within 5 miles
         if (TransformUtilities.WorldCoordDistanceMilesFloat(nextWaypoint.worldPos.worldCoord, targetAircraft.WorldPosition.worldCoord) >= 5)
@@ -224,8 +224,8 @@ public class WaypointPath
 
         // The aircraft's position is projected two miles along its current heading, and that point
         // is tested against the following leg.
-        Vector3 bearingIntersection = PositionUtilities.ProjectAircraftPositionBySpeed(targetAircraft, 2.0f);
-        Vector3 intersectionAlongPath = TransformUtilities.ReturnIntersectionAlongPlane(prevWaypointPos, nextWaypointPos, bearingIntersection);
+        Vector3 projectedAircraftPos = PositionUtilities.ProjectAircraftPositionBySpeed(targetAircraft, 2.0f);
+        Vector3 intersectionAlongPath = TransformUtilities.ReturnIntersectionAlongPlane(followingLegStart, followingLegEnd, projectedAircraftPos);
         if (ExtensionMethods.HasNaN(intersectionAlongPath))
         {
             return;
@@ -233,9 +233,9 @@ public class WaypointPath
 
         // The turn begins when the projected point lies within 2000 m of the following leg, or
         // 1500 m when that leg ends at a final waypoint.
-        bool temporaryCondition = PositionUtilities.DistanceWithinMeters(tempNextWaypoint.isFinal ? 1500 : 2000, bearingIntersection, intersectionAlongPath);
-        bool temporaryCondition2 = doubleCheckTimerLessPercentAlong > 0 && doubleCheckTimerLessPercentAlong < 1 || tempNextWaypoint.isIF;
-        if (PathStarted && temporaryCondition2 && temporaryCondition)
+        bool nearFollowingLeg = PositionUtilities.DistanceWithinMeters(tempNextWaypoint.isFinal ? 1500 : 2000, projectedAircraftPos, intersectionAlongPath);
+        bool withinSegment = percentAlong > 0 && percentAlong < 1 || tempNextWaypoint.isIF;
+        if (PathStarted && withinSegment && nearFollowingLeg)
         {
 
             WaypointIndex = Mathf.Min(WaypointIndex + 1, Waypoints.Count - 2);
@@ -380,8 +380,7 @@ public class WaypointPath
 
             // Puts the index one before the match so the matching waypoint becomes the next
             // target; a match at 0 stays at 0.
-            int tempIndex = Mathf.Max(0, i - 1);
-            WaypointIndex = tempIndex;
+            WaypointIndex = Mathf.Max(0, i - 1);
             return true;
         }
 
@@ -395,7 +394,7 @@ public class WaypointPath
     /// </summary>
     public float ReturnTrackMilesRemaining(Vector3 samplePos, bool excludeGoAround = true)
     {
-        float tempUnit = 0.0f;
+        float totalMiles = 0.0f;
         for (int i = WaypointIndex; i < Waypoints.Count - 1; i++)
         {
             Waypoint tempWaypoint = ReturnWaypointAtIndex(i);
@@ -404,7 +403,7 @@ public class WaypointPath
             {
                 break;
             }
-            float temp = (float) TransformUtilities.WorldCoordDistanceMiles(tempWaypoint.worldPos.worldCoord, tempNextWaypoint.worldPos.worldCoord);
+            float segmentMiles = (float) TransformUtilities.WorldCoordDistanceMiles(tempWaypoint.worldPos.worldCoord, tempNextWaypoint.worldPos.worldCoord);
 
             if (i == WaypointIndex)
             {
@@ -414,25 +413,25 @@ public class WaypointPath
                 {
                     // A NaN progress, as when the segment has zero length, adds nothing for that
                     // segment instead of spreading NaN through the sum.
-                    temp = 0;
+                    segmentMiles = 0;
                 }
                 else
                 {
-                    temp = (1 - percentAlong) * temp;
+                    segmentMiles = (1 - percentAlong) * segmentMiles;
                 }
             }
 
-            tempUnit += temp
+            totalMiles += segmentMiles
                 ;
         }
 
-        return tempUnit;
+        return totalMiles;
     }
 
 
     public float ReturnTotalTrackMiles()
     {
-        float tempUnit = 0.0f;
+        float totalMiles = 0.0f;
         for (int i = 0; i < Waypoints.Count - 1; i++)
         {
             Waypoint tempWaypoint = ReturnWaypointAtIndex(i);
@@ -441,12 +440,10 @@ public class WaypointPath
             {
                 break;
             }
-            float temp = (float)TransformUtilities.WorldCoordDistanceMiles(tempWaypoint.worldPos.worldCoord, tempNextWaypoint.worldPos.worldCoord);
-            
-            tempUnit += temp;
+            totalMiles += (float)TransformUtilities.WorldCoordDistanceMiles(tempWaypoint.worldPos.worldCoord, tempNextWaypoint.worldPos.worldCoord);
         }
 
-        return tempUnit;
+        return totalMiles;
     }
 
     // Returns the alt as an int measured in feet
@@ -638,9 +635,9 @@ public class WaypointPath
 
             // Capped altitudes and approach or go-around points are rounded to the nearest
             // hundred; all others are rounded to the nearest thousand.
-            bool temp = tempAlt >= maxAlt || current.isAlignedToLocalizer ||  current.isIAF || current.isIF || current.isGoAround;
+            bool roundToHundred = tempAlt >= maxAlt || current.isAlignedToLocalizer ||  current.isIAF || current.isIF || current.isGoAround;
             int roundedAlt;
-            if (temp)
+            if (roundToHundred)
             {
                 roundedAlt = AltitudeUtilities.RoundToNearestHundred((int)tempAlt);
             }
@@ -664,7 +661,7 @@ public class WaypointPath
                         && tempWaypoint.altRestrictionLower < roundedAlt)
                     {
                         tempAlt = tempWaypoint.altRestrictionLower;
-                        if (temp)
+                        if (roundToHundred)
                         {
                             roundedAlt = AltitudeUtilities.RoundToNearestHundred((int)tempAlt);
                         }
@@ -680,7 +677,7 @@ public class WaypointPath
                          tempWaypoint.altRestrictionUpper < roundedAlt)
                     {
                         tempAlt = tempWaypoint.altRestrictionUpper;
-                        if (temp)
+                        if (roundToHundred)
                         {
                             roundedAlt = AltitudeUtilities.RoundToNearestHundred((int)tempAlt);
                         }
@@ -999,27 +996,26 @@ public class WaypointPath
     /// </summary>
     public static Waypoint ReturnCurrentWaypointFromPath(List<Waypoint> waypoints, Vector3 samplePos)
     {
-        Waypoint tempWaypoint = Waypoint.invalidWaypoint;
-        float tempDif = float.MaxValue;
+        Waypoint closestSegmentEnd = Waypoint.invalidWaypoint;
+        float closestDistance = float.MaxValue;
         for (int i = 0; i < (waypoints.Count - 1); i++)
         {
             Waypoint lastWaypoint = waypoints[i];
             Waypoint nextWaypoint = waypoints[i + 1];
             Vector3 nextWaypointPos = nextWaypoint.worldPos.Position;
             Vector3 lastWaypointPos = lastWaypoint.worldPos.Position;
-            Vector3 pos = samplePos;
-            Vector3 tempPos = TransformUtilities.ReturnPositionAlongPath(nextWaypointPos, lastWaypointPos, pos);
-            float tempHardDif = Vector3.Distance(pos, tempPos);
-            if (tempHardDif > tempDif)
+            Vector3 projectedPos = TransformUtilities.ReturnPositionAlongPath(nextWaypointPos, lastWaypointPos, samplePos);
+            float distance = Vector3.Distance(samplePos, projectedPos);
+            if (distance > closestDistance)
             {
                 continue;
             }
 
-            tempDif = tempHardDif;
-            tempWaypoint = nextWaypoint;
+            closestDistance = distance;
+            closestSegmentEnd = nextWaypoint;
         }
 
-        return tempWaypoint;
+        return closestSegmentEnd;
     }
 
     /// <summary>

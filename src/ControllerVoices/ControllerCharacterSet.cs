@@ -43,7 +43,7 @@ namespace ControllerVoices {
             }
 
             // With weights 100 and 50 the total is 150 and the random value runs from 0 to 149.
-            var cumulativeWeight = usePremium ? useControllers.Sum(useControllers => useControllers.SelectionWeightEleven) : useControllers.Sum(useControllers => useControllers.SelectionWeight);
+            var cumulativeWeight = usePremium ? useControllers.Sum(c => c.SelectionWeightEleven) : useControllers.Sum(c => c.SelectionWeight);
             // Falls back to the first controller when the loop selects nothing; Controllers must
             // not be empty.
             var returnCharacter = Controllers[0];

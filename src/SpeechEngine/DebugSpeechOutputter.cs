@@ -19,13 +19,13 @@ namespace SpeechEngine
         {
             textEntries.Add(request.textSpeakPhrase.text);
 
-            StringBuilder su = new StringBuilder();
+            StringBuilder builder = new StringBuilder();
             foreach(string word in textEntries)
             {
-                su.Append(word + "<br>");
+                builder.Append(word + "<br>");
             }
 
-            textBox.text = su.ToString();
+            textBox.text = builder.ToString();
         }
 
         private void Start()

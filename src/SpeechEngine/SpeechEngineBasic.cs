@@ -92,8 +92,8 @@ namespace SpeechEngine
             }
 
             // load clip and play it
-            string filePath3 = "file://" + filePath;
-            UnityWebRequest www = UnityWebRequestMultimedia.GetAudioClip(filePath3, AudioType.WAV);
+            string fileUri = "file://" + filePath;
+            UnityWebRequest www = UnityWebRequestMultimedia.GetAudioClip(fileUri, AudioType.WAV);
             yield return www.SendWebRequest();
             if (www.result != UnityWebRequest.Result.Success)
             {

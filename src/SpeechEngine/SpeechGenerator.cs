@@ -73,8 +73,8 @@ namespace SpeechEngine
 
                 // Chatter only accompanies ATC transmissions; for any other type a true value
                 // still stops it.
-                var isTrafficTransmission = currentTransmission != null && currentTransmission.transmissionType == SpeechTransmission.TransmissionType.ATC;
-                if (value && isTrafficTransmission && chatterBucket.IsPlaying == false)
+                var isAtcTransmission = currentTransmission != null && currentTransmission.transmissionType == SpeechTransmission.TransmissionType.ATC;
+                if (value && isAtcTransmission && chatterBucket.IsPlaying == false)
                 {
                     chatterBucket.Play(currentTransmission.backgroundChatterIndex);
 
@@ -630,7 +630,6 @@ namespace SpeechEngine
         async void LoadAudioClip(string audioPath)
         {
             
-            AudioClip clip = null;
             using (var www = UnityWebRequestMultimedia.GetAudioClip(audioPath, AudioType.MPEG))
             {
                 // Set before sending so PlayAudioClip blocks until the clip is assigned or the
@@ -653,9 +652,7 @@ namespace SpeechEngine
                 }
                 else
                 {
-                    clip = DownloadHandlerAudioClip.GetContent(www);
-
-                    playbackSource.clip = clip;
+                    playbackSource.clip = DownloadHandlerAudioClip.GetContent(www);
                 }
             }
 

@@ -317,9 +317,9 @@ namespace SpeechEngine
                       yield break;
                 }
                 
-                var outputOne = answer.ToString();
+                var rawTranscript = answer;
                 
-                answer = StringUtilities.ParseSpeechTranscription(outputOne, transcriptionErrorConverter);
+                answer = StringUtilities.ParseSpeechTranscription(rawTranscript, transcriptionErrorConverter);
                
                 List <string> transcriptionWords = StringUtilities.ReturnWordsInStringAsList(answer);
 
@@ -331,9 +331,9 @@ namespace SpeechEngine
                 }
                 
                 // The raw text is posted together with the words from the processed text.
-                speechTranscription.PostTranscription(outputOne, transcriptionWords, false);
+                speechTranscription.PostTranscription(rawTranscript, transcriptionWords, false);
                 EventLogger.Log("------------------------------", true);
-                EventLogger.Log("Speech Transcription Raw: " + outputOne, true);
+                EventLogger.Log("Speech Transcription Raw: " + rawTranscript, true);
                 EventLogger.Log("Speech Transcription Processed: " + answer, true);
                 EventLogger.Log("------------------------------", true);
                 awaitingTranscription.SetValue(false);

@@ -142,9 +142,9 @@ namespace TorriLio
                 {
                     // Removes the points from index + 1 up to the one before the pivot, always
                     // taking the entry at Count - 3, which shifts down each time.
-                    int vectors = path.Count - 3 - index;
+                    int removeCount = path.Count - 3 - index;
 
-                    for (int i = 0; i < vectors; i++)
+                    for (int i = 0; i < removeCount; i++)
                     {
                         path.RemoveAt(path.Count - 3);
                     }

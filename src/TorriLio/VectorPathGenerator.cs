@@ -85,7 +85,7 @@ namespace TorriLio
             angleLegDist = this.finalLegDist + angleLegDist;
             destOffsetBase = new Vector3(0, 0, TransformUtilities.MilesToMeters(this.finalLegDist));
             destOffsetExtended = new Vector3(0, 0, TransformUtilities.MilesToMeters(angleLegDist));
-            float originWorkingSqrLength = Mathf.Abs(originWorking.x);
+            float originLateralDistance = Mathf.Abs(originWorking.x);
             float originWorkingFwdBwdLength = Mathf.Abs(originWorking.z);
             fromTargetOffsetToOrigin = (originWorking - destOffsetBase).normalized;
 
@@ -120,7 +120,7 @@ namespace TorriLio
                 {
                     // Origins beside the final leg within 6 miles laterally get the extended
                     // pattern when includeQuadrant4 is set.
-                    if (originWorkingSqrLength <= TransformUtilities.MilesToMeters(6) && includeQuadrant4)
+                    if (originLateralDistance <= TransformUtilities.MilesToMeters(6) && includeQuadrant4)
                     {
                         Quadrant5(originWorking);
                     }
@@ -165,10 +165,8 @@ namespace TorriLio
                 child.transform.SetParent(parent.transform);
             }
 
-            Vector3 pos = destPos;
-            Quaternion rot = Quaternion.Euler(0, heading, 0);
-            parent.transform.position = pos;
-            parent.transform.rotation = rot;
+            parent.transform.position = destPos;
+            parent.transform.rotation = Quaternion.Euler(0, heading, 0);
 
             List<Vector3> positions = new List<Vector3>();
 
@@ -213,14 +211,14 @@ namespace TorriLio
 
         private void Quadrant2(Vector3 samplePos)
         {
-            float originX = samplePos.z;
-            float originToBase = originX - destOffsetBase.z;
+            float originZ = samplePos.z;
+            float originToBase = originZ - destOffsetBase.z;
             // 1.73 is about tan 60, giving an intercept point on a 30-degree join to the base.
             // Sign puts it on the origin's side.
             float scalar = 1.73f * Sign;
             float origObjXLength = originToBase / scalar;
 
-            segments.Add(new Vector3(origObjXLength, 0f, originX));
+            segments.Add(new Vector3(origObjXLength, 0f, originZ));
             segments.Add(samplePos);
         }
 

@@ -352,7 +352,7 @@ namespace UI
         {
             // Capitalises the first letter of the Discord name; an empty name would throw here
             // while HasLinkedDiscord is true.
-            discordUserName.text = this.sessionAsset.HasLinkedDiscord ? $"Discord Linked to {(char)(Char.ToUpper(this.sessionAsset.UserDiscordName[0]))}{this.sessionAsset.UserDiscordName.Substring(1)}" : "Discord Not Linked";
+            discordUserName.text = this.sessionAsset.HasLinkedDiscord ? $"Discord Linked to {Char.ToUpper(this.sessionAsset.UserDiscordName[0])}{this.sessionAsset.UserDiscordName.Substring(1)}" : "Discord Not Linked";
             linkDiscordButton.SetActive(!this.sessionAsset.HasLinkedDiscord);
             unlinkDiscordButton.SetActive(this.sessionAsset.HasLinkedDiscord);
         }

@@ -72,9 +72,6 @@ namespace UI
 					string controlPath = operation.selectedControl.path;
 					InputBindingInstance.Instance.UpdateDeviceId(this.bindingAction.name, deviceId);
 
-					// First, get the control path of the selected control
-					string path = operation.selectedControl.path;
-
 					// Generic joystick paths are rewritten with the device layout and name so the
 					// binding targets this specific device.
 					if (controlPath.StartsWith("<Joystick>"))
@@ -212,8 +209,7 @@ namespace UI
 
 				if (binding.path.Contains("<Joystick>/") && explicitBindingPaths.ContainsKey(actionName))
 				{
-					string explicitPath = explicitBindingPaths[actionName];
-					binding.path = explicitPath;
+					binding.path = explicitBindingPaths[actionName];
 				}
 			}
 			return JsonUtility.ToJson(data);

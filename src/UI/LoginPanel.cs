@@ -68,7 +68,7 @@ namespace UI
 			this.passwordResetDialog.SetActive(false);
 
 			// Missing key reads as 0, so remember-me defaults to off.
-			bool rememberMe = PlayerPrefs.GetInt("rememberMe") == 1 ? true : false;
+			bool rememberMe = PlayerPrefs.GetInt("rememberMe") == 1;
 			this.rememberMeToggle.isOn = rememberMe;
 			this.rememberMeToggle.SetStateNoMessages(rememberMe);
 			this.loginRememberMe.SetValue(rememberMe);
@@ -130,13 +130,12 @@ namespace UI
 			SessionResponse restoreResponse;
 			if (string.IsNullOrEmpty(sessionId))
 			{
-				var userPass = this.loginNameInput.inputText.text;
 				var converted = CredentialUtilities.EncodePassword(this.loginPasswordInput.inputText.text);
 
-				var loginAttemptString = new StringBuilder(JsonConvert.SerializeObject(new { user_name = userPass, password = converted }));
+				var loginAttemptJson = JsonConvert.SerializeObject(new { user_name = userName, password = converted });
 
 				var url = "https://lm.license-server.example/lm/api/v1/login_1";
-				var request = UnityWebRequest.Post(url, loginAttemptString.ToString(), "application/json");
+				var request = UnityWebRequest.Post(url, loginAttemptJson, "application/json");
 				request.SendWebRequest();
 				// Timeout is measured in scaled game time, so a paused time scale would stall it.
 				this.loginTimeoutStart = Time.time;
@@ -170,11 +169,11 @@ namespace UI
 			}
 			else
 			{
-				var loginAttemptString = new StringBuilder(JsonConvert.SerializeObject(new { session_id = sessionId }));
+				var loginAttemptJson = JsonConvert.SerializeObject(new { session_id = sessionId });
 
 				var url = "https://lm.license-server.example/lm/api/v1/restore_session_1";
 
-				var request = UnityWebRequest.Post(url, loginAttemptString.ToString(), "application/json");
+				var request = UnityWebRequest.Post(url, loginAttemptJson, "application/json");
 				request.SendWebRequest();
 				this.loginTimeoutStart = Time.time;
 				while (!request.isDone)
@@ -255,11 +254,11 @@ namespace UI
 		private IEnumerator ResetPasswordAsync(string userEmail)
 		{
 
-			var passwordAttemptStr = new StringBuilder(JsonConvert.SerializeObject(new { user_email = userEmail }));
+			var passwordResetJson = JsonConvert.SerializeObject(new { user_email = userEmail });
 
 			var url = $"https://pg.license-server.example:8445/gen_link";
 
-			var request = UnityWebRequest.Post(url, passwordAttemptStr.ToString(), "application/json");
+			var request = UnityWebRequest.Post(url, passwordResetJson, "application/json");
 			yield return request.SendWebRequest();
 
 			if (request.result != UnityWebRequest.Result.Success)

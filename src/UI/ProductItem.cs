@@ -24,11 +24,11 @@ namespace UI
         private StorePanel storePanel;
         private ProductData thisProduct;
         
-        public void SyncProduct(StorePanel storePanel, ProductData productData, ToggleGroup productHolder)
+        public void SyncProduct(StorePanel storePanel, ProductData productData, ToggleGroup toggleGroup)
         {
             this.storePanel = storePanel;
             thisProduct = productData;
-            selectionToggle.group = productHolder;
+            selectionToggle.group = toggleGroup;
             productName.text = productData.name;
             productPrice.text = $"${productData.price}";
             productImage.sprite = productData.image;

@@ -28,8 +28,7 @@ namespace UI
             productImage.SetNativeSize();
             modalWindow.UpdateUI();
 
-            var productName = data.name;
-            puchaseDescription.text = $"You've purchased {productName}!";
+            puchaseDescription.text = $"You've purchased {data.name}!";
         }
     }
 }

@@ -98,7 +98,7 @@ namespace UI
             // The email is lowercased before it is sent; the user name is sent as typed.
             var email = emailInput.inputText.text.ToLower();
 
-            const string authenticateUserUrl = "https://lm.license-server.example/lm/api/v1/register_user";
+            const string registerUserUrl = "https://lm.license-server.example/lm/api/v1/register_user";
 
             // The body is built by string concatenation without escaping, so a quote or backslash
             // in the name or email breaks the JSON.
@@ -107,7 +107,7 @@ namespace UI
                 json.Append($"{password}\",\"email\":\"");
                 json.Append($"{email}\"}}");
             
-            var www = UnityWebRequest.Post(authenticateUserUrl, json.ToString(), "application/json");
+            var www = UnityWebRequest.Post(registerUserUrl, json.ToString(), "application/json");
             www.SendWebRequest();
             
             // Polled each frame so the spinner keeps animating while the request runs.

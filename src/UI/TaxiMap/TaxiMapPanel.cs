@@ -252,19 +252,19 @@ namespace UI.TaxiMap
                 // Becomes true when a label with the same text already lies within 10 world units.
                 // In that case no new label is created, so each connection point does not repeat
                 // the same taxiway name.
-                var canInstantiate = false;
+                var labelExists = false;
 
                 foreach (var taxiMapIcao in taxiMapIcaos)
                 {
                     if (Vector3.Distance(connection.worldPos.Position, taxiMapIcao.WorldPos.Position) <
                         10.0f && taxiMapIcao.TextValue == connection.icao)
                     {
-                        canInstantiate = true;
+                        labelExists = true;
                         break;
                     }
                 }
 
-                if (!canInstantiate)
+                if (!labelExists)
                 {
                     var instance = Instantiate
                         (taxiMapIcaoPrefab, Vector3.zero, Quaternion.identity, taxiMapIcaoHolder);
@@ -384,7 +384,6 @@ namespace UI.TaxiMap
                 for (var i = 0; i < taxiMapIcaos.Count; i++)
                 {
                     var taxiMapIcao = taxiMapIcaos[i];
-                    var worldPos = taxiMapIcao.WorldPos;
                     SetSpriteWorldToScreen(taxiMapIcao.RectTransform, taxiMapIcao.WorldPos);
                 }
             }
@@ -394,7 +393,6 @@ namespace UI.TaxiMap
                 for (var i = 0; i < taxiMapGates.Count; i++)
                 {
                     var taxiMapGate = taxiMapGates[i];
-                    var worldPos = taxiMapGate.WorldPos;
                     SetSpriteWorldToScreen(taxiMapGate.RectTransform, taxiMapGate.WorldPos);
                 }
             }

@@ -130,8 +130,8 @@ public class InformationRegionExperiment : MonoBehaviour
         {
             // Draws the test point's planar projection near the origin for comparison with a
             // planar view.
-            Vector2 viz = CoordinateUtilities.ProjectIn2D(point, selectedAirViz.Region.Center);
-            Gizmos.DrawSphere(new Vector3(viz.x, 0, viz.y), 0.5f);
+            Vector2 projectedPoint = CoordinateUtilities.ProjectIn2D(point, selectedAirViz.Region.Center);
+            Gizmos.DrawSphere(new Vector3(projectedPoint.x, 0, projectedPoint.y), 0.5f);
             FrequencyCenter closestCenter = selectedAirViz.Region.FindClosestCenter(testPoint, frequency);
             if (!closestCenter.IsEmpty)
             {

@@ -110,10 +110,7 @@ public static class KeyBindingMapper
         }
 
         // Deserialize the JSON data into a class
-        var jsonObj = JsonConvert.DeserializeObject<Configuration>(jsonData);
-
-        // Return the configuration map
-        return jsonObj;
+        return JsonConvert.DeserializeObject<Configuration>(jsonData);
     }
 
     /// <summary>

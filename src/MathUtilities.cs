@@ -31,7 +31,7 @@ public static class MathUtilities
         Vector2 s1 = p2 - p1;
         Vector2 s2 = p4 - p3;
 
-        float thresholdMeters = thresholdInputMeters * 0.1f;
+        float thresholdMeters = thresholdInputMeters * TransformUtilities.shrinkScale;
 
         // Check for intersection
         float denominator = (s1.x * s2.y - s1.y * s2.x);

@@ -64,26 +64,25 @@ public class MetarDownloader : MonoBehaviour
     private UnityWebRequest CreateMetarRequest(string icao, string source)
     {
         // The source argument is not placed in the URL; only the ICAO code is used.
-        UnityWebRequest urw = UnityWebRequest.Get(String.Format("https://metar.vatsim.net/{0}", icao, source));
-        urw.SetRequestHeader("Accept", "application/json");
-        return urw;
+        UnityWebRequest request = UnityWebRequest.Get(String.Format("https://metar.vatsim.net/{0}", icao, source));
+        request.SetRequestHeader("Accept", "application/json");
+        return request;
     }
 
     private IEnumerator GetMetarDataAsync(Airport airport)
     {
         string metarSource = "vatsim";
-        string mdata = "";
-        UnityWebRequest url = CreateMetarRequest(airport.icaoId, metarSource);
+        UnityWebRequest request = CreateMetarRequest(airport.icaoId, metarSource);
 
-        yield return url.SendWebRequest();
+        yield return request.SendWebRequest();
 
-        if (url.result != UnityWebRequest.Result.InProgress)
+        if (request.result != UnityWebRequest.Result.InProgress)
         {
             yield return null;
         }
         // Empty bodies count as failure too, so the airport shows "FAILED" rather than a blank
         // report.
-        if (url.result != UnityWebRequest.Result.Success || url.downloadHandler.data == null || url.downloadHandler.data.Length == 0)
+        if (request.result != UnityWebRequest.Result.Success || request.downloadHandler.data == null || request.downloadHandler.data.Length == 0)
         {
             SetAirportMetarToFailed(airport);
             EventLogger.Log("No metar for : " + airport.icaoId, true);
@@ -91,8 +90,8 @@ public class MetarDownloader : MonoBehaviour
             yield break;
         }
         else {
-            byte[] bytes = url.downloadHandler.data;
-            mdata = System.Text.Encoding.Default.GetString(bytes);
+            byte[] bytes = request.downloadHandler.data;
+            string mdata = System.Text.Encoding.Default.GetString(bytes);
             // Strips the usage banner so only the report text is shown.
             airport.metar = mdata.Replace("VATSIM USE ONLY", "");
             airport.metarUpdating = false;
@@ -105,16 +104,16 @@ public class MetarDownloader : MonoBehaviour
     /// </summary>
     private IEnumerator GetMetarsAsync()
     {
-        UnityWebRequest urw = UnityWebRequest.Get(@"https://aviationweather.gov/data/cache/metars.cache.xml.gz");
-        yield return urw.SendWebRequest();
+        UnityWebRequest request = UnityWebRequest.Get(@"https://aviationweather.gov/data/cache/metars.cache.xml.gz");
+        yield return request.SendWebRequest();
 
-        if (urw.result != UnityWebRequest.Result.Success)
+        if (request.result != UnityWebRequest.Result.Success)
         {
-            EventLogger.LogError("Metars failed to download: " + urw.error);
+            EventLogger.LogError("Metars failed to download: " + request.error);
             yield break;
         }
 
-        using (MemoryStream ms = new MemoryStream(urw.downloadHandler.data))
+        using (MemoryStream ms = new MemoryStream(request.downloadHandler.data))
         {
             using (GZipStream gzip = new GZipStream(ms, CompressionMode.Decompress))
             {

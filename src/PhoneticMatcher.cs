@@ -125,7 +125,7 @@ public class PhoneticMatcher
                 break;
         }
 
-        return (primary.ToString().PadRight(4, ' ').Substring(0, 4), alternate.ToString().PadRight(4, ' ').Substring(0, 4));
+        return (primary.ToString().PadRight(MaxCodeLen, ' ').Substring(0, MaxCodeLen), alternate.ToString().PadRight(MaxCodeLen, ' ').Substring(0, MaxCodeLen));
     }
 
     public static double JaroDistance(string s1, string s2)

@@ -63,12 +63,12 @@ public class PlayerActionController : MonoBehaviour
 		bool sentenceFound = false;
 		// An action flagged passIfAnyEvaluatorsFound wins outright on the first candidate, before
 		// any best-fit scoring.
-		foreach (BestFitResult item2 in bestFitParser.GetAllPossibleForText(transcription))
+		foreach (BestFitResult candidate in bestFitParser.GetAllPossibleForText(transcription))
 		{
-			if (actionsByName.ContainsKey(item2.ParserName) && actionsByName[item2.ParserName].passIfAnyEvaluatorsFound)
+			if (actionsByName.ContainsKey(candidate.ParserName) && actionsByName[candidate.ParserName].passIfAnyEvaluatorsFound)
 			{
 				sentenceFound = true;
-				bestFit.ParserName = item2.ParserName;
+				bestFit.ParserName = candidate.ParserName;
 				break;
 			}
 		}

@@ -138,17 +138,15 @@ public static class PositionUtilities {
         Vector3 dirPointInTime = ReturnVectorFromHeading(aircraft.AircraftData.HeadingTrue);
         // The 0.1 factor turns metres into scene units, the same scale as ConvertFeetToUnityUnits.
         // 100 kt for 2 s gives 102.9 m, which is 10.29 units.
-        float positionProjectionMeters = posPointSpeedMetersPerSecond * positionProjectionSeconds * 0.1f;
-        Vector3 newPosPointInTime = posPointInTime + positionProjectionMeters * dirPointInTime;
-        return newPosPointInTime;
+        float positionProjectionMeters = posPointSpeedMetersPerSecond * positionProjectionSeconds * TransformUtilities.shrinkScale;
+        return posPointInTime + positionProjectionMeters * dirPointInTime;
     }
 
     public static float ConvertFeetToUnityUnits(float feet, float extraDistanceMeters) {
         float metersProduct = feet * 0.3048f;
         float meters = metersProduct + extraDistanceMeters;
         // One scene unit is 10 metres, for example 1000 ft gives 304.8 m, which is 30.48 units.
-        float unitsProduct = meters * 0.1f;
-        return unitsProduct;
+        return meters * TransformUtilities.shrinkScale;
     }
 
     public static bool DistanceWithinFeet(float feet, Vector3 p1, Vector3 p2, float extraDistanceMeters = 0) {
@@ -157,7 +155,7 @@ public static class PositionUtilities {
     }
 
     public static bool DistanceWithinMeters(float meters, Vector3 p1, Vector3 p2) {
-        float maxDistance = meters * 0.1f;
+        float maxDistance = meters * TransformUtilities.shrinkScale;
         return Vector3.Distance(p1, p2) <= maxDistance;
     }
 

@@ -169,8 +169,7 @@ public static class ProcedureDataExtractor
         // The transition name is handed to the route only when a transition segment was actually
         // used. Otherwise it stays empty.
         string transitionNameOnly = sidHasTransitions ? targetTransition : string.Empty;
-        ProcedureRoute procedureRoute = new ProcedureRoute(departureIcao, sidNameAndTrans, transitionNameOnly, dedupedWaypoints, commonData, true, hasVors, hasFixes);
-        plan.assignedSid = procedureRoute;
+        plan.assignedSid = new ProcedureRoute(departureIcao, sidNameAndTrans, transitionNameOnly, dedupedWaypoints, commonData, true, hasVors, hasFixes);
 
         return (true, string.Empty);
     }
@@ -233,7 +232,6 @@ public static class ProcedureDataExtractor
             //failed to find a valid STAR - switch to vectors
             plan.planHasStar = false;
             plan.plannedStar = string.Empty;
-            plan.plannedStarX = string.Empty;
             plan.plannedStarX = string.Empty;
             return (true, string.Empty);
         }
@@ -341,8 +339,7 @@ public static class ProcedureDataExtractor
         }
         TextSpeakPhrase starNameAndTrans = StringUtilities.ParseProcedureName(targetProcedure, commonData);
         string transitionNameOnly = starHasTransitions ? targetTransition : string.Empty;
-        ProcedureRoute procedureRoute = new ProcedureRoute(destinationIcao, starNameAndTrans, transitionNameOnly, dedupedWaypoints, commonData, false, false, false);
-        plan.assignedStar = procedureRoute;
+        plan.assignedStar = new ProcedureRoute(destinationIcao, starNameAndTrans, transitionNameOnly, dedupedWaypoints, commonData, false, false, false);
 
         return (true, string.Empty);
     }
@@ -749,11 +746,11 @@ public static class ProcedureDataExtractor
         }
 
         //if we have valid data, set it
-        if (aWaypoint.altRestrictionLower != -1 || aWaypoint.altRestrictionUpper != -1)
+        if (aWaypoint.altRestrictionLower != Waypoint.noRestrictionFlag || aWaypoint.altRestrictionUpper != Waypoint.noRestrictionFlag)
         {
             aWaypoint.altitudeRestrictionType = restriction;
             int restrictedAlt;
-            if (aWaypoint.altRestrictionLower == -1)
+            if (aWaypoint.altRestrictionLower == Waypoint.noRestrictionFlag)
             {
                 restrictedAlt = aWaypoint.altRestrictionUpper.RoundToNearestHundred();
             }
@@ -797,7 +794,7 @@ public static class ProcedureDataExtractor
         }
 
         //speed type
-        if (aWaypoint.speedRestriction != -1)
+        if (aWaypoint.speedRestriction != Waypoint.noRestrictionFlag)
         {
             aWaypoint.speedRestrictionType = Waypoint.SpeedRestriction.At;
         }
@@ -863,11 +860,11 @@ public static class ProcedureDataExtractor
         }
 
         //if we have valid data, set it
-        if (aWaypoint.altRestrictionLower != -1 || aWaypoint.altRestrictionUpper != -1)
+        if (aWaypoint.altRestrictionLower != Waypoint.noRestrictionFlag || aWaypoint.altRestrictionUpper != Waypoint.noRestrictionFlag)
         {
             aWaypoint.altitudeRestrictionType = restriction;
             int restrictedAlt;
-            if (aWaypoint.altRestrictionLower == -1)
+            if (aWaypoint.altRestrictionLower == Waypoint.noRestrictionFlag)
             {
                 restrictedAlt = aWaypoint.altRestrictionUpper;
             }
@@ -887,7 +884,7 @@ public static class ProcedureDataExtractor
         }
 
         //speed type
-        if (aWaypoint.speedRestriction != -1)
+        if (aWaypoint.speedRestriction != Waypoint.noRestrictionFlag)
         {
             aWaypoint.speedRestrictionType = Waypoint.SpeedRestriction.At;
         }
@@ -955,11 +952,11 @@ public static class ProcedureDataExtractor
         }
 
         //if we have valid data, set it
-        if (aWaypoint.altRestrictionLower != -1 || aWaypoint.altRestrictionUpper != -1)
+        if (aWaypoint.altRestrictionLower != Waypoint.noRestrictionFlag || aWaypoint.altRestrictionUpper != Waypoint.noRestrictionFlag)
         {
             aWaypoint.altitudeRestrictionType = restriction;
             int restrictedAlt;
-            if (aWaypoint.altRestrictionLower == -1)
+            if (aWaypoint.altRestrictionLower == Waypoint.noRestrictionFlag)
             {
                 restrictedAlt = aWaypoint.altRestrictionUpper;
             }
@@ -980,7 +977,7 @@ public static class ProcedureDataExtractor
         }
 
         //speed type
-        if (aWaypoint.speedRestriction != -1)
+        if (aWaypoint.speedRestriction != Waypoint.noRestrictionFlag)
         {
             aWaypoint.speedRestrictionType = Waypoint.SpeedRestriction.At;
         }

@@ -205,20 +205,15 @@ public class ProcedureRoute
                 if (checkWaypoint.altitudeRestrictionType == Waypoint.AltitudeRestriction.BelowLower)
                     return 0;
 
-                int restrictionVal;
-
                 // Mins and max defined - return the lower of the 2
                 if (checkWaypoint.altRestrictionUpper != Waypoint.noRestrictionFlag && checkWaypoint.altRestrictionLower != Waypoint.noRestrictionFlag)
-                    restrictionVal = Mathf.Min(checkWaypoint.altRestrictionUpper, checkWaypoint.altRestrictionLower);
+                    return Mathf.Min(checkWaypoint.altRestrictionUpper, checkWaypoint.altRestrictionLower);
 
                 // No upper restriction - return lower only
-                else if (checkWaypoint.altRestrictionUpper == Waypoint.noRestrictionFlag) restrictionVal = checkWaypoint.altRestrictionLower;
+                else if (checkWaypoint.altRestrictionUpper == Waypoint.noRestrictionFlag) return checkWaypoint.altRestrictionLower;
 
                 // No lower restriction - return upper only (likely unreachable due to varriability in lower/upper defintion
-                else restrictionVal = checkWaypoint.altRestrictionUpper;
-
-                return restrictionVal;
-
+                else return checkWaypoint.altRestrictionUpper;
             }
         }
         return Waypoint.noRestrictionFlag;

@@ -56,7 +56,7 @@ public class Region: IRegion
         var minDistance = float.MaxValue;
         // Seeded with the first candidate so a single candidate is returned even if its distance
         // were float.MaxValue.
-        var bestDistance = selectedCenters.FirstOrDefault();
+        var closestCenter = selectedCenters.FirstOrDefault();
 
         foreach (var center in selectedCenters)
         {
@@ -66,11 +66,11 @@ public class Region: IRegion
             if (minDistance > candidateDistance)
             {
                 minDistance = candidateDistance;
-                bestDistance = center;
+                closestCenter = center;
             }
         }
 
-        return bestDistance;
+        return closestCenter;
     }
 
 

@@ -124,8 +124,7 @@ public static class RunwayTurnoffGenerator
             }
         }
 
-        var culled = CullNodesCloseToRunway(finalChosenPath.points, runwayStart, runwayEnd, 0.65f, 1.0f);
-        return culled;
+        return CullNodesCloseToRunway(finalChosenPath.points, runwayStart, runwayEnd, 0.65f, 1.0f);
     }
 
     public static List<TaxiPoint> Generate(FlightPlan flightPlan, Vector3 startPoint, CommonData commonData, AircraftStateFlags aircraftStateFlags)
@@ -152,11 +151,11 @@ public static class RunwayTurnoffGenerator
         Vector3[] runwayPoints = path.ReturnStartEndPoints(path.IdentifierStart, true);
 
         var nextTaxiPoint = taxiPoint;
-        var path_ = new List<TaxiPoint>() { taxiPoint };
+        var followedPath = new List<TaxiPoint>() { taxiPoint };
         var angleScore = 0f;
         do
         {
-            var dir = path_.Count == 1 ? runwayDir : (path_[^1].Position - path_[^2].Position).normalized;
+            var dir = followedPath.Count == 1 ? runwayDir : (followedPath[^1].Position - followedPath[^2].Position).normalized;
             var potentialNextPoints = nextTaxiPoint.Connections
                 .Where(c => !cullRunway || c.pathType != TaxiConnection.PathType.Runway) // dont keep going on the runway
                 .Where(c => Vector3.Angle((c.endPoint.Position - nextTaxiPoint.Position).normalized, dir) < 130) // dont go back the way we came
@@ -166,7 +165,7 @@ public static class RunwayTurnoffGenerator
             var nextPoint = potentialNextPoints.FirstOrDefault();
             if (nextPoint != null)
             {
-                path_.Add(nextPoint.endPoint);
+                followedPath.Add(nextPoint.endPoint);
                 angleScore += Vector3.Angle(dir, nextPoint.endPoint.Position - nextTaxiPoint.Position);
             }
             nextTaxiPoint = nextPoint != null ? nextPoint.endPoint : null;
@@ -174,9 +173,9 @@ public static class RunwayTurnoffGenerator
             {
                 success = true;
             }
-        } while (nextTaxiPoint != null && (!nextTaxiPoint.IsRunwayHoldShort) && path_.Count < 30);
+        } while (nextTaxiPoint != null && (!nextTaxiPoint.IsRunwayHoldShort) && followedPath.Count < 30);
 
-        return (success, angleScore, path_);
+        return (success, angleScore, followedPath);
     }
 
     static float DistanceToRunway(Vector3 pos, Vector3 startPos, Vector3 endPos)

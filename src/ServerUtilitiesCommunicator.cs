@@ -102,9 +102,7 @@ public class ServerUtilitiesCommunicator: Singleton<ServerUtilitiesCommunicator>
                 }
 
 
-                string jsonData = message;
-
-                JObject response = JObject.Parse(jsonData);
+                JObject response = JObject.Parse(message);
 
                 string responseType = response["response"].ToString();
 

@@ -77,9 +77,9 @@ public class SimAircraftDefinition
         return this;
     }
 
-    public SimAircraftDefinition IsOnGround(bool torf)
+    public SimAircraftDefinition IsOnGround(bool onGround)
     {
-        onGround = torf;
+        this.onGround = onGround;
         return this;
     }
 

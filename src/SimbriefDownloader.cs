@@ -98,8 +98,8 @@ public class SimbriefDownloader : MonoBehaviour
             yield break;
         }
 
-        byte[] downloadHandler = request.downloadHandler.data;
-        var json = JObject.Parse(Encoding.Default.GetString(downloadHandler));
+        byte[] responseBytes = request.downloadHandler.data;
+        var json = JObject.Parse(Encoding.Default.GetString(responseBytes));
 
         JToken generalJson = json["general"];
         JToken destinationJson = json["destination"];

@@ -89,8 +89,7 @@ public static class SphericalUtilities {
         float c = 2 * Mathf.Atan2(Mathf.Sqrt(a), Mathf.Sqrt(1 - a));
         // Uses the mean radius of 6371 km, not the equatorial EarthRadius or the semi-major axis
         // a.
-        float d = (float)(EarthRadiusMeters * c); //Meters
-        return d;
+        return (float)(EarthRadiusMeters * c); //Meters
     }
     public static float SpericalDistanceMiles(WorldCoordinate source, WorldCoordinate target) {
         // Metres to kilometres, then to statute miles.

@@ -13,7 +13,7 @@ public class TrafficLandingProfile : ScriptableObject
         {
             // Curve keys are stored at ten times the real distance, so a touchdown distance of 0.3
             // reads the key at 3.
-            distanceToTouchDown = distanceToTouchDown / 0.1f;
+            distanceToTouchDown = distanceToTouchDown / TransformUtilities.shrinkScale;
         }
         return pitchCurve.Evaluate(distanceToTouchDown);
     }
@@ -25,7 +25,7 @@ public class TrafficLandingProfile : ScriptableObject
         {
             // Converts stored key times back to real distance, the inverse of the scaling in
             // Evaluate.
-            var distance = applyShinkScale ? key.time * 0.1f : key.time;
+            var distance = applyShinkScale ? key.time * TransformUtilities.shrinkScale : key.time;
             yield return (distance, key.value);
         }
     }
@@ -40,7 +40,7 @@ public class TrafficLandingProfile : ScriptableObject
         float sampleLen = (end - start) / sampleCount;
         for (float d = start; d < end; d += sampleLen)
         {
-            var distance = applyShinkScale ? d * 0.1f : d;
+            var distance = applyShinkScale ? d * TransformUtilities.shrinkScale : d;
             // The value is passed as a real distance and Evaluate scales it again, so the lookup
             // stays on the curve's stored axis.
             yield return (distance, Evaluate(distance));

@@ -10,8 +10,7 @@ using System.Linq.Expressions;
 public static class TransformUtilities
 {
     /// <summary>
-    /// Scene units per degree of latitude; the literal 11132 used elsewhere in this file is the
-    /// same value and must change together with this.
+    /// Scene units per degree of latitude.
     /// </summary>
     public const float worldScale = 11132f;
     /// <summary>
@@ -32,8 +31,8 @@ public static class TransformUtilities
         // Adding 540 before the modulo and subtracting 180 wraps the longitude difference into
         // -180..180, so points across the antimeridian stay near the player instead of a full turn
         // away. For example, 179 - (-179) = 358 becomes -2.
-        var x = ((p2.longitude - p1.longitude + 540) % 360 - 180) * 11132 * Math.Cos(a);
-        var z = (float)((p2.latitude - p1.latitude) * 11132);
+        var x = ((p2.longitude - p1.longitude + 540) % 360 - 180) * worldScale * Math.Cos(a);
+        var z = (float)((p2.latitude - p1.latitude) * worldScale);
         return new Vector3((float)x, 0, (float)z);
     }
 
@@ -41,7 +40,7 @@ public static class TransformUtilities
     /// Inverse of TransformSphericalToCart. The radius cancels out, so only the direction of p1
     /// matters; a zero vector gives NaN.
     /// </summary>
-    public static WorldCoordinate TransformCartToSpherical(this Vector3 p1, float radius = 11132)
+    public static WorldCoordinate TransformCartToSpherical(this Vector3 p1, float radius = worldScale)
     {
         var sp1 = p1.normalized * radius;
 
@@ -56,7 +55,7 @@ public static class TransformUtilities
     /// <summary>
     /// Uses y as the polar axis; longitude 0 lies along +x and longitude 90 along +z.
     /// </summary>
-    public static Vector3 TransformSphericalToCart(this WorldCoordinate p1, float radius = 11132)
+    public static Vector3 TransformSphericalToCart(this WorldCoordinate p1, float radius = worldScale)
     {
         var latitude = MathUtilities.ConvertDegToRad(p1.latitude);
         var longitude = MathUtilities.ConvertDegToRad(p1.longitude);
@@ -250,12 +249,9 @@ public static class TransformUtilities
         return Vector3.Dot(AV, AB) / Vector3.Dot(AB, AB);
     }
 
-    /// <summary>
-    /// The parameter is in meters despite its name; the result is in feet.
-    /// </summary>
-    public static double MetersToFeet(double feet)
+    public static double MetersToFeet(double meters)
     {
-        return feet / .30480000376701355;
+        return meters / .30480000376701355;
     }
 
     public static double FeetToMeters(double feet)
@@ -300,12 +296,12 @@ public static class TransformUtilities
         var alpha = Math.Acos(Math.Sin(convertedLatitude1) * Math.Sin(convertedLatitude2) + Math.Cos(convertedLatitude1) * Math.Cos(convertedLatitude2) * Math.Cos(convertedLongitudeDelta));
         alpha = (alpha * 180) / Math.PI;
 
-        var milesPerDegree = 60;
+        var nauticalMilesPerDegree = 60;
         var statuteMilesPerNauticalMile = 1.1515;
 
         // One degree equals 60 nautical miles, and each nautical mile is converted with the 1.1515
         // factor, so one degree gives about 69.1 statute miles.
-        return alpha * milesPerDegree * statuteMilesPerNauticalMile;
+        return alpha * nauticalMilesPerDegree * statuteMilesPerNauticalMile;
     }
 
     public static float WorldCoordDistanceMilesFloat(WorldCoordinate p1, WorldCoordinate p2)
@@ -360,7 +356,7 @@ public static class TransformUtilities
     {
         var latitude1 = Mathf.Deg2Rad * start.latitude;
         var longitude1 = Mathf.Deg2Rad * start.longitude;
-        var angularDistance = distance / 6371000.0;
+        var angularDistance = distance / SphericalUtilities.EarthRadiusMeters;
         var trueCourse = Mathf.Deg2Rad * bearing;
 
         var latitude2 = Math.Asin(Math.Sin(latitude1) * Math.Cos(angularDistance) + Math.Cos(latitude1) * Math.Sin(angularDistance) * Math.Cos(trueCourse));
@@ -452,9 +448,7 @@ public static class TransformUtilities
     {
         var tangent = MathF.Tan(degrees * Mathf.Deg2Rad);
         
-        var result = TransformUtilities.FeetToMiles(altitudeDelta / tangent);
-
-        return result;
+        return TransformUtilities.FeetToMiles(altitudeDelta / tangent);
     }
 
     /// <summary>
@@ -464,9 +458,7 @@ public static class TransformUtilities
     {
         var tangent = MathF.Tan(degrees * Mathf.Deg2Rad);
 
-        var result = TransformUtilities.MilesToFeet(distanceDeltaMiles) * tangent;
-
-        return result;
+        return TransformUtilities.MilesToFeet(distanceDeltaMiles) * tangent;
     }
 
     public static Vector3 ReturnPositionOffsetFromPointByRadius(Vector3 origin, Vector3 target, float radius)

@@ -119,12 +119,12 @@ public struct Waypoint
         this = default(Waypoint);
         this.worldPos = worldPos;
         this.isInFlightPlan = isInFlightPlan;
-        // -1 marks "no value" and goes with the None restriction type. Callers should test
-        // HasSpeedRestriction or HasAltRestriction rather than the number.
-        speedRestriction = -1;
+        // noRestrictionFlag marks "no value" and goes with the None restriction type. Callers
+        // should test HasSpeedRestriction or HasAltRestriction rather than the number.
+        speedRestriction = noRestrictionFlag;
         speedRestrictionType = SpeedRestriction.None;
-        altRestrictionUpper = -1;
-        altRestrictionLower = -1;
+        altRestrictionUpper = noRestrictionFlag;
+        altRestrictionLower = noRestrictionFlag;
         altitudeRestrictionType = AltitudeRestriction.None;
         this.instanceId = ObjectUtilities.GenerateUniqueID();
     }

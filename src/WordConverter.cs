@@ -109,8 +109,7 @@ public static class WordConverter
         string replacement = "sierra $1";  // Replace with 'sierra' followed by the captured number (using $1)
 
         // Replace the matched 'cr##' with 'sierra ##'
-        string result = Regex.Replace(input, pattern, replacement);
-        return result;
+        return Regex.Replace(input, pattern, replacement);
     }
 
     /// <summary>

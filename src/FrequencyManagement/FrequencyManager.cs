@@ -168,7 +168,7 @@ namespace FrequencyManagement
                     return aircraftStateFlags.previousCenterController;
                 }
             }
-            ControllerAI foundCenterController = null;
+            ControllerAI foundCenterController;
             if (liveControllers.ContainsKey(searchName))
             {
                 foundCenterController = liveControllers[searchName];
@@ -237,12 +237,12 @@ namespace FrequencyManagement
             string instanceName = string.Format(airportControllerNameFormat, airport.icaoId.ToUpper(), commDetails.frequency, commDetails.commValue);
             if (liveControllers.ContainsKey(instanceName)) return liveControllers[instanceName];
 
-            ControllerAI aiControllerPrefab = Instantiate(foundControllerAI);
-            aiControllerPrefab.gameObject.name = instanceName;
-            aiControllerPrefab.Initialize(commDetails, airport, worldPos, airport.region, this, airport.areaCode);
-            liveControllers.Add(instanceName, aiControllerPrefab);
+            ControllerAI airportControllerAI = Instantiate(foundControllerAI);
+            airportControllerAI.gameObject.name = instanceName;
+            airportControllerAI.Initialize(commDetails, airport, worldPos, airport.region, this, airport.areaCode);
+            liveControllers.Add(instanceName, airportControllerAI);
 
-            return aiControllerPrefab;
+            return airportControllerAI;
         }
 
         /// <summary>

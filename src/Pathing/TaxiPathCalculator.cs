@@ -328,9 +328,8 @@ namespace Pathing
 
             foreach (var kvp in taxiPointsByGuid)
             {
-                var guid = kvp;
-                var sourceRaw = rawTaxiPointsByGuid[guid.Key];
-                var targetPoint = taxiPointsByGuid[guid.Key];
+                var sourceRaw = rawTaxiPointsByGuid[kvp.Key];
+                var targetPoint = taxiPointsByGuid[kvp.Key];
 
                 foreach (var rawConnection in sourceRaw.connections)
                 {
@@ -702,8 +701,7 @@ namespace Pathing
                 {
                     List<RunwayHoldShort> holdShorts = taxiReadback.runwayHoldShorts;
                     // Holds are added in path order, so [^1] is the last hold on the route.
-                    // Despite the variable name, this is the one compared with the target runway.
-                    RunwayHoldShort checkFirstHold = holdShorts[^1];
+                    RunwayHoldShort lastHoldShort = holdShorts[^1];
                     
                     // Check if the first runway is target runway
                     if (connectedAirport.runwaysById.ContainsKey(targetRunwayId))
@@ -711,9 +709,9 @@ namespace Pathing
                         string nameA = connectedAirport.runwaysById[targetRunwayId].runwayIdentifier;
                         string nameB = connectedAirport.runwaysById[targetRunwayId].reverseRunwayIdentifier;
                         bool hasHoldTarget = false;
-                        if (checkFirstHold.RunwayIdentifier == nameA)
+                        if (lastHoldShort.RunwayIdentifier == nameA)
                             hasHoldTarget = true;
-                        if (checkFirstHold.RunwayIdentifier == nameB)
+                        if (lastHoldShort.RunwayIdentifier == nameB)
                             hasHoldTarget = true;
 
                         if (hasHoldTarget)
@@ -938,9 +936,7 @@ namespace Pathing
             float angle = Vector3.Angle(devDir, newDir);
             float normalizedAngle = Mathf.Clamp01(Mathf.Abs(angle) / 180f);
 
-            float angleCost = Mathf.Lerp(pathingCostAsset.AngleCost.x, pathingCostAsset.AngleCost.y, normalizedAngle);
-
-            return angleCost;
+            return Mathf.Lerp(pathingCostAsset.AngleCost.x, pathingCostAsset.AngleCost.y, normalizedAngle);
         }
         
         private float CalculateRunwayExitCost(SearchNode currentNode, SearchNode neighbor, Vector3 outgoingDir)

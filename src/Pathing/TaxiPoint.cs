@@ -191,7 +191,7 @@ namespace Pathing
         //------------------------------------------------------------
         private bool QueryIsPointGate(AirportInstance airportInstance, float biasX, float biasZ)
         {
-            return airportInstance.Airport.gates.Exists(anAirport => Mathf.Approximately(anAirport.BiasX, biasX) && Mathf.Approximately(anAirport.BiasZ, biasZ));
+            return airportInstance.Airport.gates.Exists(gate => Mathf.Approximately(gate.BiasX, biasX) && Mathf.Approximately(gate.BiasZ, biasZ));
         }
 
         //------------------------------------------------------------
@@ -267,7 +267,7 @@ namespace Pathing
             this.isGate = isGate;
             // Unknown type values fall back to None, so 9 or -1 become None rather than an
             // undefined enum value.
-            this.pathType = Enum.IsDefined(typeof(PathType), (int)pathType) ? (PathType)pathType : PathType.None;
+            this.pathType = Enum.IsDefined(typeof(PathType), pathType) ? (PathType)pathType : PathType.None;
             this.icao = icao;
             this.widthFeet = widthFeet;
         }

@@ -30,7 +30,7 @@ namespace TaxiMap
 
             // Feet to metres, scaled by 0.1 for map units, halved; e.g. 150 ft gives about 2.29,
             // then 1.79 after the 0.5 trim.
-            float runwayWidthInMeters = runway.widthFeet * 0.3048f * 0.1f / 2;
+            float runwayWidthInMeters = runway.widthFeet * 0.3048f * TransformUtilities.shrinkScale / 2;
             runwayWidthInMeters -= 0.5f;
 
             float minRunwayWidth = 150;
@@ -91,7 +91,7 @@ namespace TaxiMap
         private void UpdateRunway()
         {
             Vector3 startPos = runway.ReturnStartPos(commonData.PlayerData, true);
-            float runwayLengthInMeters = runway.lengthFeet * 0.3048f * 0.1f;
+            float runwayLengthInMeters = runway.lengthFeet * 0.3048f * TransformUtilities.shrinkScale;
             Vector3 runwayDir = runway.ReturnRunwayDir(commonData.PlayerData);
             // Without a reverse runway, the far end comes from the runway's own length and
             // heading.

@@ -318,8 +318,8 @@ namespace TrafficAI
 
             if (flightState == FlightState.Pushback || flightState == FlightState.Taxi)
             {
-                bool useInboundForTaxi = flightState == FlightState.Taxi;
-                newAircraft.AILogicController.GenerateTaxiPathToRunway(newAircraft.FlightPlan.planDepartRunway, useInboundForTaxi, false);
+                bool pushReservation = flightState == FlightState.Taxi;
+                newAircraft.AILogicController.GenerateTaxiPathToRunway(newAircraft.FlightPlan.planDepartRunway, pushReservation, false);
             }
             else if (flightState == FlightState.Takeoff && loadedRouteData)
             {
@@ -815,8 +815,7 @@ namespace TrafficAI
 
             if (aircraftRefs.ContainsKey(aircraftId)) { EventLogger.Log("Aircraft " + aircraftId + " found in aircraftRefs!"); CleanUpInsertTryLists(aircraftId); yield break; }
             if (blacklistAircraftById.Contains(aircraftId)) { EventLogger.Log("Aircraft " + aircraftId + " on block list!"); CleanUpInsertTryLists(aircraftId); yield break; }
-            Aircraft newAircraftPrefab = aiAircraftPrefab;
-            Aircraft newAircraft = Instantiate(newAircraftPrefab);
+            Aircraft newAircraft = Instantiate(aiAircraftPrefab);
             // The aircraft is registered before the first yield, so a second request for the same
             // id that arrives while airports are loading is rejected by the ContainsKey check
             // above. Every later abort in this method must remove this entry again.
@@ -1389,7 +1388,7 @@ namespace TrafficAI
                             alt = (int)aircraft.AircraftData.Altitude,
                             speed = (int)aircraft.AircraftData.AirSpeedKnots,
                             type = aircraft.AircraftData.IcaoType,
-                            state = aircraft.AILogicController.CurrentFlightState.ToString() + (aircraft.AILogicController.Substate.ToString() == "None" ? "" : " - " + aircraft.AILogicController.Substate.ToString().Replace("State", "").Replace("Flight", "")),
+                            state = aircraft.AILogicController.CurrentFlightState.ToString() + (aircraft.AILogicController.Substate == "None" ? "" : " - " + aircraft.AILogicController.Substate.Replace("State", "").Replace("Flight", "")),
                             icaoFrom = aircraft.FlightPlan.planDepartureIcao,
                             icaoTo = aircraft.FlightPlan.planDestinationIcao,
                             insim = aircraft.AircraftData.InSim,

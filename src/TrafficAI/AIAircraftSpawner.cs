@@ -36,7 +36,7 @@ namespace TrafficAI
 
         private const float checkTimeInFuture = 200f;
 
-        private float dutyCycleInterval = 2f;
+        private float dutyCycleInterval = dutyCycleIntervalMax;
         private float dutyCycleTimer;
         private const float dutyCycleIntervalMin = 0.50f;
         private const float dutyCycleIntervalMax = 2.0f;
@@ -187,8 +187,7 @@ namespace TrafficAI
 
             if (canSpawn == true)
             {
-                FlightSplineGenerator.FlightSplineData test = FlightSplineGenerator.GenerateFlightSpline(aircraft, TaxiDirection.Incoming, false);                
-                aircraft.AILogicController.UpdateFlightSpline(test);
+                aircraft.AILogicController.UpdateFlightSpline(FlightSplineGenerator.GenerateFlightSpline(aircraft, TaxiDirection.Incoming, false));
                 PositionAircraftAtPercentage(aircraft, data.flightSpline, data.routePercent, true);                
                 aircraft.AILogicController.PushFlightState(FlightState.Flight);
                 aircraftManager.AddAircraftToActiveList(aircraft);

@@ -31,7 +31,7 @@ namespace TrafficAI
         /// Starts equal to the maximum, so the first throttled pass runs once Time.time reaches 0.1
         /// s.
         /// </summary>
-        private float dutyCycleInterval = .1f;
+        private float dutyCycleInterval = dutyCycleIntervalMax;
         private const float dutyCycleIntervalMax = 0.1f;
         private float dutyCycleTimer;
 
@@ -186,9 +186,7 @@ namespace TrafficAI
                 preString += "0";
             }
 
-            xpndr = preString + xpndr;
-            
-            return xpndr;
+            return preString + xpndr;
         }
 
         /// <summary>
@@ -363,10 +361,7 @@ namespace TrafficAI
         /// </summary>
         public int UpdateTransponder(int simId, string code, bool transponderOn)
         {
-            int retVal = SimConnectServerCommunicator.main.simConnectBindingWrapper.UpdateXPNDR(simId, code, transponderOn);
-
-
-            return retVal;
+            return SimConnectServerCommunicator.main.simConnectBindingWrapper.UpdateXPNDR(simId, code, transponderOn);
         }
 
         public int UpdateAircraftBeaconLights(int simId, bool state)

@@ -25,7 +25,7 @@ namespace TrafficAI
             currentSubstate?.OnExit();
             // Records the substate's type name on the controller.
             logicController.Substate = state.GetType().Name;
-            currentSubstate = state as TrafficLogicStateBase;
+            currentSubstate = state;
             currentSubstate.OnEnter();
         }
 

@@ -96,10 +96,7 @@ namespace TrafficAI
                         from = SplineController.OnTickLookAhead();
                     }
 
-                    (bool collision, AirportTaxiManager.TaxiBlocker blocker) = TaxiManager.DetectCollision(aircraft, from);
-
-                    bool hasCollision = collision;
-                    AirportTaxiManager.TaxiBlocker taxiBlocker = blocker;
+                    (bool hasCollision, AirportTaxiManager.TaxiBlocker taxiBlocker) = TaxiManager.DetectCollision(aircraft, from);
 
 
                     if (hasCollision)
@@ -138,9 +135,9 @@ namespace TrafficAI
                 string id1 = holdShort.IdentifierStart;
                 string id2 = holdShort.IdentifierEnd;
 
-                // True when neither runway end has had a crossing issued, despite the name; a hold
-                // short is then required only if this runway is in the path's hold-short list.
-                bool previouslyIssued = !aircraft.RunwayIdCrossingsIssued.Contains(id1) &&
+                // True when neither runway end has had a crossing issued; a hold short is then
+                // required only if this runway is in the path's hold-short list.
+                bool noCrossingIssued = !aircraft.RunwayIdCrossingsIssued.Contains(id1) &&
                                         !aircraft.RunwayIdCrossingsIssued.Contains(id2);
                 bool holdShortRequired = false;
 
@@ -159,7 +156,7 @@ namespace TrafficAI
                     }
                 }
 
-                if (!holdShortRequired && previouslyIssued)
+                if (!holdShortRequired && noCrossingIssued)
                 {
                     foreach (RunwayHoldShort runwayHoldShort in RunwayHoldShorts)
                     {

@@ -252,7 +252,6 @@ namespace TrafficAI
 	                            // time.
 	                            var lerpCoord = TransformUtilities.LerpWorldCoordsDouble(new WorldCoordinate(trafficFlight.OrigLat, trafficFlight.OrigLon),
 		                            new WorldCoordinate(trafficFlight.DestLat, trafficFlight.DestLon), elapsedPercent);
-	                            var nmDistance = TransformUtilities.WorldCoordDistanceMilesFloat(lerpCoord, commonData.PlayerData.PlayerWorldCoord);
 	                            var distance = TransformUtilities.WorldCoordDistanceMilesFloat(lerpCoord, commonData.PlayerData.PlayerWorldCoord);
 	                            // Arrivals farther than 145 from the player at their estimated
 	                            // position are left for a later cycle. They are not marked
@@ -284,7 +283,7 @@ namespace TrafficAI
                                         trafficFlights[trafficFlightIndex].IgnoreFlight = true;
                                         continue;
                                     }
-                             		EventLogger.Log($"Arrival traffic {trafficFlight.Callsign} with livery {livery.title} heading to destination {trafficFlight.DestIcao} - {(elapsedPercent*100).ToString("0.0")}% complete - {(int)nmDistance}nm remaining ", debug: false);
+                             		EventLogger.Log($"Arrival traffic {trafficFlight.Callsign} with livery {livery.title} heading to destination {trafficFlight.DestIcao} - {(elapsedPercent*100).ToString("0.0")}% complete - {(int)distance}nm remaining ", debug: false);
 
                                     // The priority is the distance to the player, so the closest
                                     // arrival is injected first.

@@ -14,7 +14,7 @@ namespace TrafficAI
           /// <summary>
           /// Starts at the interval, so the first staleness check comes 20 s after construction.
           /// </summary>
-          private float updateTimer = 20;
+          private float updateTimer = updatePathInterval;
           private const float updatePathInterval = 20;
 
           public TrafficFlightState(TrafficLogicController logicController) : base(logicController)

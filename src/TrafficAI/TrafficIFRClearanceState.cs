@@ -19,9 +19,8 @@ namespace TrafficAI
 
         public void ConcludeClearance()
         {
-            var ignoreGround = Flags.skipPushback;
             // Aircraft flagged to skip pushback go straight to Taxi; all others go to Pushback.
-            var nextState = ignoreGround ? FlightState.Taxi : FlightState.Pushback;
+            var nextState = Flags.skipPushback ? FlightState.Taxi : FlightState.Pushback;
             logicController.PushFlightState(nextState);
         }
 

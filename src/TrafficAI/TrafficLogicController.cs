@@ -448,7 +448,7 @@ namespace TrafficAI {
         public float ReturnAltitudeFromY() {
             // Converts the scene Y coordinate to feet: Y is first divided by 0.1 to get metres,
             // then multiplied by 3.28084. For example, Y = 30 gives 300 m, which is about 984 ft.
-            return (aircraft.transform.position.y / 0.1f) * 3.28084f;
+            return (aircraft.transform.position.y / TransformUtilities.shrinkScale) * 3.28084f;
         }
 
         void Initialize() {

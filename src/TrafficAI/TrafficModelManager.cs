@@ -15,7 +15,7 @@ namespace TrafficAI
         [SerializeField]
         private ModelPriorityValue modelPriorityValue;
 
-        public void MatchingInitialize(bool simconnectEnabled, bool isMSFS20242)
+        public void MatchingInitialize(bool simconnectEnabled, bool isMSFS2024)
         {
             // Every index is rebuilt from scratch, so calling this again rescans the disk rather
             // than appending duplicate liveries.
@@ -52,7 +52,7 @@ namespace TrafficAI
                 }
             }
 
-            string communityPath = FindCommunity(simconnectEnabled, isMSFS20242);
+            string communityPath = FindCommunity(simconnectEnabled, isMSFS2024);
             GetFiles(communityPath);
             GenerateModels();
         }
@@ -438,9 +438,7 @@ namespace TrafficAI
                 string communityFolderString = fileContents.Substring(pos);
                 // The closing quote is found with LastIndexOf over the rest of the file, so this
                 // relies on no later quote appearing after the path.
-                string communityPath = communityFolderString.Substring(1, communityFolderString.LastIndexOf('"') - 1) + "/community/";
-
-                return communityPath;
+                return communityFolderString.Substring(1, communityFolderString.LastIndexOf('"') - 1) + "/community/";
             }
             else
             {

@@ -232,9 +232,8 @@ namespace VectorInstructions
                 InstructionIssuedAtCoord = aircraft.WorldPosition.worldCoord;
                 VectorWpId = vectorWp.instanceId;
 
-                Vector3 fromPoint = fromPos;
                 Vector3 toPoint = vectorWp.worldPos.Position;
-                Vector3 direction = (toPoint - fromPoint).normalized;
+                Vector3 direction = (toPoint - fromPos).normalized;
 
                 // Heading is magnetic and rounded to the nearest 5, for example 87.6 -> 88 -> 90.
                 VectorHeading = ExtensionMethods.RoundToNearestFive(Mathf.RoundToInt(PositionUtilities.ReturnHeadingFromVector(direction, aircraft.ReturnMagneticDeclination())));

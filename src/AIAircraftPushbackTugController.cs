@@ -262,8 +262,7 @@ public class AIAircraftPushbackTugController : MonoBehaviour
 
         aircraftSplinePath.Evaluate(followAircraftT, out _, out var tangent, out _);
 
-        Quaternion lookRot = Quaternion.LookRotation(tangent);
-        tugInstance.transform.rotation = lookRot;
+        tugInstance.transform.rotation = Quaternion.LookRotation(tangent);
     }
 
     private void OnTickWaitDisconnectTug()

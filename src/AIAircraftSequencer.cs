@@ -112,19 +112,19 @@ public class AIAircraftSequencer : MonoBehaviour
                     float aheadThreshold = 0.5f;
 
                     // Condition 1: candidate ahead within separation distance
-                    bool k1 = forwardProjection > 0f && distance < desiredSeparationDistance && distance < minDistance && Vector3.Dot(splineTangent, otherDirection) > 0;
-                    // k2 catches a candidate roughly abeam (|projection| < 0.5) closing faster
+                    bool isAheadWithinSeparation = forwardProjection > 0f && distance < desiredSeparationDistance && distance < minDistance && Vector3.Dot(splineTangent, otherDirection) > 0;
+                    // isConvergingAbeam catches a candidate roughly abeam (|projection| < 0.5) closing faster
                     // than 0.65 m/s, within 1.15 × the separation distance.
-                    bool k2 = relativeSpeed > convergenceThreshold && Mathf.Abs(forwardProjection) < aheadThreshold && distance < desiredSeparationDistance * distanceModifier;
+                    bool isConvergingAbeam = relativeSpeed > convergenceThreshold && Mathf.Abs(forwardProjection) < aheadThreshold && distance < desiredSeparationDistance * distanceModifier;
 
-                    if (k1)
+                    if (isAheadWithinSeparation)
                     {
                         closestAircraft = candidate;
                         closestAircraftSplinePath = splinePath2;
                         minDistance = distance;
                         aircraftDistance = distance;
                     }
-                    else if (k2)
+                    else if (isConvergingAbeam)
                     {
                         closestAircraft = candidate;
                         closestAircraftSplinePath = splinePath2;
@@ -148,19 +148,19 @@ public class AIAircraftSequencer : MonoBehaviour
 
                     // A projection above 0.25 means the player is ahead along the path; the AI
                     // then aims 20 m/s slower, never below 20 m/s.
-                    bool playerIsBehind = tangentProjection > 0.25f;
-                    float speedMargin = playerIsBehind
+                    bool playerIsAhead = tangentProjection > 0.25f;
+                    float speedMargin = playerIsAhead
                         ? -20f
                         : 20f;
 
                     float targetPlayerSpeed = Mathf.Max(20f, playerSpeed + speedMargin);
 
                     float currentBase = aircraft.ReturnBaseSpeedMetersPerSecond();
-                    float targetDelta = playerIsBehind
+                    float targetSpeed = playerIsAhead
                         ? Mathf.Min(currentBase, targetPlayerSpeed)
                         : Mathf.Max(currentBase, targetPlayerSpeed);
 
-                    aircraft.SetDesiredSpeed(targetDelta);
+                    aircraft.SetDesiredSpeed(targetSpeed);
                 }
                 else
                 {
@@ -253,9 +253,7 @@ public class AIAircraftSequencer : MonoBehaviour
 
     private void SpeedUp(Aircraft aircraftToAdjust)
     {
-        float target = aircraftToAdjust.ReturnBaseSpeedMetersPerSecond();
-
-        aircraftToAdjust.SetDesiredSpeed(target);
+        aircraftToAdjust.SetDesiredSpeed(aircraftToAdjust.ReturnBaseSpeedMetersPerSecond());
     }
 
     private void Start()

@@ -138,9 +138,9 @@ public class Aircraft : MonoBehaviour
 
     public virtual int ReturnMagneticDeclination()
     {
-        int trueHeadingCeil = Mathf.RoundToInt(AircraftData.HeadingTrue);
-        int magHeadingCeil = Mathf.RoundToInt(AircraftData.HeadingMagnetic);
-        return PositionUtilities.CalculateMagneticDeclination(trueHeadingCeil, magHeadingCeil);
+        int trueHeadingRounded = Mathf.RoundToInt(AircraftData.HeadingTrue);
+        int magHeadingRounded = Mathf.RoundToInt(AircraftData.HeadingMagnetic);
+        return PositionUtilities.CalculateMagneticDeclination(trueHeadingRounded, magHeadingRounded);
     }
 
     public virtual void SetControllerAI(AICommunicationSystem.ControllerAI controllerAI)

@@ -105,13 +105,13 @@ public class AirlineCodes : ScriptableObject
         IcaoByCallsign.Clear();
         CargoByIcao.Clear();
 
-        foreach (var airport in CallsignData)
+        foreach (var airline in CallsignData)
         {
-            CallsignsByIcao.Add(airport.icao, airport.callsign);
-            TrafficCallsignsByIcao.Add(airport.icao, airport.trafficCallsign);
-            CargoByIcao.Add(airport.icao, airport.isCargo);
-            if (!IcaoByCallsign.ContainsKey(airport.callsign))
-                IcaoByCallsign.Add(airport.callsign, airport.icao);
+            CallsignsByIcao.Add(airline.icao, airline.callsign);
+            TrafficCallsignsByIcao.Add(airline.icao, airline.trafficCallsign);
+            CargoByIcao.Add(airline.icao, airline.isCargo);
+            if (!IcaoByCallsign.ContainsKey(airline.callsign))
+                IcaoByCallsign.Add(airline.callsign, airline.icao);
         }
     }
 

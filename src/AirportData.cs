@@ -420,7 +420,6 @@ public class CommDetails
     {
         // Stores only the trimmed form, so comparisons against commValue must use the same
         // trimming.
-        string trimedVal = StringUtilities.TrimFrequency(commValue);
-        this.commValue = trimedVal;
+        this.commValue = StringUtilities.TrimFrequency(commValue);
     }
 }

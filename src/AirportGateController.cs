@@ -33,8 +33,7 @@ public class AirportGateController : MonoBehaviour, IAirportController
     /// </summary>
     public List<GateDetails> ReturnAllGates()
     {
-        List<GateDetails> options = (from aGate in airport.gates where aGate.gateType != GateDetails.GateType.None && aGate.gateType != GateDetails.GateType.Dock select aGate).ToList();
-        return options;
+        return (from aGate in airport.gates where aGate.gateType != GateDetails.GateType.None && aGate.gateType != GateDetails.GateType.Dock select aGate).ToList();
     }
 
     /// <summary>
@@ -44,18 +43,16 @@ public class AirportGateController : MonoBehaviour, IAirportController
     /// </summary>
     public List<GateDetails> ReturnAllGatesIncTrafficParked()
     {
-        List<GateDetails> options = (from aGate in airport.gates where
+        return (from aGate in airport.gates where
                                         aGate.gateType != GateDetails.GateType.None && 
                                         aGate.gateType != GateDetails.GateType.Dock && 
                                         (aGate.ParkedAircraft == null || (aGate.ParkedAircraft.AILogicController != null && aGate.ParkedAircraft.AILogicController.CurrentFlightState == TrafficAI.FlightState.Parked)
                                         ) select aGate).ToList();
-        return options;
     }
 
     public List<GateDetails> ReturnAllAvailableGates()
     {
-        List<GateDetails> options = (from aGate in airport.gates where aGate.gateType != GateDetails.GateType.None && aGate.gateType != GateDetails.GateType.Dock && !aGate.IsOccupied select aGate).ToList();
-        return options;
+        return (from aGate in airport.gates where aGate.gateType != GateDetails.GateType.None && aGate.gateType != GateDetails.GateType.Dock && !aGate.IsOccupied select aGate).ToList();
     }
 
     /// <summary>

@@ -23,8 +23,7 @@ public class AirportOps : ScriptableObject
         if (icao.Equals("")) return null;
         icao = icao.ToUpper();
 
-        var result = AirportOpsData.Find(x => x.icao == icao);
-        return result;
+        return AirportOpsData.Find(x => x.icao == icao);
     }
 
 

@@ -26,11 +26,11 @@ public static class AltitudeUtilities
     {
         FrequencyCenter center = AirspaceData.GetFrequencyCenter(aircraft.WorldPosition.worldCoord, 0);
 
-        string[] asiaBoundsIndicators = new string[] {
+        string[] northSouthRulePrefixes = new string[] {
             "LI", "LF", "LE", "LP"
         };
 
-        if (asiaBoundsIndicators.Any(s => center.RemoteName.Substring(0,2).Equals(s)))
+        if (northSouthRulePrefixes.Any(s => center.RemoteName.Substring(0,2).Equals(s)))
         {
             return (heading > 270 || heading < 89);
         }

@@ -54,9 +54,7 @@ public class WorldPosition {
     public Vector3 SetPositionToWorldCoord(WorldCoordinate worldCoord)
     {
         this.worldCoord = worldCoord;
-        Vector3 projectionPosition = TransformUtilities.TransformCoord(worldCoord, playerData);
-
-        return projectionPosition;
+        return TransformUtilities.TransformCoord(worldCoord, playerData);
     }
 
     public WorldPosition(WorldCoordinate worldCoord, PlayerData playerData)

@@ -30,7 +30,6 @@ public class ColorScrollText : MonoBehaviour
             startTime = Time.time;
         }
 
-        Color targetcolor = colorGrad.Evaluate(timeFactor);
-        targetText.color = targetcolor;
+        targetText.color = colorGrad.Evaluate(timeFactor);
     }
 }

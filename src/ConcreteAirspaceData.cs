@@ -20,7 +20,7 @@ public class ConcreteAirspaceData
             return null;
         }
         // Projects onto the same sphere radius the regions are assumed to use.
-        Vector3 point = TransformUtilities.TransformSphericalToCart(coordinate, 11132f);
+        Vector3 point = TransformUtilities.TransformSphericalToCart(coordinate, TransformUtilities.worldScale);
         // Only regions whose bounding radius reaches the point are tested, nearest centre first.
         var regionsIncludingPoint = regions.Where(region => Vector3.Distance(region.Center, point) < region.Range).OrderBy(region=>Vector3.Distance(region.Center, point));
         foreach (var region in regionsIncludingPoint)

@@ -5,7 +5,7 @@ using UnityEngine;
 
 public static class CoordinateUtilities
 {
-    public static IEnumerable<Vector3> FromSphericalTo3D(IEnumerable<WorldCoordinate> coordinates, float radius = 11132f)
+    public static IEnumerable<Vector3> FromSphericalTo3D(IEnumerable<WorldCoordinate> coordinates, float radius = TransformUtilities.worldScale)
     {
         foreach (WorldCoordinate coor in coordinates)
         {
@@ -28,8 +28,7 @@ public static class CoordinateUtilities
             // Scales the unit direction until it meets the plane through center, then takes the
             // offset in that plane.
             Vector3 vec = coor.normalized * (center / dot).magnitude - center;
-            Vector3 point = rotation * vec;
-            yield return point;
+            yield return rotation * vec;
         }
     }
 

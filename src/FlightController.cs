@@ -20,7 +20,7 @@ public static class FlightController
         // ✅ Phase-based pitch blending using Height AGL (above origin airport)
         if (flags.takeoffWorldPos != null && altAboveOrigin < 50f)
         {
-            // Phase 1 — Rolling takeoff (ground level)
+            // Rolling takeoff (ground level)
             var directionToTarget = (flags.takeoffWorldPos.Position - aircraft.transform.position).normalized;
             var acDir = PositionUtilities.ReturnVectorFromHeading(aircraft.AircraftData.HeadingTrue);
 
@@ -206,7 +206,7 @@ public static class FlightController
         // Rotate so -Z faces the spline tangent; keep local forward as gravity-up.
         RotateToTangent(aircraft, newTangent, newUp);
 
-        // Step 3) Takeoff Pitch blending
+        // Takeoff pitch blending
         var pitch = aircraft.AircraftData.StaticPitchDegrees;
         var flags = aircraft.AircraftStateFlags;
         var profile = logicController.TaxiProfile;

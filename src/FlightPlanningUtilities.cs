@@ -743,7 +743,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
 
         int goAroundAlt = 0;
 
-        int minAlt = 8;
+        int finalLegDistance = 8;
         int milesForWaypointBBase = 6;
         int milesForWaypointCBase = 6;
 
@@ -820,9 +820,9 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
             plan.goAround.PopulatePath(new List<Waypoint>() { waypointA, waypointB, waypointC });
         }
 
-        Vector3 startingDirection;
+        Vector3 destinationPos;
         Vector3 endDirection;
-        int endAlt;
+        int endHeading;
 
         // When there is an IF with a following fix, the return vectors aim at the IF along the
         // reverse of the IF-to-next-fix direction. Otherwise they aim at the runway start, against
@@ -834,27 +834,25 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
             Vector3 nextWptForRestrictionPos = plan.assignedApproach.Waypoints[LastAltRestrictionIndex + 1].worldPos.Position;
 
             endDirection = (lastRestrictionPos - nextWptForRestrictionPos).normalized;
-            startingDirection = lastRestrictionPos;
+            destinationPos = lastRestrictionPos;
 
-            // endAlt holds a heading from ReturnHeadingFromVector, and it is passed to the vector
-            // builder in that argument position.
-            endAlt = (int)PositionUtilities.ReturnHeadingFromVector(endDirection.normalized, 0);
-            minAlt = 0;
+            endHeading = (int)PositionUtilities.ReturnHeadingFromVector(endDirection.normalized, 0);
+            finalLegDistance = 0;
             milesForWaypointBBase = 6;
             goAroundAlt = lastRestriction.plannedAlt;
         }
         else
         {
             string runwayHeadingName = plan.planDestRunway;
-            startingDirection = arrivalAirport.runwaysById[runwayHeadingName].ReturnStartPos(commonData.PlayerData, extendedThreshold);
-            endAlt = (int)PositionUtilities.ReturnHeadingFromVector(-runwayStartToEndDir, 0);
+            destinationPos = arrivalAirport.runwaysById[runwayHeadingName].ReturnStartPos(commonData.PlayerData, extendedThreshold);
+            endHeading = (int)PositionUtilities.ReturnHeadingFromVector(-runwayStartToEndDir, 0);
 
             goAroundAlt = arrivalRunway.fafAltitude;
         }
 
         // Return vectors start from whatever waypoint currently ends the go-around path.
         Vector3 lastWaypointPos = plan.goAround.Waypoints[plan.goAround.Waypoints.Count - 1].worldPos.Position;
-        List<Waypoint> destPath = commonData.OnReturnVectorPath.Invoke("GoAround", lastWaypointPos, startingDirection, endAlt, minAlt, milesForWaypointBBase, milesForWaypointCBase, false, false);
+        List<Waypoint> destPath = commonData.OnReturnVectorPath.Invoke("GoAround", lastWaypointPos, destinationPos, endHeading, finalLegDistance, milesForWaypointBBase, milesForWaypointCBase, false, false);
         for(int i = 0; i < destPath.Count; i++)
         {
             Waypoint wpt = destPath[i];
@@ -902,9 +900,9 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
 
                     if (add)
                     {
-                        Waypoint twptcpy = wpt;
-                        twptcpy.isGoAround = true;
-                        plan.goAround.AddWaypointToPath(twptcpy, true);
+                        Waypoint goAroundWaypoint = wpt;
+                        goAroundWaypoint.isGoAround = true;
+                        plan.goAround.AddWaypointToPath(goAroundWaypoint, true);
                     }
                 }
             }
@@ -1162,7 +1160,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
 
         Waypoint routeFinal = flightPlan.route.ReturnLastWaypointInPath();
         Vector3 routeFinalPos = routeFinal.worldPos.Position;
-        Vector3 starInitPos = flightPlan.assignedApproach.ReturnFirstWaypointInPath().worldPos.Position;
+        Vector3 approachFirstPos = flightPlan.assignedApproach.ReturnFirstWaypointInPath().worldPos.Position;
 
 
         int startAlt = testStartWaypoint.plannedAlt;
@@ -1177,7 +1175,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
 
 
         float dist = TransformUtilities.WorldCoordDistanceMilesFloat(routeFinal.worldPos.worldCoord, testStartWaypoint.worldPos.worldCoord);
-        BuildApproach(flightPlan, airport, aircraft, startAlt, maxAlt, routeFinal, routeFinalPos, starInitPos, dist, bearing, ref vectorPath);
+        BuildApproach(flightPlan, airport, aircraft, startAlt, maxAlt, routeFinal, routeFinalPos, approachFirstPos, dist, bearing, ref vectorPath);
 
         return vectorPath;
     }
@@ -1282,11 +1280,11 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
         int bearing = (int)PositionUtilities.ReturnHeadingFromVector((startPos - endPos).normalized);
 
         Waypoint starFinal = flightPlan.assignedStar.ReturnLastWaypointInProcedure();
-        Waypoint approachFor = flightPlan.assignedApproach.ReturnFirstWaypointInPath();
-        float dist = TransformUtilities.WorldCoordDistanceMilesFloat(starFinal.worldPos.worldCoord, approachFor.worldPos.worldCoord);
+        Waypoint approachFirst = flightPlan.assignedApproach.ReturnFirstWaypointInPath();
+        float dist = TransformUtilities.WorldCoordDistanceMilesFloat(starFinal.worldPos.worldCoord, approachFirst.worldPos.worldCoord);
 
         Vector3 starFinalPos = flightPlan.assignedStar.ReturnLastWaypointInProcedure().worldPos.Position;
-        Vector3 appAppPos = flightPlan.assignedApproach.ReturnFirstWaypointInPath().worldPos.Position;
+        Vector3 approachFirstPos = flightPlan.assignedApproach.ReturnFirstWaypointInPath().worldPos.Position;
 
         int startAlt = firstWaypoint.plannedAlt;
         int maxAlt = flightPlan.assignedStar.ReturnLowestPlannedAlt();
@@ -1300,7 +1298,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
         {
             maxAlt = int.Parse(flightPlan.planCruiseLevelFeet).RoundToNearestThousand();
         }
-        BuildApproach(flightPlan, airport, aircraft, startAlt, maxAlt, starFinal, starFinalPos, appAppPos, dist, bearing, ref vectorPath);
+        BuildApproach(flightPlan, airport, aircraft, startAlt, maxAlt, starFinal, starFinalPos, approachFirstPos, dist, bearing, ref vectorPath);
 
         return vectorPath;
     }
@@ -1326,11 +1324,11 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
         int bearing = (int)PositionUtilities.ReturnHeadingFromVector((startPos - endPos).normalized);
 
         Waypoint sidFinal = flightPlan.assignedSid.ReturnLastWaypointInProcedure();
-        Waypoint approachFor = flightPlan.assignedApproach.ReturnFirstWaypointInPath();
-        float dist = TransformUtilities.WorldCoordDistanceMilesFloat(sidFinal.worldPos.worldCoord, approachFor.worldPos.worldCoord);
+        Waypoint approachFirst = flightPlan.assignedApproach.ReturnFirstWaypointInPath();
+        float dist = TransformUtilities.WorldCoordDistanceMilesFloat(sidFinal.worldPos.worldCoord, approachFirst.worldPos.worldCoord);
 
-        Vector3 starFinalPos = flightPlan.assignedSid.ReturnLastWaypointInProcedure().worldPos.Position;
-        Vector3 appAppPos = flightPlan.assignedApproach.ReturnFirstWaypointInPath().worldPos.Position;
+        Vector3 sidFinalPos = flightPlan.assignedSid.ReturnLastWaypointInProcedure().worldPos.Position;
+        Vector3 approachFirstPos = flightPlan.assignedApproach.ReturnFirstWaypointInPath().worldPos.Position;
 
         int startAlt = firstWaypoint.plannedAlt;
         int maxAlt = flightPlan.assignedSid.ReturnHighestPlannedAlt();
@@ -1345,7 +1343,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
         {
             maxAlt = startAlt;
         }
-        BuildApproach(flightPlan, airport, aircraft, startAlt, maxAlt, sidFinal, starFinalPos, appAppPos, dist, bearing, ref vectorPath);
+        BuildApproach(flightPlan, airport, aircraft, startAlt, maxAlt, sidFinal, sidFinalPos, approachFirstPos, dist, bearing, ref vectorPath);
 
         return vectorPath;
     }
@@ -1626,12 +1624,12 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
 
             if (scratchPad.lastInStarIsFirstInApproach)
             {
-                Waypoint starFirst = scratchPad.assignedStar.ReturnLastWaypointInProcedure();
+                Waypoint starLast = scratchPad.assignedStar.ReturnLastWaypointInProcedure();
                 Waypoint appFirst = scratchPad.assignedApproach.ReturnFirstWaypointInPath();
 
-                if (starFirst.nameId == appFirst.nameId)
+                if (starLast.nameId == appFirst.nameId)
                 {
-                    scratchPad.assignedStar.UpdatePlannedAltWaypoint(starFirst.nameId, appFirst.plannedAlt);
+                    scratchPad.assignedStar.UpdatePlannedAltWaypoint(starLast.nameId, appFirst.plannedAlt);
                 }
             }
         }
@@ -1700,14 +1698,14 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
 
             if (scratchPad.lastInStarIsFirstInApproach)
             {
-                Waypoint starFirst = scratchPad.assignedStar.ReturnLastWaypointInProcedure();
+                Waypoint starLast = scratchPad.assignedStar.ReturnLastWaypointInProcedure();
                 Waypoint appFirst = scratchPad.assignedApproach.ReturnFirstWaypointInPath();
 
-                if (starFirst.nameId == appFirst.nameId)
+                if (starLast.nameId == appFirst.nameId)
                 {
                     // Before regenerating, the shared STAR/approach fix is set to the
                     // aircraft's current altitude.
-                    scratchPad.assignedStar.UpdatePlannedAltWaypoint(starFirst.nameId, (int)aircraft.AircraftData.Altitude);
+                    scratchPad.assignedStar.UpdatePlannedAltWaypoint(starLast.nameId, (int)aircraft.AircraftData.Altitude);
                 }
             }
         }
@@ -1830,7 +1828,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
     public static bool SetFlightPhase(Aircraft aircraft, int phase, CommonData commonData)
     {        
         AircraftStateFlags aircraftStateFlags = aircraft.AircraftStateFlags;
-        string departureFaa = aircraft.FlightPlan.planDepartureIcao;
+        string departureIcao = aircraft.FlightPlan.planDepartureIcao;
         // IFR and takeoff clearances are granted for every phase, including the starter phase when
         // it returns false.
         aircraftStateFlags.hasIfrClearance = true;
@@ -1840,12 +1838,12 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
         switch (phase)
         {
             default:    // starter phase
-                if (!commonData.AirportData.AirportsByIcao.ContainsKey(departureFaa))
+                if (!commonData.AirportData.AirportsByIcao.ContainsKey(departureIcao))
                 {
                     return false;
                 }
 
-                Airport depAirport = commonData.AirportData.AirportsByIcao[departureFaa];
+                Airport depAirport = commonData.AirportData.AirportsByIcao[departureIcao];
 
                 Singleton<FlightPlanningUtilities>.main.RegenerateDeparturePlan(depAirport, aircraft, commonData, false);
                 Singleton<FlightPlanningUtilities>.main.TryBuildDepartureVectors(aircraft.FlightPlan, depAirport, commonData, aircraft.AircraftStateFlags.assignedExtendedThreshold);
@@ -1864,10 +1862,10 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
 
             case 2:     // descent phase
 
-                string destinationFaa = aircraft.FlightPlan.planDestinationIcao;
-                if (commonData.AirportData.AirportsByIcao.ContainsKey(destinationFaa))
+                string destinationIcao = aircraft.FlightPlan.planDestinationIcao;
+                if (commonData.AirportData.AirportsByIcao.ContainsKey(destinationIcao))
                 {
-                    Airport destAirport = commonData.AirportData.AirportsByIcao[destinationFaa];
+                    Airport destAirport = commonData.AirportData.AirportsByIcao[destinationIcao];
                     aircraftStateFlags.traconHandlesApproach = destAirport.hasApproachFrequency;
                 }
 
@@ -1892,10 +1890,10 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
 
             case 3:     // approach phase
 
-                string destFaa = aircraft.FlightPlan.planDestinationIcao;
-                if (commonData.AirportData.AirportsByIcao.ContainsKey(destFaa))
+                string destIcao = aircraft.FlightPlan.planDestinationIcao;
+                if (commonData.AirportData.AirportsByIcao.ContainsKey(destIcao))
                 {
-                    Airport destAirport = commonData.AirportData.AirportsByIcao[destFaa];
+                    Airport destAirport = commonData.AirportData.AirportsByIcao[destIcao];
                     aircraftStateFlags.traconHandlesApproach = destAirport.hasApproachFrequency;
                 }
 

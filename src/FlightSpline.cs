@@ -87,7 +87,7 @@ public class FlightSpline {
     public float EvaluateDistanceInMiles(float fromT, float toT) {
         // Divides by 0.1 before converting metres to miles, so one world unit counts as ten
         // metres.
-        return EvaluateDistance(fromT, toT) / 0.1f / 1609.34f;
+        return EvaluateDistance(fromT, toT) / TransformUtilities.shrinkScale / 1609.34f;
     }
 
     public bool EvaluateMovement(out float speed, out float roll, out float pitch) {

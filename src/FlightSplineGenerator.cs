@@ -301,8 +301,8 @@ public static class FlightSplineGenerator
       if (points.Count > 0)
       {
          string runway = flightPlan.planDestRunway;
-         Pathing.RunwayPath seq = airport.airportInstance.Pathing.ReturnRunwayPathById(runway);
-         var startEndPoints = seq.ReturnStartEndPoints(runway, true);
+         Pathing.RunwayPath runwayPath = airport.airportInstance.Pathing.ReturnRunwayPathById(runway);
+         var startEndPoints = runwayPath.ReturnStartEndPoints(runway, true);
          
          // Unit vector pointing from the second runway end toward the first.
          Vector3 directionVector = (startEndPoints[0] - startEndPoints[1]).normalized;
@@ -408,14 +408,14 @@ public static class FlightSplineGenerator
       
       // Travel time is derived from horizontal speed, so it must be computed after that data is
       // filled.
-      SplineData<float> totalDistance = GenerateTravelTime(spline, horizontalSpeed);
+      SplineData<float> travelTime = GenerateTravelTime(spline, horizontalSpeed);
 
       spline.SetFloatData("horizontalSpeed", horizontalSpeed);
       spline.SetFloatData("verticalSpeed", verticalSpeed);
       spline.SetFloatData("maxPitch", maxPitch);
       spline.SetFloatData("maxBank", maxBank);
       spline.SetFloatData("extraPitch", extraPitch);
-      spline.SetFloatData("travelTime", totalDistance);
+      spline.SetFloatData("travelTime", travelTime);
    }
    
    /// <summary>
@@ -499,7 +499,7 @@ public static class FlightSplineGenerator
    private static SplineData<float> GenerateTravelTime(Spline spline, 
       SplineData<float> speed, float delta = 1)
    {
-      SplineData<float> totalDistance = new SplineData<float> { PathIndexUnit = PathIndexUnit.Distance };
+      SplineData<float> travelTime = new SplineData<float> { PathIndexUnit = PathIndexUnit.Distance };
       float length = spline.GetLength();
       var interp = new UnityEngine.Splines.Interpolators.LerpFloat();
       
@@ -509,10 +509,10 @@ public static class FlightSplineGenerator
       {
          distanceMeters += speed.Evaluate(spline, distanceMeters, PathIndexUnit.Distance, interp) * 0.1f * delta;
          timeSeconds += delta;
-         totalDistance.Add(distanceMeters, timeSeconds);
+         travelTime.Add(distanceMeters, timeSeconds);
       } while (distanceMeters < length);
       
-      return totalDistance;
+      return travelTime;
    }
    
    private static List<FlightPoint> GenerateTakeoffPoints(
@@ -550,7 +550,7 @@ public static class FlightSplineGenerator
          ) 
                                * 0.8f 
                                * 0.1f;
-      float takeoffDist = (float)((runwayTargetDist < performance.takeoffDistance) ? runwayTargetDist : performance.takeoffDistance);
+      float takeoffDist = (runwayTargetDist < performance.takeoffDistance) ? runwayTargetDist : performance.takeoffDistance;
       
       // Start point
       points.Add(new FlightPoint
@@ -595,18 +595,18 @@ public static class FlightSplineGenerator
       
       // Two climb-out points, 0.65 and 0.85 miles past the runway end at 1500 ft above the field,
       // with zero bank, hold runway heading after liftoff.
-      float takeoffRandomHeight = (float)TransformUtilities.FeetToMeters(1500) * 0.1f;
-      Vector3 randomPointDist1 = runwayEnd + runwayDir * TransformUtilities.MilesToMeters(takeoffExtraPointDist1);
-      Vector3 randomPointDist2 = runwayEnd + runwayDir * TransformUtilities.MilesToMeters(takeoffExtraPointDist2);
-      var randomPointPerformance = performance.GetPerformance(AircraftPerformanceProcessor.State.Climb, takeoffRandomHeight);
-      randomPointPerformance.maxBank = 0f;
+      float takeoffExtraPointHeight = (float)TransformUtilities.FeetToMeters(takeoffExtraPointAlt) * 0.1f;
+      Vector3 takeoffExtraPoint1 = runwayEnd + runwayDir * TransformUtilities.MilesToMeters(takeoffExtraPointDist1);
+      Vector3 takeoffExtraPoint2 = runwayEnd + runwayDir * TransformUtilities.MilesToMeters(takeoffExtraPointDist2);
+      var takeoffExtraPointPerformance = performance.GetPerformance(AircraftPerformanceProcessor.State.Climb, takeoffExtraPointHeight);
+      takeoffExtraPointPerformance.maxBank = 0f;
       
       points.Add(new FlightPoint
       {
          Tension = 1,
-         Position = randomPointDist1,
-         Altitude = takeoffRandomHeight + elevation,
-         Performance = randomPointPerformance,
+         Position = takeoffExtraPoint1,
+         Altitude = takeoffExtraPointHeight + elevation,
+         Performance = takeoffExtraPointPerformance,
          IsFixed = true,
          TangentMode = TangentMode.AutoSmooth,
          TangentAlignment = TangentAlignment.In
@@ -615,9 +615,9 @@ public static class FlightSplineGenerator
       points.Add(new FlightPoint
       {
          Tension = 1,
-         Position = randomPointDist2,
-         Altitude = takeoffRandomHeight + elevation,
-         Performance = randomPointPerformance,
+         Position = takeoffExtraPoint2,
+         Altitude = takeoffExtraPointHeight + elevation,
+         Performance = takeoffExtraPointPerformance,
          IsFixed = true,
          TangentMode = TangentMode.AutoSmooth,
          TangentAlignment = TangentAlignment.Out
@@ -713,7 +713,7 @@ public static class FlightSplineGenerator
       
       // Get landing distance target
       AircraftPerformanceProcessor.State state = AircraftPerformanceProcessor.State.Climb;
-      float tangentAltConstraint = 0;
+      float carriedSpeedRestriction = 0;
       RunwayDetails runwayDetails = string.IsNullOrEmpty(flightPlan.planDestRunway) ? null : commonData.AirportData.AirportsByIcao[flightPlan.planDestinationIcao].runwaysById[flightPlan.planDestRunway];
       WorldCoordinate runwayDestination = runwayDetails != null ? runwayDetails.ReturnStartCoord(extendedThreshold) : default;
       Vector3 runwayDirection = runwayDetails != null ? runwayDetails.ReturnRunwayDir(commonData.PlayerData).normalized : Vector3.zero;
@@ -772,15 +772,15 @@ public static class FlightSplineGenerator
             {
                // Once set during descent or approach, this speed limit carries over to all later
                // waypoints.
-               tangentAltConstraint = wp.speedRestriction;
+               carriedSpeedRestriction = wp.speedRestriction;
             }
          }
          
          if (state == AircraftPerformanceProcessor.State.Descend || state == AircraftPerformanceProcessor.State.Approach)
          {
-            if (tangentAltConstraint > 0)
+            if (carriedSpeedRestriction > 0)
             {
-               performanceItem.horizontalSpeed = performanceItem.horizontalSpeed > tangentAltConstraint * 0.514444f ? tangentAltConstraint * 0.514444f : performanceItem.horizontalSpeed;
+               performanceItem.horizontalSpeed = performanceItem.horizontalSpeed > carriedSpeedRestriction * 0.514444f ? carriedSpeedRestriction * 0.514444f : performanceItem.horizontalSpeed;
             }
          }
          
@@ -792,16 +792,16 @@ public static class FlightSplineGenerator
          if (i > 0 && !wp.isFinal && !wp.isRoute && wp.isInFlightPlan && !wp.isGoAround)
          {
             Waypoint prevPoint = waypoints[i - 1];
-            float speed = performanceItem.horizontalSpeed * 30 * 0.1f; // 30 seconds of travel in units
+            float leadDistance = performanceItem.horizontalSpeed * 30 * 0.1f; // 30 seconds of travel in units
 
-            if (Vector3.Distance(wp.worldPos.Position, prevPoint.worldPos.Position) * 0.75 < speed)
+            if (Vector3.Distance(wp.worldPos.Position, prevPoint.worldPos.Position) * 0.75 < leadDistance)
             {
                wpPosition = Vector3.Lerp(prevPoint.worldPos.Position,
                   wp.worldPos.Position, 0.75f);
             }
             else
             {
-               wpPosition = TransformUtilities.LerpPositionByDistance(wp.worldPos.Position, prevPoint.worldPos.Position, speed);   
+               wpPosition = TransformUtilities.LerpPositionByDistance(wp.worldPos.Position, prevPoint.worldPos.Position, leadDistance);   
             }
          }
          
@@ -844,12 +844,12 @@ public static class FlightSplineGenerator
       HashSet<FlightPoint> toDelete = new HashSet<FlightPoint>();
       for (int i = 1; i < flightPoints.Count - 1; i++)
       {
-         FlightPoint ui = flightPoints[i];
-         Vector3 fwd = (flightPoints[i + 1].Position - ui.Position).normalized;
+         FlightPoint point = flightPoints[i];
+         Vector3 fwd = (flightPoints[i + 1].Position - point.Position).normalized;
          Vector3 pfwd = (flightPoints[i - 1].Position - flightPoints[i].Position).normalized;
-         if (!ui.IsFixed && Vector3.Angle(pfwd, fwd) < maximumPruneAngle)
+         if (!point.IsFixed && Vector3.Angle(pfwd, fwd) < maximumPruneAngle)
          {
-            toDelete.Add(ui);
+            toDelete.Add(point);
             flightPoints[i + 1].IsFixed = true;
             flightPoints[i - 1].IsFixed = true;
          }

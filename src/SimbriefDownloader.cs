@@ -56,18 +56,11 @@ public class SimbriefDownloader : MonoBehaviour
 
         SetUIValue(0, "Downloading Flightplan...");
 
-        if (string.IsNullOrEmpty(simbriefId))
-        {
-            onDisplayError.Invoke("Your SimBrief pilot id is not valid. Please check it and try again.", false, false);
-            ResetOnError(aircraft.FlightPlan, aircraft);
-            yield break;
-        }
-
         errorOccurredState.SetValue(false);
 
         FlightPlan flightPlan = aircraft.FlightPlan;
 
-        // The id must be all digits. Any other text shows an error and ends the download.
+        // The id must be all digits. Any other text, or none, shows an error and ends the download.
         if (!int.TryParse(simbriefId, out int userId))
         {
             onDisplayError.Invoke("Your SimBrief pilot id is not valid. Please check it and try again.", false, false);
@@ -88,13 +81,7 @@ public class SimbriefDownloader : MonoBehaviour
         if (request.result != UnityWebRequest.Result.Success)
         {
             onDisplayError.Invoke("Simbrief cannot be reached. Please try again.", true, false);
-            flightPlan.ResetFlightPlan();
-            aircraft.AircraftStateFlags.hasFlightPlan = false;
-            errorOccurredState.SetValue(false);
-            micDisabledState.SetValue(false);
-            isFlightplanDownloading.SetValue(false);
-            isFlightplanDownloaded.SetValue(false);
-            Destroy(gameObject);
+            ResetOnError(flightPlan, aircraft);
             yield break;
         }
 

@@ -225,8 +225,8 @@ public class AIAircraftSequencer : MonoBehaviour
 
         // SplineT is moved by the distance flown as a fraction of the path length and wrapped to
         // 0..1 with Repeat, so this is a rough future spot.
-        float lengthA = Mathf.Max(aircraftToAdjustSpline.ReturnRemainingDistanceAtT(0f), 0.1f);
-        float lengthB = Mathf.Max(otherAircraftSpline.ReturnRemainingDistanceAtT(0f), 0.1f);
+        float lengthA = Mathf.Max(aircraftToAdjustSpline.SplineLength, 0.1f);
+        float lengthB = Mathf.Max(otherAircraftSpline.SplineLength, 0.1f);
         float futureTA = aircraftToAdjustSpline.SplineT + speedA * timeToClose / lengthA;
         float futureTB = otherAircraftSpline.SplineT + speedB * timeToClose / lengthB;
         futureTA = Mathf.Repeat(futureTA, 1f);

@@ -341,9 +341,9 @@ namespace AICommunicationSystem
                 }
                 else
                 {
-                    // Without a flight plan the transition level falls back to 18000 for ICAO and
+                    // Without a flight plan the transition level falls back to 18000 for FAA and
                     // 5000 otherwise.
-                    transitionLevel = region is Phraseology.ICAO ? 18000 : 5000;
+                    transitionLevel = region is Phraseology.FAA ? 18000 : 5000;
                 }
 
                 string firstPhrase = ReturnClimbDescendFromAssignedAlt(aircraft, region, sayContinueInstruction);

@@ -54,8 +54,9 @@ namespace AICommunicationSystem
                 string gateOrCargo = string.Empty;
                 switch(gateDetails.gateType)
                 {
-                    // Ramp shares the cargo label; the default branch covers any other gate type.
-                    case GateType.Ramp: case GateType.Cargo:
+                    // Military cargo shares the cargo label; the default branch covers ramps and any
+                    // other gate type.
+                    case GateType.Cargo: case GateType.MilitaryCargo:
                     gateOrCargo = "Expect Cargo";
                     break;
                     case GateType.Gate:

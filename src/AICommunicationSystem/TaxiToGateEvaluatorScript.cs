@@ -163,11 +163,11 @@ namespace AICommunicationSystem
                 return null;
             }
 
-            // A purely numeric word gets the assigned gate's spoken type in front, so "12" becomes
-            // e.g. "gate 12".
+            // A purely numeric word gets the assigned gate's type in front, as its name has it, so
+            // "12" becomes e.g. "gate 12" and "5" "cargo 5".
             if (StringUtilities.ReturnStringWithoutNumbers(operativeWord).Length == 0)
             {
-                string gateType = ReturnGateTypeSpoken(aircraftState.assignedGate);
+                string gateType = aircraftState.assignedGate.gateType.ToString();
                 operativeWord = gateType + " " + operativeWord;
             }
 

@@ -27,6 +27,7 @@ public class AirportLoader : MonoBehaviour
     private HashSet<string> loadedAirports = new HashSet<string>();
     private HashSet<string> airportLoadRequests = new HashSet<string>();
     private const int maxAirportLoadRequests = 50; // Maximum allowed simultaneous airport load operations is 50.
+    private const float trafficFileWaitTimeout = 60f; // Seconds a traffic load waits for the sim's facility file.
     private int airportLoadRequestCount; // Current number of ongoing airport load operations.
 
     public void LoadAirport(string icao, bool loadAirportFromFile, string sceneryCode = "", bool isTraffic = false)
@@ -53,13 +54,13 @@ public class AirportLoader : MonoBehaviour
     private IEnumerator LoadTrafficAirportAsync(string icao, string faa)
     {
         //SimConnect requests go slowly, so batch off 50 at a time limiting request-wait cycles.
-        airportLoadRequestCount++;
-        // The counter is raised before waiting, so every queued coroutine counts itself. Each exit
-        // path below must lower it again, or later loads stall here.
+        // The counter is raised only once a slot is free, so queued coroutines do not count
+        // themselves. Each exit path below must lower it again, or later loads stall here.
         while (airportLoadRequestCount >= maxAirportLoadRequests)
         {
             yield return null;
         }
+        airportLoadRequestCount++;
 
         AirportDataExtractorSim extractorSim = new AirportDataExtractorSim();
 
@@ -79,9 +80,16 @@ public class AirportLoader : MonoBehaviour
         // append the rest of the path name
         icaoFilePath.Append($"{(string.IsNullOrEmpty(faa) ? icao.ToUpper() : faa.ToUpper())}.traffic.json");
 
-        // Waits with no timeout until the file appears, and the slot stays held meanwhile.
+        // Waits until the file appears; the slot is given up when the sim has not written it in time.
+        float fileWaitStart = Time.time;
         while (!File.Exists(icaoFilePath.ToString()))
         {
+            if (Time.time - fileWaitStart > trafficFileWaitTimeout)
+            {
+                airportLoadRequestCount--;
+                EventLogger.Log($"No traffic facility file {icaoFilePath} after {trafficFileWaitTimeout} seconds.", true);
+                yield break;
+            }
             yield return null;
         }
 

@@ -28,6 +28,12 @@ public class DebugAirportGenerator : MonoBehaviour
         airportLoader.ClearAirportData();
         airportLoader.LoadAirport(airportToLoad, true, "", false);
 
+        // Wait until airport data is loaded
+        while (commonData.AirportData.Airports.Count == 0)
+        {
+            yield return null;
+        }
+
         if (departingRunway == "") {
             departingRunway = airportData.Airports[0].runways[0].runwayIdentifier;
         }
@@ -39,12 +45,6 @@ public class DebugAirportGenerator : MonoBehaviour
         string[] departingRunways = departingRunway.Split(",");
         string[] landingRunways = landingRunway.Split(",");
 
-        // Wait until airport data is loaded
-        while (commonData.AirportData.Airports.Count == 0)
-        {
-            yield return null;
-        }
-        
         foreach (var runway in airportData.Airports[0].runways)
         {
             runway.isActiveDeparture = departingRunways.Contains(runway.runwayIdentifier);

@@ -838,7 +838,7 @@ public static class FlightSplineGenerator
    // Pruning Algo for removing points in straight lines
    private static void PrunePoints(List<FlightPoint> flightPoints)
    {
-      // A non-fixed point is removed when the direction back to its previous point and the
+      // A non-fixed point is removed when the direction from its previous point and the
       // direction on to its next point are within 75 degrees. Its neighbours become fixed, so two
       // adjacent points are never both removed.
       HashSet<FlightPoint> toDelete = new HashSet<FlightPoint>();
@@ -846,7 +846,7 @@ public static class FlightSplineGenerator
       {
          FlightPoint point = flightPoints[i];
          Vector3 fwd = (flightPoints[i + 1].Position - point.Position).normalized;
-         Vector3 pfwd = (flightPoints[i - 1].Position - flightPoints[i].Position).normalized;
+         Vector3 pfwd = (flightPoints[i].Position - flightPoints[i - 1].Position).normalized;
          if (!point.IsFixed && Vector3.Angle(pfwd, fwd) < maximumPruneAngle)
          {
             toDelete.Add(point);

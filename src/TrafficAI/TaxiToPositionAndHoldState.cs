@@ -25,16 +25,10 @@ namespace TrafficAI
             // Instructions are checked only after the aircraft has fully stopped.
             if (Mathf.Approximately(CurrentSpeed, 0f))
             {
-                // Get instruction
-                if (Flags.lineupAndWaitInstruction)
+                // Get instruction: with a line-up-and-wait instruction the aircraft is held until
+                // the next exchange completes; the debug path ignores comms and goes on.
+                if (Flags.lineupAndWaitInstruction && !logicController.DebugIgnoreComms)
                 {
-                    // With a line-up-and-wait instruction, a normal run stays held here; only the
-                    // debug path reaches the comms check below.
-                    if (!logicController.DebugIgnoreComms)
-                    {
-                        return;
-                    }
-
                     // Start comms check
                     if (!Flags.trafficCommunicationStarted)
                     {

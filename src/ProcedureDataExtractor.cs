@@ -202,10 +202,9 @@ public static class ProcedureDataExtractor
         // These approaches for the filed runway are used only by the tier that links a STAR's
         // common legs to an approach transition fix.
         List<Approach> possibleApproaches = airport.approaches.FindAll(anApproach => anApproach.runwayIdentifier == targetRunway);
-        // This first tier compares the full STAR name with the four-character short form. Only
-        // names of four characters or fewer can match here, and longer names fall through to the
-        // prefix tier.
-        Star? foundStar = airport.stars.Find(aStar => aStar.name == targetProcedureShort && aStar.runwayTransitions.Exists(aRunwayTransistion => aRunwayTransistion.runwayIdentifier == targetRunway && aRunwayTransistion.numberLegs > 0));
+        // This first tier compares the full STAR name with the filed name; the next takes the
+        // first STAR that shares its four-character prefix.
+        Star? foundStar = airport.stars.Find(aStar => aStar.name == targetProcedure && aStar.runwayTransitions.Exists(aRunwayTransistion => aRunwayTransistion.runwayIdentifier == targetRunway && aRunwayTransistion.numberLegs > 0));
         foundStar ??= airport.stars.Find(aStar => aStar.name.StartsWith(targetProcedureShort) && aStar.runwayTransitions.Exists(aRunwayTransistion => aRunwayTransistion.runwayIdentifier == targetRunway && aRunwayTransistion.numberLegs > 0));
         // Here a STAR with no runway transitions is accepted if its common legs contain the filed
         // transition fix as an IF or IAF leg.

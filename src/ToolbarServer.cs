@@ -28,6 +28,8 @@ public class ToolbarServer : Singleton<ToolbarServer>
 
     private WebSocketServer wss;
     private System.Threading.Thread serverThread;
+    // The main thread's context: client events arrive on socket threads and are posted to it.
+    private System.Threading.SynchronizationContext mainThread;
     public bool IsToolbarServerRunning { get; private set; } = false;
 
     public void AddLogMessage(string from, string msg, bool toPlayer)
@@ -181,6 +183,7 @@ public class ToolbarServer : Singleton<ToolbarServer>
     // WS Code
     public void StartServer()
     {
+        mainThread = System.Threading.SynchronizationContext.Current;
         // Create the server thread to run the WebSocket server
         serverThread = new System.Threading.Thread(StartWebSocketServer);
         serverThread.Start();  // Start the server in the background
@@ -266,7 +269,7 @@ public class ToolbarServer : Singleton<ToolbarServer>
             Debug.Log("Toolbar client connected");
 
             // Send all the relevant data we can to the Toolbar
-            Singleton<ToolbarServer>.main.InitialData();
+            Singleton<ToolbarServer>.main.mainThread.Post(_ => Singleton<ToolbarServer>.main.InitialData(), null);
         }
 
         protected override void OnClose(CloseEventArgs e)
@@ -287,7 +290,9 @@ public class ToolbarServer : Singleton<ToolbarServer>
             }
         }
 
-        protected override void OnMessage(MessageEventArgs e)
+        protected override void OnMessage(MessageEventArgs e) => Singleton<ToolbarServer>.main.mainThread.Post(_ => HandleMessage(e), null);
+
+        private void HandleMessage(MessageEventArgs e)
         {
             if (e.Data == "atc_log")
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -481,15 +482,15 @@ namespace TrafficAI
 
         private void GenerateModels()
         {
-            // These are declared outside the loop, so an aircraft without flight_model.cfg, or
-            // without one of the keys, keeps the values read for the previous aircraft.
-            float wingSpan = 0f;
-            float gearXPosition = 0f;
-            float staticPitch = 0f;
-            float staticCG = 0f;
-
             foreach (string filePath in aircraftFiles)
             {
+                // Declared for each aircraft, so one without flight_model.cfg, or without one of
+                // the keys, gets zero and not the values read for the previous aircraft.
+                float wingSpan = 0f;
+                float gearXPosition = 0f;
+                float staticPitch = 0f;
+                float staticCG = 0f;
+
                 string[] flightModelFile = Directory.GetFiles(Path.GetDirectoryName(filePath), "flight_model.cfg", SearchOption.TopDirectoryOnly);
 
                 if (flightModelFile.Length != 0)
@@ -507,9 +508,9 @@ namespace TrafficAI
 
                         if (values.Length > 1)
                         {
-                            // float.Parse uses the current culture, so a decimal point in the file
-                            // depends on that culture's separator.
-                            wingSpan = float.Parse(values[1]);
+                            // The file's numbers use a decimal point whatever the culture; a field
+                            // that is not a number leaves the span at zero.
+                            float.TryParse(values[1], NumberStyles.Float, CultureInfo.InvariantCulture, out wingSpan);
                         }
                     }
 
@@ -518,7 +519,7 @@ namespace TrafficAI
 
                     if (referenceDatumMatch.Success)
                     {
-                        gearXPosition = float.Parse(referenceDatumMatch.Groups[1].Value);
+                        gearXPosition = float.Parse(referenceDatumMatch.Groups[1].Value, CultureInfo.InvariantCulture);
                     }
 
                     string staticPitchPattern = @"static_pitch\s*=\s*(-?\d+(\.\d+)?)";
@@ -529,7 +530,7 @@ namespace TrafficAI
                         string staticPitchValue = staticPitchMatch.Groups[1].Value;
                         // The sign is inverted so that a positive nose-up value in the file
                         // becomes a negative pitch.
-                        staticPitch = -1f * float.Parse(staticPitchValue);
+                        staticPitch = -1f * float.Parse(staticPitchValue, CultureInfo.InvariantCulture);
                     }
 
                     string staticCgPattern = @"static_cg_height\s*=\s*(-?\d+(\.\d+)?)";
@@ -537,7 +538,7 @@ namespace TrafficAI
 
                     if (staticCgMatch.Success)
                     {
-                        staticCG = float.Parse(staticCgMatch.Groups[1].Value);
+                        staticCG = float.Parse(staticCgMatch.Groups[1].Value, CultureInfo.InvariantCulture);
                     }
                 }
 

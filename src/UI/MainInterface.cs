@@ -166,6 +166,7 @@ namespace UI {
     }
 
     public void OnErrorOccurredKickLogin() {
+      programStarted = false;
       // Clears remember-me so the login panel does not sign the user straight back in.
       PlayerPrefs.SetInt("rememberMe", 0);
       applicationReady.SetValue(false);
@@ -338,6 +339,8 @@ namespace UI {
         UpdateConfigFile(process.StartInfo.WorkingDirectory);
         process.StartInfo.FileName = Application.streamingAssetsPath + "/run.bat";
         process.Start();
+        // The redirected output is read and dropped, so a full pipe never blocks the server.
+        process.BeginOutputReadLine();
       }
       if (downloadFacilities.isOn) {
         Singleton<SimConnectServerCommunicator>.main.loadRawfileOnly = true;
@@ -420,6 +423,8 @@ namespace UI {
             }
           } catch (System.InvalidOperationException) {
             // The process was not associated with the Process object.
+          } catch (System.ComponentModel.Win32Exception) {
+            // Access to the process was denied.
           }
         }
 
@@ -441,6 +446,8 @@ namespace UI {
           }
         } catch (System.InvalidOperationException) {
           // The process was not associated with the Process object.
+        } catch (System.ComponentModel.Win32Exception) {
+          // Access to the process was denied.
         }
       }
     }

@@ -511,7 +511,9 @@ public class Airport
                     if (aComm.frequency == duplicate.frequency) continue;
                     RemoveComm(aComm);
                 }
-                i += duplicates.RemoveAll(c => c.commValue == duplicate.commValue);
+                // The group leaves the list; the index steps back over its entries up to here.
+                i -= duplicates.Take(i + 1).Count(c => c.commValue == duplicate.commValue);
+                duplicates.RemoveAll(c => c.commValue == duplicate.commValue);
             }
             // But everything else we don't need on North American sims
             else

@@ -152,6 +152,7 @@ public class FlightPlan
         copyToFp.planHasSid = copyFromFp.planHasSid;
         copyToFp.planHasStar = copyFromFp.planHasStar;
         copyToFp.planHasGoAroundProcedure = copyFromFp.planHasGoAroundProcedure;
+        copyToFp.planHasApproach = copyFromFp.planHasApproach;
         copyToFp.plannedSid = copyFromFp.plannedSid;
         copyToFp.plannedStar = copyFromFp.plannedStar;
         copyToFp.plannedSidX = copyFromFp.plannedSidX;

@@ -501,13 +501,14 @@ namespace SpeechEngine
                 LogCommunication(speechRequest);
             }
 
-            // On error the locks and the awaiting flag are cleared even for a proxy, and nothing
-            // is loaded or played.
+            // On error the locks and the awaiting flag are cleared even for a proxy, the generator
+            // is ready again, and nothing is loaded or played.
             if (speechError.Value)
             {
                 lockSpeechFile.SetValue(false);
                 awaitingSpeech.SetValue(false);
                 currentTransmission = null;
+                IsReady = true;
                 yield break;
             }
 

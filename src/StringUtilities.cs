@@ -78,6 +78,7 @@ public static partial class StringUtilities {
     public static string WordsToNumbers(this string input) {
         List<string> inputWords = ReturnWordsInStringAsList(input);
         StringBuilder parsedString = new StringBuilder();
+        string previous = string.Empty, beforePrevious = string.Empty;
             
         foreach (string word in inputWords) {
             string wordDown = word.ToLower();
@@ -88,9 +89,20 @@ public static partial class StringUtilities {
                 parsedString.Append(" ");
             }
             else {
+                bool isUnit = numberTable[wordDown].Length == 1 && wordDown != "zero";
+                // A unit after a tens word fills its zero ("twenty one" gives 21), and hundreds
+                // after thousands take the thousands' zeros ("one thousand two hundred" gives 1 2 00).
+                if (isUnit && numberTable.TryGetValue(previous, out string tens) && tens.Length == 2 && tens[1] == '0' && tens != "10") {
+                    parsedString.Length -= 2;
+                }
+                else if (wordDown == "hundred" && beforePrevious == "thousand" && numberTable.TryGetValue(previous, out string unit) && unit.Length == 1) {
+                    parsedString.Remove(parsedString.Length - 6, 4);
+                }
                 parsedString.Append(wordDown.Replace(wordDown, numberTable[wordDown]));
                 parsedString.Append(" ");
             }
+            beforePrevious = previous;
+            previous = wordDown;
         }
             
         return parsedString.ToString();

@@ -126,7 +126,7 @@ namespace AICommunicationSystem
             action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.goAround, true, "", "");
             action.transmission.NewPhrase(responseContextPilot + goAroundInstruction + ", maintain " + altPhrase.text + ", " + callsignText + ".", responseContextPilot + goAroundInstruction + ", maintain " + altPhrase.speak + ", " + callsignSpoken + ".");
             evaluator = action.parseEntry.NewEvaluator(key: string.Empty, appendRule: ElementAppendRule.Join);
-            evaluator.NewKeyword(altPhrase.speak, KeywordParseRule.NumericExact);
+            evaluator.NewKeyword(altPhrase.text, KeywordParseRule.NumericExact);
             evaluator.atcResponse.NewPhrase(altPhrase);
         }
 

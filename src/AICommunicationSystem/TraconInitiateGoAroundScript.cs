@@ -46,7 +46,7 @@ namespace AICommunicationSystem
             var genericAcknowledge = StringUtilities.CapitalizeFirstInSentence(ScriptCommon.ReturnGenericAcknowledge());
             action.transmission.NewPhrase($"{genericAcknowledge}, {instruction}, maintain {tsAltitude.text}, {callsignText}.", $"{genericAcknowledge}, {instruction}, maintain {tsAltitude.speak}, {callsignSpoken}.");
             evaluator = action.parseEntry.NewEvaluator(true, 0, string.Empty, ElementAppendRule.Join);
-            evaluator.NewKeyword(tsAltitude.speak, KeywordParseRule.NumericExact);
+            evaluator.NewKeyword(tsAltitude.text, KeywordParseRule.NumericExact);
             evaluator.atcResponse.NewPhrase(tsAltitude);
 
             return script;

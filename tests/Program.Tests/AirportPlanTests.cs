@@ -34,6 +34,21 @@ public class AirportPlanTests
         FlightPlan plan = commonData.PlayerData.playerAircraft.FlightPlan;
         Assert.Equal(("PALO1", "MOSSY1", "31", "20", "ILS RW 20"), (plan.plannedSid, plan.plannedStar, plan.planDepartRunway, plan.planDestRunway, plan.approachNameRaw));
         Assert.Equal("PALOS SHORL SJC MOSSY WENDL CIVAR ZOBOT RW20", string.Join(" ", plan.ReturnCompletePath(false).Waypoints.Select(w => w.nameId)));
+        // The plan's flight spline keeps a knot where the path turns (CIVAR, onto the final) and drops
+        // the fix that lies straight on it (ZOBOT).
+        PlayerAircraft player = commonData.PlayerData.playerAircraft;
+        var container = new GameObject("spline").AddComponent<UnityEngine.Splines.SplineContainer>();
+        FlightSplineGenerator.GenerateFlightSpline(container, plan, commonData, player.AircraftPerformanceData, player.WorldPosition.Position, 0f, 0f, player.AircraftStateFlags);
+        float KnotDistance(string fix)
+        {
+            Vector3 at = plan.ReturnCompletePath(false).Waypoints.Single(w => w.nameId == fix).worldPos.Position;
+            return container.Spline.Knots.Min(k => Vector2.Distance(new Vector2(k.Position.x, k.Position.z), new Vector2(at.x, at.z)));
+        }
+        Assert.InRange(KnotDistance("CIVAR"), 0f, 1f);
+        Assert.True(KnotDistance("ZOBOT") > 50f);
+        // A copy of the plan (what a destination change works on) keeps the approach's shelf altitude.
+        Assert.NotEqual(-1, plan.ReturnShelfAltFromApproach());
+        Assert.Equal(plan.ReturnShelfAltFromApproach(), FlightPlan.CopyProceduresFromFlightPlan(plan, commonData).ReturnShelfAltFromApproach());
         Assert.Equal("PARKING_2_", departure.gates.Single(g => g.IsOccupied).GateNameNumberInternal);
         // The destination's parking positions for the player's type come from the parking service.
         Assert.True(ServicesFixture.RunUntil(() => SceneBuilder.FieldValue(destination.airportInstance.GateController, "playerDestinationParkingOptions") != null, 10));
@@ -54,6 +69,21 @@ public class AirportPlanTests
         Assert.Equal((false, ""), (plan.planHasSid, plan.plannedSid));
         Assert.Equal(("MRYA1", "SJC"), (plan.plannedStar, plan.plannedStarX));
         Assert.Equal("SJC MRYA1 MRYAF", string.Join(" ", plan.ReturnCompletePath(false).Waypoints.Select(w => w.nameId)));
+    }
+
+    // The filed STAR is taken by its full name before a sibling that shares its first four letters.
+    [Fact]
+    public void FiledStarIsChosenOverASiblingWithTheSamePrefix()
+    {
+        Scene scene = AirportTests.Load();
+        PlayerAircraft player = AirportTests.Player(scene);
+        var stars = AirportTests.Airport(scene).stars;
+        stars[0].runwayTransitions = new System.Collections.Generic.List<RunwayTransition> { new RunwayTransition { runwayIdentifier = "28", numberLegs = 2, legs = stars[0].approachLegs } };
+        Star sibling = Newtonsoft.Json.JsonConvert.DeserializeObject<Star>(Newtonsoft.Json.JsonConvert.SerializeObject(stars[0]));
+        sibling.name = "MRYA2";
+        stars.Insert(0, sibling);
+        Assert.True(FlightPlanParser.LoadRouteData(File.ReadAllText(AirportTests.Data("plan.json")), player, scene.Asset<CommonData>()));
+        Assert.Equal("MRYA1", player.FlightPlan.plannedStar);
     }
 
     // Every fifteen minutes the ATIS asks for the METAR; a new one moves the letter on and redefines

@@ -53,6 +53,18 @@ public class AirportTests
         Assert.Equal(Frequency.ATIS, airport.ReturnFrequencyByComm("119.250"));
     }
 
+    // A shared value goes to the comm that is the only one of its type, in every group that has one.
+    [Fact]
+    public void DuplicateFrequenciesArePrunedInEveryGroup()
+    {
+        Airport airport = Airport(Load());
+        CommDetails Comm(Frequency type, string value) => new CommDetails(value) { frequency = type, commName = type.ToString() };
+        airport.comms = new System.Collections.Generic.List<CommDetails> { Comm(Frequency.Clearance, "122.800"), Comm(Frequency.UNICOM, "122.800"),
+            Comm(Frequency.Ground, "121.900"), Comm(Frequency.Tower, "121.900"), Comm(Frequency.Tower, "118.600") };
+        airport.PruneDuplicateFrequencies();
+        Assert.Equal(new[] { "Clearance 122.800", "Ground 121.900", "Tower 118.600" }, airport.comms.Select(c => c.frequency + " " + c.commValue).Order());
+    }
+
     [Fact]
     public void UnknownAirportIsNotLoaded()
     {
@@ -74,6 +86,20 @@ public class AirportTests
         Assert.Null(Airport(scene).airportInstance);
         Assert.Equal(new[] { "28" }, Airport(scene).runways.Where(r => r.isActiveArrival).Select(r => r.runwayIdentifier));
         Assert.Empty(Object.FindObjectsOfType<AirportInstance>());
+    }
+
+    // Traffic loads run fifty at a time; those whose facility file never comes give up their slot.
+    [Fact]
+    public void TrafficLoadsBeyondTheLimitGoOnOnceAirportsWithoutAFileTimeOut()
+    {
+        ServicesFixture.Url.ToString();
+        Scene scene = TestScene.Build();
+        File.Copy(Data("KMRY.json"), Constants.generatedJsonTrafficAiportPath + "KMRY.traffic.json", true);
+        for (int i = 0; i < 100; i++)
+            scene.Asset<LoadAirportEvent>("onLoadAirport").Invoke("X" + i.ToString("000"), true, "", true);
+        scene.Asset<LoadAirportEvent>("onLoadAirport").Invoke("KMRY", true, "", true);
+        PlayerLoop.RunSeconds(125f, 0.5f);
+        Assert.True(ServicesFixture.RunUntil(() => Airport(scene) != null, 10));
     }
 
     [Fact]

@@ -40,11 +40,13 @@ public class DebugToolTests : IDisposable
     {
         string log = Run(TestScene.Build(),
             "DebugNumberConverter.testField = one two three", "DebugNumberConverter ConvertWordsToNumbers",
+            "DebugNumberConverter.testField = one twenty one point five", "DebugNumberConverter ConvertWordsToNumbers",
             "DebugData.wordsToNumbers = one two three four", "DebugData TestWordsToNumbers",
             "DebugData.spokenRunwayRequest = runway three one left", "DebugData ExtractRunway",
             "DebugData.spokenRequestDirect = request direct shorl", "DebugData.waypointsRaw = PALOS, SHORL, MOSSY", "DebugData ParseStringForWaypoint",
             "DebugData.splitTaxiPath = A A1 B", "DebugData SplitTaxiPath", "DebugData TestTaxiPathCollation");
         Assert.Contains("1 2 3 \n", log);
+        Assert.Contains("1 21 point 5 \n", log); // a unit after a tens word fills its zero
         Assert.Contains("Result: 1234 \n", log);
         Assert.Contains("\n31L\n", log);
         Assert.Contains("\nSHORL\n", log);

@@ -82,6 +82,13 @@ public class FlyTests
         Assert.True(RunUntil(() => scene.Window() == "ATCInterface"));
         Assert.True(scene.Get<ToolbarServer>().IsToolbarServerRunning);
         Assert.Single(UnityEngine.Object.FindObjectsOfType<PlayerAircraft>()); // one player aircraft per flight
+
+        // Logged in elsewhere: back to login; signed in again, closing the options returns to the main menu.
+        scene.Asset<VoidEvent>("onDisplayLoginError").Invoke();
+        scene.SignIn("batc_base");
+        scene.Ui("MainInterface OpenWindow Options");
+        scene.Ui("MainInterface CloseOptionsButton");
+        Assert.Equal("MainMenu", scene.Window());
     }
 
     [Fact]

@@ -253,7 +253,10 @@ public class RadioTests
         Assert.Matches("^ATC: N172SP, Watsonville Tower, wind .*, runway 20 cleared to land.$", r.Call("Announce on Frequency"));
         r.Reply();
         Assert.Contains("Declare Go Around", r.Requests);
+        var shown = new List<string>();
+        r.Scene.Asset<InfoBoxItemEvent>("onUpdateInfoBoxItems").OnEvent += data => shown.AddRange(data.infoBoxItems.Select(i => i.title));
         Assert.Matches("^ATC: N172SP, (exit|vacate)", r.SimUntilAtc(RadioSession.At(kwvi, "20", -1500, 0, "118.575") + squawk));
+        Assert.Contains(InfoBoxItemData.provisionalRamp, shown); // the assigned ramp, as a ramp
         r.Reply();
         RunwayDetails runway = kwvi.runwaysById["20"];
         string apron = FormattableString.Invariant($"latitude={runway.latitudeCenter} longitude={runway.longitudeCenter - 0.004} altitude=163 heading=90 com1=118.575 on_ground=1 groundaltitude=163") + squawk;
@@ -281,9 +284,14 @@ public class RadioTests
         var r = Arrival();
         r.Call("Announce on Frequency");
         r.Reply();
-        Assert.Matches("^ATC: N172SP, roger. (Fly runway centerline, maintain .*|Fly the published missed approach procedure.)$", r.Say("N172SP going around"));
+        string goAround = r.Say("N172SP going around");
+        Assert.Matches("^ATC: N172SP, roger. (Fly runway centerline, maintain .*|Fly the published missed approach procedure.)", goAround);
         Assert.True(r.Flags.isGoingAround);
         Assert.False(r.Flags.hasLandingClearance);
+        // The altitude in the readback is checked: a wrong one is corrected, the one given passes.
+        string altitude = System.Text.RegularExpressions.Regex.Match(goAround, "maintain ([^.]*)").Groups[1].Value;
+        Assert.StartsWith("ATC: Negative", r.Say("Fly runway centerline, maintain 9,000, N172SP"));
+        Assert.DoesNotContain("Negative", r.Say("Fly runway centerline, maintain " + altitude + ", N172SP"));
     }
 
     [Fact]
@@ -311,7 +319,19 @@ public class RadioTests
     {
         var r = Enroute();
         Assert.Matches("N172SP.*7,000", r.Say("Norcal, N172SP, request climb to seven thousand"));
+        r.Reply();
+        Assert.Matches("N172SP.*6,500", r.Say("Norcal, N172SP, request climb to six thousand five hundred"));
         Assert.StartsWith("ATC: N172SP, ", r.Say("N172SP radio check"));
+    }
+
+    [Fact]
+    public void WithoutAFlightPlanAnAmericanAltitudeUnder18000IsGivenInFeet()
+    {
+        var r = new RadioSession();
+        r.Flags.hasFlightPlan = false;
+        r.Flags.assignedAltitude = 9000;
+        var vector = ScriptCommon.ReturnVectorInstruction(r.Player, r.Player.TunedControllerAI, new VectorInstructions.VectorInstruction(r.Player), false, false, true);
+        Assert.Contains("climb to 9,000", vector.instruction.text);
     }
 
     [Fact]

@@ -161,6 +161,24 @@ public class SpeechTests : IDisposable
     }
 
     [Fact]
+    public void AnUnreachableSpeechProxyLeavesTheGeneratorReadyForTheNextLine()
+    {
+        string services = ServicesFixture.Url;
+        Environment.SetEnvironmentVariable("UNITY_WEB_REDIRECT", "http://127.0.0.1:9"); // nothing listens there
+        try
+        {
+            Scene scene = TestScene.Build();
+            scene.Asset<SessionInformationAsset>().SetUnitsRemaining(50000);
+            PlayerLoop.RunSeconds(0.5f);
+            scene.Asset<SpeechTransmissionEvent>("onGenerateSpeechRequest").Invoke(ControllerLine(scene, "EGLL", "Speedbird 12, cleared for takeoff runway 27 left"));
+            Assert.True(Spoken(scene));
+            Assert.True(scene.Asset<BoolValue>("speechError").Value);
+            Assert.Empty(Played("playbackSource"));
+        }
+        finally { Environment.SetEnvironmentVariable("UNITY_WEB_REDIRECT", services); }
+    }
+
+    [Fact]
     public void WithNoPremiumTimeLeftTheBasicEngineSpeaks()
     {
         Scene scene = TestScene.Build();

@@ -69,9 +69,12 @@ public class ToolbarTests
         var comms = JArray.Parse(client.Next("Frequencies: ").Substring("Frequencies: ".Length));
         Assert.Contains(comms, c => (string)c["frequency"] == "118.600" && (string)c["type"] == "Tower");
 
+        int handledOn = 0;
+        scene.Asset<BoolEvent>("onSetAutoTuneRadioToggle").OnEvent += _ => handledOn = Environment.CurrentManagedThreadId;
         client.Send("set_autotune: true");
         Assert.Equal("AutoTune: true", client.Next("AutoTune"));
         Assert.True(scene.Asset<CommonData>().AutoTuneRadio.Value);
+        Assert.Equal(Environment.CurrentManagedThreadId, handledOn); // on the main thread, as the toggle would be
 
         scene.Asset<LogEvent>("onLogCommunication").Invoke("Palo Alto tower, November one seven two", UI.TransmissionLogType.Player, false);
         Assert.Equal("Player: Palo Alto tower, November one seven two", client.Next("Player: "));

@@ -283,4 +283,43 @@ public class TrafficTests
         var livery = models.MatchLiveries("SWA", "B738", "N8642E", "", false, commonData);
         Assert.Equal((19.5f, 6.2f, -0.5f), (livery.parkingX, livery.staticCG, livery.staticPitch));
     }
+
+    // Flight-model values are read the same in a culture with a decimal comma, and an aircraft without
+    // a flight model gets none of the one scanned before it.
+    [Fact]
+    public void ModelValuesAreReadInAnyCultureAndOnlyForTheirOwnAircraft()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));
+        string community = Path.Combine(root, "packages", "community"), airplanes = Path.Combine(community, "fsltl-traffic-base", "SimObjects", "Airplanes");
+        string source = Path.Combine(AppContext.BaseDirectory, "SimConfig", "Microsoft Flight Simulator", "UserCfg.opt");
+        source = File.ReadAllText(source).Split('"')[1] + "/community/fsltl-traffic-base/SimObjects/Airplanes/FSLTL_B738";
+        foreach (string type in new[] { "B738", "A320" })
+        {
+            Directory.CreateDirectory(Path.Combine(airplanes, type));
+            File.WriteAllText(Path.Combine(airplanes, type, "aircraft.cfg"), File.ReadAllText(Path.Combine(source, "aircraft.cfg")).Replace("B738", type));
+        }
+        // The flight model goes to the aircraft the scan reads first.
+        string first = Path.GetDirectoryName(Directory.GetFiles(airplanes, "aircraft.cfg", SearchOption.AllDirectories)[0]);
+        File.Copy(Path.Combine(source, "flight_model.cfg"), Path.Combine(first, "flight_model.cfg"));
+        Directory.CreateDirectory(Path.Combine(root, "Microsoft Flight Simulator"));
+        File.WriteAllText(Path.Combine(root, "Microsoft Flight Simulator", "UserCfg.opt"), "InstalledPackagesPath \"" + Path.Combine(root, "packages") + "\"");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            Scene scene = TestScene.Build();
+            var models = scene.Get<TrafficModelManager>();
+            models.MatchingInitialize(true, false);
+            string Values(string type)
+            {
+                var livery = models.MatchLiveries("SWA", type, "N1", "", false, scene.Asset<CommonData>());
+                return livery.icaoType + " " + (livery.parkingX, livery.staticCG, livery.staticPitch);
+            }
+            string withModel = Path.GetFileName(first), without = withModel == "B738" ? "A320" : "B738";
+            Assert.Equal(withModel + " " + (19.5f, 6.2f, -0.5f), Values(withModel));
+            Assert.Equal(without + " " + (0f, 0f, 0f), Values(without));
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
 }

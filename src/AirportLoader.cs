@@ -80,7 +80,8 @@ public class AirportLoader : MonoBehaviour
         // append the rest of the path name
         icaoFilePath.Append($"{(string.IsNullOrEmpty(faa) ? icao.ToUpper() : faa.ToUpper())}.traffic.json");
 
-        // Waits until the file appears; the slot is given up when the sim has not written it in time.
+        // Waits until the file appears; the slot is given up when the sim has not written it in
+        // time.
         float fileWaitStart = Time.time;
         while (!File.Exists(icaoFilePath.ToString()))
         {

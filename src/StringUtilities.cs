@@ -90,8 +90,8 @@ public static partial class StringUtilities {
             }
             else {
                 bool isUnit = numberTable[wordDown].Length == 1 && wordDown != "zero";
-                // A unit after a tens word fills its zero ("twenty one" gives 21), and hundreds
-                // after thousands take the thousands' zeros ("one thousand two hundred" gives 1 2 00).
+                // A unit after a tens word fills its zero ("twenty one" gives 21), and hundreds after
+                // thousands take the thousands' zeros ("one thousand two hundred" gives 1 2 00).
                 if (isUnit && numberTable.TryGetValue(previous, out string tens) && tens.Length == 2 && tens[1] == '0' && tens != "10") {
                     parsedString.Length -= 2;
                 }
